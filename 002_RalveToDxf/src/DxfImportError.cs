@@ -1,0 +1,14 @@
+using RalveTo.Core;
+
+namespace RalveTo.Dxf;
+
+/// <summary>
+/// None is zero, so a default or unset value reads as no error.
+/// </summary>
+public enum DxfImportError
+{
+    None,
+    NotClosedPolyline,
+    InvalidFile,
+    RepairRequired
+}

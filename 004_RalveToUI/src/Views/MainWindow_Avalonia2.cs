@@ -1,0 +1,232 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Media.Transformation;
+using RalveTo.Core;
+using RalveTo.UI.Controls;
+using RalveTo.UI.ViewModels;
+
+namespace RalveTo.UI.Views
+{
+	public partial class MainWindow : Window
+	{
+		private partial class XamlClosure_1
+		{
+			/// <summary>
+			/// Builds the visual tree for one sheet row; the returned panel takes the row item as
+			/// its DataContext, so plain bindings resolve against that item.
+			/// </summary>
+			public static object Build_3(IServiceProvider serviceProvider)
+			{
+				var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider));
+				var root = (MainWindow)rootProvider.RootObject;
+
+				// Labels and other window-wide values live on the window's view model, not the row
+				// item, so these bindings climb to the MainWindow and read through its
+				// DataContext.
+				Binding WindowBinding(string path) => new Binding("DataContext." + path)
+				{
+					RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) }
+				};
+
+				// The converter is looked up on the window once per build; if the key is absent,
+				// the cast yields null and the binding runs with no converter.
+				Binding ConvertedBinding(string path, string converterKey) => new Binding(path)
+				{
+					Converter = root.FindResource(converterKey) as IValueConverter
+				};
+
+				var panel = new StackPanel { Spacing = 2.0 };
+
+				// Part preview and summary
+				var summaryGrid = new Grid
+				{
+					ColumnDefinitions = new ColumnDefinitions("42,*"),
+					Margin = new Thickness(48.0, 4.0, 0.0, 0.0)
+				};
+				// The whole preview and summary strip is shown only while MillSelected is true on
+				// the row item.
+				summaryGrid.Bind(Visual.IsVisibleProperty, new Binding("MillSelected"));
+				panel.Children.Add(summaryGrid);
+
+				// Both previews flip vertically with scale(1,-1), so shapes drawn with Y pointing
+				// up show the right way round on screen.
+				var preview = new PartPreview
+				{
+					Width = 38.0,
+					Height = 38.0,
+					RenderTransform = TransformOperations.Parse("scale(1,-1)")
+				};
+				preview.Bind(PartPreview.ShapeProperty, new Binding("Shape"));
+				var largePreview = new PartPreview
+				{
+					Width = 220.0,
+					Height = 180.0,
+					RenderTransform = TransformOperations.Parse("scale(1,-1)")
+				};
+				largePreview.Bind(PartPreview.ShapeProperty, new Binding("Shape"));
+				// Hovering the 38×38 thumbnail shows a 220×180 view of the same Shape as its
+				// tooltip.
+				ToolTip.SetTip(preview, largePreview);
+				summaryGrid.Children.Add(preview);
+
+				var summaryText = new TextBlock
+				{
+					TextWrapping = TextWrapping.Wrap,
+					VerticalAlignment = VerticalAlignment.Center
+				};
+				Grid.SetColumn(summaryText, 1);
+				summaryText.Bind(TextBlock.TextProperty, new Binding("BottomSummary"));
+				summaryGrid.Children.Add(summaryText);
+
+				// Sheet row values
+				var rowGrid = new Grid
+				{
+					ColumnDefinitions = new ColumnDefinitions("24,24,*,*,68,66,54,102"),
+					Margin = new Thickness(0.0, 1.0, 0.0, 1.0)
+				};
+				// Column order in the row grid: remove, select, width, margin, gap, height,
+				// quantity, note, with widths 24, 24, *, *, 68, 66, 54, 102.
+				panel.Children.Add(rowGrid);
+
+				var removeButton = new Button
+				{
+					Content = "×",
+					Foreground = new ImmutableSolidColorBrush(0xFFD00000u),
+					FontWeight = FontWeight.Bold,
+					Padding = new Thickness(0.0),
+					MinWidth = 20.0
+				};
+				// The handler is on the window, so the row to remove has to be found from the
+				// sender rather than from anything captured here.
+				removeButton.Click += root.OnRemoveSheetRow;
+				removeButton.Bind(ToolTip.TipProperty, WindowBinding("RemoveSheetLabel"));
+				rowGrid.Children.Add(removeButton);
+
+				var selectedBox = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
+				Grid.SetColumn(selectedBox, 1);
+				selectedBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+				selectedBox.Bind(ToolTip.TipProperty, WindowBinding("UseSheetLabel"));
+				rowGrid.Children.Add(selectedBox);
+
+				var widthInput = new LengthInput { Margin = new Thickness(0.0, 0.0, 3.0, 0.0) };
+				Grid.SetColumn(widthInput, 2);
+				// Width, margin, gap and note follow IsSelected; height and quantity stay editable
+				// either way.
+				widthInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				widthInput.Classes.Add("compact");
+				widthInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Width", "KeepNumericValueWhenEmpty"));
+				rowGrid.Children.Add(widthInput);
+
+				var marginInput = new LengthInput { Margin = new Thickness(0.0, 0.0, 3.0, 0.0) };
+				Grid.SetColumn(marginInput, 3);
+				marginInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				marginInput.Classes.Add("compact");
+				marginInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("MarginX", "KeepNumericValueWhenEmpty"));
+				rowGrid.Children.Add(marginInput);
+
+				var gapInput = new LengthInput();
+				Grid.SetColumn(gapInput, 4);
+				gapInput.Classes.Add("compact");
+				gapInput.Classes.Add("decimalvalue");
+				// Unlike the other numeric fields, the gap may stay empty: PreserveNullWhenEmpty
+				// passes null through, and the placeholder shows the OverallLabel text in its
+				// place.
+				gapInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("HalfSheetGap", "OptionalThickness"));
+				gapInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				// The gap accepts 0 to 500 mm in steps of 0.5, so 2.5 steps up to 3.0.
+				gapInput.MinimumMillimetres = 0m;
+				gapInput.MaximumMillimetres = 500m;
+				gapInput.IncrementMillimetres = 0.5m;
+				gapInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
+				gapInput.PreserveNullWhenEmpty = true;
+				gapInput.Bind(NumericUpDown.PlaceholderTextProperty, WindowBinding("OverallLabel"));
+				rowGrid.Children.Add(gapInput);
+
+				var heightInput = new AdaptiveNumericUpDown();
+				Grid.SetColumn(heightInput, 5);
+				heightInput.Classes.Add("compact");
+				heightInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Height", "KeepNumericValueWhenEmpty"));
+				// An emptied height field becomes 0 rather than null.
+				heightInput.DefaultValueWhenEmpty = 0m;
+				heightInput.Maximum = 999999m;
+				heightInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
+				rowGrid.Children.Add(heightInput);
+
+				var quantityInput = new AdaptiveNumericUpDown();
+				Grid.SetColumn(quantityInput, 6);
+				quantityInput.Classes.Add("compact");
+				quantityInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Quantity", "KeepNumericValueWhenEmpty"));
+				// The quantity is held between 1 and 999, so a row can never ask for zero sheets.
+				quantityInput.Minimum = 1m;
+				quantityInput.Maximum = 999m;
+				rowGrid.Children.Add(quantityInput);
+
+				var noteBox = new TextBox();
+				Grid.SetColumn(noteBox, 7);
+				noteBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				// The note is at most 128 characters, and any trimming happens in the text box
+				// before it reaches Note.
+				noteBox.Bind(TextBox.TextProperty, new Binding("Note") { Mode = BindingMode.TwoWay });
+				noteBox.MaxLength = 128;
+				noteBox.Margin = new Thickness(3.0, 0.0, 0.0, 0.0);
+				noteBox.Padding = new Thickness(3.0, 1.0, 3.0, 1.0);
+				noteBox.VerticalContentAlignment = VerticalAlignment.Center;
+				noteBox.Bind(TextBox.PlaceholderTextProperty, WindowBinding("OverallLabel"));
+				noteBox.Bind(ToolTip.TipProperty, new Binding("NoteHint"));
+				rowGrid.Children.Add(noteBox);
+
+				// Cutting tool selection
+				var toolGrid = new Grid
+				{
+					ColumnDefinitions = new ColumnDefinitions("Auto,*,28"),
+					Margin = new Thickness(48.0, 2.0, 0.0, 6.0)
+				};
+				panel.Children.Add(toolGrid);
+
+				var toolLabel = new TextBlock
+				{
+					Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
+					VerticalAlignment = VerticalAlignment.Center
+				};
+				toolLabel.Bind(TextBlock.TextProperty, WindowBinding("CuttingToolLabel"));
+				toolGrid.Children.Add(toolLabel);
+
+				var toolCombo = new ComboBox();
+				Grid.SetColumn(toolCombo, 1);
+				toolCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableCuttingTools"));
+				toolCombo.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedCuttingTool") { Mode = BindingMode.TwoWay });
+				toolCombo.Bind(ComboBox.PlaceholderTextProperty, WindowBinding("EmptyCuttingToolLabel"));
+				toolCombo.HorizontalAlignment = HorizontalAlignment.Stretch;
+				toolCombo.Bind(ToolTip.TipProperty, WindowBinding("SheetCuttingToolLabel"));
+				// The template ignores the item and scope and builds each entry from the same
+				// service provider, so any per-item values come only from the DataContext that the
+				// built control receives.
+				toolCombo.ItemTemplate = new FuncDataTemplate<CuttingToolItem>((item, scope) => (Control)Build_4(serviceProvider));
+				toolGrid.Children.Add(toolCombo);
+
+				var clearToolButton = new Button
+				{
+					Content = "×",
+					Padding = new Thickness(2.0),
+					Margin = new Thickness(3.0, 0.0, 0.0, 0.0)
+				};
+				Grid.SetColumn(clearToolButton, 2);
+				// The clear button and the combo placeholder share EmptyCuttingToolLabel, so the
+				// tooltip names the state that clearing leads to.
+				clearToolButton.Click += root.OnClearSheetCuttingTool;
+				clearToolButton.Bind(ToolTip.TipProperty, WindowBinding("EmptyCuttingToolLabel"));
+				toolGrid.Children.Add(clearToolButton);
+
+				return panel;
+			}
+		}
+	}
+}
