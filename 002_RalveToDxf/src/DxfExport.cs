@@ -15,6 +15,26 @@ public sealed record DxfExportSheet(
     string Material = "",
     double Gap = 0);
 
+/// <summary>
+/// One placed part for DXF export: Outline and Holes are the placed contours in sheet millimetres;
+/// X, Y and AngleDegrees place the part-local SourceGeometry the same way, so arcs and circles can
+/// be written exactly.
+/// </summary>
+public sealed record DxfExportPart(
+    string Name,
+    Point2D[] Outline,
+    Point2D[][] Holes,
+    double X,
+    double Y,
+    double AngleDegrees,
+    SourceGeometry? SourceGeometry = null);
+
+/// <summary>One straight cut between two points on the sheet, in sheet millimetres.</summary>
+public sealed record DxfExportCutLine(double StartX, double StartY, double EndX, double EndY);
+
+/// <summary>Closed tool-centre paths of a sheet, offset by half the tool diameter from the parts.</summary>
+public sealed record DxfToolPaths(double ToolDiameter, IReadOnlyList<Point2D[]> Paths);
+
 /// <summary>One step in an in-memory full-sheet combining operation.</summary>
 public readonly record struct DxfSheetPlacement(
     DxfExportSheet Sheet,

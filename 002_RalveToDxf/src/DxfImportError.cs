@@ -8,7 +8,7 @@ namespace RalveTo.Dxf;
 public enum DxfImportError
 {
     None,
-    NotClosedPolyline,
+    OpenContour,
     InvalidFile,
     RepairRequired
 }
