@@ -11,7 +11,11 @@ public enum PartGroupingMode
     /// </summary>
     PreferSameSheet,
 
-    RequireSameSheet
+    RequireSameSheet,
+
+    PriorityOnly,
+
+    RequiredOnly
 }
 
 /// <summary>
@@ -29,4 +33,6 @@ public enum PlacementStrategy
     LowestProfile,
 
     Compact,
+
+    MaximizeMaterialUse,
 }

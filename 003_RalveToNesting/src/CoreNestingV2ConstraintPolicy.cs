@@ -94,7 +94,7 @@ internal static class CoreNestingV2ConstraintPolicy
         double materialBudgetPercent = groupingBudget?.MaximumMaterialIncreasePercent
             ?? parts
                 .Where(part => part.PriorityGroup.Length > 0 &&
-                    part.GroupingMode == PartGroupingMode.Soft)
+                    part.GroupingMode == PartGroupingMode.PreferSameSheet)
                 .Select(part => part.GroupWasteAllowancePercent)
                 .DefaultIfEmpty(0)
                 .Min();
@@ -177,7 +177,7 @@ internal static class CoreNestingV2ConstraintPolicy
 
     public static bool HasEveryCompletePriorityGroup(CoreNestingV2Result result) =>
         PriorityGroupingEngine.Analyze(result.Sheets, result.Unplaced)
-            .Where(outcome => outcome.Mode == PartGroupingMode.Strict)
+            .Where(outcome => outcome.Mode == PartGroupingMode.RequireSameSheet)
             .All(outcome => outcome.SheetNumbers.Count <= 1);
 
     /// <summary>

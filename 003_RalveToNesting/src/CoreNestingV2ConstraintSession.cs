@@ -60,7 +60,7 @@ sealed class CoreNestingV2ConstraintSession
             return [usable];
         }
 
-        if (part.GroupingMode == PartGroupingMode.Strict &&
+        if (part.GroupingMode == PartGroupingMode.RequireSameSheet &&
             _requiredGroupSheets.TryGetValue(part.PriorityGroup, out int requiredSheet))
         {
             // When the pinned sheet no longer accepts the part, this tier is empty, and
@@ -69,7 +69,7 @@ sealed class CoreNestingV2ConstraintSession
             return [usable.Where(sheet => sheet.Index == requiredSheet).ToArray()];
         }
 
-        if (!_preferSoftGrouping || part.GroupingMode != PartGroupingMode.Soft)
+        if (!_preferSoftGrouping || part.GroupingMode != PartGroupingMode.PreferSameSheet)
         {
             return [usable];
         }
@@ -105,7 +105,7 @@ sealed class CoreNestingV2ConstraintSession
         // Only the first placement of a strict group may open an empty sheet; after Record pins
         // it, leftovers of that group never start another sheet.
         if (part.PriorityGroup.Length > 0 &&
-            part.GroupingMode == PartGroupingMode.Strict &&
+            part.GroupingMode == PartGroupingMode.RequireSameSheet &&
             _requiredGroupSheets.ContainsKey(part.PriorityGroup))
         {
             return [];
@@ -118,7 +118,7 @@ sealed class CoreNestingV2ConstraintSession
 
     public void Record(PartShape part, SheetInstance sheet)
     {
-        if (part.PriorityGroup.Length > 0 && part.GroupingMode == PartGroupingMode.Strict)
+        if (part.PriorityGroup.Length > 0 && part.GroupingMode == PartGroupingMode.RequireSameSheet)
         {
             // TryAdd keeps the first recorded sheet, so later placements on other sheets never
             // move the group's pin.

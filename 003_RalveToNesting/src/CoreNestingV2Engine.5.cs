@@ -849,15 +849,6 @@ namespace RalveTo.Nesting
             y + candidate.Height <= sheet.MinY + sheet.EffectiveHeight + 1e-7;
 
         /// <summary>
-        /// Candidate parallelism stays on unless the variable is "off", in any case and with
-        /// surrounding spaces trimmed; unset or any other value leaves it on.
-        /// </summary>
-        private static readonly bool NormalCandidateParallel = !string.Equals(
-            Environment.GetEnvironmentVariable("NORMAL_CANDIDATE_PARALLEL")?.Trim(),
-            "off",
-            StringComparison.OrdinalIgnoreCase);
-
-        /// <summary>
         /// Builds the evaluation for a replayed cached failure: no placement, zero successes and
         /// zero elapsed time, because no search ran.
         /// </summary>

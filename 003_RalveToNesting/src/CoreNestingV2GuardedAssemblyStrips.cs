@@ -109,8 +109,8 @@ internal static class CoreNestingV2GuardedAssemblyStrips
                 var source = RalveTo.Core.PartShape.Create(id,
                     [new Point2D(0,0),new Point2D(root.Candidate.Width,0),new Point2D(root.Candidate.Width,root.Candidate.Height),new Point2D(0,root.Candidate.Height)],
                     null, 1, null, root.Candidate.Part.Priority, true, 0, 0,
-                    false, root.Candidate.Part.Thickness, $"{id}.dxf", PartGroupingMode.ExactGeometry,
-                    5, ToleranceCopyKind.Standard, root.Candidate.Part.Material);
+                    false, root.Candidate.Part.Thickness, $"{id}.dxf", PartGroupingMode.PreferSameSheet,
+                    5, ToleranceCopyKind.None, root.Candidate.Part.Material);
                 var wrapper = Candidate.Create(source, 0);
                 // The root goes first because unpacking measures every member's offset from
                 // payload[0]; each member keeps its position relative to the root.

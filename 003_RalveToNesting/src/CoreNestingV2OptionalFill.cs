@@ -37,10 +37,10 @@ internal static class CoreNestingV2OptionalFill
         // untouched.
         var sheets = CloneSheets(result.Sheets);
         var unplaced = result.Unplaced.ToList();
-        // This counts unplaced parts that are not Rarely copies. Rarely groups stay locked until
-        // this reaches zero. If any such part never fits, Rarely copies are never tried.
+        // This counts unplaced parts that are not Overproduction copies. Overproduction groups stay locked until
+        // this reaches zero. If any such part never fits, Overproduction copies are never tried.
         var remainingOptional = unplaced.Count(part =>
-            part.ToleranceCopyKind != ToleranceCopyKind.Rarely);
+            part.ToleranceCopyKind != ToleranceCopyKind.Overproduction);
         // Records compare array members by reference. Outline and Holes therefore merge copies
         // into one group only when they share the same array instances.
         var groups = optionalUnits
@@ -56,14 +56,14 @@ internal static class CoreNestingV2OptionalFill
         var counters = new FillCounters();
 
         bool placedInPass;
-        // Passes repeat while something was placed. A Rarely group skipped in one pass can become
+        // Passes repeat while something was placed. A Overproduction group skipped in one pass can become
         // eligible in the next once remainingOptional hits zero.
         do
         {
             placedInPass = false;
             foreach (var group in groups)
             {
-                if (group.Key.ToleranceCopyKind == ToleranceCopyKind.Rarely
+                if (group.Key.ToleranceCopyKind == ToleranceCopyKind.Overproduction
                     && remainingOptional > 0)
                 {
                     continue;
@@ -95,7 +95,7 @@ internal static class CoreNestingV2OptionalFill
                     // This removes by reference equality or the part's own equality, so each
                     // placed copy leaves the unplaced list exactly once.
                     unplaced.Remove(part);
-                    if (part.ToleranceCopyKind != ToleranceCopyKind.Rarely)
+                    if (part.ToleranceCopyKind != ToleranceCopyKind.Overproduction)
                     {
                         remainingOptional--;
                     }
@@ -479,7 +479,7 @@ internal static class CoreNestingV2OptionalFill
         // For grouped parts, the choice is limited to sheets with the same group, unless no such
         // sheet exists.
         if (part.PriorityGroup.Length > 0
-            && part.GroupingMode == PartGroupingMode.Grouped)
+            && part.GroupingMode == PartGroupingMode.PreferSameSheet)
         {
             var preferred = usableSheets
                 .Where(sheet => SheetHasPriorityGroup(sheet, part.PriorityGroup))

@@ -1,3 +1,5 @@
+using RalveTo.Core;
+
 namespace RalveTo.Nesting;
 
 public sealed class CoreNestingV2PlacementDiagnostics

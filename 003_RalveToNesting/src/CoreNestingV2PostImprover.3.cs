@@ -19,7 +19,7 @@ internal static partial class CoreNestingV2PostImprover
         };
     }
 
-    internal static CoreNestingV2Result? TryImproveLastSheetSlots(
+    private static CoreNestingV2Result? TryImproveLastSheetSlots(
         CoreNestingV2Result solution,
         int selectedSheetIndex,
         IReadOnlyList<RalveTo.Core.PartShape> slotParts,

@@ -4,7 +4,6 @@ namespace RalveTo.Nesting;
 
 internal static partial class CoreNestingV2PostImprover
 {
-    private const double Eps = 1e-7;
     private static readonly double[] SqueezeSlackShares = [.10, .25, .45, .65, .85];
 
     /// <summary>

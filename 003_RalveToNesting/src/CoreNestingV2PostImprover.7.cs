@@ -6,7 +6,7 @@ namespace RalveTo.Nesting
     internal static partial class CoreNestingV2PostImprover
     {
         // Packing region anchored at the top-left of a sheet, leaving a right and a bottom strip free as a reusable remnant.
-        private readonly partial struct TopLeftPackingTarget : IEquatable<TopLeftPackingTarget>
+        private readonly partial record struct TopLeftPackingTarget
         {
             public static IReadOnlyList<TopLeftPackingTarget> Create(
                 SheetInstance sheet,
@@ -150,16 +150,6 @@ namespace RalveTo.Nesting
                 return true;
             }
 
-            public static bool operator !=(TopLeftPackingTarget left, TopLeftPackingTarget right)
-            {
-                return !(left == right);
-            }
-
-            public static bool operator ==(TopLeftPackingTarget left, TopLeftPackingTarget right)
-            {
-                return left.Equals(right);
-            }
-
             /// <summary>
             /// Hashes the same six fields that Equals compares, so equal targets always hash alike.
             /// </summary>
@@ -171,11 +161,6 @@ namespace RalveTo.Nesting
                     + EqualityComparer<double>.Default.GetHashCode(ckr)) * -1521134295
                     + EqualityComparer<double>.Default.GetHashCode(cks)) * -1521134295
                     + EqualityComparer<bool>.Default.GetHashCode(ckt);
-            }
-
-            public override bool Equals(object? obj)
-            {
-                return obj is TopLeftPackingTarget other && Equals(other);
             }
 
             public bool Equals(TopLeftPackingTarget other)

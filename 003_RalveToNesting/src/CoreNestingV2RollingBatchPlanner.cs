@@ -444,7 +444,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
 
     private int? RequiredSheetIndexFor(PartShape part)
     {
-        if (part.GroupingMode != PartGroupingMode.Order ||
+        if (part.GroupingMode != PartGroupingMode.RequireSameSheet ||
             part.PriorityGroup.Length == 0)
         {
             return null;
@@ -488,7 +488,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
         // Candidates that split an ordered group over more than one sheet are rejected, even when
         // the layout has no collisions.
         var priorityOutcomes = PriorityGroupingEngine.Analyze(sheets, unplaced);
-        if (priorityOutcomes.Where(static outcome => outcome.Mode == PartGroupingMode.Order)
+        if (priorityOutcomes.Where(static outcome => outcome.Mode == PartGroupingMode.RequireSameSheet)
                             .Any(static outcome => outcome.SheetNumbers.Count > 1))
         {
             throw new InvalidOperationException("Batch candidate split an ordered group across sheets.");

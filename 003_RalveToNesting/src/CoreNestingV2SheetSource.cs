@@ -269,7 +269,7 @@ internal sealed class CoreNestingV2SheetSource
     }
 
     /// <summary>
-    /// Only SnugFit groups count as hard; each may sit on one sheet only. Group names match
+    /// Only RequireSameSheet groups count as hard; each may sit on one sheet only. Group names match
     /// case-insensitively.
     /// </summary>
     private static void ValidatePriorityGroups(IReadOnlyList<SheetInstance> sheets, string paramName)
@@ -281,7 +281,7 @@ internal sealed class CoreNestingV2SheetSource
             {
                 var part = placement.Candidate.Part;
                 if (part.PriorityGroup.Length == 0 ||
-                    part.GroupingMode != PartGroupingMode.SnugFit)
+                    part.GroupingMode != PartGroupingMode.RequireSameSheet)
                 {
                     continue;
                 }

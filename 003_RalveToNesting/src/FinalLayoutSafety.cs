@@ -30,3 +30,9 @@ public static class FinalLayoutSafety {
         return new FinalLayoutSafetyResult(overlaps, edges, materials);
     }
 }
+
+/// <summary>Defect counts of one validation; the layout is safe only when all are zero.</summary>
+public sealed record FinalLayoutSafetyResult(int CollisionCount, int EdgeViolationCount, int MaterialViolationCount)
+{
+    public bool IsSafe => CollisionCount == 0 && EdgeViolationCount == 0 && MaterialViolationCount == 0;
+}

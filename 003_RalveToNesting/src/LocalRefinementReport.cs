@@ -1,5 +1,3 @@
-using RalveTo.Nesting.Level1;
-
 namespace RalveTo.Nesting;
 
 /// <summary>One bounded refinement trial.</summary>

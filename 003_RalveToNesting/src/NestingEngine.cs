@@ -53,3 +53,6 @@ public class NestingEngine
         return new NestingResult(placements, unplaced);
     }
 }
+
+/// <summary>Shelf packing outcome: the placed parts and the parts that did not fit.</summary>
+public sealed record NestingResult(IReadOnlyList<Placement> Placements, IReadOnlyList<Part> Unplaced);

@@ -218,10 +218,10 @@ public sealed class NestingRunProtection
             // its own group, keyed by its row.
             foreach (var group in parts.Select((part, row) => (part, row)).GroupBy(static pair => !string.IsNullOrEmpty(pair.part.PriorityGroup) ? "group:" + pair.part.PriorityGroup : "row:" + pair.row))
             {
-                // A SameSheet group that is partly placed, or spread over more than one sheet,
+                // A RequireSameSheet group that is partly placed, or spread over more than one sheet,
                 // skips this capture without recording a rejection. A group with nothing placed is
                 // allowed.
-                if (group.Any(static pair => pair.part.GroupingMode == PartGroupingMode.SameSheet) && group.Any(pair => counts[pair.row] != 0) &&
+                if (group.Any(static pair => pair.part.GroupingMode == PartGroupingMode.RequireSameSheet) && group.Any(pair => counts[pair.row] != 0) &&
                     (group.Any(pair => counts[pair.row] != pair.part.Quantity) || group.SelectMany(pair => rowSheets[pair.row]).Distinct().Count() > 1)) return;
             }
 

@@ -12,11 +12,11 @@ internal sealed record OverproductionPolicy(PartShape[] BaseParts, PartShape[] E
     {
         // This returns null when no part has a plus tolerance or a supplement kind, so callers
         // skip the whole overproduction path.
-        if (!parts.Any(p => p.PlusTolerance > 0 || p.ToleranceCopyKind == ToleranceCopyKind.ExtraManufacturingSupplement)) return null;
+        if (!parts.Any(p => p.PlusTolerance > 0 || p.ToleranceCopyKind == ToleranceCopyKind.Overproduction)) return null;
         var extras = new List<PartShape>();
         foreach (var part in parts)
         {
-            var isSupplement = part.ToleranceCopyKind == ToleranceCopyKind.ExtraManufacturingSupplement;
+            var isSupplement = part.ToleranceCopyKind == ToleranceCopyKind.Overproduction;
             if (!isSupplement && part.PlusTolerance == 0) continue;
             if (part.MaximumQuantity < part.Quantity) throw new ArgumentOutOfRangeException("parts", "Toleranslı toplam, parça için tanımlanan adetten küçük kalamaz.");
             // A tolerance part already supplies copies 1 to Quantity, so its extras start at
@@ -28,12 +28,12 @@ internal sealed record OverproductionPolicy(PartShape[] BaseParts, PartShape[] E
                 // A supplement with a maximum of one keeps its original Id, because no copy number
                 // is needed to keep it unique.
                 var id = isSupplement && part.MaximumQuantity == 1 ? part.Id : $"{part.Id}#t{copy}";
-                extras.Add(part.With(1, null, null, 0, 0, true, id, null, null, null, null, ToleranceCopyKind.ExtraManufacturingSupplement, null));
+                extras.Add(part.With(1, null, null, 0, 0, true, id, null, null, null, null, ToleranceCopyKind.Overproduction, null));
             }
         }
         // Supplement parts appear only as extras. The plus tolerance is reset to 0 on the base
         // parts, so the main pass does not try to place the extra quantity itself.
-        return new(parts.Where(p => p.ToleranceCopyKind != ToleranceCopyKind.ExtraManufacturingSupplement).Select(p => p.PlusTolerance > 0 ? p.With(null, null, null, 0, null, null, null, null, null, null, null, null, null) : p).ToArray(), extras.ToArray());
+        return new(parts.Where(p => p.ToleranceCopyKind != ToleranceCopyKind.Overproduction).Select(p => p.PlusTolerance > 0 ? p.With(null, null, null, 0, null, null, null, null, null, null, null, null, null) : p).ToArray(), extras.ToArray());
     }
 
     public CoreNestingV2Result Apply(CoreNestingV2Result result, NestingSettings settings, CancellationToken cancellation)

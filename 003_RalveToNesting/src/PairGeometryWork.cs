@@ -1,6 +1,5 @@
 using System.Threading;
 using RalveTo.Core;
-using RalveTo.Nesting.Common;
 
 namespace RalveTo.Nesting;
 

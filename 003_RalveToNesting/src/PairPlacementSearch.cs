@@ -1,6 +1,4 @@
 using RalveTo.Core;
-using RalveTo.Nesting.Common;
-using RalveTo.Nesting.Operations;
 
 namespace RalveTo.Nesting;
 

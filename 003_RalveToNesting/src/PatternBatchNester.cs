@@ -1,5 +1,4 @@
 using RalveTo.Core;
-using RalveTo.Nesting.Geometry;
 using System.Linq;
 
 namespace RalveTo.Nesting;

@@ -389,7 +389,7 @@ public static class PatternBatchResearch
             || part.IsOptional
             || part.ToleranceCopyKind != ToleranceCopyKind.None
             || part.PriorityGroup.Length != 0
-            || part.GroupingMode == PartGroupingMode.Grouped))
+            || part.GroupingMode == PartGroupingMode.PreferSameSheet))
         {
             return NestingText.PartOptionsUnsupported();
         }

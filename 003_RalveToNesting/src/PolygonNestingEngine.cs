@@ -255,8 +255,8 @@ public sealed partial class PolygonNestingEngine
     }
 
     private static double Score(PlacementStrategy strategy, Candidate candidate, double x, double y, SheetInstance sheet) =>
-        strategy == PlacementStrategy.LowestTop ? y + candidate.Height :
-        strategy == PlacementStrategy.SmallestEnvelope ? EnvelopeScore(sheet, candidate, x, y) : y;
+        strategy == PlacementStrategy.LowestProfile ? y + candidate.Height :
+        strategy == PlacementStrategy.Compact ? EnvelopeScore(sheet, candidate, x, y) : y;
 
     private static double EnvelopeScore(SheetInstance sheet, Candidate candidate, double x, double y)
     {
@@ -744,10 +744,10 @@ public sealed partial class PolygonNestingEngine
                 // 2 are required, copy 3 is expected and copies 4 and 5 are configured.
                 var optional = copy > part.MinimumQuantity;
                 var kind = copy <= part.MinimumQuantity
-                    ? ToleranceCopyKind.MinimumProduction
+                    ? ToleranceCopyKind.None
                     : copy <= part.Quantity
-                        ? ToleranceCopyKind.ExpectedOverproduction
-                        : ToleranceCopyKind.ConfiguredOverproduction;
+                        ? ToleranceCopyKind.ShortfallAllowed
+                        : ToleranceCopyKind.Overproduction;
                 expanded.Add(part.With(1, part.Priority, part.GrainLocked, 0, 0,
                     optional, $"{part.Id}{vj.avp.nh()}{copy}", part.Thickness, part.PriorityGroup,
                     part.GroupingMode, part.GroupWasteAllowancePercent, kind, part.Material));

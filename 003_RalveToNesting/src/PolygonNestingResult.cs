@@ -73,7 +73,7 @@ public sealed class PolygonNestingResult
     /// <summary>
     /// Only Required groups decide this, so it is true when there are no Required groups.
     /// </summary>
-    public bool RequiredPriorityGroupsSatisfied => PriorityGroupOutcomes.Where(static g => g.Mode == PartGroupingMode.Required).All(static g => g.IsSatisfied);
+    public bool RequiredPriorityGroupsSatisfied => PriorityGroupOutcomes.Where(static g => g.Mode == PartGroupingMode.RequireSameSheet).All(static g => g.IsSatisfied);
 
     /// <summary>Used-sheet utilization: parts area / utilized sheet area. 0..1, higher is better.</summary>
     public double Utilization

@@ -41,7 +41,7 @@ public static class PriorityGroupingEngine
         // Any result within the smallest preferred-group waste allowance
         // may beat the ungrouped best by having fewer group splits.
         var wasteAllowance = expanded
-            .Where(p => p.PriorityGroup.Length > 0 && p.GroupingMode == PartGroupingMode.Preferred)
+            .Where(p => p.PriorityGroup.Length > 0 && p.GroupingMode == PartGroupingMode.PreferSameSheet)
             .Select(p => p.GroupWasteAllowancePercent)
             .DefaultIfEmpty(0d)
             .Min();
@@ -136,7 +136,7 @@ public static class PriorityGroupingEngine
         {
             // After a required group has an anchor sheet, its parts are offered only that sheet,
             // even if it is full.
-            if (part.PriorityGroup.Length > 0 && part.GroupingMode == PartGroupingMode.Required
+            if (part.PriorityGroup.Length > 0 && part.GroupingMode == PartGroupingMode.RequireSameSheet
                 && _requiredGroupSheets.TryGetValue(part.PriorityGroup, out var anchor))
             {
                 yield return anchor;
@@ -165,7 +165,7 @@ public static class PriorityGroupingEngine
 
         public void NotePlaced(PartShape part, int sheetIndex)
         {
-            if (part.PriorityGroup.Length > 0 && part.GroupingMode == PartGroupingMode.Required)
+            if (part.PriorityGroup.Length > 0 && part.GroupingMode == PartGroupingMode.RequireSameSheet)
                 _requiredGroupSheets.TryAdd(part.PriorityGroup, sheetIndex);
         }
     }
@@ -195,5 +195,5 @@ public static class PriorityGroupingEngine
         parts.Any(p => p.PriorityGroup.Length > 0);
 
     public static bool HasRequiredGrouping(IReadOnlyList<PartShape> parts) =>
-        parts.Any(p => p.PriorityGroup.Length > 0 && p.GroupingMode == PartGroupingMode.Required);
+        parts.Any(p => p.PriorityGroup.Length > 0 && p.GroupingMode == PartGroupingMode.RequireSameSheet);
 }

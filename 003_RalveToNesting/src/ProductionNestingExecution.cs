@@ -1,5 +1,3 @@
-using RalveTo.Engine;
-
 namespace RalveTo.Nesting;
 
 /// <summary>Explicit compatibility-scope execution result used by diagnostics and native acceptance tools.</summary>

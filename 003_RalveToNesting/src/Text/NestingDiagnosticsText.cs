@@ -1,0 +1,81 @@
+namespace RalveTo.Nesting.Text;
+
+/// <summary>Labels of the engine's diagnostic report (<see cref="NestingDiagnostics.Report"/> and Summary).</summary>
+internal static class NestingDiagnosticsText
+{
+    public const string HotspotHeader = "Engine hotspots";
+    public const string HotspotCaption = "  operation                                         calls    elapsed   µs per call";
+    public const string TopFive = "Top five: ";
+    public const string CacheHeader = "Geometry caches";
+    public const string CandidateGeometry = "Candidate geometry";
+    public const string ReusableAngles = "Reusable angle sets";
+    public const string ConvexDecomposition = "Convex decomposition";
+    public const string NfpGeometry = "No-fit polygon geometry";
+    public const string CoarseAngle = "Coarse angle step: ";
+    public const string Degrees = "°";
+    public const string AdaptiveRefinement = "Adaptive angle refinement: ";
+    public const string Enabled = "enabled";
+    public const string Disabled = "disabled";
+    public const string FinestAngleReached = "Finest angle step reached: ";
+    public const string FinestAngleMissing = "Finest angle step reached: none";
+    public const string RefinedAngle = "Best refined angle: ";
+    public const string RefinedAngleMissing = "Best refined angle: none";
+    public const string RefinedAngleSearches = "Refined angle searches: ";
+    public const string SymmetryReduction = "Symmetry reduction: ";
+    public const string AngleTests = "Angle tests: ";
+    public const string OutOf = "out of";
+    public const string Saved = "saved";
+    public const string FullyRotational = "Fully rotational parts: ";
+    public const string PartsPruned = "Parts pruned by symmetry: ";
+    public const string CoarseGrid = "Coarse grid step: ";
+    public const string FinestPosition = "Finest position step: ";
+    public const string FinestPositionMissing = "Finest position step: position refinement off";
+    public const string AreaGateOverflow = "Sheets skipped by the area gate: ";
+    public const string OversizedSheetChecks = " sheet checks";
+    public const string CandidateProbeOverflow = "Sheet candidate searches skipped: ";
+    public const string EarlyRetirement = "Sheets retired early: ";
+    public const string ContactGrid = "Contact-point searches that found a position: ";
+    public const string NfpQuery = "No-fit polygon searches that found a position: ";
+    public const string CandidateSearches = " candidate searches";
+    public const string UnsafePlacements = "Unsafe placements detected: ";
+    public const string ExactVerificationFailures = " exact verification failures";
+    public const string UnsafePlacementIssue = " (the placements were rejected)";
+    public const string FinalLayoutCollisions = "Final layout collisions: ";
+    public const string EdgeViolations = ", edge violations: ";
+    public const string FinalLayoutIssue = " (the final layout is not safe)";
+    public const string PairedParts = " paired parts";
+    public const string SurvivedToWinningLayout = " in the winning layout; ";
+    public const string AveragePairSavings = "average pair saving ";
+    public const string Percent = "percent";
+    public const string BestPairingRun = "Best pairing run: ";
+    public const string PairingResultsDiscarded = "; its result was discarded for a better unpaired layout";
+    public const string PairingNoPackingChange = "Pairing did not change the packing score";
+    public const string PackedScoreChange = "Packed score change from pairing: ";
+    public const string PackedScoreInvariantChange = " (placed parts unchanged)";
+    public const string Thread = "thread";
+    public const string LastOverFirst = "Slowest over fastest sequence: ";
+    public const string TimeFlatNote = "(sequence times are flat)";
+    public const string TimeCostNote = " (later sequences cost noticeably more time)";
+    public const string Rotation = "Rotation";
+    public const string CollisionChecks = "Collision checks";
+    public const string HoleNestingChecks = "Hole nesting checks";
+    public const string PlacementPointGeneration = "Placement point generation";
+    public const string GridSearch = "Grid search";
+    public const string ContactPointSearch = "Contact-point search";
+    public const string NfpCalculation = "No-fit polygon calculation";
+    public const string PartPairFormation = "Part pair formation";
+    public const string NfpSourcePreparation = "No-fit polygon source preparation";
+    public const string PairDockingSearch = "Pair docking search";
+    public const string SortOrderTrials = "Sort order trials";
+    public const string SheetOpeningAndResultCopying = "Sheet opening and result copying";
+    public const string Unavailable = "unavailable";
+    public const string Configuration = "Configuration";
+    public const string ArrowAdaptive = " → adaptive ";
+    public const string ArrowRefinedAngle = " → refined angle ";
+    public const string ArrowSymmetryPruning = " → symmetry pruning ";
+    public const string BeforePruning = " angle tests, before pruning ";
+
+    public static string UnsafePlacementTruncation(int more) => $"… and {more} more";
+
+    public static string SequenceTimings(int count) => $"Sequence timings ({count}):";
+}
