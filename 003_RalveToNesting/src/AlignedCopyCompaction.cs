@@ -84,9 +84,9 @@ internal static class AlignedCopyCompaction
                         continue;
                     // A layout is accepted only if it keeps the same parts and passes final safety
                     // validation.
-                    if (!SheetRuinRepack.SameInventory(new SheetRuinRepack.Candidate<SheetInstance>(best),
-                        new SheetRuinRepack.Candidate<SheetInstance>(candidate))) continue;
-                    if (FinalLayoutSafety.Validate(new SheetRuinRepack.Candidate<SheetInstance>(candidate), settings).IsSafe)
+                    if (!SheetRuinRepack.SameInventory(new SingleItemList<SheetInstance>(best),
+                        new SingleItemList<SheetInstance>(candidate))) continue;
+                    if (FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(candidate), settings).IsSafe)
                         best = candidate;
                 }
             }

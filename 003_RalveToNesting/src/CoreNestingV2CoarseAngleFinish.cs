@@ -174,7 +174,7 @@ internal static class CoreNestingV2CoarseAngleFinish
         }
         // Full safety validation runs last because it is the most expensive check.
         return FinalLayoutSafety.Validate(
-            new FinalSheet<SheetInstance>(destination),
+            new SingleItemList<SheetInstance>(destination),
             settings).IsSafe;
     }
 }

@@ -120,7 +120,7 @@ internal static class CoreNestingV2FinalRemnantRefiner
                 if (width > last.Width || height > last.Height) return;
                 var sheet = new SheetDefinition(width, height, 1, last.Priority, last.Thickness, last.Material, last.Stock, last.CuttingToolDiameter);
                 solos[solveIndex] = new CoreNestingV2Engine(true, soloOptions with { UseDeepnestBoundingBoxScoring = trial.rotate, UseFreeSpaceCandidateRanking = trial.ranking })
-                    .Nest(parts, new Variants<SheetDefinition>(sheet), soloSettings, cancellationToken);
+                    .Nest(parts, new SingleItemList<SheetDefinition>(sheet), soloSettings, cancellationToken);
             });
 
         // Results are evaluated in trial order, one at a time, so the accepted layout does not
@@ -183,7 +183,7 @@ internal static class CoreNestingV2FinalRemnantRefiner
 
                 // Only layouts that pass the safety check on the rebuilt sheet are kept, even when
                 // they score as an improvement.
-                var safety = FinalLayoutSafety.Validate(new Variants<SheetInstance>(rebuilt), settings);
+                var safety = FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(rebuilt), settings);
                 if (safety.IsSafe) best = candidate;
             }
         }

@@ -43,7 +43,7 @@ internal static class CoreNestingV2LocalPlacementRefiner
             cancellation.ThrowIfCancellationRequested();double width=axis==1?last.Width-last.EffectiveWidth*.1:last.Width,
             height=axis==2?last.Height-last.EffectiveHeight*.1:last.Height;
             var attemptWatch=Stopwatch.StartNew();CoreNestingV2Result local=new CoreNestingV2Engine(true,localOptions with{PlacementStrategies=strategy})
-                .Nest(parts,new CoreNestingV2SheetPlan(new RalveTo.Core.SheetDefinition(width,height,recent.Length,last.Priority,last.Thickness,last.Material,
+                .Nest(parts,new SingleItemList<RalveTo.Core.SheetDefinition>(new RalveTo.Core.SheetDefinition(width,height,recent.Length,last.Priority,last.Thickness,last.Material,
                 Stock:null,last.CuttingToolDiameter)),settingsForSheet,cancellation);
             workload=workload.Add(local.Workload);bool accepted=false;
             if(local.Unplaced.Count==0&&CoreNestingV2FinalRemnantRefiner.IsLexicographicallyBetter(originalParts,

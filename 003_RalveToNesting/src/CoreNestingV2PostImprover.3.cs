@@ -401,7 +401,7 @@ internal static partial class CoreNestingV2PostImprover
             // margin, ties keep the first.
             var trialOptions = options with { UseDeepnestBoundingBoxScoring = pack90Left };
             var solution = new CoreNestingV2Engine(enableParallel: true, trialOptions)
-                .Nest(slotParts, new BinSource<RalveTo.Core.SheetDefinition>(sheet), settings, cancellationToken);
+                .Nest(slotParts, new SingleItemList<RalveTo.Core.SheetDefinition>(sheet), settings, cancellationToken);
             var placedSheets = solution.Sheets.Where(s => s.Placed.Count > 0).ToArray();
             // Only a trial that fits every slot part onto exactly one sheet is a candidate.
             if (placedSheets.Length != 1 || solution.Unplaced.Count > 0)

@@ -300,7 +300,7 @@ internal static partial class CoreNestingV2PostImprover
         var phaseName = string.Empty;
         var phaseStart = TimeSpan.Zero;
         var phaseAttempts = 0;
-        CoreNestingV2WorkloadMetrics phaseProfileStart = null;
+        CoreNestingV2WorkloadSnapshot phaseProfileStart = null;
         var consecutiveUnproductiveCompletedProposals = 0;
         var phaseGained = false;
         var phaseRemnant = 0.0;

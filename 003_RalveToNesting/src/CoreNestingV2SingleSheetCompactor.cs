@@ -173,7 +173,7 @@ internal static class CoreNestingV2SingleSheetCompactor
             // Every candidate is compared with the best so far. It replaces the best only if it is
             // strictly better, holds the same parts as the source and passes the final safety
             // validation.
-            if (CoreNestingV2FinalRemnantRefiner.IsStrictlyBetter(baseline, best, candidate) && CoreNestingV2FinalRemnantRefiner.HasSameParts(source.Placed, rebuilt.Placed) && FinalLayoutSafety.Validate(new VerifiedLayout<SheetInstance>(rebuilt), settings).IsSafe) best = candidate;
+            if (CoreNestingV2FinalRemnantRefiner.IsStrictlyBetter(baseline, best, candidate) && CoreNestingV2FinalRemnantRefiner.HasSameParts(source.Placed, rebuilt.Placed) && FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(rebuilt), settings).IsSafe) best = candidate;
         }
 
         if (deterministic)

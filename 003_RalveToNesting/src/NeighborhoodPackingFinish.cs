@@ -35,7 +35,7 @@ internal static class NeighborhoodPackingFinish
             for(int seed=16;seed<32;seed++)
             {
                 cancellationToken.ThrowIfCancellationRequested();attempts++;
-                var attempt=SheetRuinRepack.Try(new vv<SheetInstance>(sheet),sheetSettings,sheet.Index,seed,cancellationToken,true);
+                var attempt=SheetRuinRepack.Try(new SingleItemList<SheetInstance>(sheet),sheetSettings,sheet.Index,seed,cancellationToken,true);
                 if(!attempt.Improved)continue;
                 var candidate=attempt.Sheets.Single();
                 // A repack is taken only if it grows the best free shape by more than 1e-6 area.

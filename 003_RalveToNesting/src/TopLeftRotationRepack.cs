@@ -115,7 +115,7 @@ internal static class TopLeftRotationRepack
                 if (failed) continue;
                 // The audit runs before settlement, and settlement runs only on layouts that pass
                 // it.
-                if (!FinalLayoutSafety.Validate(new MaterialBin<SheetInstance>(trial), settings).IsSafe)
+                if (!FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(trial), settings).IsSafe)
                 {
                     trace?.Invoke("Top-left repack rejected by final safety audit");
                     continue;
