@@ -16,11 +16,11 @@ internal static class AlignedCopyCompaction
     internal static SheetInstance Apply(SheetInstance input, NestingSettings settings,
         CancellationToken token)
     {
-        settings = input.ApplyTo(settings);
+        settings = input.ApplyCuttingTool(settings);
         token.ThrowIfCancellationRequested();
         // Fewer than three parts cannot form a group of three or more copies.
         if (input.Placed.Count < 3) return input;
-        SheetInstance best = input; double gap = PolygonNestingEngine.EffectiveGap(settings);
+        SheetInstance best = input; double gap = PolygonNestingEngine.SearchGap(settings);
         // Copies are grouped only when geometry version, outline, holes and angle all match, so
         // any member can take any slot.
         foreach (PlacedPart[] group in input.Placed
@@ -68,7 +68,7 @@ internal static class AlignedCopyCompaction
                         // top-most edges.
                         PlacedPart p = group[i]; double lateral = i % rows * side, flow = i / rows * step;
                         double x = minX + (horizontal ? flow : lateral), y = maxY - c.Height - (horizontal ? lateral : flow);
-                        if (!candidate.FitsBoundary(p.Candidate, x, y) || candidate.FindCollision(p.Candidate,
+                        if (!candidate.FitsBoundary(p.Candidate, x, y) || candidate.FirstBlocker(p.Candidate,
                             x, y, gap, settings.AllowHoleNesting) is not null) { valid = false; break; }
                         candidate.Add(PlacedPart.Create(p.Candidate, x, y));
                     }

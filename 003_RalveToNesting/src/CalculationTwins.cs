@@ -75,7 +75,7 @@ internal static class CalculationTwins
 		var sheets = result.Sheets.Select(sheet =>
 		{
 			if (!sheet.Placed.Any(placed => placed.Candidate.Part.CalculationOriginal is not null)) return sheet;
-			var copy = DeferredSheetStock.CreateEmpty(sheet);
+			var copy = DeferredSheetStock.Clone(sheet);
 			foreach (var placed in sheet.Placed)
 			{
 				copy.Add(Restore(placed));

@@ -96,7 +96,7 @@ internal static partial class CompressionRepair {
             seed.Add(donor.Placed[sourceSlot]);
             // This is a copy of the donor sheet without the source part. It replaces the donor
             // only in a committed candidate.
-            reducedDonor = DeferredSheetStock.Like(donor); for(int slot = 0; slot < donor.Placed.Count; slot++) if(slot != sourceSlot) reducedDonor.Add(donor.Placed[slot]);
+            reducedDonor = DeferredSheetStock.Clone(donor); for(int slot = 0; slot < donor.Placed.Count; slot++) if(slot != sourceSlot) reducedDonor.Add(donor.Placed[slot]);
         }
         // At most 12 movable parts: a region allows up to 11 slots, plus one donor part.
         if(seed.Count is < 1 or > 12) return Stop("unsupported movable set");
@@ -116,7 +116,7 @@ internal static partial class CompressionRepair {
         if(options.Any(values => values.Length > 72) || seed.Where((part, c) => options[c].All(angle => angle.AngleDegrees != part.Candidate.AngleDegrees)).Any()) return Stop("source angle outside profile");
         // Every movable part needs at least one angle that fits the search area.
         if(options.Any(all => !all.Any(angle => angle.Width <= width && angle.Height <= height))) return Stop("fixed gap/size/focus constraints not satisfied");
-        double gap = PolygonNestingEngine.EffectiveGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // Only fixed parts whose gap-inflated boxes reach the search area are used as snap
         // references. The penalty still counts every fixed part.
         var nearby = frozen.Where(part => part.MaxX + gap >= minX && part.MaxY + gap >= minY && part.MinX - gap <= minX + width && part.MinY - gap <= minY + height).ToArray();
@@ -142,7 +142,7 @@ internal static partial class CompressionRepair {
         }
         void Commit(PlacedPart[] state) {
             feasibleCount++;
-            var replacement = DeferredSheetStock.Like(target);
+            var replacement = DeferredSheetStock.Clone(target);
             if(region is null) foreach(var part in state) replacement.Add(part);
             else {
                 // Moved parts take their original slots, fixed parts stay as they were, and a donor part is appended last.

@@ -10,7 +10,7 @@ static class ContactPlacementSearch
 
     internal static ContactPlacementResult Suggest(PartShape part, SheetInstance sheet, NestingSettings settings, Point2D focus, ContactPlacementLimits? limits = null, CancellationToken token = default)
     {
-        settings = sheet.NormalizeSettings(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         limits ??= new ContactPlacementLimits(4, 24, 2048, 8, 8192);
         if (limits.MaximumAngles is < 0 or > 24 || limits.MaximumEdges is < 0 or > 64 || limits.MaximumTrials is < 0 or > 100000 || limits.MaximumSuggestions is < 0 or > 64 || limits.MaximumInputEdges is < 0 or > 65536)
             throw new ArgumentOutOfRangeException(nameof(limits));
@@ -37,7 +37,7 @@ static class ContactPlacementSearch
         if (!sheet.Accepts(part) || limits.MaximumAngles == 0 || limits.MaximumSuggestions == 0)
             return Finish();
 
-        double gap = PolygonNestingEngine.EffectiveGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // Contact offset sits just under the gap so touching positions pass ExactConflict; with
         // gap 2 this gives 1.999 + 1e-8, and with gap 0 it gives 1e-8.
         double marker = Math.Max(0.0, gap - 0.001) + 1e-08;
@@ -186,7 +186,7 @@ static class ContactPlacementSearch
                     x + candidate.Width > maxX + 1e-06 || y + candidate.Height > maxY + 1e-06 ||
                     !sheet.FitsBoundary(candidate, x, y)) { boundary++; return true; }
                 exact++;
-                if (sheet.ExactConflict(candidate, x, y, gap, settings.AllowHoleNesting) is not null) { collision++; return true; }
+                if (sheet.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) is not null) { collision++; return true; }
                 suggestions.Add(PlacedPart.Create(candidate, x, y));
                 // Returning false stops the whole search; callers answer with Finish at once.
                 if (suggestions.Count >= limits.MaximumSuggestions) { suggestionLimited = true; return false; }

@@ -91,13 +91,13 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
     {
         // The sheet may adjust the settings, so everything below uses the adapted copy.
-        settings = target.AdaptSettings(settings);
+        settings = target.ApplyCuttingTool(settings);
         if (!target.Accepts(shape))
         {
             return null;
         }
 
-        var spacing = PolygonNestingEngine.ClipperPadding(settings);
+        var spacing = PolygonNestingEngine.SearchGap(settings);
         var compact = new List<CompactPlacement>();
         // Ascending angles keep the candidate order, and so equal-ranked ties, deterministic.
         foreach (var angle in CoreNestingV2RotationAnalyzer
@@ -130,7 +130,7 @@ internal static partial class CoreNestingV2PostImprover
                     continue;
                 }
 
-                var collision = target.FindCollision(candidate, coordinates.X, coordinates.Y, spacing, settings.AllowHoleNesting);
+                var collision = target.FirstBlocker(candidate, coordinates.X, coordinates.Y, spacing, settings.AllowHoleNesting);
                 if (collision != null)
                 {
                     continue;

@@ -61,7 +61,7 @@ internal static class CoreNestingV2AssemblyStripPacking
         // can be placed from their width and height alone.
         foreach (Candidate candidate in candidates)
         { if (!IsRectangular(candidate)) { return new Trial(null, 0, "exact tiling cannot safely budget differing stock capacities"); } }
-        double gap = PolygonNestingEngine.PartGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         int nodes = 0;
         SheetInstance[]? selected = null;
         int upperBound = maximumStock + 1;

@@ -120,7 +120,7 @@ internal static class CoreNestingV2BoundaryCompactor
         var last = target ?? result.Sheets.Where(sheet => sheet.IsUsed).MaxBy(sheet => sheet.Index);
         if (last is null || (!ignorePartLimit && last.Placed.Count > MaximumParts) || last.EffectiveWidth <= 0 || last.EffectiveHeight <= 0) return result;
         // Later spacing and validation use the sheet's local settings, not the global ones.
-        settings = last.WithLocalPlacementSettings(settings);
+        settings = last.ApplyCuttingTool(settings);
 
         var stopwatch = Stopwatch.StartNew();
         var current = result;
@@ -132,7 +132,7 @@ internal static class CoreNestingV2BoundaryCompactor
         int clusterMoves = 0;
         int rotatedTrials = 0;
         bool budgetReached = false;
-        double gap = PolygonNestingEngine.SpacingForSettings(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // Pass 0 ranks parts by how far right and how low they sit. Pass 1 ranks them by how far
         // right and how high they sit. Each pass tries at most 8 parts, with ties broken by index.
         for (int pass = 0; pass < 2; pass++)
@@ -224,7 +224,7 @@ internal static class CoreNestingV2BoundaryCompactor
                         if (!LocalCandidatePosition()) return;
                         // A null search result means no conflict, so only then does the position
                         // count as safe.
-                        if (reduced.Search(
+                        if (reduced.FirstBlocker(
                                 candidate,
                                 candidateX,
                                 candidateY,
@@ -416,7 +416,7 @@ internal static class CoreNestingV2BoundaryCompactor
                     cancellationToken.ThrowIfCancellationRequested();
                     if (positions >= MaximumCandidatePositions) { budgetReached = true; safeMove = false; break; }
                     positions++;
-                    if (reduced.Search(p.Candidate, p.MinX + dx, p.MinY + dy, gap,
+                    if (reduced.FirstBlocker(p.Candidate, p.MinX + dx, p.MinY + dy, gap,
                         settings.AllowHoleNesting) is not null) { safeMove = false; break; }
                 }
                 if (!safeMove) continue;

@@ -68,7 +68,7 @@ internal static class CoreNestingV2ComplementaryPairs
             var rawB = Candidate.Create(shapeB, template.AngleB);
             foreach (var sheet in eligibleSheets)
             {
-                var sheetGap = sheet.EffectiveGap(gap);
+                var sheetGap = sheet.SearchGap(gap);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (denied)
                     return;
@@ -95,8 +95,8 @@ internal static class CoreNestingV2ComplementaryPairs
                     var by = origin.Y + template.OffsetBY;
                     if (!WithinSheet(rawA, ax, ay, sheet) ||
                         !WithinSheet(rawB, bx, by, sheet) ||
-                        sheet.CheckClearance(rawA, ax, ay, gap, settings.AllowHoleNesting) is not null ||
-                        sheet.CheckClearance(rawB, bx, by, gap, settings.AllowHoleNesting) is not null ||
+                        sheet.FirstBlocker(rawA, ax, ay, gap, settings.AllowHoleNesting) is not null ||
+                        sheet.FirstBlocker(rawB, bx, by, gap, settings.AllowHoleNesting) is not null ||
                         Collision.Clash(
                             rawB,
                             bx,
@@ -137,7 +137,7 @@ internal static class CoreNestingV2ComplementaryPairs
             return Result();
         }
 
-        gap = PolygonNestingEngine.EffectiveGap(settings);
+        gap = PolygonNestingEngine.SearchGap(settings);
         if (!double.IsFinite(gap) || gap < 0)
             return Result();
 
@@ -298,7 +298,7 @@ internal static class CoreNestingV2ComplementaryPairs
                             // sheet search; once denied, the whole search stops adding positions.
                             if (!AllowCandidatePosition())
                                 break;
-                            if (padded.CheckClearance(
+                            if (padded.FirstBlocker(
                                     rawB,
                                     ax,
                                     ay,
@@ -412,7 +412,7 @@ internal static class CoreNestingV2ComplementaryPairs
         PartPairTemplate template,
         double gap)
     {
-        gap = sheet.EffectiveGap(gap);
+        gap = sheet.SearchGap(gap);
         var minX = sheet.MinX;
         var minY = sheet.MinY;
         var maximumX = minX + sheet.EffectiveWidth - template.CombinedWidth;

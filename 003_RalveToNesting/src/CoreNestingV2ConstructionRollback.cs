@@ -46,7 +46,7 @@ internal sealed class CoreNestingV2ConstructionRollback(int window) {
       // At most two attempts per session, and none once the search or position budget is spent.
       cancellation.ThrowIfCancellationRequested(); if (_attempts >= MaximumAttempts || Done || FindBoundary(blocked, sources) is not { } boundary) return null;
       _attempts++; long start = Stopwatch.GetTimestamp(); try {
-        double spacing = PolygonNestingEngine.A(settings); if (!double.IsFinite(spacing) || spacing < 0) return null;
+        double spacing = PolygonNestingEngine.SearchGap(settings); if (!double.IsFinite(spacing) || spacing < 0) return null;
         // The blocked part is tried at its four smallest allowed angles only.
         Candidate[] candidates = [.. PolygonNestingEngine.AnglesFor(blocked, settings).Order().Take(4).Select(angle => Candidate.Create(blocked, angle))];
         // Strategy 0 keeps the original order, 1 reverses it, 2 places the largest area first; a

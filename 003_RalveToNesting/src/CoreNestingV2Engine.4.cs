@@ -346,12 +346,12 @@ public sealed partial class CoreNestingV2Engine
         ref int holeSearches,
         CancellationToken cancellationToken)
     {
-        var gapReal = PolygonNestingEngine.ResolveSearchGap(settings);
+        var gapReal = PolygonNestingEngine.SearchGap(settings);
         SheetPairPlacement selected = null;
 
         foreach (var sheet in sheets)
         {
-            var offset = sheet.ResolveRequiredOffset(gapReal);
+            var offset = sheet.SearchGap(gapReal);
             cancellationToken.ThrowIfCancellationRequested();
 
             var freeArea = sheet.EffectiveWidth * sheet.EffectiveHeight - sheet.PlacedArea;
@@ -591,7 +591,7 @@ public sealed partial class CoreNestingV2Engine
         CancellationToken cancellationToken,
         DecisionSearch trace = null)
     {
-        var searchGap = PolygonNestingEngine.ResolveSearchGap(settings);
+        var searchGap = PolygonNestingEngine.SearchGap(settings);
         var forcedAngle = preferredAngles is not null &&
                           preferredAngles.TryGetValue(part.Id, out var preferredAngle)
             ? (double?)preferredAngle
@@ -604,7 +604,7 @@ public sealed partial class CoreNestingV2Engine
             forcedAngle);
         foreach (var sheet in sheets)
         {
-            var sheetOffset = sheet.ResolveRequiredOffset(searchGap);
+            var sheetOffset = sheet.SearchGap(searchGap);
             cancellationToken.ThrowIfCancellationRequested();
 
             // Sheets whose free area, with 1e-7 slack, is below the part's area are rejected
@@ -668,7 +668,7 @@ public sealed partial class CoreNestingV2Engine
                 {
                     failureKey = ExactSheetPlacementFailureKey.Create(
                         candidateDocument,
-                        sheet.ResolveRequiredOffset(settings),
+                        sheet.ApplyCuttingTool(settings),
                         _searchOptions,
                         _useNfpCandidateSearch,
                         sheetOffset);

@@ -21,7 +21,7 @@ namespace RalveTo.Nesting
         {
             var gridCandidateCounter = new CoreNestingV2WorkBudget(CoreNestingV2WorkUnit.GridCandidatePosition, long.MaxValue);
             var sheet = work.Sheet;
-            settings = sheet.ResolveSettings(settings);
+            settings = sheet.ApplyCuttingTool(settings);
             partArea = sheet.ResolveArea(partArea);
             var angleChoice = work.AngleChoice;
             var candidate = angleChoice.Candidate;
@@ -352,7 +352,7 @@ namespace RalveTo.Nesting
                     {
                         exactFailureKey = ExactSheetPlacementFailureKey.Create(
                             candidate,
-                            sheet.ResolveSettings(settings),
+                            sheet.ApplyCuttingTool(settings),
                             _searchOptions,
                             _useNfpCandidateSearch,
                             partArea);
@@ -820,7 +820,7 @@ namespace RalveTo.Nesting
         {
             // Settings are resolved per sheet before reading the refinement flag, so a sheet
             // override can turn refinement on or off.
-            settings = sheet.ResolveSettings(settings);
+            settings = sheet.ApplyCuttingTool(settings);
             if (!settings.AdaptiveRefinement)
             {
                 return position;

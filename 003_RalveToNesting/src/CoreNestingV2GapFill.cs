@@ -62,7 +62,7 @@ internal static class CoreNestingV2GapFill
                     Candidate candidate = Candidate.Create(candidateShape, angle);
                     if (candidate.Width > sheet.EffectiveWidth || candidate.Height > sheet.EffectiveHeight)
                         continue;
-                    double clearance = PolygonNestingEngine.EffectiveClearance(settings);
+                    double clearance = PolygonNestingEngine.SearchGap(settings);
                     ExactSheetPlacementFailureKey failure = ExactSheetPlacementFailureKey.Create(
                         candidate, settings, options, placementTrial: true, clearance);
                     // A recorded failure for the same key skips the search and is counted as an

@@ -93,7 +93,7 @@ internal static class CoreNestingV2GuardedAssemblyStrips
                 if (!components.TryGetValue(root, out var items)) components.Add(root, items = []);
                 items.Add(placed[index]);
             }
-            var rewritten = DeferredSheetStock.Create(sheet);
+            var rewritten = DeferredSheetStock.Clone(sheet);
             foreach (var component in components)
             {
                 var root = placed[component.Key];
@@ -135,7 +135,7 @@ internal static class CoreNestingV2GuardedAssemblyStrips
             {
                 Sheets = final.Sheets.Select(sheet =>
                 {
-                    var published = DeferredSheetStock.Create(sheet);
+                    var published = DeferredSheetStock.Clone(sheet);
                     foreach (var placed in sheet.Placed)
                     {
                         // Every candidate on a searched sheet must be a wrapper recorded here,

@@ -234,7 +234,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
         optimized = new CoreNestingV2Engine(
             enableDiagnosticLogging: true,
             options: innerOptions)
-            .Pack(assemblies, current.Sheets.Select(DeferredSheetStock.ToSearchSheet).ToArray(),
+            .Pack(assemblies, current.Sheets.Select(DeferredSheetStock.Clone).ToArray(),
                   frozenSettings, token, resourceNativeKernelPolicySelectionEnabled: false);
             extraWork = optimized.Workload.Add(CoreNestingV2WorkUnit.HostFillerJointAssembly, assemblies.Count);
         }
@@ -382,7 +382,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
 
         SheetInstance ExpandSheet(SheetInstance sheet)
         {
-            var output = DeferredSheetStock.ToSearchSheet(sheet);
+            var output = DeferredSheetStock.Clone(sheet);
             foreach (var assemblyPart in sheet.Placed)
             {
                 if (Math.Abs(assemblyPart.Candidate.AngleDegrees) > 1e-7)

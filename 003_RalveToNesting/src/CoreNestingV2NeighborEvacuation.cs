@@ -43,7 +43,7 @@ internal static class CoreNestingV2NeighborEvacuation
         Stopwatch stopwatch = Stopwatch.StartNew();
         var work = new Work(token);
         SheetInstance tail = used[^1];
-        double gap = PolygonNestingEngine.EffectiveGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         bool guided = guidedOverride ?? RotationExperimentSwitches.PocketGeometryAngleOrder;
         // Candidate geometry is cached per part and angle for the whole call. Allowed angles are
         // cached per part in the same way.
@@ -108,7 +108,7 @@ internal static class CoreNestingV2NeighborEvacuation
                     && x >= bin.MinX - Eps && y >= bin.MinY - Eps
                     && x + candidate.Width <= bin.MinX + bin.EffectiveWidth + Eps
                     && y + candidate.Height <= bin.MinY + bin.EffectiveHeight + Eps
-                    && bin.FindCollision(candidate, x, y, gap, settings.AllowHoleNesting) is null;
+                    && bin.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) is null;
                 // Charges one position against both the per-search cap of 128 and the global cap
                 // of 32768, and stops once either is reached. The trailing increment always
                 // returns true, so it exists only for its side effect.
@@ -184,7 +184,7 @@ internal static class CoreNestingV2NeighborEvacuation
         // mutated.
         static SheetInstance WithoutPart(SheetInstance sheet, PlacedPart? removed = null)
         {
-            SheetInstance copy = DeferredSheetStock.Copy(sheet);
+            SheetInstance copy = DeferredSheetStock.Clone(sheet);
             foreach (PlacedPart part in sheet.Placed)
             {
                 if (!ReferenceEquals(part, removed))
@@ -327,7 +327,7 @@ internal static class CoreNestingV2NeighborEvacuation
         {
             // The tail is replaced by an empty copy of its stock. Since every part has moved, it
             // then counts as unused.
-            replacements[tail.Index] = DeferredSheetStock.Copy(tail);
+            replacements[tail.Index] = DeferredSheetStock.Clone(tail);
             var changedSheets = result.Sheets.Select(Replacement).ToArray();
             var changed = result with { Sheets = changedSheets };
             // Every gate must pass: fewer sheets, better quality, retained constraints, and no

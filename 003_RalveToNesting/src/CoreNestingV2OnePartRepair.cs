@@ -90,7 +90,7 @@ public static class CoreNestingV2OnePartRepair
 
     bool gridReplay = RepairGridReplayScope.IsEnabled;
     Stopwatch sw = Stopwatch.StartNew();
-    double part = PolygonNestingEngine.ResolveSpacing(settings);
+    double part = PolygonNestingEngine.SearchGap(settings);
     double step = Math.Max(0.5, settings.GridStep);
 
     CoreNestingV2RotationAnalyzer.Analysis analysis =
@@ -402,7 +402,7 @@ public static class CoreNestingV2OnePartRepair
 
   private static SheetInstance EmptyCopy(SheetInstance sheet)
   {
-    return DeferredSheetStock.CloneEmpty(sheet);
+    return DeferredSheetStock.Clone(sheet);
   }
 
   private static void CommitLayout(SheetInstance destination, SheetInstance source)

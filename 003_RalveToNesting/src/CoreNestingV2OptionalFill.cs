@@ -201,7 +201,7 @@ internal static class CoreNestingV2OptionalFill
             return null;
         }
 
-        var gap = PolygonNestingEngine.EffectiveGap(settings);
+        var gap = PolygonNestingEngine.SearchGap(settings);
         // Angles are sorted ascending so the same part always tries rotations in the same order.
         var candidates = PolygonNestingEngine.AnglesFor(part, settings)
             .Select(angle => Candidate.Create(part, angle))
@@ -399,8 +399,8 @@ internal static class CoreNestingV2OptionalFill
         NestingSettings settings)
     {
         // Settings and gap are put into the sheet's own units before use.
-        settings = sheet.Normalize(settings);
-        gap = sheet.Normalize(gap);
+        settings = sheet.ApplyCuttingTool(settings);
+        gap = sheet.SearchGap(gap);
         if (position is null)
         {
             return null;
@@ -439,7 +439,7 @@ internal static class CoreNestingV2OptionalFill
             return null;
         }
 
-        if (sheet.FindConflict(
+        if (sheet.FirstBlocker(
                 candidate,
                 x,
                 y,
@@ -517,7 +517,7 @@ internal static class CoreNestingV2OptionalFill
         {
             // Placed parts are added one by one so the clone builds its own placed list and area
             // state.
-            var clone = DeferredSheetStock.CloneWithIdentity(sheet);
+            var clone = DeferredSheetStock.Clone(sheet);
             foreach (var placed in sheet.Placed)
             {
                 clone.Add(placed);

@@ -27,7 +27,7 @@ internal static class CoreNestingV2PlacementLookahead
         IReadOnlyList<PartShape> prioritySourceParts, NestingSettings settings,
         CancellationToken cancellationToken = default, Func<bool>? tryStartCandidatePosition = null)
     {
-        settings = sheet.Normalise(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         cancellationToken.ThrowIfCancellationRequested();
         var attempts = 0;
         var positions = 0;
@@ -54,12 +54,12 @@ internal static class CoreNestingV2PlacementLookahead
         if (next is null)
             return CreateOutcome(original);
 
-        var gap = PolygonNestingEngine.PlacementGapFor(settings);
+        var gap = PolygonNestingEngine.SearchGap(settings);
         // A chosen position that is off the sheet or already fails placement is returned unchanged
         // without a search.
         if (!IsInside(chosenCandidate, chosenX, chosenY)
             || CanStartCandidatePosition() is not true
-            || sheet.TryPlacementFailure(chosenCandidate, chosenX, chosenY, gap, settings.AllowHoleNesting) is not null)
+            || sheet.FirstBlocker(chosenCandidate, chosenX, chosenY, gap, settings.AllowHoleNesting) is not null)
             return CreateOutcome(original);
 
         var nfp = NfpPlacementSearch.SearchWithMetrics(chosenCandidate, sheet, gap, settings.AllowHoleNesting, true,

@@ -29,7 +29,7 @@ internal static partial class CoreNestingV2PostImprover
             // current area; for example, a remnant of 1.20 after removal against 1.00 before gives
             // 0.20.
             for (int i = 0; i < src.Placed.Count; i++) { cancellationToken.ThrowIfCancellationRequested(); string id = src.Placed[i].Candidate.Part.Id; if (!changed.Contains(id)) { var without = WithoutPart(src, i); ordered.Add((i, without.BestRemnantShape.Area - before, RemovalPriority(src, i))); } }
-            var ordinal = ordered.OrderByDescending(static x => x.Area).ThenByDescending(static x => x.Function).ThenByDescending(x => src.Placed[x.Index].Candidate.Part.BoundingWidth * src.Placed[x.Index].Candidate.Part.BoundingHeight).Cast<(int Index, double Area, double Function)?>().FirstOrDefault();
+            var ordinal = ordered.OrderByDescending(static x => x.Area).ThenByDescending(static x => x.Function).ThenByDescending(x => src.Placed[x.Index].Candidate.Part.Width * src.Placed[x.Index].Candidate.Part.Height).Cast<(int Index, double Area, double Function)?>().FirstOrDefault();
             // Running out of unchosen parts ends the passes early. The Id is marked before the
             // proposal runs, so a failed repack is not retried.
             if (ordinal is null) break; var target = ordinal.Value; string targetId = src.Placed[target.Index].Candidate.Part.Id; changed.Add(targetId);
@@ -47,7 +47,7 @@ internal static partial class CoreNestingV2PostImprover
         for (int i = 0; i < original.Placed.Count; i++) { cancellationToken.ThrowIfCancellationRequested(); reduceHints.Add((i, WithoutPart(original, i).BestRemnantShape.Area - baselineArea, RemovalPriority(original, i))); }
         // At most 12 removal hints are tried, with the largest remnant gain first. Ties go to a
         // higher removal priority, then to a larger bounding box.
-        foreach (var hint in reduceHints.OrderByDescending(static x => x.Area).ThenByDescending(static x => x.Function).ThenByDescending(x => original.Placed[x.Index].Candidate.Part.BoundingWidth * original.Placed[x.Index].Candidate.Part.BoundingHeight).Take(12))
+        foreach (var hint in reduceHints.OrderByDescending(static x => x.Area).ThenByDescending(static x => x.Function).ThenByDescending(x => original.Placed[x.Index].Candidate.Part.Width * original.Placed[x.Index].Candidate.Part.Height).Take(12))
         {
             cancellationToken.ThrowIfCancellationRequested(); if (tracker.WorkBudgetReached) break; if (!BeginProposal()) break;
             var placed = original.Placed[hint.Index]; var without = WithoutPart(original, hint.Index);
@@ -177,7 +177,7 @@ internal static partial class CoreNestingV2PostImprover
                 if (unit.Second is not null && unit.PairTemplate is not null)
                 {
                     var pair = unit.PairTemplate; var first = Candidate.Create(unit.First, pair.AngleA); var second = Candidate.Create(unit.Second, pair.AngleB);
-                    var spot = PairPlacementSearch.FindSpot(first, second, pair, area, PolygonNestingEngine.ResolveSpacing(settings), settings.GridStep, settings.AllowHoleNesting, cancellationToken);
+                    var spot = PairPlacementSearch.FindSpot(first, second, pair, area, PolygonNestingEngine.SearchGap(settings), settings.GridStep, settings.AllowHoleNesting, cancellationToken);
                     // A pair that cannot be placed fails the whole order. It does not fall back to
                     // placing its parts singly.
                     if (spot.HasValue && TryAddPair(area, first, second, pair, spot.Value.Item1, spot.Value.Item2, settings)) continue;
@@ -214,9 +214,9 @@ internal static partial class CoreNestingV2PostImprover
             if (!moving.Any(m => ReferenceEquals(m, placed))) kept.Add(placed);
         PlacedPart[][] orders =
         [
-            moving.OrderByDescending(static p => p.Candidate.Part.BoundingWidth * p.Candidate.Part.BoundingHeight).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
-            moving.OrderByDescending(static p => p.Candidate.Part.BoundingHeight).ThenByDescending(static p => p.Candidate.Part.BoundingWidth).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
-            moving.OrderByDescending(static p => p.Candidate.Part.BoundingWidth).ThenBy(static p => p.Candidate.Part.BoundingHeight).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray()
+            moving.OrderByDescending(static p => p.Candidate.Part.Width * p.Candidate.Part.Height).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
+            moving.OrderByDescending(static p => p.Candidate.Part.Height).ThenByDescending(static p => p.Candidate.Part.BoundingWidth).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
+            moving.OrderByDescending(static p => p.Candidate.Part.Width).ThenBy(static p => p.Candidate.Part.BoundingHeight).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray()
         ];
         foreach (var order in orders)
         {

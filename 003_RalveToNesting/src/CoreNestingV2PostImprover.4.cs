@@ -93,7 +93,7 @@ internal static partial class CoreNestingV2PostImprover
         // zero height from dividing by zero.
         int[] outgoingSlots = lastSheet.Placed
             .Select((part, index) => (Part: part, Index: index))
-            .GroupBy(entry => entry.Part.Candidate.Part.Name, StringComparer.Ordinal)
+            .GroupBy(entry => entry.Part.Candidate.Part.Id, StringComparer.Ordinal)
             .Select(group => group.OrderByDescending(entry => entry.Part.Candidate.Part.Width * entry.Part.Candidate.Part.Height)
                 .ThenBy(entry => entry.Index)
                 .First())
@@ -185,11 +185,11 @@ internal static partial class CoreNestingV2PostImprover
     private static Placement A(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken)
     {
         // The settings are adjusted for this sheet before any size or spacing is read from them.
-        settings = sheet.A(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         if (!sheet.Accepts(part))
             return null;
 
-        double spacing = PolygonNestingEngine.A(settings);
+        double spacing = PolygonNestingEngine.SearchGap(settings);
         // The step is at least 1, so a zero or negative GridStep cannot stop the scan from
         // advancing.
         double step = Math.Max(1, settings.GridStep);

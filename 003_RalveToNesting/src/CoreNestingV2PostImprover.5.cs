@@ -19,7 +19,7 @@ internal static partial class CoreNestingV2PostImprover
         bool allowOversizedVisualPlacements = false,
         CoreNestingV2ResolvedWorkloadPolicy? workloadPolicy = null)
     {
-        settings = sheet.Normalize(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         if (!sheet.Accepts(part))
             return Array.Empty<Placement>();
 
@@ -69,7 +69,7 @@ internal static partial class CoreNestingV2PostImprover
                 if (!IsCandidatePositionInsideSheet(candidate, x, y, sheet))
                     continue;
                 // Filter for exact legality before sorting.
-                if (!insideTarget || sheet.FindConflict(candidate, x, y, gridStep, settings.AllowHoleNesting) is not null)
+                if (!insideTarget || sheet.FirstBlocker(candidate, x, y, gridStep, settings.AllowHoleNesting) is not null)
                     continue;
 
                 anglePositions.Add(CompactPlacement.Create(sheet, candidate, x, y));
@@ -133,7 +133,7 @@ internal static partial class CoreNestingV2PostImprover
                         : ExactBottomRightPosition(candidate, sheet, gridStep, settings, cancellationToken);
                     if (accepted is { } point && IsCandidatePositionInsideSheet(candidate, point.X, point.Y, sheet)
                         && (!preferBottomRightRemnant || IsBottomRightEdgePreference(candidate, point.X, point.Y, sheet))
-                        && sheet.FindConflict(candidate, point.X, point.Y, gridStep, settings.AllowHoleNesting) is null)
+                        && sheet.FirstBlocker(candidate, point.X, point.Y, gridStep, settings.AllowHoleNesting) is null)
                     {
                         anglePositions.Add(CompactPlacement.Create(sheet, candidate, point.X, point.Y));
                     }
@@ -430,7 +430,7 @@ internal static partial class CoreNestingV2PostImprover
         TopLeftPackingTarget? packingTarget = null,
         CoreNestingV2ResolvedWorkloadPolicy? workloadPolicy = null)
     {
-        settings = sheet.Normalize(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         gridStep = sheet.Normalize(gridStep);
         bool allowHoleNesting = settings.AllowHoleNesting;
         double minX = packingTarget?.MinX ?? sheet.MinX;

@@ -73,7 +73,7 @@ internal static partial class CoreNestingV2PostImprover
         var clone = new List<SheetInstance>(sheets.Count);
         foreach (var sheet in sheets)
         {
-            var copy = DeferredSheetStock.A(sheet);
+            var copy = DeferredSheetStock.Clone(sheet);
             foreach (var part in sheet.Placed)
                 copy.Add(part);
             clone.Add(copy);
@@ -82,7 +82,7 @@ internal static partial class CoreNestingV2PostImprover
         return clone;
     }
 
-    private static SheetInstance A(SheetInstance sheet) => DeferredSheetStock.A(sheet);
+    private static SheetInstance A(SheetInstance sheet) => DeferredSheetStock.Clone(sheet);
 
     private static SheetInstance a(SheetInstance sheet)
     {
@@ -109,8 +109,8 @@ internal static partial class CoreNestingV2PostImprover
         int limit)
     {
         var target = packingTarget;
-        settings = sheet.A(settings);
-        margin = sheet.A(margin);
+        settings = sheet.ApplyCuttingTool(settings);
+        margin = sheet.SearchGap(margin);
         var xs = new SortedSet<double>();
         // xs ascends and ys descends. Iterating y outside x therefore scans the top row first,
         // from left to right.
@@ -145,7 +145,7 @@ internal static partial class CoreNestingV2PostImprover
                 return placements;
             if (!target.A(candidate, x, y))
                 continue;
-            if (sheet.A(candidate, x, y, margin, settings.AllowHoleNesting) is not null)
+            if (sheet.FirstBlocker(candidate, x, y, margin, settings.AllowHoleNesting) is not null)
                 continue;
             placements.Add((x, y));
             if (placements.Count >= limit)
@@ -193,8 +193,8 @@ internal static partial class CoreNestingV2PostImprover
         NestingSettings settings,
         CancellationToken ct)
     {
-        settings = sheet.A(settings);
-        margin = sheet.A(margin);
+        settings = sheet.ApplyCuttingTool(settings);
+        margin = sheet.SearchGap(margin);
         var bandDist = Math.Max(200.0, sheet.EffectiveHeight * 0.25);
         var colDist = Math.Max(200.0, sheet.EffectiveWidth * 0.08);
         var minX = sheet.MinX;
@@ -426,7 +426,7 @@ internal static partial class CoreNestingV2PostImprover
     internal static bool A(SheetInstance sheet, Candidate firstCandidate, Candidate secondCandidate,
         PartPairTemplate pair, double x, double y, NestingSettings settings)
     {
-        var margin = PolygonNestingEngine.A(settings);
+        var margin = PolygonNestingEngine.SearchGap(settings);
         var firstX = x + pair.OffsetAX;
         var firstY = y + pair.OffsetAY;
         var secondX = x + pair.OffsetBX;
@@ -436,8 +436,8 @@ internal static partial class CoreNestingV2PostImprover
         // never leaves one part on the sheet.
         if (!A(firstCandidate, firstX, firstY, sheet) || !A(secondCandidate, secondX, secondY, sheet))
             return false;
-        if (sheet.A(firstCandidate, firstX, firstY, margin, settings.AllowHoleNesting) is not null ||
-            sheet.A(secondCandidate, secondX, secondY, margin, settings.AllowHoleNesting) is not null)
+        if (sheet.FirstBlocker(firstCandidate, firstX, firstY, margin, settings.AllowHoleNesting) is not null ||
+            sheet.FirstBlocker(secondCandidate, secondX, secondY, margin, settings.AllowHoleNesting) is not null)
         {
             return false;
         }

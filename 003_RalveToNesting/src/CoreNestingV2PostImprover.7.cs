@@ -289,10 +289,10 @@ namespace RalveTo.Nesting
                 // Sheet.Placed is only read when the sheet is used, because Min and Max throw on
                 // an empty sequence. On an empty sheet the used extent is just the candidate's own
                 // rectangle.
-                var usedMinimumX = sheet.IsUsed ? sheet.Placed.Min(static part => part.X) : x;
-                var usedMinimumY = sheet.IsUsed ? sheet.Placed.Min(static part => part.Y) : y;
-                var usedMaximumX = sheet.IsUsed ? sheet.Placed.Max(static part => part.X + part.Shape.Width) : x + candidate.Width;
-                var usedMaximumY = sheet.IsUsed ? sheet.Placed.Max(static part => part.Y + part.Shape.Height) : y + candidate.Height;
+                var usedMinimumX = sheet.IsUsed ? sheet.Placed.Min(static part => part.MinX) : x;
+                var usedMinimumY = sheet.IsUsed ? sheet.Placed.Min(static part => part.MinY) : y;
+                var usedMaximumX = sheet.IsUsed ? sheet.Placed.Max(static part => part.MinX + part.Candidate.Width) : x + candidate.Width;
+                var usedMaximumY = sheet.IsUsed ? sheet.Placed.Max(static part => part.MinY + part.Candidate.Height) : y + candidate.Height;
                 var sheetMinX = Math.Min(usedMinimumX, x);
                 var sheetMinY = Math.Min(usedMinimumY, y);
                 var sheetMaxX = Math.Max(usedMaximumX, x + candidate.Width);

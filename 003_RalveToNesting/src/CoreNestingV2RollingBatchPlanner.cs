@@ -261,7 +261,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
             // physical stock slot. The displayed sheet's count identifies the
             // half-open interval of authenticated copies represented by that
             // slot; a normal result sheet uses the same representation.
-            int exclusiveStockEnd = DeferredSheetStock.CopyCount(visible);
+            int exclusiveStockEnd = DeferredSheetStock.TerminalIndex(visible);
             // Each visible slot stands for the copy indices from its own Index up to
             // CopyCount(visible), and result sheets must cover them in order. For example, a slot
             // with Index 4 and CopyCount 7 must be matched by result sheets 4, 5 and 6, or by
@@ -278,7 +278,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
                 if (resultSheet.Index != expectedIndex ||
                     resultSheet.DeferredSheetCount < 0 ||
                     (resultSheet.IsUsed && resultSheet.DeferredSheetCount != 0) ||
-                    DeferredSheetStock.CopyCount(resultSheet) > DeferredSheetStock.CopyCount(visible) ||
+                    DeferredSheetStock.TerminalIndex(resultSheet) > DeferredSheetStock.TerminalIndex(visible) ||
                     !ExactSpecificationMatches(DeferredSheetStock.VisibleRepresentative(visible, expectedIndex), resultSheet) ||
                     (resultSheet.DeferredSheetCount > 0 &&
                         resultSheet.DeferredSheetStep != visible.DeferredSheetStep))
@@ -289,7 +289,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
                 // Jump to the end of the range this result sheet covers, so one deferred result
                 // sheet can account for several copies and the next result sheet must start
                 // exactly there.
-                expectedIndex = DeferredSheetStock.CopyCount(resultSheet);
+                expectedIndex = DeferredSheetStock.TerminalIndex(resultSheet);
             }
         }
 
@@ -329,7 +329,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
             // index lies in some visible slot.
             SheetInstance masterSheet = _masterSheets.First(sheet =>
                 sheet.Index <= resultSheet.Index &&
-                DeferredSheetStock.CopyCount(sheet) > resultSheet.Index);
+                DeferredSheetStock.TerminalIndex(sheet) > resultSheet.Index);
             SheetInstance candidateSheet = CoreNestingV2SheetSource.Freeze(resultSheet);
             // Where the specification still matches, earlier placements are replayed from the
             // master sheet so the exact-failure state carries forward. A used sheet whose
@@ -392,7 +392,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
         {
             SheetInstance? before = _masterSheets.FirstOrDefault(sheet =>
                 sheet.Index <= after.Index &&
-                DeferredSheetStock.CopyCount(sheet) > after.Index);
+                DeferredSheetStock.TerminalIndex(sheet) > after.Index);
             // The other trigger is a fresh sheet that was opened for a part an excluded used sheet
             // might have held.
             if (after.IsUsed && before is not null && !before.IsUsed &&
@@ -508,7 +508,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
                 throw new ArgumentException(
                     "Batch planning requires a contiguous visible sheet directory.",
                     nameof(sheets));
-            expected = DeferredSheetStock.CopyCount(ordered[i]);
+            expected = DeferredSheetStock.TerminalIndex(ordered[i]);
         }
     }
 

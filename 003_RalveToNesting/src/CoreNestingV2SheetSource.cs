@@ -98,7 +98,7 @@ internal sealed class CoreNestingV2SheetSource
             }
             // Holds the last index reserved by this sheet, so the next sheet's Index must be
             // greater than it.
-            previousDeferredIndex = DeferredSheetStock.MaximumDeferredIndex(sheet) - 1;
+            previousDeferredIndex = DeferredSheetStock.TerminalIndex(sheet) - 1;
 
             if (!double.IsFinite(sheet.Width) ||
                 !double.IsFinite(sheet.Height) ||
@@ -173,7 +173,7 @@ internal sealed class CoreNestingV2SheetSource
 
     internal static SheetInstance CopyConcreteSheet(SheetInstance sheet)
     {
-        var copy = DeferredSheetStock.CopyDefinition(sheet);
+        var copy = DeferredSheetStock.Clone(sheet);
         foreach (var placed in sheet.Placed)
             copy.Add(PlacedPart.Create(placed.Candidate, placed.MinX, placed.MinY));
         return copy;
@@ -190,7 +190,7 @@ internal sealed class CoreNestingV2SheetSource
     /// </summary>
     internal static SheetInstance CopySheetStock(SheetInstance sheet)
     {
-        var copy = DeferredSheetStock.CopyDefinition(sheet);
+        var copy = DeferredSheetStock.Clone(sheet);
         foreach (var placed in sheet.Placed)
             copy.Add(placed);
         copy.CopyExactPlacementFailureStateFrom(sheet);

@@ -47,7 +47,7 @@ internal static class CoreNestingV2SingleSheetCompactor
         var baseline = current with { UseVerifiedRemnantMetrics = true };
         var best = baseline;
         int attempts = 0, positions = 0, changedOrders = 0, comparisons = 0;
-        double gap = PolygonNestingEngine.ExactGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // Each part's first entry is its current placement. After it come up to seven other
         // allowed angles, skipping any within Eps of the current angle.
         var anglesByPart = source.Placed.Select(p => Enumerable.Concat(new[] { p.Candidate }, PolygonNestingEngine.AnglesFor(p.Candidate.Part, settings).Where(a => Math.Abs(a - p.Candidate.AngleDegrees) > Eps).Take(7).Select(a => Candidate.Create(p.Candidate.Part, a))).ToArray()).ToArray();
@@ -78,7 +78,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                     foreach (var sheet in cached) { cancellationToken.ThrowIfCancellationRequested(); Consider(sheet); }
                     continue;
                 }
-                var fixedSheet = DeferredSheetStock.Create(source);
+                var fixedSheet = DeferredSheetStock.Clone(source);
                 for (int i = 0; i < source.Placed.Count; i++) if (!indices.Contains(i)) fixedSheet.Add(source.Placed[i]);
                 double right = source.MinX + source.EffectiveWidth, bottom = source.MinY;
                 var frontier = new List<SheetInstance> { fixedSheet };
@@ -95,7 +95,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                             // bottom is the sheet's MinY and right is its far edge, so these
                             // checks keep the part within the usable rectangle, with Eps of slack
                             // on each side.
-                            if (x < source.MinX - Eps || y < bottom - Eps || x + candidate.Width > right + Eps || y + candidate.Height > source.MinY + source.EffectiveHeight + Eps || !partial.FitsBoundary(candidate, x, y) || partial.FirstViolationWith(candidate, x, y, gap, settings.AllowHoleNesting) != null) return;
+                            if (x < source.MinX - Eps || y < bottom - Eps || x + candidate.Width > right + Eps || y + candidate.Height > source.MinY + source.EffectiveHeight + Eps || !partial.FitsBoundary(candidate, x, y) || partial.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) != null) return;
                             placements.Add(PlacedPart.Create(candidate, x, y));
                         }
                         foreach (var c in anglesByPart[selectedId])
@@ -142,7 +142,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                         // fall in cell 1, so only the better of the two survives.
                         foreach (var placement in placements.GroupBy(p => p.Candidate.AngleDegrees).SelectMany(group => group.OrderBy(p => horizontal ? p.MaxX : -p.MinY).ThenBy(p => horizontal ? -p.MaxY : p.MinX).DistinctBy(p => ((int)(p.MinX / 100.0), (int)(p.MinY / 100.0))).Take(4)))
                         {
-                            var built = DeferredSheetStock.Create(source);
+                            var built = DeferredSheetStock.Clone(source);
                             foreach (var p in partial.Placed) built.Add(p);
                             built.Add(placement);
                             next.Add(built);
@@ -193,7 +193,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                     foreach (int index in Enumerable.Range(0, layout.Length).OrderBy(i => (reverse ? -1 : 1) * (horizontal ? layout[i].MaxX : -layout[i].MinY)).ToArray())
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        var stationary = DeferredSheetStock.Create(source);
+                        var stationary = DeferredSheetStock.Clone(source);
                         for (int j = 0; j < layout.Length; j++) if (j != index) stationary.Add(layout[j]);
                         var selected = layout[index];
                         void Add(Candidate candidate, double x, double y)
@@ -236,7 +236,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                         if (!ReferenceEquals(selected, layout[index])) { layout[index] = selected; changed = true; changedOrders++; }
                     }
                     if (!changed) break;
-                    var rebuilt = DeferredSheetStock.Create(source);
+                    var rebuilt = DeferredSheetStock.Clone(source);
                     foreach (var p in layout) rebuilt.Add(p);
                     Consider(rebuilt);
                 }

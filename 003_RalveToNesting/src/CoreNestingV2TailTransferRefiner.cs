@@ -53,7 +53,7 @@ internal static class CoreNestingV2TailTransferRefiner
         int comparisons = 0;
         int moves = 0;
         bool budgetReached = false;
-        double gap = PolygonNestingEngine.ClampGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         CoreNestingV2Result current = result;
         CoreNestingV2WorkloadSnapshot workload;
 
@@ -123,7 +123,7 @@ internal static class CoreNestingV2TailTransferRefiner
                 // Stable outline-boundary coordinates before the usual exact NFP search.
                 if (probeRecoverableRemnantEntry)
                 {
-                    double outwardGap = host.OutsideDistance(gap) + Eps;
+                    double outwardGap = host.SearchGap(gap) + Eps;
                     double right = host.MinX + host.EffectiveWidth;
                     double top = host.MinY + host.EffectiveHeight;
                     // X anchors are the sheet edges, the left edge of each placed part, and
@@ -174,11 +174,11 @@ internal static class CoreNestingV2TailTransferRefiner
                             localPositions++;
                             positions++;
                             if (!host.FitsBoundary(candidate, x, y) ||
-                                host.TryFindPosition(
+                                host.FirstBlocker(
                                     candidate,
                                     x,
                                     y,
-                                    host.OutsideDistance(gap),
+                                    host.SearchGap(gap),
                                     settings.AllowHoleNesting) is not null)
                                 continue;
                             positionsForSearch.Add((x, y));
@@ -202,7 +202,7 @@ internal static class CoreNestingV2TailTransferRefiner
                         // the part size plus twice the gap in both directions are considered.
                         double x = (b.MinX + b.MaxX - candidate.Width) / 2, y = (b.MinY + b.MaxY - candidate.Height) / 2;
                         if (host.FitsBoundary(candidate, x, y) &&
-                            host.TryFindPosition(candidate, x, y, gap, true) is null)
+                            host.FirstBlocker(candidate, x, y, gap, true) is null)
                             positionsForSearch.Add((x, y));
                     }
 

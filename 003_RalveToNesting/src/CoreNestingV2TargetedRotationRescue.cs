@@ -408,7 +408,7 @@ public static class CoreNestingV2TargetedRotationRescue
             return null;
         }
 
-        double clearance = PolygonNestingEngine.PlacementClearance(settings);
+        double clearance = PolygonNestingEngine.SearchGap(settings);
         (double X, double Y)? placement = NfpPlacementSearch.Search(
             candidate,
             sheet,
@@ -493,7 +493,7 @@ public static class CoreNestingV2TargetedRotationRescue
     }
 
     private static SheetInstance EmptyCopy(SheetInstance sheet) =>
-        DeferredSheetStock.CloneWithoutParts(sheet);
+        DeferredSheetStock.Clone(sheet);
 
     /// <summary>
     /// Compares the sorted multisets of operation signatures, so where a part sits and how it is

@@ -7,7 +7,7 @@ public static class ExistingSheetFillEngine {
     private const double Eps = 1e-09;
 
     public static int Fill(SheetInstance sheet, PartShape part, NestingSettings settings, double existingGap, bool allowHoleNesting) {
-        settings = sheet.MaterialSettingsFor(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         if (!sheet.Accepts(part) || part.Area <= Eps) return 0;
 
         // The gap is floored at 0.01 before the safety margin is added, so a zero or negative

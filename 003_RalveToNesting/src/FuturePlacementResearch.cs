@@ -72,7 +72,7 @@ public static class FuturePlacementResearch
                 if(localPositions>=localLimit||!budget.TryStart()){denied=true;return false;}
                 localPositions++;return true;
             }
-            double gap=PolygonNestingEngine.Gap(settings);
+            double gap=PolygonNestingEngine.SearchGap(settings);
             if(!Place(PlacedPart.Create(current,x,y),sheet,settings,gap))return null;
             var result=NfpPlacementSearch.SearchWithMetrics(current,sheet,gap,settings.AllowHoleNesting,true,token,Cancel,false,true);
             // A denied search is counted as incomplete and nothing is proposed, since a partial

@@ -24,7 +24,7 @@ public static class HoleAndConcavityPlacementSearch
         SheetInstance sheet,
         double gap = 0)
     {
-        gap = sheet.A(gap);
+        gap = sheet.SearchGap(gap);
 
         double footprint = candidate.Width * candidate.Height;
         double sheetArea = sheet.EffectiveWidth * sheet.EffectiveHeight;
@@ -55,7 +55,7 @@ public static class HoleAndConcavityPlacementSearch
         SheetInstance sheet,
         double gap)
     {
-        gap = sheet.A(gap);
+        gap = sheet.SearchGap(gap);
 
         foreach (PlacedPart placed in sheet.Nearby(
             x,
@@ -131,7 +131,7 @@ public static class HoleAndConcavityPlacementSearch
         bool allowHoleNesting,
         CancellationToken cancellationToken = default)
     {
-        gap = sheet.A(gap);
+        gap = sheet.SearchGap(gap);
         cancellationToken.ThrowIfCancellationRequested();
         if (!allowHoleNesting || sheet.Placed.Count == 0)
             return HoleAndConcavitySearchResult.Empty;
@@ -226,7 +226,7 @@ public static class HoleAndConcavityPlacementSearch
             .ThenBy(p => p.X))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (sheet.A(candidate, x, y, gap, allowHoleNesting) is not null)
+            if (sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting) is not null)
             {
                 ++collisionChecks;
                 // Only failed collision checks count toward the limit, so at most three anchors

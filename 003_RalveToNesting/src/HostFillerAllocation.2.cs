@@ -98,7 +98,7 @@ public static class HostFillerAllocation {
         // The edge cost is the unfilled pocket area, so the solver prefers tighter fits.
         var edges = options.Select(static x => new PocketAssignmentEdge(
             x.Filler, x.Slot, (decimal)x.Fit.UnfilledPocketArea)).ToArray();
-        var gap = PolygonNestingEngine.ContactGap(settings);
+        var gap = PolygonNestingEngine.SearchGap(settings);
         // The cache is shared across feasibility callbacks and keyed by part and angle, because
         // every copy of a part at one angle has the same shape.
         var candidates = new Dictionary<(int Part, double Angle), Candidate>();

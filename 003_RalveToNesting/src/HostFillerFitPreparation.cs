@@ -67,7 +67,7 @@ public static class HostFillerFitPreparation
             host.MaterialKey != filler.MaterialKey ||
             !ThicknessIdentity.Matches(host.Thickness, filler.Thickness))
             return Array.Empty<PreparedHostFillerFit>();
-        double gap = PolygonNestingEngine.EffectiveSpacing(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // A negative or non-finite spacing would make clash tests meaningless, so it fails rather
         // than returning no fits.
         if (!double.IsFinite(gap) || gap < 0)
@@ -200,7 +200,7 @@ public static class HostFillerFitPreparation
             return false;
         // Filler offset relative to the host origin, since pockets are in host-local coordinates.
         double dx = filler.MinX - host.MinX, dy = filler.MinY - host.MinY;
-        double gap = PolygonNestingEngine.EffectiveSpacing(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // The filler must clear the host's material exactly as in ordinary
         // body-to-body placement. Holes and the notches between outline and
         // convex hull are open space, so a placement there is legal despite

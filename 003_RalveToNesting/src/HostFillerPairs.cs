@@ -28,7 +28,7 @@ public static class HostFillerPairs
         if (host.GeometryVersion == filler.GeometryVersion) return null;
         Key key = new(host.GeometryVersion, host.Outline, host.Holes, filler.GeometryVersion,
             filler.Outline, filler.Holes, settings.AngleStepDegrees,
-            PolygonNestingEngine.Gap(settings),
+            PolygonNestingEngine.SearchGap(settings),
             settings.UseSymmetryReduction, settings.UseImportAlignment);
         // The key holds both shapes' geometry plus every setting the result depends on. A change
         // to step, gap, symmetry or alignment therefore misses the cache.
@@ -38,7 +38,7 @@ public static class HostFillerPairs
     private static Match? TryMatchUncached(RalveTo.Core.PartShape host,
         RalveTo.Core.PartShape filler, RalveTo.Core.NestingSettings settings)
     {
-        double gap = PolygonNestingEngine.Gap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // The sweep step is clamped to 5..15 degrees. A setting of 2 sweeps at 5 (72 angles), and
         // a setting of 30 sweeps at 15 (24 angles).
         double angleStep = Math.Max(5.0, Math.Min(15.0, settings.AngleStepDegrees));
@@ -103,7 +103,7 @@ public static class HostFillerPairs
         IReadOnlyList<CoreNestingV2AngleChoice> baseChoices)
     {
         // Settings are resolved per sheet before use, so cache keys match that sheet's values.
-        settings = sheet.LiveSettings(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         if (!RotationExperimentSwitches.HostFillerPairHints || filler.Holes.Length != 0 ||
             filler.GrainLocked || sheet.Placed.Count == 0) return Array.Empty<CoreNestingV2AngleChoice>();
         HashSet<long> present = new(baseChoices.Select(choice => AngleKey(choice.AngleDegrees)));
@@ -136,7 +136,7 @@ public static class HostFillerPairs
 
     internal static bool HasPairPartner(PlacedPart part, SheetInstance sheet, RalveTo.Core.NestingSettings settings)
     {
-        settings = sheet.LiveSettings(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         // A non-finite angle would make the wrap produce NaN, so it is rejected up front.
         if (!RotationExperimentSwitches.HostFillerPairHints || !double.IsFinite(part.Candidate.AngleDegrees)) return false;
         foreach (PlacedPart host in sheet.Placed)

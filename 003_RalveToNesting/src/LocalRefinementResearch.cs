@@ -477,7 +477,7 @@ public static class LocalRefinementResearch
 
     private static SheetInstance Compact(SheetInstance sheet, Func<int, bool> keep)
     {
-        var clean = DeferredSheetStock.Empty(sheet);
+        var clean = DeferredSheetStock.Clone(sheet);
         for (int i = 0; i < sheet.Placed.Count; i++)
             if (keep(i))
                 clean.Add(sheet.Placed[i]);

@@ -33,7 +33,7 @@ internal static class LocalRegionPlanner
         int maxPlans = 2,
         CancellationToken cancellationToken = default)
     {
-        settings = sheet.NormalizeSettings(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         if (proposalBudget is <0 or > 2048 || maxPlans is <0 or > 4) throw new ArgumentOutOfRangeException();
         cancellationToken.ThrowIfCancellationRequested();
         // Fixed caps keep dense sheets and parts from unbounded work.
@@ -47,7 +47,7 @@ internal static class LocalRegionPlanner
         var angles = legal.Where((_, i) => i % Math.Max(1, (int)Math.Ceiling(legal.Length / 24.0)) == 0).Take(24).ToArray();
         var proposals = new List<LocalRegionPlan>();
         int proposed = 0, checks = 0;
-        double clearance = PolygonNestingEngine.EffectiveClearance(settings);
+        double clearance = PolygonNestingEngine.SearchGap(settings);
         var seen = new HashSet<(double Angle, double X, double Y)>();
 
         for (int ai = 0; ai < angles.Length; ai++)
@@ -121,7 +121,7 @@ internal static class LocalRegionPlanner
 
     private static CompressionRegion CreateRegion(SheetInstance sheet, PlacedPart part, List<int> victims, double clearance)
     {
-        clearance = sheet.NormalizeClearance(clearance);
+        clearance = sheet.SearchGap(clearance);
         // The padding is at least twice the clearance and grows with the seed's shorter side. A 30
         // by 90 seed with clearance 2 gets 10.5.
         double pad = Math.Max(2 * clearance, Math.Min(part.Candidate.Width, part.Candidate.Height) * .35);

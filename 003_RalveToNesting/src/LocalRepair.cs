@@ -110,8 +110,8 @@ public static class LocalRepair
         // The public overload applies the sheet's measurement floor before building its own
         // budget; the private overload applies it again, which leaves the values unchanged only if
         // the floor is idempotent.
-        settings = sheet.EnforceMeasurementFloor(settings);
-        gap = sheet.EnforceMeasurementFloor(gap);
+        settings = sheet.ApplyCuttingTool(settings);
+        gap = sheet.SearchGap(gap);
         if (maxCandidateAttempts < 0)
         {
             throw new ArgumentOutOfRangeException(nameof(maxCandidateAttempts));
@@ -132,8 +132,8 @@ public static class LocalRepair
         CancellationToken cancellationToken,
         int lookbackWindow, int maxOrderingsTried, CoreNestingV2WorkBudget budget)
     {
-        settings = sheet.EnforceMeasurementFloor(settings);
-        gap = sheet.EnforceMeasurementFloor(gap);
+        settings = sheet.ApplyCuttingTool(settings);
+        gap = sheet.SearchGap(gap);
         cancellationToken.ThrowIfCancellationRequested();
         if (sheet.Placed.Count == 0)
         {

@@ -33,7 +33,7 @@ public static class LongStripPackingResearch
         // cap is exceeded.
         if (placed.Length > 64 && placed.Select(static j => j.Candidate.Part.GeometryVersion).Distinct().Take(17).Count() > 16)
             return Report("too many distinct parts");
-        var stock = sheets[0]; settings = stock.ApplyTo(settings);
+        var stock = sheets[0]; settings = stock.ApplyCuttingTool(settings);
         if (sheets.Any(j => j.Stock != null || j.Width != stock.Width || j.Height != stock.Height || j.MaterialKey != stock.MaterialKey
             || j.Thickness != stock.Thickness || j.Priority != stock.Priority || j.CuttingToolDiameter != stock.CuttingToolDiameter
             || j.CuttingGap != stock.CuttingGap || j.MarginLeft != stock.MarginLeft || j.MarginRight != stock.MarginRight
@@ -54,7 +54,7 @@ public static class LongStripPackingResearch
         var shapeKeys = candidates.ToDictionary(static j => j.Key, static j => PairGeometryWork.ShapeKey.Create(j.Key, j.Value));
         var failure = FinalLayoutSafety.Validate(original, settings);
         if (!failure.IsSafe) return Report("original not final:");
-        double gap = PolygonNestingEngine.GapFor(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         var rises = new Dictionary<(Point2D[] Primary, Point2D[] Secondary, double Offset), double>();
 
         // Pair parts greedily and place the rows first-fit, tallest first.
@@ -76,7 +76,7 @@ public static class LongStripPackingResearch
         }
         if (layouts.Count > 0)
         {
-            var target = sheets.Select(DeferredSheetStock.EmptyLike).ToArray();
+            var target = sheets.Select(DeferredSheetStock.Clone).ToArray();
             bool accepted = true;
             foreach (var layout in layouts.OrderByDescending(RowHeight))
             {
@@ -176,7 +176,7 @@ public static class LongStripPackingResearch
                 if (includeBeamSearch)
                 {
                     var table = new CoverTable { ResidualLayouts = new Dictionary<int, SheetInstance>() };
-                    var frontier = new List<(int Mask, SheetInstance Sheet)> { (0, DeferredSheetStock.EmptyLike(stock)) };
+                    var frontier = new List<(int Mask, SheetInstance Sheet)> { (0, DeferredSheetStock.Clone(stock)) };
                     // Four rounds limit each residual layout to at most four parts.
                     for (int round = 0; round < 4; round++)
                     {
@@ -272,7 +272,7 @@ public static class LongStripPackingResearch
             foreach (var sheet in sheets)
             {
                 if (remaining.Count == 0) break;
-                var frontier = new List<(SheetInstance Sheet, List<PartShape> Remaining)> { (DeferredSheetStock.EmptyLike(sheet), remaining) };
+                var frontier = new List<(SheetInstance Sheet, List<PartShape> Remaining)> { (DeferredSheetStock.Clone(sheet), remaining) };
                 var leader = frontier[0];
                 for (int depth = 0; depth < 8 && frontier.Count > 0; depth++)
                 {
@@ -306,7 +306,7 @@ public static class LongStripPackingResearch
             }
             attempts.Add($"harmonize{ordering} rows=" + string.Join(',', proposals.Select(static j => j.Placed.Count)) + " unused=" + remaining.Count
                 + " first=" + string.Join(';', proposals.Take(1).SelectMany(static j => j.Placed).Select(static p => $"{p.Candidate.Part.Id}|{p.MinX:0.##},{p.MinY:0.##}@{p.Candidate.AngleDegrees:0.##}")));
-            if (remaining.Count == 0) Accept(original.Select(sheet => proposals.FirstOrDefault(j => j.Index == sheet.Index) ?? DeferredSheetStock.EmptyLike(sheet)).ToArray());
+            if (remaining.Count == 0) Accept(original.Select(sheet => proposals.FirstOrDefault(j => j.Index == sheet.Index) ?? DeferredSheetStock.Clone(sheet)).ToArray());
         }
         if (ReferenceEquals(best, original)) return Report("dominant");
         return Report("dominant");
@@ -315,7 +315,7 @@ public static class LongStripPackingResearch
         {
             // Sheets missing from the candidate become empty copies, keeping sheet indexes aligned
             // with original.
-            var clone = original.Select(sheet => candidate.FirstOrDefault(j => j.Index == sheet.Index) ?? DeferredSheetStock.EmptyLike(sheet)).ToArray();
+            var clone = original.Select(sheet => candidate.FirstOrDefault(j => j.Index == sheet.Index) ?? DeferredSheetStock.Clone(sheet)).ToArray();
             if (!SheetRuinRepack.SameInventory(original, clone)) return;
             if (!FinalLayoutSafety.Validate(clone, settings).IsSafe) return;
             // Replaced only on strict improvement, so an equal result keeps the earlier one.
@@ -362,7 +362,7 @@ public static class LongStripPackingResearch
 
         SheetInstance[] CompactPairRows(IEnumerable<PlacedPart[]> rows)
         {
-            var target = sheets.Select(DeferredSheetStock.EmptyLike).ToArray();
+            var target = sheets.Select(DeferredSheetStock.Clone).ToArray();
             foreach (var row in rows.OrderByDescending(RowHeight))
                 for (int i = 0; i < target.Length; i++)
                 {
@@ -442,7 +442,7 @@ public static class LongStripPackingResearch
             // clearance checks catch anything the sampling missed.
             if (y > maxY + 1e-7 || !sheet.FitsBoundary(candidate, x, y)) return null;
             sheetTrials++;
-            if (sheet.Clearance(candidate, x, y, gap, settings.AllowHoleNesting) is not null) return null;
+            if (sheet.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) is not null) return null;
             return PlacedPart.Create(candidate, x, y);
         }
     }

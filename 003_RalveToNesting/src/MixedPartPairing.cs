@@ -70,7 +70,7 @@ internal static class MixedPartPairing
             return null;
         }
 
-        double gap = PolygonNestingEngine.NormalizeKerf(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         if (!double.IsFinite(gap) || gap < 0d)
         {
             return null;

@@ -17,7 +17,7 @@ internal static class MixedSheetPackingFinish
             var best = input;
             int exact = 0, probes = 0, multiProbes = 0, globalRuns = 0, joint = 0, accepted = 0;
             var limitedSearches = 0;
-            var gap = PolygonNestingEngine.GapDistance(settings);
+            var gap = PolygonNestingEngine.SearchGap(settings);
             var candidates = new Dictionary<PartShape, Candidate[]>();
             Candidate[] Candidates(PartShape part)
             {
@@ -42,7 +42,7 @@ internal static class MixedSheetPackingFinish
             bool Accept(SheetInstance s, Candidate c, double x, double y) =>
                 s.Accepts(c.Part) && x >= s.MinX - Eps && y >= s.MinY - Eps &&
                 x + c.Width <= s.MinX + s.EffectiveWidth + Eps && y + c.Height <= s.MinY + s.EffectiveHeight + Eps &&
-                s.FitsBoundary(c, x, y) && s.FindConflict(c, x, y, gap, settings.AllowHoleNesting) == null;
+                s.FitsBoundary(c, x, y) && s.FirstBlocker(c, x, y, gap, settings.AllowHoleNesting) == null;
             PlacedPart? Relocate(PlacedPart p, SheetInstance s, int rank)
             {
                 // Quick reject when the free area, within Eps, is smaller than the part.
@@ -239,7 +239,7 @@ internal static class MixedSheetPackingFinish
                         // The emptied donor is appended as deferred stock so Commit compares the
                         // same sheet set and counts the freed sheet; on success the outer loop
                         // restarts over the updated best.
-                        if (ok && Commit(working.Append(DeferredSheetStock.Create(donor)).ToArray())) { JointPackingCompleted = true; break; }
+                        if (ok && Commit(working.Append(DeferredSheetStock.Clone(donor)).ToArray())) { JointPackingCompleted = true; break; }
                     }
                 }
             } while (JointPackingCompleted);

@@ -29,7 +29,7 @@ internal static class NeighborhoodPackingFinish
             // Sheets with custom stock geometry or fewer than two parts without a priority group
             // are skipped.
             if(sheet.Stock?.Geometry!=null||sheet.Placed.Count(static placed=>placed.Candidate.Part.PriorityGroup.Length==0)<2)continue;
-            considered++;var sheetSettings=sheet.A(settings);
+            considered++;var sheetSettings=sheet.ApplyCuttingTool(settings);
             // Sixteen fixed seeds keep the search bounded and repeatable; each accepted candidate
             // becomes the base for later seeds.
             for(int seed=16;seed<32;seed++)

@@ -78,7 +78,7 @@ internal static class NeighborhoodRepacking
         int[] sizes0 = [.. (movingSlots is null
             ? new[] { 6, 8, 12 }
             : new[] { closest.Length }).Select(value => Math.Min(Math.Min(value, limits.MaximumNeighbors), closest.Length)).Where(size => size > 0).Distinct()];
-        double gap = PolygonNestingEngine.MinimumGap(settings);
+        double gap = PolygonNestingEngine.SearchGap(settings);
         // The region is padded by two gaps on each side, so parts on its edge can still be placed
         // in contact with fixed parts just outside it.
         double contactMargin = 2d * gap;
@@ -221,7 +221,7 @@ internal static class NeighborhoodRepacking
                 if (!seen.Add((candidate.AngleDegrees, x, y)) ||
                     !InRegion(candidate, x, y) ||
                     !sheet.FitsBoundary(candidate, x, y) ||
-                    sheet.FirstOverlapIndex(candidate, x, y, gap, settings.AllowHoleNesting) is not null)
+                    sheet.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) is not null)
                     return;
                 positions.Add(PlacedPart.Create(candidate, x, y));
             }
@@ -293,7 +293,7 @@ internal static class NeighborhoodRepacking
     }
     private static SheetInstance CopySheet(SheetInstance source, Func<int, bool> keep)
     {
-        SheetInstance copy = DeferredSheetStock.Copy(source);
+        SheetInstance copy = DeferredSheetStock.Clone(source);
         for (int i = 0; i < source.Placed.Count; i++)
             if (keep(i)) copy.Add(source.Placed[i]);
         return copy;

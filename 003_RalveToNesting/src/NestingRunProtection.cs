@@ -183,7 +183,7 @@ public sealed class NestingRunProtection
                 // A live search changes one representative shape between replacements, but the
                 // checkpoint is constructed after that mutation. UI/stored candidates are
                 // authoritative: read them before translating to the reusable engine shape.
-                var calculationSheet = DeferredSheetStock.Materialized(sheet);
+                var calculationSheet = DeferredSheetStock.Clone(sheet);
                 foreach (var part in sheet.Placed)
                 {
                     var display = CalculationTwins.Supplemental(part);

@@ -51,7 +51,7 @@ public static class NfpPlacementSearch {
         bool retainCheckedAlternativesOnLimit = false,
         bool? useHashedPositions = null, bool? useUniqueVertices = null, bool? useRankPruning = null,
         bool? useResearchHoleFirst = null) {
-        gap = sheet.EffectiveGap(gap);
+        gap = sheet.SearchGap(gap);
         cancellationToken.ThrowIfCancellationRequested();
         Stopwatch timer = Stopwatch.StartNew();
         bool improved = useDeepnestBoundingBoxScoring;
@@ -257,7 +257,7 @@ public static class NfpPlacementSearch {
             // A GPU blocker is only a hint. It rejects the origin only when CanReject confirms it;
             // otherwise the full sheet check decides.
             if ((blocker >= 0 && NestingGpuPlacementHints.CanReject(candidate, sheet, cx, cy, gap, allowHoleNesting, blocker, gpuCandidateEdge, gpuPlacedEdge)) ||
-                sheet.FindInvalidReason(candidate, cx, cy, gap, allowHoleNesting) is not null) {
+                sheet.FirstBlocker(candidate, cx, cy, gap, allowHoleNesting) is not null) {
                 // Trace every rejection the same way.
                 rejectedCount++;
                 CandidateTrace?.Invoke(cx, cy, double.NaN, "invalid");

@@ -30,7 +30,7 @@ public static class PairPlacementSearch
     {
         // The kerf is normalized once here so the cache key and every search below agree on the
         // same gap.
-        gap = sheet.UsableKerf(gap);
+        gap = sheet.SearchGap(gap);
         cancellationToken.ThrowIfCancellationRequested();
 
         var cacheKey = PairPlacementCacheKey.From(
@@ -103,7 +103,7 @@ public static class PairPlacementSearch
         double gap,
         bool holeNesting)
     {
-        gap = sheet.UsableKerf(gap);
+        gap = sheet.SearchGap(gap);
 
         var originAX = originX + template.OffsetAX;
         var originAY = originY + template.OffsetAY;
@@ -112,13 +112,13 @@ public static class PairPlacementSearch
 
         // Each member is checked at its own offset from the shared origin; the first overlap found
         // rejects the whole pair.
-        var ultraA = sheet.FindOverlapNear(a, originAX, originAY, gap, holeNesting);
+        var ultraA = sheet.FirstBlocker(a, originAX, originAY, gap, holeNesting);
         if (ultraA is not null)
         {
             return false;
         }
 
-        var ultraB = sheet.FindOverlapNear(b, originBX, originBY, gap, holeNesting);
+        var ultraB = sheet.FirstBlocker(b, originBX, originBY, gap, holeNesting);
         if (ultraB is not null)
         {
             return false;
@@ -138,7 +138,7 @@ public static class PairPlacementSearch
         bool holeNesting,
         CancellationToken cancellationToken)
     {
-        gap = sheet.UsableKerf(gap);
+        gap = sheet.SearchGap(gap);
         var minX = sheet.MinX;
         var minY = sheet.MinY;
         var maxOriginX = minX + sheet.EffectiveWidth - template.CombinedWidth;
@@ -209,7 +209,7 @@ public static class PairPlacementSearch
         bool holeNesting,
         CancellationToken cancellationToken)
     {
-        gap = sheet.UsableKerf(gap);
+        gap = sheet.SearchGap(gap);
         var minX = sheet.MinX;
         var minY = sheet.MinY;
         var maxOriginX = minX + sheet.EffectiveWidth - template.CombinedWidth;
@@ -254,7 +254,7 @@ public static class PairPlacementSearch
         bool holeNesting,
         CancellationToken cancellationToken)
     {
-        gap = sheet.UsableKerf(gap);
+        gap = sheet.SearchGap(gap);
         var minX = sheet.MinX;
         var minY = sheet.MinY;
         var step = coarseGrid;

@@ -138,8 +138,8 @@ public static class PairPortfolioResearch
         NestingSettings settings,
         CancellationToken cancellationToken)
     {
-        settings = sheet.WithMargin(settings);
-        var gap = PolygonNestingEngine.PlacementGap(settings);
+        settings = sheet.ApplyCuttingTool(settings);
+        var gap = PolygonNestingEngine.SearchGap(settings);
         var narrow = sheet.MinX + sheet.EffectiveWidth;
         var low = sheet.MinY + sheet.EffectiveHeight;
         // Anchors start one gap past the furthest edge of the used area or either placed part.
@@ -166,7 +166,7 @@ public static class PairPortfolioResearch
                         y < sheet.MinY ||
                         x + candidate.Width > narrow ||
                         y + candidate.Height > low ||
-                        sheet.CandidateBlocked(candidate, x, y, gap, settings.AllowHoleNesting) is not null ||
+                        sheet.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) is not null ||
                         Collision.Clash(candidate, x, y, placedA, gap, settings.AllowHoleNesting) ||
                         Collision.Clash(candidate, x, y, placedB, gap, settings.AllowHoleNesting))
                     {

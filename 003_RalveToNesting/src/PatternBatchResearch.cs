@@ -401,7 +401,7 @@ public static class PatternBatchResearch
             return NestingText.PriorityUnsupported();
         }
 
-        SheetInstance sheet = DeferredSheetStock.Create(stock, settings).Single();
+        SheetInstance sheet = DeferredSheetStock.CreateCandidates(stock, settings).Single();
         if (parts.Any(part => !sheet.Accepts(part)))
         {
             return NestingText.SheetRejectsPart();
@@ -619,7 +619,7 @@ public static class PatternBatchResearch
         int sheetLimit,
         CancellationToken token)
     {
-        List<SheetInstance> sheets = DeferredSheetStock.Create(
+        List<SheetInstance> sheets = DeferredSheetStock.CreateCandidates(
             new SingleItemList<SheetDefinition>(definition with { Quantity = sheetLimit }),
             settings);
         int[] issued = new int[templates.Length];
@@ -707,7 +707,7 @@ public static class PatternBatchResearch
                     // more than one empty sheet.
                     if (sheet.DeferredSheetCount > 0)
                     {
-                        SheetInstance next = DeferredSheetStock.CreateNext(sheet, sheet.Index + 1);
+                        SheetInstance next = DeferredSheetStock.CreateFromStart(sheet, sheet.Index + 1);
                         sheet.DeferredSheetCount = 0;
                         sheets.Add(next);
                     }
@@ -720,7 +720,7 @@ public static class PatternBatchResearch
 
     private static SheetInstance Relocate(SheetInstance sheet, Pattern pattern, NestingSettings settings, CancellationToken token)
     {
-        SheetInstance relocated = DeferredSheetStock.CreateEmptyCopy(sheet);
+        SheetInstance relocated = DeferredSheetStock.Clone(sheet);
         double gap = sheet.ResolveGap(settings.MinGap);
         foreach (PlacedPart placed in sheet.Placed)
         {
@@ -820,7 +820,7 @@ public static class PatternBatchResearch
         foreach (SheetInstance sheet in sheets.OrderBy(item => item.Index))
         {
             token.ThrowIfCancellationRequested();
-            SheetInstance copy = DeferredSheetStock.CreateEmptyCopy(sheet);
+            SheetInstance copy = DeferredSheetStock.Clone(sheet);
             foreach (PlacedPart placed in sheet.Placed)
             {
                 int row = rows[placed.Candidate.Part.Outline];
@@ -955,7 +955,7 @@ public static class PatternBatchResearch
                 sheet.ResolveGap(settings.MinGap)));
             foreach (PlacedPart placed in sheet.Placed)
             {
-                SheetInstance single = DeferredSheetStock.CreateEmptyCopy(sheet);
+                SheetInstance single = DeferredSheetStock.Clone(sheet);
                 single.Add(placed);
                 safety = FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(single), settings);
                 if (!safety.IsSafe)

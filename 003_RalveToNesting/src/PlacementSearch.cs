@@ -46,7 +46,7 @@ public static class PlacementSearch
         bool replayCollisionSweep, RepairGridReplayMemo? gridReplay = null, int entryIndex = -1)
     {
         // The gap is aligned once here, so every probe and jump below uses the same value.
-        gap = sheet.AlignedGap(gap);
+        gap = sheet.SearchGap(gap);
 
         using var _p = EngineProfiler.Profile(EngineOperation.GridSearch);
         double minX = sheet.MinX, minY = sheet.MinY;
@@ -94,7 +94,7 @@ public static class PlacementSearch
                     var hit = useGridReplay && sheet.LayoutVersion == layoutVersion
                         && gridReplay!.TryGet(x, y, entryIndex, out var replayHit)
                         ? replayHit
-                        : rowSweep != null ? rowSweep.ProbeX(x) : sheet.CollidingNeighbour(candidate, x, y, gap, allowHoleNesting);
+                        : rowSweep != null ? rowSweep.ProbeX(x) : sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting);
 
                     // The first position without a colliding neighbour wins, which gives the
                     // bottom-most row and, within it, the left-most column.
@@ -147,7 +147,7 @@ public static class PlacementSearch
         double concavityThreshold = DefaultConcavityThreshold, CancellationToken cancellationToken = default,
         Func<bool>? tryStartCandidatePosition = null)
     {
-        gap = sheet.AlignedGap(gap);
+        gap = sheet.SearchGap(gap);
 
         using var scope = EngineProfiler.Profile(EngineOperation.ContactPointSearch);
         double minX = sheet.MinX, minY = sheet.MinY;
@@ -205,7 +205,7 @@ public static class PlacementSearch
                         rowSweep = new CollisionRowSweep(candidate, placed, gap, allowHoleNesting);
                         rowSweep.AdvanceTo(y);
                     }
-                    var hit = rowSweep != null ? rowSweep.ProbeX(x) : sheet.CollidingNeighbour(candidate, x, y, gap, allowHoleNesting);
+                    var hit = rowSweep != null ? rowSweep.ProbeX(x) : sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting);
                     // The boundary check is made here, after the collision probe, as contact
                     // points are not pre-filtered for the usable border.
                     if (hit == null && sheet.FitsBoundary(candidate, x, y))
@@ -226,7 +226,7 @@ public static class PlacementSearch
     /// </summary>
     public static (double X, double Y) Refine(Candidate candidate, double x, double y, SheetInstance sheet, double gap, double grid, bool allowHoleNesting)
     {
-        gap = sheet.AlignedGap(gap);
+        gap = sheet.SearchGap(gap);
         var minX = sheet.MinX;
         var minY = sheet.MinY;
 
@@ -248,7 +248,7 @@ public static class PlacementSearch
 
     private static bool FitsAt(Candidate candidate, double x, double y, SheetInstance sheet, double gap, bool allowHoleNesting)
     {
-        gap = sheet.AlignedGap(gap);
+        gap = sheet.SearchGap(gap);
         // Only parts near the moved box, widened by the gap, are tested for collision.
         var nearby = sheet.Nearby(x, y, x + candidate.Width, y + candidate.Height, gap);
         return sheet.FitsBoundary(candidate, x, y) && Collision.Fits(candidate, x, y, nearby, gap, allowHoleNesting);
@@ -261,7 +261,7 @@ public static class PlacementSearch
     public static (double X, double Y) RefineAdaptive(Candidate candidate, double x, double y, SheetInstance sheet, double gap,
         double coarseStep, double floorStep, int maxLevels, bool allowHoleNesting)
     {
-        gap = sheet.AlignedGap(gap);
+        gap = sheet.SearchGap(gap);
         // At least one level always runs.
         if (maxLevels < 1) maxLevels = 1;
 

@@ -245,7 +245,7 @@ static class PocketReservationConstruction
 
     internal static Transaction? TryOpenPocket(SheetInstance original, IReadOnlyList<Variant> variants, IReadOnlyList<PlacedPart[]> previousPockets, NestingSettings settings, Budget budget, CancellationToken cancellationToken = default, bool repairNeighbours = true)
     {
-        settings = original.ApplySheetSettings(settings);
+        settings = original.ApplyCuttingTool(settings);
         foreach (var variant in variants)
         {
             // Each variant is first tried on the sheet as it stands; the first that fits wins, so
@@ -294,7 +294,7 @@ static class PocketReservationConstruction
         if (maximumX < minimumX - Tolerance ||
             maximumY < minimumY - Tolerance) return null;
 
-        var gap = PolygonNestingEngine.GetPartGap(settings);
+        var gap = PolygonNestingEngine.SearchGap(settings);
         var marginX = new SortedSet<double> { minimumX, maximumX };
         var marginY = new SortedSet<double> { minimumY, maximumY };
         // Candidate coordinates come from the edges of up to 128 placed parts, offset by the gap,

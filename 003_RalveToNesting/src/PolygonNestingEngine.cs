@@ -280,7 +280,7 @@ public sealed partial class PolygonNestingEngine
     {
         // The sheet may enlarge or replace the gap, so it is applied before any of the searches
         // below.
-        gap = sheet.ApplyGap(gap);
+        gap = sheet.SearchGap(gap);
         cancellationToken.ThrowIfCancellationRequested();
         // Searches run cheapest first: contact points, then no-fit polygon candidates, and the
         // grid search only when both miss or are off.
@@ -391,7 +391,7 @@ public sealed partial class PolygonNestingEngine
             foreach (var sheetIndex in priorityGroupingSession.SheetOrderFor(part, sheets, firstSheet))
             {
                 var sheet = sheets[sheetIndex];
-                effectiveGap = sheet.ApplyGap(SearchGap(settings));
+                effectiveGap = sheet.SearchGap(SearchGap(settings));
                 if (!sheet.Accepts(part)) continue;
                 // Optional parts only go onto sheets that are already in use, so they never open a
                 // sheet by themselves.
@@ -548,7 +548,7 @@ public sealed partial class PolygonNestingEngine
         for (var sheetIndex = firstSheet; sheetIndex < sheets.Count; sheetIndex++)
         {
             var sheet = sheets[sheetIndex];
-            var sheetGap = sheet.ApplyGap(gap);
+            var sheetGap = sheet.SearchGap(gap);
             if (!sheet.Accepts(first)) continue;
             if ((first.IsOptional || second.IsOptional) && !sheet.IsUsed) continue;
             // The combined template must fit the effective sheet size and the pair's total area
@@ -584,8 +584,8 @@ public sealed partial class PolygonNestingEngine
     {
         // Sheet-specific settings and gap override the shared ones before any angle work, so
         // refinement uses the same gap as the first search on this sheet.
-        settings = sheet.ApplySettings(settings);
-        gap = sheet.ApplyGap(gap);
+        settings = sheet.ApplyCuttingTool(settings);
+        gap = sheet.SearchGap(gap);
         if (settings.AngleStepDegrees <= 0 || part.GrainLocked) return;
         var symmetrySpan = settings.UseSymmetryReduction && part.Symmetry.IsFullyRotational ? 360d
             : settings.UseSymmetryReduction ? part.Symmetry.DistinctSpanDegrees

@@ -27,7 +27,7 @@ internal sealed class RepairGridReplayMemo
         _source = source;
         _sourceVersion = source.LayoutVersion;
         _candidate = candidate;
-        _gap = source.NormaliseGap(gap);
+        _gap = source.SearchGap(gap);
         _allowHoles = allowHoles;
         _maximumEntries = Math.Max(0, maximumEntries);
         _scopeCapacity = scopeCapacity;
@@ -88,7 +88,7 @@ internal sealed class RepairGridReplayMemo
                 return false;
             }
             SourceQueries++;
-            original = _source.FindBlocker(_candidate, x, y, _gap, _allowHoles);
+            original = _source.FirstBlocker(_candidate, x, y, _gap, _allowHoles);
             // A null result is cached too, so an unblocked point is also answered without a second
             // query.
             _firstBlockers.Add(key, original);

@@ -194,7 +194,7 @@ internal static class RepeatedFamilyGridFinish
             // offsetY is the top edge of the usable area. Slots are shifted so the pattern's left
             // edge meets MinX and its top edge meets that top edge.
             var offsetY = target.MinY + target.EffectiveHeight;
-            var inflation = target.ClearanceFor(PolygonNestingEngine.PartSpacing(settings));
+            var inflation = target.ClearanceFor(PolygonNestingEngine.SearchGap(settings));
             for (var index = 0; index < plan.Parts.Length; index++)
             {
                 var part = plan.Parts[index];

@@ -17,7 +17,7 @@ internal static partial class SheetTransferAlternatives
         // With both modes off, the original result is returned with zero counts.
         if (!alternatives && !rotation) return search.Outcome();
 
-        search.Gap = PolygonNestingEngine.MinimumGap(settings);
+        search.Gap = PolygonNestingEngine.SearchGap(settings);
 
         // Donors are visited from the lowest fill ratio up, with ties going to the higher index
         // first.
@@ -84,7 +84,7 @@ internal static partial class SheetTransferAlternatives
                 // The donor is replaced by a standby sheet rather than dropped, so the final
                 // layout holds the same sheet inventory as targets plus donor, which SameInventory
                 // requires.
-                var finalLayout = layout.Append(DeferredSheetStock.MakeStandby(donor)).ToArray();
+                var finalLayout = layout.Append(DeferredSheetStock.Clone(donor)).ToArray();
                 var originalLayout = targets.Append(donor).ToArray();
                 if (!SheetRuinRepack.SameInventory(originalLayout, finalLayout)
                     || SheetRuinRepack.Compare(finalLayout, originalLayout) <= 0) continue;
@@ -170,7 +170,7 @@ internal static partial class SheetTransferAlternatives
         });
 
         internal bool Fits(SheetInstance s, Candidate c, double x, double y)
-            => FitsBasic(s, c, x, y) && s.FirstCollision(c, x, y, Gap, Settings.AllowHoleNesting) is null;
+            => FitsBasic(s, c, x, y) && s.FirstBlocker(c, x, y, Gap, Settings.AllowHoleNesting) is null;
     }
 
     private sealed partial class DonorSearch

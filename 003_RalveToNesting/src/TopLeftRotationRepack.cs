@@ -18,7 +18,7 @@ internal static class TopLeftRotationRepack
         bool? useSpareOrders = null,
         bool? useConcavitySpareOrder = null)
     {
-        settings = source.WithClearanceSettings(settings);
+        settings = source.ApplyCuttingTool(settings);
         // Sheets with stock geometry are left unchanged, as are layouts with fewer than two parts.
         if (!Enabled || source.Placed.Count < 2 || source.Stock?.Geometry is not null) return source;
 
@@ -45,7 +45,7 @@ internal static class TopLeftRotationRepack
             deduplicateOrders ?? DeduplicateOrders,
             useSpareOrders ?? UseSpareOrders,
             useConcavitySpareOrder ?? UseConcavitySpareOrder);
-        var gap = PolygonNestingEngine.GetPartMinimumSpacing(settings);
+        var gap = PolygonNestingEngine.SearchGap(settings);
         var best = source;
         var bestArea = source.VerifiedFreeSpaceAnalysis.BestShape.Area;
         foreach (var order in orders)
@@ -53,7 +53,7 @@ internal static class TopLeftRotationRepack
             for (var offset = 0; offset < 4; offset++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var trial = DeferredSheetStock.CreateEmpty(source);
+                var trial = DeferredSheetStock.Clone(source);
                 foreach (var fixedPart in fixedParts) trial.Add(fixedPart);
                 var failed = false;
                 foreach (var part in order)
