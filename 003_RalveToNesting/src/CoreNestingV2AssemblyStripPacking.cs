@@ -45,7 +45,7 @@ internal static class CoreNestingV2AssemblyStripPacking
             return new Trial(null, 0);
 
         SheetInstance reference = initial[0];
-        settings = reference.Analyze(settings);
+        settings = reference.ApplyCuttingTool(settings);
         foreach (SheetInstance sheet in stock)
         {
             // Every stock sheet must match the reference in size, margins, material, tooling and

@@ -215,8 +215,8 @@ internal static partial class CoreNestingV2PostImprover
         PlacedPart[][] orders =
         [
             moving.OrderByDescending(static p => p.Candidate.Part.Width * p.Candidate.Part.Height).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
-            moving.OrderByDescending(static p => p.Candidate.Part.Height).ThenByDescending(static p => p.Candidate.Part.BoundingWidth).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
-            moving.OrderByDescending(static p => p.Candidate.Part.Width).ThenBy(static p => p.Candidate.Part.BoundingHeight).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray()
+            moving.OrderByDescending(static p => p.Candidate.Part.Height).ThenByDescending(static p => p.Candidate.Part.Width).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray(),
+            moving.OrderByDescending(static p => p.Candidate.Part.Width).ThenBy(static p => p.Candidate.Part.Height).ThenBy(static p => p.Candidate.Part.Id, StringComparer.Ordinal).ToArray()
         ];
         foreach (var order in orders)
         {

@@ -98,7 +98,7 @@ internal static partial class CoreNestingV2PostImprover
                 .ThenBy(entry => entry.Index)
                 .First())
             .OrderByDescending(entry => entry.Part.Candidate.Part.Area * (entry.Part.Candidate.Part.Width / Math.Max(entry.Part.Candidate.Part.Height, Eps)))
-            .ThenBy(entry => entry.Part.Candidate.Part.Name, StringComparer.Ordinal)
+            .ThenBy(entry => entry.Part.Candidate.Part.Id, StringComparer.Ordinal)
             .Take(3)
             .Select(entry => entry.Index)
             .ToArray();

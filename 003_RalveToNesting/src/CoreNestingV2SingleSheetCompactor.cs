@@ -33,7 +33,7 @@ internal static class CoreNestingV2SingleSheetCompactor
             return current;
         }
         var source = current.Sheets.Single(sheet => sheet.IsUsed);
-        settings = source.Bound(settings);
+        settings = source.ApplyCuttingTool(settings);
         int n = source.Placed.Count;
         // A single part has nothing to move against, and layouts above MaximumParts are skipped to
         // bound the search cost.
@@ -205,7 +205,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                             // the best one so far, not the original position.
                             if (Coordinate(p) > Coordinate(selected) + Eps || Math.Abs(Coordinate(p) - Coordinate(selected)) <= Eps && Orthogonal(p) >= Orthogonal(selected) - Eps) return;
                             positions++;
-                            if (x < source.MinX - Eps || y < source.MinY - Eps || x + candidate.Width > source.MinX + source.EffectiveWidth + Eps || y + candidate.Height > source.MinY + source.EffectiveHeight + Eps || !stationary.FitsBoundary(candidate, x, y) || stationary.FirstViolationWith(candidate, x, y, gap, settings.AllowHoleNesting) != null) return;
+                            if (x < source.MinX - Eps || y < source.MinY - Eps || x + candidate.Width > source.MinX + source.EffectiveWidth + Eps || y + candidate.Height > source.MinY + source.EffectiveHeight + Eps || !stationary.FitsBoundary(candidate, x, y) || stationary.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) != null) return;
                             selected = p;
                         }
                         foreach (var candidate in anglesByPart[index])

@@ -39,7 +39,7 @@ public static class HoleAndConcavityPlacementSearch
         // Any interior box must hold the candidate plus the gap on every side.
         double requiredWidth = candidate.Width + gap + gap;
         double requiredHeight = candidate.Height + gap + gap;
-        foreach (BBox interior in sheet.a())
+        foreach (BBox interior in sheet.HoleBounds())
         {
             if (interior.Width >= requiredWidth && interior.Height >= requiredHeight)
                 return true;

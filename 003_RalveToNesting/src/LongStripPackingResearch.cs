@@ -381,7 +381,7 @@ public static class LongStripPackingResearch
                         // less lift; the whole row is moved by the largest lift and rechecked
                         // against boundary and clearance together.
                         if (rebuilt && row.All(item => sheet.FitsBoundary(item.Candidate, item.MinX + dx, item.MinY + compactDy)
-                            && sheet.Clearance(item.Candidate, item.MinX + dx, item.MinY + compactDy, gap, settings.AllowHoleNesting) == null))
+                            && sheet.FirstBlocker(item.Candidate, item.MinX + dx, item.MinY + compactDy, gap, settings.AllowHoleNesting) == null))
                             dy = Math.Min(dy, compactDy);
                     }
                     // Rows that do not fit this sheet move on to the next; a row fitting no sheet

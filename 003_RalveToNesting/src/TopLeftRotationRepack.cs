@@ -93,7 +93,7 @@ internal static class TopLeftRotationRepack
                             // first conflict-free position wins.
                             if (Score(x, y) >= score - 1e-6) break;
                             cancellationToken.ThrowIfCancellationRequested();
-                            if (trial.FindConflict(candidate, x, y, gap, settings.AllowHoleNesting) is null)
+                            if (trial.FirstBlocker(candidate, x, y, gap, settings.AllowHoleNesting) is null)
                             {
                                 placed = PlacedPart.Create(candidate, x, y);
                                 score = Score(x, y);
