@@ -34,7 +34,7 @@ internal sealed class BoundedGeometryCache<TKey,
 
     public int Count => _entries.Count;
     public BoundedCacheStatistics Statistics
-    { get { lock (_synchronization) { int capacity = DeveloperHardwareExperiment.CacheCapacity(_capacity.Value);
+    { get { lock (_synchronization) { int capacity = DeveloperHardwareExperiment.AdjustCacheCapacity(_capacity.Value);
               while (_clock.Count > capacity) Evict();
               return new BoundedCacheStatistics(
                   _entries.Count, capacity, _peak, _evictions); } } }
@@ -68,7 +68,7 @@ internal sealed class BoundedGeometryCache<TKey,
             // Checked again under the lock so that two racing adders cannot both enqueue the same
             // key.
             if (TryGet(key, out existing)) return existing;
-            int capacity = DeveloperHardwareExperiment.CacheCapacity(_capacity.Value);
+            int capacity = DeveloperHardwareExperiment.AdjustCacheCapacity(_capacity.Value);
             Volatile.Write(ref _extendedCapacity, capacity > _capacity.Value ? 1 : 0);
             while (_clock.Count >= capacity) Evict();
             Entry entry = new(key, value);

@@ -220,7 +220,7 @@ public sealed partial class CoreNestingV2Engine
             }
             if (fillOptionalQuantities)
             {
-                result = CoreNestingV2OptionalFill.Improve(
+                result = CoreNestingV2OptionalFill.Add(
                     result,
                     settings,
                     engineToken);

@@ -236,7 +236,7 @@ internal static partial class CoreNestingV2PostImprover
                     }
                     else
                     {
-                        sweep.A(y);
+                        sweep.BeginRow(y);
                     }
 
                     for (double x = minX; x <= maxX + Eps; x += step)
@@ -244,13 +244,13 @@ internal static partial class CoreNestingV2PostImprover
                         probes++;
                         // The sweep takes over once enough probes have been made for the number of
                         // placed parts; from then on it follows each row itself.
-                        if (sweep is null && CollisionRowSweep.A(placed.Count, probes))
+                        if (sweep is null && CollisionRowSweep.IsBeneficial(placed.Count, probes))
                         {
                             sweep = new CollisionRowSweep(candidate, placed, spacing, settings.AllowHoleNesting);
-                            sweep.A(y);
+                            sweep.BeginRow(y);
                         }
 
-                        var blocker = sweep is null ? Collision.FirstBlocker(candidate, x, y, nearby, spacing, settings.AllowHoleNesting) : sweep.a(x);
+                        var blocker = sweep is null ? Collision.FirstBlocker(candidate, x, y, nearby, spacing, settings.AllowHoleNesting) : sweep.FirstBlocker(x);
                         if (blocker is null && sheet.FitsBoundary(candidate, x, y))
                             return new Placement(sheet, candidate, x, y);
                     }

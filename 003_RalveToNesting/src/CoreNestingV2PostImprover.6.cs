@@ -218,7 +218,7 @@ internal static partial class CoreNestingV2PostImprover
             ct.ThrowIfCancellationRequested();
             // Once a sweep exists, it handles the row and the per-row blocker filter is skipped.
             if (sweep is not null)
-                sweep.A(y);
+                sweep.BeginRow(y);
             else
             {
                 var bandMinY = y - margin;
@@ -239,14 +239,14 @@ internal static partial class CoreNestingV2PostImprover
                 // The sweep is created at most once, when CollisionRowSweep.A decides the blocker
                 // count and the number of positions tried justify it. It is positioned on the
                 // current row before use.
-                if (sweep is null && CollisionRowSweep.A(blockers.Count, candidateOrdinal))
+                if (sweep is null && CollisionRowSweep.IsBeneficial(blockers.Count, candidateOrdinal))
                 {
                     sweep = new CollisionRowSweep(
                         candidate,
                         blockers,
                         margin,
                         settings.AllowHoleNesting);
-                    sweep.A(y);
+                    sweep.BeginRow(y);
                 }
                 var blocked = sweep is null
                     ? Collision.FirstBlocker(
@@ -256,7 +256,7 @@ internal static partial class CoreNestingV2PostImprover
                         nearbyBlockers,
                         margin,
                         settings.AllowHoleNesting)
-                    : sweep.a(x);
+                    : sweep.FirstBlocker(x);
                 if (blocked is null && sheet.FitsBoundary(candidate, x, y))
                     return (x, y);
             }

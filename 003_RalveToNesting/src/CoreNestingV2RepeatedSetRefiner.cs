@@ -100,7 +100,7 @@ internal static class CoreNestingV2RepeatedSetRefiner
                 if (CoreNestingV2Quality.IsAcceptablePostImprovement(candidateResult, original))
                 {
                     result = candidateResult;
-                    NestingRunProtection.Verify(pack, "repeated-set", true);
+                    NestingRunProtection.CaptureActive(pack, "repeated-set", true);
                 }
             }
         }

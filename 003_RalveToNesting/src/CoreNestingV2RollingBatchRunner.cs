@@ -160,7 +160,7 @@ internal static class CoreNestingV2RollingBatchRunner
 		var finalUnplaced=allUnplaced.Concat(planner.DeferredOverproduction).ToArray();
 		var engineResult=accumulator.CreateEngineResult(sheets,finalUnplaced,total.Elapsed,priorityGroupingApplied,groupingBaselineUsedSheetArea,groupingMaterialIncreaseArea);
 		progress?.Report(new CoreNestingV2RollingProgress(CoreNestingV2RollingProgressStage.OptionalFill,windows.Count,plannedWindows,previousOrderedIndex,planner.TotalOrderedPartCount,sheets.Count));
-		var withOptional=CoreNestingV2OptionalFill.Apply(engineResult,s2,ct);
+		var withOptional=CoreNestingV2OptionalFill.Add(engineResult,s2,ct);
 		// The expected sheet count comes from the result before optional fill. Validation
 		// therefore requires that optional fill adds no used sheets.
 		total.Stop();withOptional=withOptional with{TotalElapsed=total.Elapsed};Validate(allParts,withOptional,s2,engineResult.UsedSheetCount);

@@ -161,7 +161,9 @@ public static class NfpPlacementSearch {
             }
         }
 
-        foreach (PlacedPart placed in sheet.SearchBeds(improved)) {
+        // The parts nearest the bottom-left serve as NFP sources, up to the limit of the search mode.
+        foreach (PlacedPart placed in sheet.Placed.OrderBy(p => p.MinY).ThenBy(p => p.MinX)
+            .Take(improved ? MaximumSourceParts : LegacyMaximumSourceParts)) {
             cancellationToken.ThrowIfCancellationRequested();
             if (improved) {
                 Offer(placed.MaxX + gap, placed.MinY);
@@ -201,7 +203,7 @@ public static class NfpPlacementSearch {
         int rankPrunedCount = 0;
         var gpuHints = NestingGpuPlacementHints.IsEnabled(candidate, sheet, origins.Count, gap)
             ? NestingGpuPlacementHints.Analyze(candidate, sheet,
-                origins.Orderer().Select(static origin => new Core.Point2D(origin.Item3, origin.Item4)).ToArray(),
+                origins.Ordered().Select(static origin => new Core.Point2D(origin.Item3, origin.Item4)).ToArray(),
                 gap, cancellationToken)
             : null;
         var gpuOrdinal = 0;
@@ -209,7 +211,7 @@ public static class NfpPlacementSearch {
         // Origins are visited in the order the position set yields. The GPU hint arrays were built
         // from the same enumeration, so gpuOrdinal stays aligned only while this order is
         // unchanged.
-        foreach ((long keyX, long keyY, double ox, double oy) in origins.Orderer()) {
+        foreach ((long keyX, long keyY, double ox, double oy) in origins.Ordered()) {
             int blocker = gpuHints?.Blockers[gpuOrdinal] ?? -1;
             int? candidateEdge = gpuHints?.CandidateEdges?[gpuOrdinal];
             int gpuCandidateEdge = candidateEdge ?? -1;
@@ -301,7 +303,7 @@ public static class NfpPlacementSearch {
             double estimatedRemainingCost = double.NegativeInfinity;
             foreach (RankedOrigin item in freeSpaceReordered) {
                 cancellationToken.ThrowIfCancellationRequested();
-                double area = placementRank.EstimateRemainingArea(item.X, item.Y, candidate.Width, candidate.Height);
+                double area = placementRank.Get(item.X, item.Y, candidate.Width, candidate.Height);
                 if (area <= estimatedRemainingCost + Eps) continue;
                 estimatedRemainingCost = area;
                 best = item;

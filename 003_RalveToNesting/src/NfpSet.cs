@@ -46,7 +46,7 @@ public sealed class NfpSet
             var vertices = System.Threading.Volatile.Read(ref _uniqueVertices);
             if (vertices is null)
             {
-                var created = new Lazy<Point2D[]>(() => NfpUniqueVertexBuilder.Build(_pieces, NoFitPolygon.ReuseUniqueVertexScratch));
+                var created = new Lazy<Point2D[]>(() => NfpUniqueVertexBuilder.Collect(_pieces, NoFitPolygon.ReuseUniqueVertexScratch));
                 vertices = Interlocked.CompareExchange(ref _uniqueVertices, created, null) ?? created;
             }
             return vertices.Value;
@@ -141,7 +141,7 @@ public sealed class NfpSet
                     // Each piece is checked against its own widened extents before the exact test,
                     // because sharing a cell does not mean the extents overlap.
                     if (tx < bx[piece] - gap || tx > right[piece] + gap || ty < by[piece] - gap || ty > top[piece] + gap) continue;
-                    if (_pieces[piece].Blocks(tx, ty, sq)) return true;
+                    if (_pieces[piece].MayBeWithin(tx, ty, sq)) return true;
                 }
             }
         }
@@ -154,7 +154,7 @@ public sealed class NfpSet
         for (var i = 0; i < _pieces.Length; i++)
         {
             if (tx < bx[i] - gap || tx > right[i] + gap || ty < by[i] - gap || ty > top[i] + gap) continue;
-            if (_pieces[i].Blocks(tx, ty, sq)) return true;
+            if (_pieces[i].MayBeWithin(tx, ty, sq)) return true;
         }
         return false;
     }

@@ -155,7 +155,7 @@ public static class NoFitPolygon
             foreach (var p in preparedA)
                 foreach (var q in preparedB)
                 {
-                    var prepared = NfpPiece.FromPrepared(p, q);
+                    var prepared = NfpPiece.Build(p, q);
                     // One pair that fails makes the whole set null rather than leaving a partial
                     // NFP.
                     if (prepared is null) return null;
@@ -171,7 +171,7 @@ public static class NoFitPolygon
             foreach (var q in partsB)
             {
                 // A null here means the sum was not simple.
-                var prepared = NfpPiece.FromPrepared(p, q);
+                var prepared = NfpPiece.Build(p, q);
                 if (prepared is null) return null;
                 pieces.Add(prepared);
             }

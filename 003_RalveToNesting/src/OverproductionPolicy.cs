@@ -40,7 +40,7 @@ internal sealed record OverproductionPolicy(PartShape[] BaseParts, PartShape[] E
     {
         // The extras are appended to Unplaced so the optional-fill finish can try to put them into
         // the remaining space.
-        return CoreNestingV2OptionalFill.Finish(result with { Unplaced = result.Unplaced.Concat(ExtraCopies).ToArray() }, settings, cancellation);
+        return CoreNestingV2OptionalFill.Add(result with { Unplaced = result.Unplaced.Concat(ExtraCopies).ToArray() }, settings, cancellation);
     }
 
     public PolygonNestingResult Apply(PolygonNestingResult result, NestingSettings settings, CancellationToken cancellation)
@@ -62,7 +62,7 @@ internal sealed record OverproductionPolicy(PartShape[] BaseParts, PartShape[] E
         };
         // Diagnostics are refreshed against the output, because the sheets and unplaced parts may
         // have changed.
-        output.Diagnostics.Apply(output);
+        output.Diagnostics.RecordRefinedPlacements(output);
         return output;
     }
 }

@@ -275,7 +275,7 @@ public static class PatternBatchResearch
                 0L);
         }
 
-        NestingRunProtection.Verify(sheets, NestingText.ReplayStage(), true);
+        NestingRunProtection.CaptureActive(sheets, NestingText.ReplayStage(), true);
         int tailCount = remaining.Sum();
         if (tailCount > 0)
         {

@@ -362,7 +362,7 @@ internal static class PatternPortfolioResearch
                     NestingTimePlan.Estimate(proxies, plan.Remaining) + remainingSheetFlowEstimate,
                     remainingFlow);
             }
-            NestingRunProtection.Require(sheets, "VSA pair-assembly refill", true);
+            NestingRunProtection.CaptureActive(sheets, "VSA pair-assembly refill", true);
             if (plan.Remaining.Sum() > 0)
             {
                 // Each repeated pair pattern is a deterministic subset of its sheets.

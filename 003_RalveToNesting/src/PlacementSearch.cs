@@ -48,7 +48,7 @@ public static class PlacementSearch
         // The gap is aligned once here, so every probe and jump below uses the same value.
         gap = sheet.SearchGap(gap);
 
-        using var _p = EngineProfiler.Profile(EngineOperation.GridSearch);
+        using var _p = EngineProfiler.Measure(EngineOperation.GridSearch);
         double minX = sheet.MinX, minY = sheet.MinY;
         // Highest top-left X at which the candidate's bounding box still ends inside the usable
         // width; negative room means the loops never run.
@@ -56,7 +56,7 @@ public static class PlacementSearch
         double maxY = minY + sheet.EffectiveHeight - candidate.Height;
         // Replay applies only when the memo accepts this exact candidate, sheet, gap and hole
         // setting.
-        bool useGridReplay = gridReplay?.TryPrepare(candidate, sheet, gap, allowHoleNesting, entryIndex) == true;
+        bool useGridReplay = gridReplay?.CanReplayRemoval(candidate, sheet, gap, allowHoleNesting, entryIndex) == true;
         // Recorded so replayed hits are used only while the layout is unchanged; any placement in
         // between falls back to a live collision query.
         var layoutVersion = sheet.LayoutVersion;
@@ -70,7 +70,7 @@ public static class PlacementSearch
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The sweep is keyed to one row and must be moved before any probe in that row.
-                rowSweep?.AdvanceTo(y);
+                rowSweep?.BeginRow(y);
                 var x = minX;
                 while (x <= maxX + Eps)
                 {
@@ -86,15 +86,15 @@ public static class PlacementSearch
                     }
                     // The sweep is built lazily, only once enough positions have been visited, and
                     // is then positioned on the current row before its first probe.
-                    if (rowSweep == null && replayCollisionSweep && CollisionRowSweep.ShouldUseForScan(sheet.Placed.Count, visited))
+                    if (rowSweep == null && replayCollisionSweep && CollisionRowSweep.IsBeneficial(sheet.Placed.Count, visited))
                     {
                         rowSweep = new CollisionRowSweep(candidate, sheet.Placed, gap, allowHoleNesting);
-                        rowSweep.AdvanceTo(y);
+                        rowSweep.BeginRow(y);
                     }
                     var hit = useGridReplay && sheet.LayoutVersion == layoutVersion
-                        && gridReplay!.TryGet(x, y, entryIndex, out var replayHit)
+                        && gridReplay!.TryGetReplayBlocker(x, y, entryIndex, out var replayHit)
                         ? replayHit
-                        : rowSweep != null ? rowSweep.ProbeX(x) : sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting);
+                        : rowSweep != null ? rowSweep.FirstBlocker(x) : sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting);
 
                     // The first position without a colliding neighbour wins, which gives the
                     // bottom-most row and, within it, the left-most column.
@@ -149,7 +149,7 @@ public static class PlacementSearch
     {
         gap = sheet.SearchGap(gap);
 
-        using var scope = EngineProfiler.Profile(EngineOperation.ContactPointSearch);
+        using var scope = EngineProfiler.Measure(EngineOperation.ContactPointSearch);
         double minX = sheet.MinX, minY = sheet.MinY;
         double maxX = minX + sheet.EffectiveWidth - candidate.Width;
         double maxY = minY + sheet.EffectiveHeight - candidate.Height;
@@ -163,7 +163,7 @@ public static class PlacementSearch
         // bottom-most first, then left-most.
         var xs = new SortedSet<double> { minX };
         var ys = new SortedSet<double> { minY };
-        using (EngineProfiler.Profile(EngineOperation.PlacementPointGeneration))
+        using (EngineProfiler.Measure(EngineOperation.PlacementPointGeneration))
         foreach (var part in placed)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -193,19 +193,19 @@ public static class PlacementSearch
             foreach (var y in ys)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                rowSweep?.AdvanceTo(y);
+                rowSweep?.BeginRow(y);
                 foreach (var x in xs)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     if (tryStartCandidatePosition != null && !tryStartCandidatePosition())
                         return null;
                     visited++;
-                    if (rowSweep == null && CollisionRowSweep.ShouldUseForScan(placed.Count, visited))
+                    if (rowSweep == null && CollisionRowSweep.IsBeneficial(placed.Count, visited))
                     {
                         rowSweep = new CollisionRowSweep(candidate, placed, gap, allowHoleNesting);
-                        rowSweep.AdvanceTo(y);
+                        rowSweep.BeginRow(y);
                     }
-                    var hit = rowSweep != null ? rowSweep.ProbeX(x) : sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting);
+                    var hit = rowSweep != null ? rowSweep.FirstBlocker(x) : sheet.FirstBlocker(candidate, x, y, gap, allowHoleNesting);
                     // The boundary check is made here, after the collision probe, as contact
                     // points are not pre-filtered for the usable border.
                     if (hit == null && sheet.FitsBoundary(candidate, x, y))

@@ -45,19 +45,19 @@ public sealed partial class PolygonNestingEngine
         // When an overproduction policy applies, the base parts are nested first and the policy
         // then adds the extra copies to that result; the recursive call receives only base parts
         // and so returns through the normal path.
-        var policy = OverproductionPolicy.TryCreate(parts);
+        var policy = OverproductionPolicy.From(parts);
         if (policy is not null)
         {
             var baseResult = Nest(policy.BaseParts, sheetDefinitions, settings, cancellationToken);
             return policy.Apply(baseResult, settings, cancellationToken);
         }
         var resourceDecision = _resourceDecision ?? NestingResourcePolicy.Capture(NestingPerformanceMode.Normal);
-        using var timingBranch = NestingTimeObservation.Start(vj.avp.jW());
-        timingBranch?.MarkStage(vj.avp.GB());
+        using var timingBranch = NestingTimeObservation.BeginStageBranch(vj.avp.jW());
+        timingBranch?.Step(vj.avp.GB());
         var stopwatch = Stopwatch.StartNew();
         long firstFeasibleTicks = 0;
         var profile = settings.EnableProfiling ? new EngineProfile() : null;
-        using var profileContext = EngineProfiler.Use(profile);
+        using var profileContext = EngineProfiler.Begin(profile);
         var candidateCacheBefore = Candidate.CacheCounters;
         var angleCacheBefore = AngleCacheCounters;
         var hullCacheBefore = ConvexDecomposition.CacheCounters;
@@ -71,7 +71,7 @@ public sealed partial class PolygonNestingEngine
         // Pairing attempts are built only when templates exist and no priority grouping is
         // required, so the two features are never combined in one run.
         var attempts = BuildAttempts(expandedParts, settings, pairTemplates.Count > 0 && !priorityGroupingSelected);
-        timingBranch?.MarkStage(vj.avp.Gb());
+        timingBranch?.Step(vj.avp.Gb());
         var results = new PolygonNestingResult[attempts.Count];
 
         void RunAttempt(int index)
@@ -93,7 +93,7 @@ public sealed partial class PolygonNestingEngine
             Parallel.For(0, attempts.Count, parallel, RunAttempt);
         }
 
-        timingBranch?.MarkStage(vj.avp.mX());
+        timingBranch?.Step(vj.avp.mX());
         var bestIndex = PriorityGroupingEngine.SelectBestResult(
             results,
             attempts.Select(static attempt => attempt.UsePriorityGrouping).ToList(),
@@ -101,8 +101,8 @@ public sealed partial class PolygonNestingEngine
         var best = results[bestIndex];
         AttachPairingDiagnostics(attempts, results, bestIndex, best.Diagnostics);
         AttachSymmetry(best.Diagnostics, parts, settings);
-        best.Diagnostics.AttachCounters(best);
-        best.Diagnostics.AttachEvaluations(results
+        best.Diagnostics.RecordRefinedPlacements(best);
+        best.Diagnostics.RecordSequenceTimings(results
             .Select(static result => new SequenceTiming(result.SelectionName, result.SequenceElapsed, result.ThreadId))
             .ToList());
         // Verification runs on the chosen layout only, after selection, and records boundary and
@@ -120,8 +120,8 @@ public sealed partial class PolygonNestingEngine
         best.SequencesTried = attempts.Count;
         if (profile is not null)
         {
-            best.Diagnostics.AttachProfile(profile.Snapshot());
-            best.Diagnostics.AttachCacheUsage(new GeometryCacheProfile(
+            best.Diagnostics.RecordOperations(profile.Snapshot());
+            best.Diagnostics.RecordGeometryCache(new GeometryCacheProfile(
                 GeometryCacheUsage.During(candidateCacheBefore, Candidate.CacheCounters),
                 GeometryCacheUsage.During(angleCacheBefore, AngleCacheCounters),
                 GeometryCacheUsage.During(hullCacheBefore, ConvexDecomposition.CacheCounters),
@@ -178,7 +178,7 @@ public sealed partial class PolygonNestingEngine
         var advantage = hasPaired && !double.IsNegativeInfinity(bestPaired) && !double.IsNegativeInfinity(bestUnpaired)
             ? bestPaired - bestUnpaired
             : 0d;
-        diagnostics.AttachPairing(hasPaired, attempts[selectedIndex].UsePairing, pairsFormed, advantage);
+        diagnostics.RecordPairingOutcome(hasPaired, attempts[selectedIndex].UsePairing, pairsFormed, advantage);
     }
 
     private static void Verify(PolygonNestingResult result, NestingSettings settings)
@@ -204,13 +204,13 @@ public sealed partial class PolygonNestingEngine
                         sheetParts[first].MinX, sheetParts[first].MinY) ||
                     sheetParts[first].MinX < minX - 1e-6 || sheetParts[first].MinY < minY - 1e-6 ||
                     sheetParts[first].MaxX > maxX + 1e-6 || sheetParts[first].MaxY > maxY + 1e-6)
-                    result.Diagnostics.Record(sheet.Index, sheetParts[first]);
+                    result.Diagnostics.RecordFinalEdgeViolation(sheet.Index, sheetParts[first]);
                 // Every pair on a sheet is checked once, starting from the part after the first,
                 // so each overlap is recorded a single time.
                 for (var second = first + 1; second < sheetParts.Count; second++)
                     if (Collision.Clash(sheetParts[first].Candidate,
                         sheetParts[first].MinX, sheetParts[first].MinY, sheetParts[second], effectiveGap, allowNesting))
-                        result.Diagnostics.RecordOverlap(sheet.Index, sheetParts[first], sheetParts[second]);
+                        result.Diagnostics.RecordFinalCollision(sheet.Index, sheetParts[first], sheetParts[second]);
             }
         }
     }
@@ -224,7 +224,7 @@ public sealed partial class PolygonNestingEngine
         using var _ = EngineProfiler.Measure(EngineOperation.SortOrderTrials);
         var stopwatch = Stopwatch.StartNew();
         var result = PlaceSequence(attempt, sheetDefinitions, settings, pairTemplates, cancellationToken);
-        NestingRunProtection.Check(result.Sheets, vj.avp.pS());
+        NestingRunProtection.CaptureActive(result.Sheets, vj.avp.pS());
         stopwatch.Stop();
         result.SequenceElapsed = stopwatch.Elapsed;
         result.ThreadId = Environment.CurrentManagedThreadId;
@@ -252,6 +252,37 @@ public sealed partial class PolygonNestingEngine
         // When there are no parts the finest step stays at its start value, and the coarse grid
         // step is reported instead.
         diagnostics.FinestPositionStepMm = finestRequiredStep == double.MaxValue ? settings.GridStep : finestRequiredStep;
+    }
+
+    /// <summary>
+    /// The sequences one run tries: each sort order (all, or only the first) with each placement
+    /// strategy (all, or only the configured one), then seeded random orders with the configured
+    /// strategy. A job with priority groups adds a grouping variant of each, a job with pair
+    /// templates a pairing variant.
+    /// </summary>
+    private static List<Attempt> BuildAttempts(IReadOnlyList<PartShape> parts, NestingSettings settings, bool usePairing)
+    {
+        var grouping = PriorityGroupingEngine.HasGrouping(parts);
+        var attempts = new List<Attempt>();
+        void Add(IReadOnlyList<PartShape> sequence, SortOrder? order, string name, PlacementStrategy[] strategies)
+        {
+            foreach (var strategy in strategies)
+            {
+                attempts.Add(new Attempt(sequence, order, strategy, $"{name} / {strategy}", false, false));
+                if (grouping) attempts.Add(new Attempt(sequence, order, strategy, $"{name} / {strategy} / grouped", false, true));
+                if (usePairing) attempts.Add(new Attempt(sequence, order, strategy, $"{name} / {strategy} / paired", true, false));
+            }
+        }
+        PlacementStrategy[] allStrategies = [PlacementStrategy.LowestPosition, PlacementStrategy.LowestProfile, PlacementStrategy.Compact, PlacementStrategy.FirstFit];
+        foreach (var order in settings.UseAllSortOrders ? AllOrders : AllOrders[..1])
+            Add(PriorityGroupingEngine.BuildGroupedSequence(parts, part => order.Key(part)), order, order.DisplayName(),
+                settings.TryAllStrategies ? allStrategies : [settings.Strategy]);
+        for (var restart = 0; restart < settings.RandomRestarts; restart++)
+        {
+            var random = new Random(settings.RandomSeed + restart);
+            Add(PriorityGroupingEngine.BuildGroupedSequence(parts, _ => random.NextDouble()), null, $"random {restart + 1}", [settings.Strategy]);
+        }
+        return attempts;
     }
 
     private static double Score(PlacementStrategy strategy, Candidate candidate, double x, double y, SheetInstance sheet) =>
@@ -332,7 +363,7 @@ public sealed partial class PolygonNestingEngine
         List<SheetInstance> sheets;
         {
             using var materializationBranch = EngineProfiler.Measure(EngineOperation.SheetOpeningAndResultCopying);
-            sheets = DeferredSheetStock.Open(sheetDefinitions, settings);
+            sheets = DeferredSheetStock.CreateCandidates(sheetDefinitions, settings);
         }
         var unplaced = new List<PartShape>();
         var spots = new List<Spot>();
@@ -351,9 +382,9 @@ public sealed partial class PolygonNestingEngine
         var priorityGroupingSession = new PriorityGroupingEngine.Session(attempt.UsePriorityGrouping);
         for (var partIndex = 0; partIndex < attempt.Sequence.Count; partIndex++)
         {
-            NestingRunProtection.Check(sheets, vj.avp.pu());
+            NestingRunProtection.CaptureActive(sheets, vj.avp.pu());
             var sheetCountBeforeStock = sheets.Count;
-            DeferredSheetStock.Refresh(sheets);
+            DeferredSheetStock.Reify(sheets);
             // Opening deferred stock adds sheets, so the retirement cursor is reset to scan from
             // the first sheet again; otherwise new sheets could sit behind a stale index.
             if (sheets.Count != sheetCountBeforeStock)
@@ -465,10 +496,10 @@ public sealed partial class PolygonNestingEngine
                     // again against placed parts and, for shaped stock, the sheet boundary.
                     var blocker = Collision.FirstBlocker(selected, selectedX, selectedY, sheet.Placed, effectiveGap, allowNesting);
                     if (sheet.Stock?.Geometry is { } stockGeometry && !sheet.FitsBoundary(selected, selectedX, selectedY))
-                        blocker = SheetBoundary.AsBlocker(stockGeometry);
+                        blocker = SheetBoundary.RejectionMarker(stockGeometry);
                     if (blocker is not null)
                     {
-                        diagnostics.Record(part, selected, selectedX, selectedY, blocker);
+                        diagnostics.RecordRejectedAdaptiveCandidate(part, selected, selectedX, selectedY, blocker);
                         // On a clash a fresh grid search is tried for the same angle; its result
                         // is only checked against placed parts, and if it still clashes the part
                         // is left for the next sheet.
@@ -519,7 +550,7 @@ public sealed partial class PolygonNestingEngine
         {
             // Stock is refreshed once more so that deferred sheets are settled before the result
             // is built.
-            DeferredSheetStock.Refresh(sheets);
+            DeferredSheetStock.Reify(sheets);
             return new PolygonNestingResult(sheets, unplaced, attempt.Order, attempt.Strategy, attempt.Name, diagnostics,
                 null, null, 1);
         }
@@ -559,10 +590,10 @@ public sealed partial class PolygonNestingEngine
                 firstCandidate, secondCandidate, template, sheet, sheetGap, step, allowNesting);
             if (combinedSpot is null) continue;
 
-            var aX = combinedSpot.Value.X + template.OffsetAX;
-            var aY = combinedSpot.Value.Y + template.OffsetAY;
-            var bX = combinedSpot.Value.X + template.OffsetBX;
-            var bY = combinedSpot.Value.Y + template.OffsetBY;
+            var aX = combinedSpot.Value.originX + template.OffsetAX;
+            var aY = combinedSpot.Value.originY + template.OffsetAY;
+            var bX = combinedSpot.Value.originX + template.OffsetBX;
+            var bY = combinedSpot.Value.originY + template.OffsetBY;
             if (!sheet.FitsBoundary(firstCandidate, aX, aY) ||
                 Collision.FirstBlocker(firstCandidate, aX, aY, sheet.Placed, sheetGap, allowNesting) is not null)
                 continue;
@@ -574,7 +605,7 @@ public sealed partial class PolygonNestingEngine
 
             sheet.Add(PlacedPart.Create(firstCandidate, aX, aY));
             sheet.Add(PlacedPart.Create(secondCandidate, bX, bY));
-            diagnostics.RecordPairFormed(template.SavingsRatio);
+            diagnostics.RecordPair(template.SavingsRatio);
             return true;
         }
         return false;
@@ -618,7 +649,7 @@ public sealed partial class PolygonNestingEngine
                 if (!tried.Add(AngleKey(angle))) continue;
                 var candidate = Candidate.Create(part, angle);
                 if (candidate.Width > sheet.EffectiveWidth || candidate.Height > sheet.EffectiveHeight) continue;
-                diagnostics.RecordAngleProbe(angleStep);
+                diagnostics.RecordRefinedAngle(angleStep);
                 var firstFit = FindFirstFit(candidate, sheet, gap, step, allowNesting, concavityThreshold, settings.UseContactPointSearch, diagnostics, settings.UseNfpCandidateSearch);
                 if (!firstFit.HasValue) continue;
                 spots.Add(new Spot(candidate, firstFit.Value.X, firstFit.Value.Y));

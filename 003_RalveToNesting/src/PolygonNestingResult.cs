@@ -117,7 +117,7 @@ public sealed class PolygonNestingResult
             foreach (var s in Sheets)
             {
                 if (!s.IsUsed) continue;
-                var r = s.LargestRemnant; double a = r.Length * r.Width;
+                var r = s.LargestRemnant; double a = r.Width * r.Height;
                 // Strict comparison keeps the first sheet's remnant when areas tie.
                 if (a > bestArea) { bestArea = a; best = r; }
             }

@@ -133,7 +133,7 @@ internal static class ProductionPackingFinish
                     accepted, proposal.Seconds, proposal.Method)
                 { PlacementMemoHits = compacted.SingleSheetCompaction?.PlacementMemoHits ?? 0,
                   PlacementMemoSavedPositions = compacted.SingleSheetCompaction?.PlacementMemoSavedPositions ?? 0 });
-                NestingRunProtection.Trace(result.Sheets, $"after_sheet_finish:{sheetRows.Count}");
+                NestingRunProtection.CaptureActive(result.Sheets, $"after_sheet_finish:{sheetRows.Count}");
             }
         }
         int settled = 0;

@@ -160,6 +160,26 @@ public static partial class SheetBoundary
                 rectangles.Add(horizontal ? new(facets[indices[0]], first, facets[indices[^1] + 1], second) : new(first, facets[indices[0]], second, facets[indices[^1] + 1]));
             }
         }
+        // Area of a ring, moved by (x, y), inside the rectangle: the ring is clipped against the
+        // four sides in turn (Sutherland-Hodgman). False when the area is not a finite number.
+        private static bool AreaInsideRectangle(Point2D[] points, double x, double y, MaterialRectangle rectangle, out double area)
+        {
+            var ring = points.Select(p => new Point2D(p.X + x, p.Y + y)).ToList();
+            for (var side = 0; side < 4 && ring.Count > 0; side++)
+            {
+                var clipped = new List<Point2D>(ring.Count + 4);
+                for (var index = 0; index < ring.Count; index++)
+                {
+                    var current = ring[index]; var previous = ring[(index + ring.Count - 1) % ring.Count];
+                    var inside = IsCoveredByRectangle(current, side, rectangle);
+                    if (inside != IsCoveredByRectangle(previous, side, rectangle)) clipped.Add(IntersectSide(previous, current, side, rectangle));
+                    if (inside) clipped.Add(current);
+                }
+                ring = clipped;
+            }
+            area = Math.Abs(GeometryMath.PolygonArea(ring));
+            return double.IsFinite(area);
+        }
         internal static bool IsCoveredByRectangle(Point2D point, int dimension, MaterialRectangle rectangle) => dimension switch { 0 => point.X >= rectangle.Left, 1 => point.X <= rectangle.Right, 2 => point.Y >= rectangle.Bottom, _ => point.Y <= rectangle.Top };
         internal static Point2D IntersectSide(Point2D a, Point2D b, int side, MaterialRectangle rectangle)
         {

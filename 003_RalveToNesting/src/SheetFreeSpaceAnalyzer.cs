@@ -139,7 +139,7 @@ public static class SheetFreeSpaceAnalyzer
                 free[x, y] = !sheet.Placed.Any(p =>
                     p.MaxX > xs[x] + Eps && p.MinX < xs[x + 1] - Eps &&
                     p.MaxY > ys[y] + Eps && p.MinY < ys[y + 1] - Eps) &&
-                    SheetBoundary.ContainsRectangle(
+                    SheetBoundary.FitsRectangle(
                         stockGeometry,
                         xs[x] - sheet.OriginX, ys[y] - sheet.OriginY,
                         xs[x + 1] - xs[x], ys[y + 1] - ys[y],

@@ -103,17 +103,16 @@ public sealed class SheetInstance
         var tool = CuttingToolDiameter;
         if (tool == null) return settings;
         var diameter = tool.Value;
-        var adjusted = settings with
-        {
-            KerfWidth = diameter
-        };
         var gap = CuttingGap;
-        // Without a sheet-specific gap the global tool margin is kept. Otherwise the margin is
-        // whatever the gap adds beyond the tool. A 0.3 gap with a 0.25 tool gives 0.05; a gap
-        // below the diameter gives 0.
-        adjusted.ToolMargin = ((!gap.HasValue) ? settings.ToolMargin : Math.Max(0.0, gap.Value - diameter));
-        adjusted.RemnantCutToolDiameter = diameter;
-        return adjusted;
+        return settings with
+        {
+            KerfWidth = diameter,
+            // Without a sheet-specific gap the global tool margin is kept. Otherwise the margin is
+            // whatever the gap adds beyond the tool. A 0.3 gap with a 0.25 tool gives 0.05; a gap
+            // below the diameter gives 0.
+            ToolMargin = ((!gap.HasValue) ? settings.ToolMargin : Math.Max(0.0, gap.Value - diameter)),
+            RemnantCutToolDiameter = diameter
+        };
     }
 
     /// <summary>
@@ -318,7 +317,7 @@ public sealed class SheetInstance
     public SheetRemnantShape BestBottomRightRemnantShape => FreeSpaceAnalysis.BestBottomRightShape;
 
     private SheetFreeSpaceAnalysis FreeSpaceAnalysis =>
-        _freeSpaceAnalysis ??= SheetFreeSpaceAnalyzer.A(this);
+        _freeSpaceAnalysis ??= SheetFreeSpaceAnalyzer.AnalyzeUnfiltered(this);
 
     public SheetFreeSpaceAnalysis VerifiedFreeSpaceAnalysis =>
         _verifiedFreeSpaceAnalysis ??= SheetFreeSpaceAnalyzer.Analyze(this);
@@ -361,18 +360,18 @@ public sealed class SheetInstance
     {
         // Without an index every lookup misses and records are dropped.
         if (_exactPlacementFailureIndex != null)
-            return _exactPlacementFailureIndex.A(key, out evidence);
+            return _exactPlacementFailureIndex.TryGet(key, out evidence);
         evidence = default;
         return false;
     }
 
     internal void RecordExactPlacementFailure(ExactSheetPlacementFailureKey key, ExactSheetPlacementFailureEvidence evidence)
     {
-        _exactPlacementFailureIndex?.A(key, evidence);
+        _exactPlacementFailureIndex?.Record(key, evidence);
     }
 
     internal ExactSheetPlacementFailureLookup LookupExactPlacementFailure(ExactSheetPlacementFailureKey key, CancellationToken cancellationToken) =>
-        _exactPlacementFailureIndex?.A(key, cancellationToken) ?? default;
+        _exactPlacementFailureIndex?.Lookup(key, cancellationToken) ?? default;
 
     /// <summary>Count-only telemetry for the exact failure memo.  It exposes no
     /// stored geometry.</summary>
@@ -570,7 +569,7 @@ public sealed class SheetInstance
     {
         if (Stock?.Geometry is { } bounds)
         {
-            if (!FitsBoundary(c, x, y)) return SheetBoundary.A(bounds);
+            if (!FitsBoundary(c, x, y)) return SheetBoundary.RejectionMarker(bounds);
         }
 
         return FirstPlacedBlocker(c, x, y, rot, snug);
