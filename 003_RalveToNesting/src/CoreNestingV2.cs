@@ -146,7 +146,9 @@ public enum CoreNestingV2WorkUnit
     FutureIncomplete,
     GuardedStripAttempt,
     GuardedStripSearchNode,
-    GuardedStripAccepted
+    GuardedStripAccepted,
+    GreedySortExpression,
+    EvolutionarySortExpression
 }
 public enum CoreNestingV2InterruptionCause
 {

@@ -21,10 +21,10 @@ public static class CoreNestingV2RotationAnalyzer
         // entry with their source.
         PartShape source = part.CalculationOriginal ?? part;
         ValueTuple<long, Point2D[]> key = new(source.GeometryVersion, source.Outline);
-        // The fast path avoids going through the factory when the value is cached. GetOrCreate
+        // The fast path avoids going through the factory when the value is cached. GetOrAdd
         // then builds it once on a miss.
-        if (AlignmentCache.TryGetValue(key, out MinimumBoundingBoxAlignment cached)) return cached;
-        return AlignmentCache.GetOrCreate(key, _ => MeasureMinimumBoundingBoxAlignment(source));
+        if (AlignmentCache.TryGet(key, out MinimumBoundingBoxAlignment cached)) return cached;
+        return AlignmentCache.GetOrAdd(key, _ => MeasureMinimumBoundingBoxAlignment(source));
     }
 
     public static double ImportAlignmentOffset(PartShape part, NestingSettings settings) {
@@ -45,8 +45,8 @@ public static class CoreNestingV2RotationAnalyzer
         CacheKey key = new(part.GeometryVersion, part.Outline, settings.AngleStepDegrees,
             settings.MinAngleStepDegrees, part.GrainLocked, settings.UseSymmetryReduction,
             settings.AdaptiveAngleRefinement, settings.UseImportAlignment);
-        if (Cache.TryGetValue(key, out CoreNestingV2RotationAnalysis cached)) return cached;
-        return Cache.GetOrCreate(key, _ => {
+        if (Cache.TryGet(key, out CoreNestingV2RotationAnalysis cached)) return cached;
+        return Cache.GetOrAdd(key, _ => {
             // Counts only real builds, so requests minus builds gives the number of cache hits.
             Interlocked.Increment(ref _builds);
             return AnalyzeUncached(part, settings);

@@ -40,7 +40,7 @@ internal sealed class ExactSheetPlacementFailureIndex
             entries = Interlocked.CompareExchange(ref _entries, newEntries, comparand: null) ?? newEntries;
         }
 
-        entries.Record(key, evidence);
+        entries.GetOrAdd(key, evidence);
     }
 
     public ExactSheetPlacementFailureLookup Lookup(
@@ -161,7 +161,7 @@ internal sealed class ExactSheetPlacementFailureIndex
 
     internal BoundedCacheStatistics Retention =>
         Volatile.Read(ref _entries)?.Statistics
-        ?? new BoundedCacheStatistics(hits: 0, capacity: _capacity, entryCount: 0, evictions: 0);
+        ?? new BoundedCacheStatistics(0, _capacity, 0, 0);
 }
 
 internal readonly record struct ExactSheetPlacementFailureLookup(

@@ -102,7 +102,7 @@ public static class HostFillerFitPreparation
                     Interlocked.Increment(ref _builds);
                     // Add returns the stored value, so when two threads build the same key both
                     // use one list.
-                    compatible = Fits.Add(key, compatible);
+                    compatible = Fits.GetOrAdd(key, compatible);
                 }
                 fits.AddRange(compatible);
             }

@@ -10,7 +10,7 @@ public static class HostFillerPairs
     private const double Eps = 1e-6;
     private static readonly BoundedGeometryCache<Key, Match> Cache = new(() => NestingResourcePolicy.CacheLimits.PreNestingProfiles);
     public static BoundedCacheStatistics CacheRetention => Cache.Statistics;
-    public static void ResetCache() => Cache.Reset();
+    public static void ResetCache() => Cache.Clear();
 
     public sealed record Match(double RelativeAngleDegrees, bool ReachableWithAllowedAngle);
 

@@ -105,7 +105,7 @@ internal static class MixedPartPairing
         PartPairTemplate? template = TryCreateBestFiller(
             first, second, settings, gap, sheetWidth, sheetHeight, budget, cancellationToken, preferPerpendicular);
         // A null result is also stored, so a failing pair is not searched again.
-        return Cache.Set(key, template);
+        return Cache.GetOrAdd(key, template);
     }
 
     private static PartPairTemplate? TryCreateBestFiller(

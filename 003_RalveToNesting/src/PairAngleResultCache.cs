@@ -46,7 +46,7 @@ internal static class PairAngleResultCache
                     && current.MemoryHeadroomBytes > reserve + bytes;
             },
             16);
-        cache.SetMemoryActivation(resources.HighMemoryPressure);
+        cache.SetMemoryPressure(resources.HighMemoryPressure);
         return cache;
     }
 
@@ -62,7 +62,7 @@ internal static class PairAngleResultCache
     {
         // The adaptive cache is not created here just to pass on a setting.
         if (Adaptive.IsValueCreated)
-            Adaptive.Value.SetMemoryActivation(elevated);
+            Adaptive.Value.SetMemoryPressure(elevated);
     }
 
     internal static (long Requests, long Hits, long Builds, long Replayed) Counters =>
@@ -129,8 +129,8 @@ internal static class PairAngleResultCache
         Key key = Key.For(a, b, gap, holeNesting);
         Interlocked.Increment(ref _requests);
         bool cacheable = PairCacheMemoryExperiment.Enabled
-            ? Adaptive.Value.TryGetValue(key, out Result cached)
-            : Cache.TryGetValue(key, out cached);
+            ? Adaptive.Value.TryGet(key, out Result cached)
+            : Cache.TryGet(key, out cached);
         // A hit is used only when its recorded position count fits the remaining budget; otherwise
         // the search runs again so a smaller budget is exhausted the same way the original search
         // would be.
@@ -166,9 +166,9 @@ internal static class PairAngleResultCache
             // from 40 to 1040 records 1000 positions to replay later.
             Result result = new(offset, budget.Started - startedBefore);
             if (PairCacheMemoryExperiment.Enabled)
-                Adaptive.Value.SetIfAdmitted(key, result);
+                Adaptive.Value.GetOrAdd(key, result);
             else
-                Cache.TryAdd(key, result);
+                Cache.GetOrAdd(key, result);
         }
         return offset;
     }

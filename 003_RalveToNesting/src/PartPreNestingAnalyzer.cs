@@ -49,7 +49,7 @@ public static class PartPreNestingAnalyzer
         var profile = Build(part, settings, pairLimit, fourLimit, cancellationToken);
         // Two threads can miss at once and both build; whatever Retain returns is handed back so
         // callers share the retained instance.
-        return Cache.Retain(key, profile);
+        return Cache.GetOrAdd(key, profile);
     }
 
     public static bool TryGetCachedProfile(PartShape part, NestingSettings settings, out PartPreNestingProfile? profile,
