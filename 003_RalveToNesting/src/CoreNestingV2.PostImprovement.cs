@@ -22,7 +22,7 @@ internal static partial class CoreNestingV2PostImprover
         CancellationToken cancellationToken,
         CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
     {
-        var source = result.Sheets.FirstOrDefault(sheet => sheet.SheetNumber == sourceSheetNumber);
+        var source = result.Sheets.FirstOrDefault(sheet => sheet.Index == sourceSheetNumber);
         if (source == null || placementIndex < 0 || placementIndex >= source.Placed.Count)
         {
             return null;
@@ -33,7 +33,7 @@ internal static partial class CoreNestingV2PostImprover
         // target changes between attempts.
         var trimmedSource = WithoutPlacement(source, placementIndex);
         foreach (var originalTarget in result.Sheets
-                     .Where(sheet => sheet.SheetNumber != sourceSheetNumber)
+                     .Where(sheet => sheet.Index != sourceSheetNumber)
                      .OrderBy(sheet => sheet.SheetNumber))
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -63,8 +63,8 @@ internal static partial class CoreNestingV2PostImprover
             // A fresh list keeps the incoming result's sheet list unchanged. Only the source and
             // target entries are swapped.
             var sheets = new List<SheetInstance>(result.Sheets);
-            var sourceIndex = sheets.FindIndex(sheet => sheet.SheetNumber == sourceSheetNumber);
-            var targetIndex = sheets.FindIndex(sheet => sheet.SheetNumber == originalTarget.SheetNumber);
+            var sourceIndex = sheets.FindIndex(sheet => sheet.Index == sourceSheetNumber);
+            var targetIndex = sheets.FindIndex(sheet => sheet.Index == originalTarget.SheetNumber);
             if (sourceIndex < 0 || targetIndex < 0)
             {
                 return null;
@@ -225,7 +225,7 @@ internal static partial class CoreNestingV2PostImprover
         SheetInstance replacement)
     {
         var sheets = new List<SheetInstance>(result.Sheets);
-        var index = sheets.FindIndex(sheet => sheet.SheetNumber == sheetNumber);
+        var index = sheets.FindIndex(sheet => sheet.Index == sheetNumber);
         if (index >= 0)
         {
             sheets[index] = replacement;
@@ -311,7 +311,7 @@ internal static partial class CoreNestingV2PostImprover
     {
         // Matched on SheetNumber, so the collection holds sheet numbers despite its name.
         var placed = current.Sheets
-            .Where(sheet => selectedSheetIndexes.Contains(sheet.SheetNumber))
+            .Where(sheet => selectedSheetIndexes.Contains(sheet.Index))
             .SelectMany(sheet => sheet.Placed)
             .ToArray();
         var parts = placed

@@ -783,7 +783,7 @@ public sealed partial class CoreNestingV2Engine
                     if (value is not null && value.Proposal is not null &&
                         !value.FromExactFailureIndex)
                     {
-                        workItems[index].Sheet.RetainPlacementEvaluation(evaluationKey, value);
+                        workItems[index].Sheet.StorePlacementEvaluation(evaluationKey, value);
                     }
                 }
             }
@@ -858,7 +858,7 @@ public sealed partial class CoreNestingV2Engine
                     }
                     else
                     {
-                        currentSheet.RetainExactPlacementFailure(
+                        currentSheet.RecordExactPlacementFailure(
                             work.FailureKey,
                             CreateExactPlacementFailureEvidence(evaluation));
                     }

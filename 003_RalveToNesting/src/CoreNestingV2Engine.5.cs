@@ -356,7 +356,7 @@ namespace RalveTo.Nesting
                             _searchOptions,
                             _useNfpCandidateSearch,
                             partArea);
-                        var lookup = sheet.BeginExactPlacementFailureLookup(exactFailureKey, cancellationToken);
+                        var lookup = sheet.LookupExactPlacementFailure(exactFailureKey, cancellationToken);
                         failureReservation = lookup.Reservation;
                         // A cached failure is replayed only if its recorded grid work still fits
                         // in the remaining budget. Example: Maximum 1000, Started 900, recorded
@@ -585,7 +585,7 @@ namespace RalveTo.Nesting
                             }
                             else
                             {
-                                sheet.StoreExactPlacementFailure(exactFailureKey, evidence);
+                                sheet.RecordExactPlacementFailure(exactFailureKey, evidence);
                             }
                         }
                         continue;

@@ -67,7 +67,7 @@ internal static class CoreNestingV2GapFill
                         candidate, settings, options, placementTrial: true, clearance);
                     // A recorded failure for the same key skips the search and is counted as an
                     // index hit.
-                    if (sheet.IsKnownExactPlacementFailure(failure, out _))
+                    if (sheet.TryGetExactPlacementFailure(failure, out _))
                     {
                         indexHits++;
                         continue;

@@ -18,7 +18,7 @@ internal static partial class CoreNestingV2PostImprover
 
         foreach (var sheet in previous.Sheets.Where(IsUsedOriginalStock))
         {
-            var match = current.Sheets.FirstOrDefault(s => s.SheetId == sheet.SheetId);
+            var match = current.Sheets.FirstOrDefault(s => s.Index == sheet.SheetId);
             if (match == null || match.Stock?.Key != sheet.Stock?.Key) return false;
             if (sheet.Stock?.Geometry != null && sheet.Placed.Any(p => p.Candidate.OriginalCopyCount == 0))
                 return false;

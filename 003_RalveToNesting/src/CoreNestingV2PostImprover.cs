@@ -104,7 +104,7 @@ internal static partial class CoreNestingV2PostImprover
                 // The last non-empty sheet is run alone through the finishing pass, with no
                 // unplaced parts and no earlier compaction records, so the finish cannot move
                 // parts onto or off other sheets.
-                var last = best.Sheets.Where(sheet => sheet.Parts.Count > 0).MaxBy(sheet => sheet.Index)!;
+                var last = best.Sheets.Where(sheet => sheet.Placed.Count > 0).MaxBy(sheet => sheet.Index)!;
                 var compacted = best with
                 {
                     Sheets = [last],
@@ -168,7 +168,7 @@ internal static partial class CoreNestingV2PostImprover
     {
         // Only sheets that hold parts count. The pair is the last such sheet and the sheet whose
         // index sits directly before it; a gap in indexes gives no pair.
-        var sheets = result.Sheets.Where(sheet => sheet.Parts.Count > 0).OrderBy(sheet => sheet.Index).ToArray();
+        var sheets = result.Sheets.Where(sheet => sheet.Placed.Count > 0).OrderBy(sheet => sheet.Index).ToArray();
         if (sheets.Length < 2) return null;
         var last = sheets[^1];
         var donor = sheets.Take(sheets.Length - 1).LastOrDefault(sheet => sheet.Index == last.Index - 1);
@@ -267,7 +267,7 @@ internal static partial class CoreNestingV2PostImprover
         // Up to three of the least used non-empty sheets are chosen; among equal use the higher
         // index comes first, so later sheets get repacked before earlier ones.
         var sheets = result.Sheets
-            .Where(sheet => sheet.Parts.Count > 0)
+            .Where(sheet => sheet.Placed.Count > 0)
             .OrderBy(sheet => sheet.Utilization)
             .ThenByDescending(sheet => sheet.Index)
             .Take(3)
@@ -468,7 +468,7 @@ internal static partial class CoreNestingV2PostImprover
         cancellationToken.ThrowIfCancellationRequested();
         if (!proposalTracker.WorkBudgetReached)
         {
-            var last = best.Sheets.Where(sheet => sheet.Parts.Count > 0).Max(sheet => sheet.Index);
+            var last = best.Sheets.Where(sheet => sheet.Placed.Count > 0).Max(sheet => sheet.Index);
             var compactBaseline = best;
             var compactBest = best;
             // At most four orderings are tried when compacting the last non-empty sheet.
@@ -645,7 +645,7 @@ internal static partial class CoreNestingV2PostImprover
         // A plan with fewer than two used sheets never counts, since there is no other sheet to
         // move parts to. Otherwise the last non-empty sheet is nearly empty below 15 percent use.
         if (result.UsedSheetCount < 2) return false;
-        var last = result.Sheets.Where(sheet => sheet.Parts.Count > 0).OrderByDescending(sheet => sheet.Index)
+        var last = result.Sheets.Where(sheet => sheet.Placed.Count > 0).OrderByDescending(sheet => sheet.Index)
             .First();
         return last.Utilization < NearlyEmptyLastSheetUtilization;
     }

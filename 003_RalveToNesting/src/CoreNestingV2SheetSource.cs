@@ -193,7 +193,7 @@ internal sealed class CoreNestingV2SheetSource
         var copy = DeferredSheetStock.Clone(sheet);
         foreach (var placed in sheet.Placed)
             copy.Add(placed);
-        copy.CopyExactPlacementFailureStateFrom(sheet);
+        copy.ShareExactPlacementFailureIndex(sheet);
         return copy;
     }
 
@@ -215,7 +215,7 @@ internal sealed class CoreNestingV2SheetSource
                 original.ExactPlacementFailureIndexEnabled &&
                 HasSameSheetStockProfile(original, copied))
             {
-                copied.CopyExactPlacementFailureStateFrom(original);
+                copied.ShareExactPlacementFailureIndex(original);
             }
         }
     }

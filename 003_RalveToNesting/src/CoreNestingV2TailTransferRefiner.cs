@@ -189,7 +189,7 @@ internal static class CoreNestingV2TailTransferRefiner
                 // World-space pocket anchors are useful for mechanical parts whose
                 // boundary breadth constrains the translation search.
                 if (exploreAngles && settings.AllowHoleNesting)
-                    foreach (var b in host.WorldAperturePocketBounds().Where(c => c.Width >= candidate.Width + 2 * gap && c.Height >= candidate.Height + 2 * gap).Take(16))
+                    foreach (var b in host.HoleBounds().Where(c => c.Width >= candidate.Width + 2 * gap && c.Height >= candidate.Height + 2 * gap).Take(16))
                     {
                         token.ThrowIfCancellationRequested();
                         if (positions >= positionLimit)
@@ -217,7 +217,7 @@ internal static class CoreNestingV2TailTransferRefiner
                 // A cached exact failure is reused only when it comes from a single NFP search
                 // that produced candidates. It is then billed as one search plus its recorded
                 // candidate count.
-                if (host.TryGetIdenticalExactFailure(
+                if (host.TryGetExactPlacementFailure(
                         failureKey,
                         out var failureEvidence) &&
                     failureEvidence.NfpNoPosition &&

@@ -399,7 +399,7 @@ public static class CoreNestingV2TargetedRotationRescue
     {
         // The settings are adjusted for the sheet's deferred stock, so clearance and searches use
         // this sheet's parameters.
-        settings = sheet.ApplyDeferredStock(settings);
+        settings = sheet.ApplyCuttingTool(settings);
         // A bounding box larger than the usable sheet area cannot fit, so the searches are
         // skipped.
         if (candidate.Width > sheet.EffectiveWidth + Eps ||
