@@ -8,3 +8,6 @@ public enum UiLanguage
     Finnish = 0,
     English = 1,
 }
+
+/// <summary>One entry of the language choice: the language and its name in that language.</summary>
+public sealed record UiLanguageOption(UiLanguage Language, string Name);

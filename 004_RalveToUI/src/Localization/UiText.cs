@@ -21,14 +21,14 @@ public sealed class UiText : ObservableObject
         get => _language;
         // Indexer and Keys notifications make every bound label re-read its text; nothing is
         // raised when the language is unchanged.
-        set { if (!SetProperty(ref _language, value)) return; OnPropertyChanged(nameof(IsEnglish)); OnPropertyChanged(Binding.IndexerName); OnPropertyChanged(nameof(Keys)); }
+        set { if (!SetProperty(ref _language, value)) return; OnPropertyChanged(nameof(IsEnglish)); OnPropertyChanged("Item[]"); OnPropertyChanged(nameof(Keys)); }
     }
 
     /// <summary>
     /// Called after a unit switch, since labels depend on Measurements.Current rather than on a
     /// property here.
     /// </summary>
-    public void RefreshUnits() { OnPropertyChanged(nameof(IsEnglish)); OnPropertyChanged(Binding.IndexerName); }
+    public void RefreshUnits() { OnPropertyChanged(nameof(IsEnglish)); OnPropertyChanged("Item[]"); }
 
     /// <summary>
     /// Rewrites catalog text for units. The first three checks run even in metric mode; everything

@@ -3,8 +3,6 @@ namespace RalveTo.UI.ViewModels;
 using Avalonia.Metadata;
 using RalveTo.Core;
 using RalveTo.Nesting;
-using RalveTo.UI.Infrastructure;
-using RalveTo.UI.Licensing;
 using CommunityToolkit.Mvvm.Input;
 using RalveTo.UI.Localization;
 

@@ -4,10 +4,7 @@ using Avalonia.Media;
 using RalveTo.Core;
 using RalveTo.Dxf;
 using RalveTo.Nesting;
-using RalveTo.UI.Infrastructure;
 using RalveTo.UI.Localization;
-using RalveTo.UI.Licensing;
-using RalveTo.UI.Services;
 using CommunityToolkit.Mvvm.Input;
 
 /// <summary>An imported drawing: the part, its source file, and whether cleanup changed anything.</summary>

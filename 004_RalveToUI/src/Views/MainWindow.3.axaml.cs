@@ -7,16 +7,11 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using RalveTo.Dxf;
-using RalveTo.Engines;
 using RalveTo.Nesting;
-using RalveTo.Registry;
 using RalveTo.UI.Controls;
 using CommunityToolkit.Mvvm.Input;
-using RalveTo.UI.Models;
 using RalveTo.UI.ViewModels;
-using RalveTo.UI.Services;
 using Avalonia.Input;
-using RalveTo.CADEngine;
 using RalveTo.Core;
 
 namespace RalveTo.UI.Views

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -226,6 +227,14 @@ namespace RalveTo.UI.Views
 				toolGrid.Children.Add(clearToolButton);
 
 				return panel;
+			}
+
+			/// <summary>One entry of the cutting-tool box: the tool's caption (name and diameter).</summary>
+			public static object Build_4(IServiceProvider serviceProvider)
+			{
+				var caption = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+				caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+				return caption;
 			}
 		}
 	}

@@ -1,0 +1,22 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using RalveTo.UI.ViewModels;
+using RalveTo.UI.Views;
+
+namespace RalveTo.UI;
+
+public partial class App : Application
+{
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = CreateMainWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The main window with a new view model, as the program starts it.</summary>
+    public static MainWindow CreateMainWindow() => new() { DataContext = new MainViewModel() };
+}

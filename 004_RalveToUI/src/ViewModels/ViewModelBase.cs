@@ -1,0 +1,8 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace RalveTo.UI.ViewModels;
+
+/// <summary>Base of the view models: property change notification through ObservableObject.</summary>
+public abstract class ViewModelBase : ObservableObject
+{
+}
