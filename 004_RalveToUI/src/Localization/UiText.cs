@@ -91,7 +91,7 @@ public sealed class UiText : ObservableObject
         ["Utilization"] = "Utilization",
         ["Parts"] = "Parts",
         ["PartColumn"] = "Part",
-        ["PlacedColumn"] = "Placed / asked",
+        ["PlacedColumn"] = "Placed",
         ["QuantityColumn"] = "Quantity",
         ["MinQuantityColumn"] = "Min",
         ["MaxQuantityColumn"] = "Max",
