@@ -10,8 +10,8 @@ public static class CoreNestingV2AngleOrdering
 {
     public static IReadOnlyList<CoreNestingV2AngleChoice> Order(
         PartShape part,SheetInstance sheet,NestingSettings settings,double? preferredAngle=null)
-        => new SheetRotationPreparation(part,settings,allowNfpFailureFallback:true,preferredAngle)
-            .Order(sheet);
+        => new SheetRotationPreparation(part,settings,boundsAware:true,preferredAngle)
+            .Get(sheet);
 
     /// <summary>
     /// Sort keys in order are: exact preferred angle within 1e-6, smaller projected bounding area,

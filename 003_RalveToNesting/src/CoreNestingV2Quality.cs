@@ -23,7 +23,7 @@ public static class CoreNestingV2Quality
     internal static double AdjustedRemnantArea(CoreNestingV2Result result)
     {
         var adjusted = result.LastRecoverableRemnantArea;
-        if (result.LastRemnantShape.Kind == PlacementSheetRemnantKind.Rectangle)
+        if (result.LastRemnantShape.Kind == SheetRemnantShapeKind.Rectangle)
             adjusted *= RectangleAdvantage;
 
         var bottomArea = result.LastBottomRightRecoverableArea;
@@ -196,7 +196,7 @@ public static class CoreNestingV2Quality
         if (selfNest != 0)
             return selfNest;
 
-        // A lower enum value ranks higher, so the declaration order of PlacementSheetRemnantKind
+        // A lower enum value ranks higher, so the declaration order of SheetRemnantShapeKind
         // matters.
         var compactShape = CompareCount(
             (int)candidate.LastRemnantShape.Kind,

@@ -74,7 +74,7 @@ namespace RalveTo.Nesting
         public double? BeforeTopLeftAlignmentExtentArea { get; init; }
 
         public double OccupiedBoundsArea =>
-            CoreNestingV2FinalRemnantRefiner.MeasureOccupiedBoundsArea(this);
+            CoreNestingV2FinalRemnantRefiner.RemnantSquareMillimeters(this);
 
         /// <summary>
         /// Clamped at zero so that placed area slightly above sheet area, as can happen through
@@ -199,7 +199,7 @@ namespace RalveTo.Nesting
             Sheets
                 .Where(s => s.IsUsed)
                 .OrderByDescending(s => s.Index)
-                .Select(CoreNestingV2Quality.SelfNestingAffinity)
+                .Select(CoreNestingV2Quality.SameGeometryEngagement)
                 .FirstOrDefault();
 
         /// <summary>

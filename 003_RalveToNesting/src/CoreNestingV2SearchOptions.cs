@@ -91,8 +91,7 @@ public sealed record CoreNestingV2SearchOptions(
 
     // This is not a constructor parameter, so it can only be set through a with-expression or
     // object initializer inside the assembly. It is not printed by ToString.
-    internal CoreNestingV2ConstructionRollback ConstructionRollback { get; init; } =
-        CoreNestingV2ConstructionRollback.None;
+    internal CoreNestingV2ConstructionRollback? ConstructionRollback { get; init; }
 
     public override string ToString()
     {

@@ -87,7 +87,7 @@ public static class CoreNestingV2WorkloadPolicy
             shadowLimits,
             shadowLimits is null || !shadowLimits.Any(),
             configurationFingerprint,
-            preflight: true);
+            shadowOnly: true);
     }
 
     /// <summary>Creates persisted v2 limits with independently scaled core stages.</summary>
@@ -157,9 +157,9 @@ public static class CoreNestingV2WorkloadPolicy
             profile,
             ValidateNonNegativeCount(totalPartCount),
             limits,
-            deterministicOnly: false,
+            calibrationOnly: false,
             configurationFingerprint: configurationFingerprint,
-            preflight: false);
+            shadowOnly: false);
     }
 
     /// <summary>Counts exactly the final accepted pass and configured evolutionary passes.</summary>
@@ -196,11 +196,11 @@ public static class CoreNestingV2WorkloadPolicy
         // keeps the same fingerprint.
         AppendProperties(text, "Options", options,
             nameof(CoreNestingV2SearchOptions.WorkloadProfile),
-            nameof(CoreNestingV2SearchOptions.SearchBudget),
-            nameof(CoreNestingV2SearchOptions.PostImprovementBudget),
-            nameof(CoreNestingV2SearchOptions.RepairBudget),
-            nameof(CoreNestingV2SearchOptions.WorkLimits),
-            nameof(CoreNestingV2SearchOptions.CancellationToken));
+            "SearchBudget",
+            "PostImprovementBudget",
+            "RepairBudget",
+            "WorkLimits",
+            "CancellationToken");
         AppendProperties(text, "Settings", settings);
         text.Append("Nfp=")
             .Append(useNfpCandidateSearch ? "true" : "false");

@@ -73,7 +73,7 @@ internal sealed class SheetRotationPreparation
             ? CoreNestingV2AngleOrdering.Order(choices, sheet, _firstAngle)
             : choices;
 
-        var pairs = HostFillerPairs.Build(_shape, _settings, sheet, ordered);
+        var pairs = HostFillerPairs.CandidateAngles(_shape, _settings, sheet, ordered);
         if (pairs.Count == 0)
         {
             return ordered;
