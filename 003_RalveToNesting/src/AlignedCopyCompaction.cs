@@ -57,7 +57,7 @@ internal static class AlignedCopyCompaction
                     .Select(i => lower + (upper - lower < 8 ? i : (int)((long)(upper - lower) * i / 7))).Distinct().ToArray())
                 {
                     int rows = (group.Length + columns - 1) / columns;
-                    SheetInstance candidate = DeferredSheetStock.Instantiate(input);
+                    SheetInstance candidate = DeferredSheetStock.Clone(input);
                     foreach (PlacedPart item in others) candidate.Add(item);
                     bool valid = true;
                     for (int i = 0; i < group.Length; i++)

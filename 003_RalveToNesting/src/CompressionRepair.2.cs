@@ -275,6 +275,22 @@ internal static partial class CompressionRepair {
         return Stop(ReferenceEquals(best, baseline) ? (feasible is null ? "no safe repair found" : "safe but not an improvement") : "repaired");
     }
 
+    /// <summary>
+    /// A repair may only move parts: every part is still placed once, each moved part lies inside
+    /// the goal (clipped to the region when one is given), and the changed sheets pass the final
+    /// layout safety check.
+    /// </summary>
+    private static bool Acceptable(CoreNestingV2Result baseline, CoreNestingV2Result candidate, NestingSettings settings, int targetIndex, CompressionGoal goal, CompressionRegion? region) {
+        var before = baseline.Sheets.Single(sheet => sheet.Index == targetIndex);
+        var after = candidate.Sheets.Single(sheet => sheet.Index == targetIndex);
+        double minX = region is null ? before.MinX : Math.Max(before.MinX, region.MinX), minY = region is null ? before.MinY : Math.Max(before.MinY, region.MinY);
+        double maxX = region is null ? before.MinX + goal.Width : Math.Min(before.MinX + goal.Width, region.MinX + region.Width);
+        double maxY = region is null ? before.MinY + goal.Height : Math.Min(before.MinY + goal.Height, region.MinY + region.Height);
+        return CoreNestingV2FinalRemnantRefiner.SameMultiset(baseline.Sheets.SelectMany(sheet => sheet.Placed).ToArray(), candidate.Sheets.SelectMany(sheet => sheet.Placed).ToArray())
+            && after.Placed.Where(part => !before.Placed.Contains(part)).All(part => part.MinX >= minX - 1e-6 && part.MinY >= minY - 1e-6 && part.MaxX <= maxX + 1e-6 && part.MaxY <= maxY + 1e-6)
+            && FinalLayoutSafety.Validate(candidate.Sheets.Where(sheet => !baseline.Sheets.Contains(sheet)).ToArray(), settings).IsSafe;
+    }
+
     private static bool ValidRegion(SheetInstance target, CompressionRegion region) {
         // Slots must be unique and in range. The cap of 11 leaves room for a donor part within the
         // limit of 12.

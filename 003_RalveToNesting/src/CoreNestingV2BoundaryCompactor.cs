@@ -268,7 +268,7 @@ internal static class CoreNestingV2BoundaryCompactor
                     var rankings = new[]
                     {
                         safePositions
-                            .OrderByDescending(p => freeSpaceRanking.ResidualArea(p.X, p.Y, candidate.Width, candidate.Height))
+                            .OrderByDescending(p => freeSpaceRanking.Get(p.X, p.Y, candidate.Width, candidate.Height))
                             .ThenBy(p => UsedArea(p))
                             .ThenBy(p => p.X)
                             .ThenByDescending(p => p.Y)
@@ -314,7 +314,7 @@ internal static class CoreNestingV2BoundaryCompactor
                         // Each move is checked against the untouched input and the best move so
                         // far. A later pick only replaces an earlier one if the ordered-move check
                         // allows it.
-                        if (!CoreNestingV2LocalPlacementRefiner.IsOrderedMoveSafe(result, best, order)) continue;
+                        if (!CoreNestingV2LocalPlacementRefiner.Acceptable(result, best, order)) continue;
                         // A rotated placement must strictly improve on the best so far. An
                         // unrotated one only needs to pass the safety checks.
                         if (!ReferenceEquals(candidate, original.Candidate) && !IsStrictlyBetter(best, order)) continue;
@@ -429,7 +429,7 @@ internal static class CoreNestingV2BoundaryCompactor
                 };
                 // Unlike the single-part phase, this compares against the current layout, because
                 // the first acceptable move is committed at once.
-                if (!CoreNestingV2LocalPlacementRefiner.IsOrderedMoveSafe(result, current, order)) continue;
+                if (!CoreNestingV2LocalPlacementRefiner.Acceptable(result, current, order)) continue;
                 if (!FinalLayoutSafety.Validate(new[] { rebuilt }, settings).IsSafe) continue;
                 current = order;
                 last = rebuilt;

@@ -122,14 +122,16 @@ internal static class CoreNestingV2CoarseAngleFinish
             return (original, metrics);
         }
 
-        var finished = current with { };
-        finished.TotalElapsed = original.TotalElapsed + stopwatch.Elapsed;
-        finished.EngineElapsed = original.EngineElapsed + stopwatch.Elapsed;
-        finished.PostImprovementElapsed = original.PostImprovementElapsed + stopwatch.Elapsed;
-        finished.Workload = original.Workload.Add(workload);
-        finished.PostImprovementPhaseBreakdown = original.PostImprovementPhaseBreakdown
-            + FormattableString.Invariant(
-                $"coarseAngleFinishElapsed={stopwatch.Elapsed.TotalSeconds} coarseAngleTrials={trials.Count} coarseAngleAccepted={(metrics.Accepted ? "True" : "False")}");
+        var finished = current with
+        {
+            TotalElapsed = original.TotalElapsed + stopwatch.Elapsed,
+            EngineElapsed = original.EngineElapsed + stopwatch.Elapsed,
+            PostImprovementElapsed = original.PostImprovementElapsed + stopwatch.Elapsed,
+            Workload = original.Workload.Add(workload),
+            PostImprovementPhaseBreakdown = original.PostImprovementPhaseBreakdown
+                + FormattableString.Invariant(
+                    $"coarseAngleFinishElapsed={stopwatch.Elapsed.TotalSeconds} coarseAngleTrials={trials.Count} coarseAngleAccepted={(metrics.Accepted ? "True" : "False")}")
+        };
         return (finished, metrics);
     }
 
@@ -160,12 +162,12 @@ internal static class CoreNestingV2CoarseAngleFinish
             || refined.UsedSheetArea > after.UsedSheetArea + 1e-7
             || refined.WasteArea > after.WasteArea + 1e-7
             || refined.LargestRecoverableRemnantArea + 1e-7 < after.LargestRecoverableRemnantArea
-            || !CoreNestingV2FinalRemnantRefiner.HasSameParts(source.Placed, destination.Placed)
-            || !destination.Placed.All(placed => CoreNestingV2ComplementaryPairs.IsEquivalent(
+            || !CoreNestingV2FinalRemnantRefiner.SameMultiset(source.Placed, destination.Placed)
+            || !destination.Placed.All(placed => CoreNestingV2ComplementaryPairs.CompatibleAngle(
                 placed.Candidate.Part,
                 placed.Candidate.AngleDegrees,
                 settings))
-            || !CoreNestingV2FinalRemnantRefiner.HasNoDuplicatePartInstances(
+            || !CoreNestingV2FinalRemnantRefiner.IsImprovement(
                 before,
                 after,
                 refined))

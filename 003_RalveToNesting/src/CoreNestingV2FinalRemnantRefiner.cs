@@ -76,7 +76,7 @@ internal static class CoreNestingV2FinalRemnantRefiner
             UseFreeSpaceCandidateRanking = false,
             EnablePlacementDiagnostics = false,
             PlacementStrategies = ConstructionPlacementExperiment.FinalRemnantPairs
-                ? CoreNestingV2LocalPlacementStrategies.NormalBoundaryGridRoundRobin
+                ? CoreNestingV2LocalPlacementStrategies.ComplementaryPairs
                 : CoreNestingV2LocalPlacementStrategies.None,
             FinalPlacementStrategies = CoreNestingV2LocalPlacementStrategies.None,
         };
@@ -104,10 +104,10 @@ internal static class CoreNestingV2FinalRemnantRefiner
         )).ToArray();
 
         var solos = new CoreNestingV2Result[trialList.Length];
-        NestingWorkContext.ExecuteCpuBound(
+        NestingWorkContext.Run(
             trialList.Length,
             ParallelRemnantTrials.Enabled
-                ? NestingWorkContext.ResolveParallelism(options.LastSheetCompactionParallelism)
+                ? NestingWorkContext.WorkerLimit(options.LastSheetCompactionParallelism)
                 : 1,
             "final remnant refinement",
             cancellationToken,
@@ -239,7 +239,7 @@ internal static class CoreNestingV2FinalRemnantRefiner
         // must be strictly better, and the initial constraints must still hold.
         return candidate.LastRecoverableRemnantArea + Eps >= incumbent.LastRecoverableRemnantArea &&
                CoreNestingV2Quality.IsBetter(candidate, incumbent) &&
-               CoreNestingV2ConstraintPolicy.RetainsInitialConstraints(initial, candidate);
+               CoreNestingV2ConstraintPolicy.CanApplyBalancing(initial, candidate);
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ internal static class CoreNestingV2GapFill
             }
             distinctParts++;
             // Sheets are deduplicated by index, and only the last three candidates are tried.
-            foreach (SheetInstance sheet in support.CandidateSheets(candidateShape, sheets).SelectMany(group => group).DistinctBy(item => item.Index).TakeLast(MaximumSheets))
+            foreach (SheetInstance sheet in support.SelectExistingSheetTiers(candidateShape, sheets).SelectMany(group => group).DistinctBy(item => item.Index).TakeLast(MaximumSheets))
             {
                 // Skips a sheet whose unused area is smaller than the part; 1e-7 absorbs rounding.
                 if (sheet.EffectiveWidth * sheet.EffectiveHeight - sheet.PlacedArea + 1e-7 < candidateShape.Area)
@@ -64,7 +64,7 @@ internal static class CoreNestingV2GapFill
                         continue;
                     double clearance = PolygonNestingEngine.SearchGap(settings);
                     ExactSheetPlacementFailureKey failure = ExactSheetPlacementFailureKey.Create(
-                        candidate, settings, options, placementTrial: true, clearance);
+                        candidate, settings, options, useNfpCandidateSearch: true, clearance);
                     // A recorded failure for the same key skips the search and is counted as an
                     // index hit.
                     if (sheet.TryGetExactPlacementFailure(failure, out _))

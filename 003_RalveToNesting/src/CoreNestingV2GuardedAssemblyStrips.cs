@@ -76,7 +76,7 @@ internal static class CoreNestingV2GuardedAssemblyStrips
                         // Among all holes that fit, the part is assigned to the smallest by area,
                         // so a part inside nested hosts attaches to its innermost host.
                         if (candidateArea >= area) continue;
-                        if (!HostFillerHoleReport.Fits(hole, placed[index], 0)) continue;
+                        if (!HostFillerHoleReport.Contains(hole, placed[index], 0)) continue;
                         area = candidateArea;
                         containing[index] = other;
                     }
@@ -123,7 +123,7 @@ internal static class CoreNestingV2GuardedAssemblyStrips
         var reduced = settings with { AngleStepDegrees = 0, UseImportAlignment = false, UsePartPairing = false };
         // The search runs on envelope rectangles at a single fixed angle, without import alignment
         // or pairing, so each envelope keeps the orientation its payload offsets were measured in.
-        var final = CoreNestingV2AssemblyStripPacking.Search(before with { Sheets = rewrittenSheets, UseVerifiedRemnantMetrics = false }, reduced, cancellationToken, 40000);
+        var final = CoreNestingV2AssemblyStripPacking.Solve(before with { Sheets = rewrittenSheets, UseVerifiedRemnantMetrics = false }, reduced, cancellationToken, 40000);
         CoreNestingV2Result? accepted = null;
         bool usable = false;
         // The reason from the search stands when it returns no sheets; otherwise it is replaced by
@@ -161,19 +161,19 @@ internal static class CoreNestingV2GuardedAssemblyStrips
             GuardedAssemblyStrips = new GuardedAssemblyStripMetrics(stopwatch.Elapsed, payloads.Count, envelopes, checks,
                 final.SearchNodes, usable, reason, before.UsedSheetCount, accepted?.UsedSheetCount,
                 before.LargestRecoverableRemnantArea, accepted?.LargestRecoverableRemnantArea),
+            Workload = before.Workload.Add(CoreNestingV2WorkUnit.GuardedStripAttempt, 1)
+                .Add(CoreNestingV2WorkUnit.GuardedStripSearchNode, final.SearchNodes)
+                .Add(CoreNestingV2WorkUnit.GuardedStripAccepted, usable ? 1 : 0),
+            TotalElapsed = before.TotalElapsed + stopwatch.Elapsed,
+            EngineElapsed = before.EngineElapsed + stopwatch.Elapsed,
+            PostImprovementElapsed = before.PostImprovementElapsed + stopwatch.Elapsed,
+            // An accepted layout drops the source diagnostics; otherwise they are kept.
+            PlacementDiagnostics = usable ? null : before.PlacementDiagnostics,
+            // Empty phase entries are dropped so the joined breakdown has no stray commas.
+            PostImprovementPhaseBreakdown = string.Join(",", new[] { before.PostImprovementPhaseBreakdown,
+                FormattableString.Invariant($"GuardedAssemblyStrips: {stopwatch.Elapsed.TotalSeconds:0.00}s, {reason}") }
+                .Where(static value => value.Length > 0))!,
         };
-        selected.Workload = before.Workload.Add(CoreNestingV2WorkUnit.GuardedStripAttempt, 1)
-            .Add(CoreNestingV2WorkUnit.GuardedStripSearchNode, final.SearchNodes)
-            .Add(CoreNestingV2WorkUnit.GuardedStripAccepted, usable ? 1 : 0);
-        selected.TotalElapsed = before.TotalElapsed + stopwatch.Elapsed;
-        selected.EngineElapsed = before.EngineElapsed + stopwatch.Elapsed;
-        selected.PostImprovementElapsed = before.PostImprovementElapsed + stopwatch.Elapsed;
-        // An accepted layout drops the source diagnostics; otherwise they are kept.
-        selected.PlacementDiagnostics = usable ? null : before.PlacementDiagnostics;
-        // Empty phase entries are dropped so the joined breakdown has no stray commas.
-        selected.PostImprovementPhaseBreakdown = string.Join(",", new[] { before.PostImprovementPhaseBreakdown,
-            FormattableString.Invariant($"GuardedAssemblyStrips: {stopwatch.Elapsed.TotalSeconds:0.00}s, {reason}") }
-            .Where(static value => value.Length > 0))!;
         return selected;
     }
 
@@ -186,9 +186,9 @@ internal static class CoreNestingV2GuardedAssemblyStrips
             || after.WasteArea > before.WasteArea + Tolerance) return false;
         var beforePlaced = before.Sheets.SelectMany(static sheet => sheet.Placed).ToArray();
         var afterPlaced = after.Sheets.SelectMany(static sheet => sheet.Placed).ToArray();
-        if (!CoreNestingV2FinalRemnantRefiner.PublishedLayoutPreserved(beforePlaced, afterPlaced)
-            || !CoreNestingV2ConstraintPolicy.Preserved(before, after)
-            || CoreNestingV2ConstraintPolicy.Penalty(after) > CoreNestingV2ConstraintPolicy.Penalty(before)) return false;
+        if (!CoreNestingV2FinalRemnantRefiner.SameMultiset(beforePlaced, afterPlaced)
+            || !CoreNestingV2ConstraintPolicy.CanApplyBalancing(before, after)
+            || CoreNestingV2ConstraintPolicy.CountRecognizedGroups(after) > CoreNestingV2ConstraintPolicy.CountRecognizedGroups(before)) return false;
         return FinalLayoutSafety.Validate(after.Sheets, settings).IsSafe;
     }
 

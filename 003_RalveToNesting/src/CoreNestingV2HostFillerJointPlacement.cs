@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using RalveTo.Core;
+using RalveTo.Nesting.Text;
 
 namespace RalveTo.Nesting;
 
@@ -73,7 +74,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
         // Representatives keep the group order, so `PartIndex` in the allocation results indexes
         // `groups` directly.
         var representatives = groups.Select(static group =>
-            group[0].Candidate.Part.With(count: group.Length)).ToArray();
+            group[0].Candidate.Part.With(quantity: group.Length)).ToArray();
 
         HostFillerAllocationResult allocation;
         try
@@ -149,7 +150,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
                 $"{CoreNestingV2Strings.HostFillerAssemblyPrefix}{assemblies.Count}",
                 outline,
                 null,
-                copies: 1,
+                quantity: 1,
                 priority: members.Max(static part => part.Candidate.Part.Priority),
                 grainLocked: true,
                 thickness: source.Thickness,
@@ -209,7 +210,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
         CoreNestingV2Result optimized;
         if (!partitionIsComplete)
         {
-            var strip = CoreNestingV2AssemblyStripPacking.Pack(
+            var strip = CoreNestingV2AssemblyStripPacking.Solve(
                 assemblies.Select(static assembly => Candidate.Create(assembly, 0)).ToArray(),
                 current.Sheets,
                 current.UsedSheetCount,
@@ -232,10 +233,10 @@ internal static class CoreNestingV2HostFillerJointPlacement
         else
         {
         optimized = new CoreNestingV2Engine(
-            enableDiagnosticLogging: true,
-            options: innerOptions)
-            .Pack(assemblies, current.Sheets.Select(DeferredSheetStock.Clone).ToArray(),
-                  frozenSettings, token, resourceNativeKernelPolicySelectionEnabled: false);
+            useNfpCandidateSearch: true,
+            searchOptions: innerOptions)
+            .Nest(assemblies, current.Sheets.Select(DeferredSheetStock.Clone).ToArray(),
+                  frozenSettings, token);
             extraWork = optimized.Workload.Add(CoreNestingV2WorkUnit.HostFillerJointAssembly, assemblies.Count);
         }
         if (optimized.Unplaced.Count != 0)
@@ -245,7 +246,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
         // replace the engine result only when it succeeds.
         if (exhaustiveAssembly && partitionIsComplete)
         {
-            var strip = CoreNestingV2AssemblyStripPacking.Pack(
+            var strip = CoreNestingV2AssemblyStripPacking.Solve(
                 optimized, frozenSettings, token);
             stripMetrics = new AssemblyStripPlacementMetrics(
                 false, assemblies.Count, 0, strip.SearchNodes, strip.Reason);
@@ -271,7 +272,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
         {
             // The expanded assemblies are validated before the leftover parts are added, so a bad
             // expansion is rejected on its own.
-            if (!CoreNestingV2ConstraintPolicy.LatticeCompatible(optimized)
+            if (!CoreNestingV2ConstraintPolicy.HasEveryCompletePriorityGroup(optimized)
                 || !FinalLayoutSafety.Validate(expanded, settings).IsSafe
                 || expanded.Any(static sheet => sheet.Placed.Any(
                     part => !sheet.Accepts(part.Candidate.Part))))
@@ -279,13 +280,12 @@ internal static class CoreNestingV2HostFillerJointPlacement
                     assignments.Length, baseline.InsideSmallest);
             // Only parts left out of every assembly are packed here, around the expanded
             // assemblies already on the sheets.
-            var continued = new CoreNestingV2Engine(enableDiagnosticLogging: true, options: innerOptions)
-                .Pack(
+            var continued = new CoreNestingV2Engine(useNfpCandidateSearch: true, searchOptions: innerOptions)
+                .Nest(
                     fillerParts,
                     expanded,
                     settings,
-                    token,
-                    resourceNativeKernelPolicySelectionEnabled: false);
+                    token);
             extraWork = extraWork.Add(continued.Workload);
             // Every pre-placed part must reappear on the same sheet with the same candidate
             // instance and bit-identical MinX and MinY. This rejects any move of an assembly
@@ -322,19 +322,19 @@ internal static class CoreNestingV2HostFillerJointPlacement
         }
         // The final layout must keep every original part and must not regress under the constraint
         // policy or raise its score. It must also pass safety validation before finalization.
-        if (!CoreNestingV2FinalRemnantRefiner.Preserves(
+        if (!CoreNestingV2FinalRemnantRefiner.SameMultiset(
                 placed,
                 expanded.SelectMany(static sheet => sheet.Placed).ToArray()) ||
-            !CoreNestingV2ConstraintPolicy.NoRegression(current, optimized) ||
-            CoreNestingV2ConstraintPolicy.Score(optimized) >
-                CoreNestingV2ConstraintPolicy.Score(current) ||
+            !CoreNestingV2ConstraintPolicy.CanApplyBalancing(current, optimized) ||
+            CoreNestingV2ConstraintPolicy.CountRecognizedGroups(optimized) >
+                CoreNestingV2ConstraintPolicy.CountRecognizedGroups(current) ||
             !FinalLayoutSafety.Validate(expanded, settings).IsSafe)
         {
             return Finish(current, CoreNestingV2Strings.RejectedFinalValidation,
                 allocation.Assignments.Count, baseline.InsideSmallest);
         }
         // Final remnant refinement is turned off for the top-left finalization.
-        optimized = CoreNestingV2TopLeftFinalizer.Finalize(
+        optimized = CoreNestingV2TopLeftFinalizer.Align(
             optimized, settings, options with { UseFinalRemnantRefinement = false }, token);
         var optimizedReport = HostFillerHoleReport.Evaluate(representatives, optimized.Sheets, settings, token);
         if (stripMetrics != null)
@@ -378,7 +378,7 @@ internal static class CoreNestingV2HostFillerJointPlacement
         // This yields the copies of group `i` not absorbed into an assembly, one shape per copy.
         IEnumerable<PartShape> Primitive(PlacedPart[] parts, int i) =>
             parts.Where((_, copyIndex) => !visited.Contains(new FitOrderCopy(i, copyIndex)))
-                 .Select(static part => part.Candidate.Part.With(count: 1));
+                 .Select(static part => part.Candidate.Part.With(quantity: 1));
 
         SheetInstance ExpandSheet(SheetInstance sheet)
         {

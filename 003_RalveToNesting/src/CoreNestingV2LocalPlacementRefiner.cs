@@ -46,7 +46,7 @@ internal static class CoreNestingV2LocalPlacementRefiner
                 .Nest(parts,new SingleItemList<RalveTo.Core.SheetDefinition>(new RalveTo.Core.SheetDefinition(width,height,recent.Length,last.Priority,last.Thickness,last.Material,
                 Stock:null,last.CuttingToolDiameter)),settingsForSheet,cancellation);
             workload=workload.Add(local.Workload);bool accepted=false;
-            if(local.Unplaced.Count==0&&CoreNestingV2FinalRemnantRefiner.IsLexicographicallyBetter(originalParts,
+            if(local.Unplaced.Count==0&&CoreNestingV2FinalRemnantRefiner.SameMultiset(originalParts,
                 local.Sheets.SelectMany(s=>s.Placed).ToArray()))
                 foreach(bool top in new[]{false,true})
                 {
@@ -87,13 +87,13 @@ internal static class CoreNestingV2LocalPlacementRefiner
     /// </summary>
     internal static bool Acceptable(CoreNestingV2Result original,CoreNestingV2Result current,CoreNestingV2Result candidate)
         =>candidate.UsedSheetCount<=current.UsedSheetCount&&candidate.WasteArea<=current.WasteArea+1e-6
-            &&CoreNestingV2FinalRemnantRefiner.IsLexicographicallyBetter(original,current,candidate);
+            &&CoreNestingV2FinalRemnantRefiner.IsImprovement(original,current,candidate);
     /// <summary>
     /// Every placed part needs an angle that complementary pairing accepts, or else an angle the
     /// rotation analyzer allows under adaptive refinement, matched within 1e-6 degrees.
     /// </summary>
     internal static bool Acceptable(IEnumerable<SheetInstance> originals,RalveTo.Core.NestingSettings settings)
-        =>originals.SelectMany(s=>s.Placed).All(p=>CoreNestingV2ComplementaryPairs.Eligible(p.Candidate.Part,p.Candidate.AngleDegrees,settings)||
+        =>originals.SelectMany(s=>s.Placed).All(p=>CoreNestingV2ComplementaryPairs.CompatibleAngle(p.Candidate.Part,p.Candidate.AngleDegrees,settings)||
             settings.AdaptiveAngleRefinement&&!p.Candidate.Part.GrainLocked&&settings.AngleStepDegrees>0&&
             CoreNestingV2RotationAnalyzer.Analyze(p.Candidate.Part,settings).AllowedAngles.Any(a=>Math.Abs(a-p.Candidate.AngleDegrees)<.000001));
     private static bool SamePhysicalSheet(SheetInstance a,SheetInstance b)=>a.Width==b.Width&&a.Height==b.Height&&a.Thickness==b.Thickness&&

@@ -170,7 +170,7 @@ internal static class CoreNestingV2MixedPairGrid
                    && polished.Sheets.SelectMany(d => d.Placed).All(
                        p => CoreNestingV2RotationAnalyzer.Analyze(p.Candidate.Part, settings).AllowedAngles.Any(
                            a => Math.Abs(Math.IEEERemainder(a - p.Candidate.AngleDegrees, 360)) < 1e-7))
-                   && CoreNestingV2ConstraintPolicy.Allows(current, polished)
+                   && CoreNestingV2ConstraintPolicy.CanApplyBalancing(current, polished)
                    && FinalLayoutSafety.Validate(polished.Sheets, settings).IsSafe;
         return Finish(safe ? polished : current, current, repeated, remaining, watch, safe ? "accepted" : "candidate-unsafe");
     }

@@ -73,7 +73,7 @@ internal static class CoreNestingV2NeighborEvacuation
             }
 
             work.AngleOrders++;
-            return PocketAngleOrdering.Order(part, angles, sheet, anchor, token);
+            return PocketAngleOrdering.Ordered(part, angles, sheet, anchor, token);
         }
         IEnumerable<PlacedPart> Candidates(PartShape part, SheetInstance sheet, PlacedPart? anchor = null)
         {
@@ -334,13 +334,13 @@ internal static class CoreNestingV2NeighborEvacuation
             // rise in the constrained sheet count.
             if (changed.UsedSheetCount < result.UsedSheetCount
                 && CoreNestingV2Quality.IsBetter(changed, result)
-                && CoreNestingV2ConstraintPolicy.Retains(result, changed)
-                && CoreNestingV2ConstraintPolicy.UsedSheetCount(changed)
-                    <= CoreNestingV2ConstraintPolicy.UsedSheetCount(result))
+                && CoreNestingV2ConstraintPolicy.CanApplyBalancing(result, changed)
+                && CoreNestingV2ConstraintPolicy.CountRecognizedGroups(changed)
+                    <= CoreNestingV2ConstraintPolicy.CountRecognizedGroups(result))
             {
                 PlacedPart[]? originals = result.Sheets.SelectMany(sheet => sheet.Placed).ToArray();
                 PlacedPart[]? changedParts = changedSheets.SelectMany(sheet => sheet.Placed).ToArray();
-                if (CoreNestingV2FinalRemnantRefiner.TryCreate(originals, changedParts))
+                if (CoreNestingV2FinalRemnantRefiner.SameMultiset(originals, changedParts))
                 {
                     // Validates only the sheets that changed, including the emptied tail.
                     // Untouched sheets keep their earlier validation.
@@ -349,7 +349,7 @@ internal static class CoreNestingV2NeighborEvacuation
                     {
                         // Verified remnant metrics and remnant refinement are turned off for this
                         // finalization pass. The aligned layout must still beat the original.
-                        CoreNestingV2Result topLeft = CoreNestingV2TopLeftFinalizer.Finalize(
+                        CoreNestingV2Result topLeft = CoreNestingV2TopLeftFinalizer.Align(
                             changed with { UseVerifiedRemnantMetrics = false },
                             settings,
                             options with { UseFinalRemnantRefinement = false },

@@ -93,7 +93,7 @@ public static class CoreNestingV2OnePartRepair
     double part = PolygonNestingEngine.SearchGap(settings);
     double step = Math.Max(0.5, settings.GridStep);
 
-    CoreNestingV2RotationAnalyzer.Analysis analysis =
+    CoreNestingV2RotationAnalysis analysis =
       CoreNestingV2RotationAnalyzer.Analyze(failingPart, settings);
     // Failing-part orientations are tried smallest bounding box first. Angle breaks ties, so the
     // order is the same on every run.
@@ -246,10 +246,10 @@ public static class CoreNestingV2OnePartRepair
         (double X, double Y)? relocatedSpot;
         // A cached result is used only if its recorded cost can be charged in full. Otherwise the
         // search runs again, so budget accounting stays the same whether or not the cache hits.
-        if (hostSearches.TryGet(memoKey, out HostSearchEntry cached)
+        if (hostSearches.Lookup(memoKey, out HostSearchEntry cached)
           && work.TryChargeCached(cached.Candidates, cached.Grid))
         {
-          hostSearches.RecordHit();
+          hostSearches.Replay();
           relocatedSpot = cached.Spot;
         }
         else
@@ -304,7 +304,7 @@ public static class CoreNestingV2OnePartRepair
   {
     // The sheet may adjust the spacing. The same adjustment is applied in Verify, so search and
     // check use the same gap.
-    part = sheet.AdjustSpacing(part);
+    part = sheet.SearchGap(part);
     // Searches go in order: contact points, then no-fit polygon, then grid. The first hit wins, so
     // the later and more costly searches run only on a miss.
     if (allowContactPointSearch)
@@ -348,8 +348,8 @@ public static class CoreNestingV2OnePartRepair
     // and host searches pass no scope.
     if (gridReplays is not null)
     {
-      var prefix = gridReplays.Prefix(candidate, part, allowHoleNesting);
-      grid = PlacementSearch.SearchWithGridReplay(
+      var prefix = gridReplays.GetMemory(candidate, part, allowHoleNesting);
+      grid = PlacementSearch.Search(
         candidate, sheet, part, step, allowHoleNesting, concavityThreshold,
         cancellationToken, work.ChargeBothCandidates, allowExactGridSearch, true,
         prefix, replayBlockerIndex);
@@ -420,7 +420,7 @@ public static class CoreNestingV2OnePartRepair
     SheetInstance sheet, double part, bool allowHoleNesting,
     CancellationToken cancellationToken)
   {
-    part = sheet.AdjustSpacing(part);
+    part = sheet.SearchGap(part);
     for (int a = 0; a < sheet.Placed.Count; a++)
     {
       cancellationToken.ThrowIfCancellationRequested();

@@ -225,15 +225,15 @@ internal static class CoreNestingV2OptionalFill
                     gap))
                 {
                     counters.CandidatePositions++;
-                    var placement = CreatePlacement(
+                    var remnantPlacement = CreatePlacement(
                         candidate,
                         sheet,
                         position,
                         gap,
                         settings);
-                    if (placement is not null)
+                    if (remnantPlacement is not null)
                     {
-                        return placement;
+                        return remnantPlacement;
                     }
                 }
 
@@ -280,8 +280,8 @@ internal static class CoreNestingV2OptionalFill
                             counters.CandidatePositions++;
                             return true;
                         },
-                        exhaustiveFallback: false,
-                        refineResult: true);
+                        exactScan: false,
+                        exactJumpTarget: true);
                 var placement = CreatePlacement(
                     candidate,
                     sheet,
@@ -322,8 +322,8 @@ internal static class CoreNestingV2OptionalFill
                         counters.CandidatePositions++;
                         return true;
                     },
-                    exhaustiveFallback: true,
-                    refineResult: true);
+                    exactScan: true,
+                    exactJumpTarget: true);
                 var placement = CreatePlacement(
                     candidate,
                     sheet,

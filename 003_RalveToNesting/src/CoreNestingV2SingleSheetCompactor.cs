@@ -106,7 +106,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                             // The memo key is the partial sheet, the candidate and the part's
                             // original corner. On a hit the stored positions and the
                             // checked-position count are replayed without searching again.
-                            var key = placementMemo == null ? null : SheetFinishPlacementMemo.Key.Create(partial, c, source.Placed[selectedId].MinX, source.Placed[selectedId].MinY);
+                            var key = placementMemo == null ? null : SheetFinishPlacementMemo.Key.From(partial, c, source.Placed[selectedId].MinX, source.Placed[selectedId].MinY);
                             if (key != null && placementMemo!.TryGet(key, out var positionsFromMemo))
                             {
                                 positions += positionsFromMemo.CheckedPositions;
@@ -135,7 +135,7 @@ internal static class CoreNestingV2SingleSheetCompactor
                             double stepX = source.EffectiveWidth / 28.0, stepY = source.EffectiveHeight / 21.0;
                             for (int xi = 0; xi <= 28; xi++) for (int yi = 0; yi <= 21; yi++) Add(c, source.MinX + xi * stepX, source.MinY + yi * stepY);
                             if (key != null)
-                                placementMemo!.Add(key, new SheetFinishPlacementMemo.Entry(placements.Skip(beforePlacements).Select(p => (p.MinX, p.MinY)).ToArray(), positions - beforePositions));
+                                placementMemo!.Store(key, new SheetFinishPlacementMemo.Entry(placements.Skip(beforePlacements).Select(p => (p.MinX, p.MinY)).ToArray(), positions - beforePositions));
                         }
                         // For each angle only the four placements closest to the opposite edge are
                         // kept, at most one per 100-unit cell. For example, MinX 150 and 199 both
@@ -173,7 +173,7 @@ internal static class CoreNestingV2SingleSheetCompactor
             // Every candidate is compared with the best so far. It replaces the best only if it is
             // strictly better, holds the same parts as the source and passes the final safety
             // validation.
-            if (CoreNestingV2FinalRemnantRefiner.IsStrictlyBetter(baseline, best, candidate) && CoreNestingV2FinalRemnantRefiner.HasSameParts(source.Placed, rebuilt.Placed) && FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(rebuilt), settings).IsSafe) best = candidate;
+            if (CoreNestingV2FinalRemnantRefiner.IsImprovement(baseline, best, candidate) && CoreNestingV2FinalRemnantRefiner.SameMultiset(source.Placed, rebuilt.Placed) && FinalLayoutSafety.Validate(new SingleItemList<SheetInstance>(rebuilt), settings).IsSafe) best = candidate;
         }
 
         if (deterministic)

@@ -281,7 +281,7 @@ internal static class CoreNestingV2TailTransferRefiner
                 // validation per search.
                 foreach (var q in positionsForSearch
                              .Distinct()
-                             .OrderByDescending(p => ranking.Score(
+                             .OrderByDescending(p => ranking.Get(
                                  p.X,
                                  p.Y,
                                  candidate.Width,
@@ -309,7 +309,7 @@ internal static class CoreNestingV2TailTransferRefiner
                     // A trial is kept only if it beats the current best and passes final safety on
                     // the two changed sheets. The original result is passed so that remnant
                     // regression is always measured against the starting layout.
-                    if ((exploreAngles ? Better(result, best, trial) : CoreNestingV2LocalPlacementRefiner.IsBetter(result, best, trial)) &&
+                    if ((exploreAngles ? Better(result, best, trial) : CoreNestingV2LocalPlacementRefiner.Acceptable(result, best, trial)) &&
                         FinalLayoutSafety.Validate(new[] { reduced, filled }, settings).IsSafe)
                         best = trial;
                 }
@@ -372,7 +372,7 @@ internal static class CoreNestingV2TailTransferRefiner
         trial.UsedSheetArea <= current.UsedSheetArea + Eps &&
         trial.WasteArea <= current.WasteArea + Eps &&
         CoreNestingV2Quality.IsBetter(trial, current) &&
-        CoreNestingV2ConstraintPolicy.IsRecoverableRemnantNonRegression(original, trial) &&
+        CoreNestingV2Quality.IsAcceptablePostImprovement(trial, original) &&
         (trial.UsedSheetCount < current.UsedSheetCount ||
          (trial.LastRecoverableRemnantArea + Eps >= current.LastRecoverableRemnantArea &&
           trial.LargestRecoverableRemnantArea + Eps >= current.LargestRecoverableRemnantArea));

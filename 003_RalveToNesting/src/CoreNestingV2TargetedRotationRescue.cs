@@ -77,7 +77,7 @@ public static class CoreNestingV2TargetedRotationRescue
             .ToArray();
         // A single used sheet has nowhere to move parts to.
         if (usedSheets.Length < 2)
-            return TargetedRotationRescueOutcome.NoCandidates(baseline);
+            return TargetedRotationRescueOutcome.NoCandidate(baseline);
 
         SheetInstance source = usedSheets[^1];
         SheetInstance[] targets = usedSheets[..^1];
@@ -261,7 +261,7 @@ public static class CoreNestingV2TargetedRotationRescue
             .OrderBy(sheet => sheet.Index)
             .LastOrDefault();
         if (originalSource is null || baseline.UsedSheetCount < 2 || maximumMoves == 0)
-            return TargetedRotationRescueSequenceOutcome.NoMove(baseline, originalSource?.Index);
+            return TargetedRotationRescueSequenceOutcome.Unimproved(baseline, originalSource?.Index);
 
         CoreNestingV2Result current = baseline;
         var moves = new List<TargetedRotationMove>();
@@ -444,7 +444,7 @@ public static class CoreNestingV2TargetedRotationRescue
 
         // A null proof means the placement is valid. Any returned proof rejects the coordinate,
         // even one the search produced.
-        return sheet.ProofOfValidPlacement(
+        return sheet.FirstBlocker(
                 candidate,
                 placement.Value.X,
                 placement.Value.Y,

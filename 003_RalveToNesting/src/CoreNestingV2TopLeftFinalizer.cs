@@ -29,7 +29,7 @@ internal static class CoreNestingV2TopLeftFinalizer
         if (repacked && options.UseFinalRemnantRefinement)
         {
             current = CoreNestingV2FinalRemnantRefiner.Refine(current, settings, options, cancellationToken);
-            current = CoreNestingV2BoundaryCompactor.Compact(current, settings, options, cancellationToken);
+            current = CoreNestingV2BoundaryCompactor.Run(current, settings, options, cancellationToken);
         }
 
         // Stays null in the result unless at least one sheet was shifted.

@@ -408,7 +408,7 @@ public static class LocalRefinementResearch
                 Sheets = current.Sheets.Select(sheet => map.GetValueOrDefault(sheet.Index, sheet)).ToArray(),
             };
             rejection = "candidate_not_improved";
-            if (!CoreNestingV2ConstraintPolicy.PreservesV2Constraints(current, decorated) ||
+            if (!CoreNestingV2ConstraintPolicy.CanApplyBalancing(current, decorated) ||
                 !CoreNestingV2Quality.IsAcceptablePostImprovement(decorated, current))
                 return false;
             // Remain material-aware: do not give up recoverable material when

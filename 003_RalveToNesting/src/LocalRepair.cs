@@ -179,7 +179,7 @@ public static class LocalRepair
                         break;
                     }
 
-                    var location = PolygonNestingEngine.TryPlace(
+                    var location = PolygonNestingEngine.FindFirstFit(
                         candidate, sheet, gap, coarseGrid, holeNesting, concavity,
                         useContactPoints, diagnostics, settings.UseNfpCandidateSearch,
                         cancellationToken);

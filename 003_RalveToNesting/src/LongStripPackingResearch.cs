@@ -20,7 +20,7 @@ public static class LongStripPackingResearch
         CancellationToken token = default, bool includeBeamSearch = false)
     {
         token.ThrowIfCancellationRequested();
-        using var pairWork = PairGeometryWork.Begin();
+        using var pairWork = PairGeometryWork.Create();
         var started = Stopwatch.StartNew();
         int sheetTrials = 0;
         bool eligible = false;

@@ -11,7 +11,7 @@ internal static class MixedSheetPackingFinish
         CoreNestingV2Result input, NestingSettings settings, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        using (PairGeometryWork.Begin())
+        using (PairGeometryWork.Create())
         {
             var watch = Stopwatch.StartNew();
             var best = input;
@@ -141,9 +141,8 @@ internal static class MixedSheetPackingFinish
                 var candidate = best with { Sheets = best.Sheets.Select(s => map.GetValueOrDefault(s.Index, s)).ToArray() };
                 // Beyond the ranking, the full result must still satisfy constraints, use no more
                 // physical stock area and pass final layout safety.
-                if (!CoreNestingV2ConstraintPolicy.Satisfies(best, candidate) ||
-                    CoreNestingV2ConstraintPolicy.UsedPhysicalStockArea(candidate) >
-                        CoreNestingV2ConstraintPolicy.UsedPhysicalStockArea(best) ||
+                if (!CoreNestingV2ConstraintPolicy.CanApplyBalancing(best, candidate) ||
+                    candidate.UsedSheetArea > best.UsedSheetArea ||
                     !FinalLayoutSafety.Validate(sheets, settings).IsSafe) return false;
                 best = candidate; accepted++; return true;
             }

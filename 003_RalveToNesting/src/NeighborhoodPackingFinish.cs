@@ -19,7 +19,7 @@ internal static class NeighborhoodPackingFinish
         // Disabled runs, repeated-set results and results with unplaced parts are returned
         // unchanged, with zero metrics.
         if(!(enabled??Enabled)||result.RepeatedSetCopies>1||result.Unplaced.Count>0)return result;
-        using var memo=CompactSearchMemo.A();
+        using var memo=CompactSearchMemo.Start();
         var sheets=result.Sheets.ToArray();
         int considered=0,attempts=0,accepted=0;
         for(int index=0;index<sheets.Length;index++)
@@ -55,7 +55,7 @@ internal static class NeighborhoodPackingFinish
             // count, remnant areas and layout safety must all hold, with 1e-6 slack on the area
             // checks.
             if(!(SheetRuinRepack.SameInventory(result.Sheets,sheets)
-                &&CoreNestingV2ConstraintPolicy.A(result,finished)
+                &&CoreNestingV2ConstraintPolicy.CanApplyBalancing(result,finished)
                 &&finished.UsedSheetCount==result.UsedSheetCount
                 &&finished.TotalRecoverableRemnantArea+1e-6>=result.TotalRecoverableRemnantArea
                 &&finished.LargestRecoverableRemnantArea+1e-6>=result.LargestRecoverableRemnantArea

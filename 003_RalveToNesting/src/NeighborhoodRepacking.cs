@@ -226,7 +226,7 @@ internal static class NeighborhoodRepacking
                 positions.Add(PlacedPart.Create(candidate, x, y));
             }
 
-            var contact = ContactPlacementSearch.Search(
+            var contact = ContactPlacementSearch.Suggest(
                 part,
                 sheet,
                 settings,

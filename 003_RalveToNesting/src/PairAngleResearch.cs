@@ -45,7 +45,7 @@ public static class PairAngleResearch
             var sheet = SheetInstance.CreateSingle(a.Width,a.Height,0,part.Thickness,0,0,0,500,
                 vj.avp.p());
             sheet.Add(PlacedPart.Create(a,0,0));
-            var order = PocketAngleOrdering.Order(part,bAngles,sheet,null,token)
+            var order = PocketAngleOrdering.Ordered(part,bAngles,sheet,null,token)
                 .Select((d,tie)=>(d,tie)).ToDictionary(x=>x.d,x=>x.tie);
             for (int j=0;j<bAngles.Count;j++)
                 anchored.Add((new(aAngles[i],bAngles[j],i*bAngles.Count+j,

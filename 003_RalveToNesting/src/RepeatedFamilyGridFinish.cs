@@ -63,7 +63,7 @@ internal static class RepeatedFamilyGridFinish
             return current;
         }
 
-        var uniformModels = CoreNestingV2SheetSource.Create(sheets, settings).Instances();
+        var uniformModels = CoreNestingV2SheetSource.Create(sheets, settings).Create();
         // Shaped stock is rejected because the grid offsets below treat each sheet as a plain
         // rectangle inside its margins.
         if (uniformModels.Count == 0 || uniformModels.Any(sheet => sheet.Stock?.Geometry != null))
@@ -194,7 +194,7 @@ internal static class RepeatedFamilyGridFinish
             // offsetY is the top edge of the usable area. Slots are shifted so the pattern's left
             // edge meets MinX and its top edge meets that top edge.
             var offsetY = target.MinY + target.EffectiveHeight;
-            var inflation = target.ClearanceFor(PolygonNestingEngine.SearchGap(settings));
+            var inflation = target.SearchGap(PolygonNestingEngine.SearchGap(settings));
             for (var index = 0; index < plan.Parts.Length; index++)
             {
                 var part = plan.Parts[index];
@@ -234,7 +234,7 @@ internal static class RepeatedFamilyGridFinish
                         area, target.LargestRemnant, remnant, Math.Max(0, area - remnant), vj.avp.qh()));
                 }
             }
-            DeferredSheetStock.Materialize(uniformModels);
+            DeferredSheetStock.Reify(uniformModels);
         }
 
         // Counters for pairs, holes and other placement kinds are reset because the old placements
@@ -263,13 +263,13 @@ internal static class RepeatedFamilyGridFinish
             // sheet has at most 16 allowed angles.
             var lastSheetRotationsBounded = repacked.Sheets.Last(sheet => sheet.IsUsed).Placed.All(placed =>
                 CoreNestingV2RotationAnalyzer.Analyze(placed.Candidate.Part, settings).AllowedAngles.Count <= 16);
-            var tailTransferRepacked = CoreNestingV2TailTransferRefiner.Apply(repacked, settings,
+            var tailTransferRepacked = CoreNestingV2TailTransferRefiner.Refine(repacked, settings,
                 new CoreNestingV2SearchOptions(false, 1, 12345, null, true, null, 3, 1, true, true, null, false, false, true, false,
                     null, false, false, false, false, null, false, null, false, false, null, false, null, false, true, null,
                     CoreNestingV2WorkloadProfile.Balanced, 100, 100, 100, null, null, null, false, false, false,
                     CoreNestingV2LocalPlacementStrategies.None, CoreNestingV2LocalPlacementStrategies.None, false, true, false, false),
-                cancellationToken, uniformGridUsed: lastSheetRotationsBounded, continuousGridUsed: false,
-                acceptAfterVerification: true);
+                cancellationToken, exploreAngles: lastSheetRotationsBounded, fullRemnantTailBudget: false,
+                probeRecoverableRemnantEntry: true);
             if (!ReferenceEquals(tailTransferRepacked, repacked) && tailTransferRepacked.TailTransfer is { } transferMetrics)
             {
                 workload = workload.Add(CoreNestingV2WorkloadSnapshot.Empty
@@ -291,7 +291,7 @@ internal static class RepeatedFamilyGridFinish
         // The new layout must keep the same parts and pass the constraint, quality and final
         // safety checks. Otherwise the current layout is returned.
         var retain = SheetRuinRepack.SameInventory(current.Sheets, repacked.Sheets)
-            && CoreNestingV2ConstraintPolicy.IsAcceptablePostImprovement(current, repacked)
+            && CoreNestingV2ConstraintPolicy.CanApplyBalancing(current, repacked)
             && CoreNestingV2Quality.IsAcceptablePostImprovement(repacked, current)
             && FinalLayoutSafety.Validate(repacked.Sheets, settings).IsSafe;
         return Fail(retain ? repacked : current, retain ? vj.avp.qk() : vj.avp.qK());
