@@ -66,7 +66,7 @@ public sealed record NestingTimePlan(
        index < maxBatches && left.Sum(value => (long)value) > maxBatchSize;
        index++)
     {
-      int[] seed = PatternBatchResearch.SelectBatch(left, maxBatchSize, areas);
+      int[] seed = PatternBatchResearch.AllocateSeedCounts(left, maxBatchSize, areas);
       work += EstimateGeometryWork(parts, seed);
       batches++;
       int multiple = Enumerable.Range(0, left.Length)
@@ -86,7 +86,7 @@ public sealed record NestingTimePlan(
       // Leftover demand above the batch size is priced as repeats of one selected batch; e.g. 1300
       // units at 600 per batch gives 3 repeats.
       int repeats = (int)Math.Ceiling(rest / (double)maxBatchSize);
-      work += EstimateGeometryWork(parts, PatternBatchResearch.SelectBatch(
+      work += EstimateGeometryWork(parts, PatternBatchResearch.AllocateSeedCounts(
           left, maxBatchSize, areas)) * repeats;
       batches += repeats;
     }
@@ -117,9 +117,9 @@ public sealed record NestingTimePlan(
       double[] areaBasisAreas = parts.Select(part => part.Area).ToArray();
       int[][] areaBasisRegimes =
       [
-          PatternBatchResearch.SelectBatch(areaBasisDemand, 600, areaBasisAreas),
-          PatternBatchResearch.SelectBatch(areaBasisDemand, 400, areaBasisAreas),
-          PatternBatchResearch.SelectBatch(areaBasisDemand, 200, areaBasisAreas)
+          PatternBatchResearch.AllocateSeedCounts(areaBasisDemand, 600, areaBasisAreas),
+          PatternBatchResearch.AllocateSeedCounts(areaBasisDemand, 400, areaBasisAreas),
+          PatternBatchResearch.AllocateSeedCounts(areaBasisDemand, 200, areaBasisAreas)
       ];
       // Area-basis mode applies only when demand that none of the three batch sizes (600, 400,
       // 200) selects totals at most 600.
@@ -186,3 +186,17 @@ public sealed record NestingTimeStageBranch(
   double? StartedSeconds,
   double? CompletedSeconds,
   NestingTimeStage[] Steps);
+
+/// <summary>Kinds of pattern-batch candidates the time plan is estimated for.</summary>
+internal static class NestingStrategy
+{
+  internal static class GreedyCore
+  {
+    internal static class NestingPatternNames
+    {
+      public const string Iterative = "iterative";
+      public const string AreaBasis = "area basis";
+      public const string Uniform = "uniform";
+    }
+  }
+}

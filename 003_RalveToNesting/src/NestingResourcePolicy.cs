@@ -261,3 +261,27 @@ public static class GeometryCacheRetentionDiagnostics
         ["nesting-v2-alignment"] = CoreNestingV2RotationAnalyzer.AlignmentCacheRetention,
     };
 }
+
+/// <summary>The host's instantaneous available memory, where the platform reports one.</summary>
+internal static class NestingLiveMemory
+{
+    /// <summary>
+    /// Linux reports it as MemAvailable in /proc/meminfo (in kB). Elsewhere null, so callers fall
+    /// back to the GC accounting in <paramref name="memory"/>.
+    /// </summary>
+    internal static long? CaptureAvailableBytes(GCMemoryInfo memory)
+    {
+        if (!OperatingSystem.IsLinux()) return null;
+        try
+        {
+            foreach (var line in File.ReadLines("/proc/meminfo"))
+                if (line.StartsWith("MemAvailable:", StringComparison.Ordinal) &&
+                    long.TryParse(line["MemAvailable:".Length..].Trim().Split(' ')[0], out var kilobytes))
+                    return kilobytes * 1024;
+        }
+        catch (IOException)
+        {
+        }
+        return null;
+    }
+}

@@ -186,7 +186,7 @@ public sealed class NestingRunProtection
                 var calculationSheet = DeferredSheetStock.Clone(sheet);
                 foreach (var part in sheet.Placed)
                 {
-                    var display = CalculationTwins.Supplemental(part);
+                    var display = CalculationTwins.Restore(part);
                     var row = RowOf(display.Candidate.Part);
                     if (row < 0) throw new InvalidOperationException($"A checkpoint referred to unknown part '{display.Candidate.Part.Id}'.");
                     var original = parts[row];
@@ -202,13 +202,13 @@ public sealed class NestingRunProtection
                     // Angles are compared modulo 360 with a tolerance of 1e-6. For example,
                     // 359.9999999 and 0 differ by about 1e-7, so they match. The angle is accepted
                     // if any one of the four rotation sources allows it.
-                    if (!double.IsFinite(angle) || (!CoreNestingV2ComplementaryPairs.Permits(original, angle, settings) &&
+                    if (!double.IsFinite(angle) || (!CoreNestingV2ComplementaryPairs.CompatibleAngle(original, angle, settings) &&
                         !PolygonNestingEngine.AnglesFor(original, settings).Any(expected => Math.Abs((expected - angle + 540) % 360 - 180) <= 1e-6) &&
                         !CoreNestingV2TargetedRotationRescue.RescueAnglesFor(original, settings).Any(expected => Math.Abs((expected - angle + 540) % 360 - 180) <= 1e-6) &&
-                        !HostFillerPairs.Permits(display, sheet, settings)))
+                        !HostFillerPairs.HasPairPartner(display, sheet, settings)))
                         throw new InvalidOperationException($"A checkpoint contained an orientation that '{original.Id}' cannot use: '{angle:0.###}'.");
                     // counts[row] - 1 is the zero-based copy index of this part within its row.
-                    calculationSheet.Add(PlacedPart.Create(Candidate.Create(PatternBatchResearch.ForPattern(original, counts[row] - 1), angle), display.MinX, display.MinY));
+                    calculationSheet.Add(PlacedPart.Create(Candidate.Create(PatternBatchResearch.Instance(original, counts[row] - 1), angle), display.MinX, display.MinY));
                 }
                 rebuilt.Add(calculationSheet);
             }

@@ -305,3 +305,19 @@ public sealed class NestingTimeObservation
                 active.completedUnits, active.measuredSeconds, 0, 0, Finalizing: true);
     }
 }
+
+/// <summary>Phase names the observation reports with progress.</summary>
+internal static class NestingPhases
+{
+    public const string CopyPaths = "copying paths";
+    public const string CompletingNestCopies = "completing nest copies";
+    public const string AutoExplore = "auto explore";
+    public const string Exploring = "exploring";
+    public const string Closing = "closing";
+}
+
+/// <summary>Route names the observation is enabled for.</summary>
+internal static class NestingRoutes
+{
+    public const string Auto = "auto";
+}

@@ -124,3 +124,10 @@ internal static class NestingTimeStageEstimate
         return true;
     }
 }
+
+/// <summary>Names of stage branches with a fixed meaning.</summary>
+internal static class NestingTimeStageNames
+{
+    /// <summary>The closing summary branch, which runs after the others and is never parallel.</summary>
+    public const string FinalSummary = "final summary";
+}

@@ -73,7 +73,7 @@ internal sealed partial class NestingWorkContext : IDisposable {
             : null;
         _hardwareProfile = DeveloperHardwareExperiment.Current;
         Ambient.Value = this;
-        NestingTimeObservation.A(WorkerSeconds);
+        NestingTimeObservation.Track(WorkerSeconds);
         if (sample) {
             Sample(true);
             _sampler = new(SampleLoop) {
@@ -479,6 +479,39 @@ internal sealed partial class NestingWorkContext : IDisposable {
         return _report;
     }
 
+    /// <summary>
+    /// Charges the wall time, process CPU and worker time since the last sample to every phase
+    /// running now, and keeps each phase's memory and thread peaks. The first sample only sets the
+    /// starting point.
+    /// </summary>
+    private void Sample(bool initial) {
+        using var process = Process.GetCurrentProcess();
+        var now = Stopwatch.GetTimestamp();
+        var cpu = process.TotalProcessorTime;
+        lock (_gate) {
+            if (initial) {
+                _cpuStart = _lastCpu = cpu;
+                _lastSample = now;
+                return;
+            }
+            var seconds = (now - _lastSample) / (double)Stopwatch.Frequency;
+            foreach (var (phase, workers) in _phases) {
+                if (!_buckets.TryGetValue(phase, out var bucket)) _buckets[phase] = bucket = new Bucket();
+                bucket.Seconds += seconds;
+                bucket.Cpu += (cpu - _lastCpu).TotalSeconds;
+                bucket.WorkerSeconds += seconds * workers;
+                bucket.PeakWorkers = Math.Max(bucket.PeakWorkers, workers);
+                bucket.Threads = Math.Max(bucket.Threads, process.Threads.Count);
+                bucket.Working = Math.Max(bucket.Working, process.WorkingSet64);
+                bucket.Private = Math.Max(bucket.Private, process.PrivateMemorySize64);
+                bucket.Managed = Math.Max(bucket.Managed, GC.GetTotalMemory(false));
+                bucket.Samples++;
+            }
+            _lastCpu = cpu;
+            _lastSample = now;
+        }
+    }
+
     private void SampleLoop() {
         while (!_stop.Wait(500)) Sample(false);
     }
@@ -491,7 +524,7 @@ internal sealed partial class NestingWorkContext : IDisposable {
     public void Dispose() {
         if (_disposed) return;
         var report = Report();
-        _resourceProtection?.A(
+        _resourceProtection?.RecordResources(
             report,
             _resources.PerformanceMode,
             _hardwareProfile);

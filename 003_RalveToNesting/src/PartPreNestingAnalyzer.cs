@@ -102,7 +102,7 @@ public static class PartPreNestingAnalyzer
     {
         // Analysis runs on the simplified calculation twin, so primed keys match later calls only
         // if they also pass the twin.
-        var calculationPart = CalculationTwins.Prepare(part, ConservativeContourSimplifier.ConfiguredToleranceMm);
+        var calculationPart = CalculationTwins.Create(part, ConservativeContourSimplifier.ConfiguredToleranceMm);
         Analyze(calculationPart, settings, cancellationToken, workloadPolicy);
     }
 

@@ -892,11 +892,11 @@ public static class PatternBatchResearch
                         sheets);
                 }
 
-                if (!CoreNestingV2ComplementaryPairs.IsAllowedAngle(placed.Candidate.Part, placed.Candidate.AngleDegrees, settings)
+                if (!CoreNestingV2ComplementaryPairs.CompatibleAngle(placed.Candidate.Part, placed.Candidate.AngleDegrees, settings)
                     && (!useTargetedRotationRescue
                         || !CoreNestingV2TargetedRotationRescue.RescueAnglesFor(placed.Candidate.Part, settings)
                             .Any(angle => Math.Abs((angle - placed.Candidate.AngleDegrees + 540d) % 360d - 180d) <= 1e-06))
-                    && !HostFillerPairs.IsAllowed(placed, sheet, settings))
+                    && !HostFillerPairs.HasPairPartner(placed, sheet, settings))
                 {
                     throw NestingFailureEvidence.Attach(
                         new InvalidOperationException(FormattableString.Invariant(FormattableStringFactory.Create(

@@ -374,7 +374,7 @@ static class PocketReservationConstruction
             return false;
         if (result.Sheets.SelectMany(static sheet => sheet.Placed).Any(placed =>
             !double.IsFinite(placed.MinX) || !double.IsFinite(placed.MinY) ||
-            !CoreNestingV2ComplementaryPairs.AcceptsAngle(placed.Candidate.Part, placed.Candidate.AngleDegrees, settings)))
+            !CoreNestingV2ComplementaryPairs.CompatibleAngle(placed.Candidate.Part, placed.Candidate.AngleDegrees, settings)))
             return false;
         if (result.Sheets.Select(static sheet => sheet.Index).Distinct().Count() != result.Sheets.Count ||
             result.UsedSheetCount > settings.MaxSheetInstances) return false;
