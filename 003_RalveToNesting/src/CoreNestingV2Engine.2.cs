@@ -205,7 +205,7 @@ public sealed partial class CoreNestingV2Engine
         {
             var results = new CoreNestingV2Result[sequences.Count];
             NestingWorkContext.RunIndexed(
-                sequences.Count, NestingWorkContext.Apply(_searchOptions.FixedSequenceParallelism),
+                sequences.Count, NestingWorkContext.WorkerLimit(_searchOptions.FixedSequenceParallelism),
                 NestingWorkContext.Current, cancellationToken,
                 index => results[index] = FixedOrderingPortfolio(
                     sequences[index].Parts, sheetSource, settings, null,

@@ -752,7 +752,7 @@ public sealed partial class CoreNestingV2Engine
         {
             NestingWorkContext.Run(
                 pending.Count,
-                NestingWorkContext.Resolve(_placementCandidateParallelism),
+                NestingWorkContext.WorkerLimit(_placementCandidateParallelism),
                 W.Txt(
                     "Nesting was cancelled while evaluating placement candidates.",
                     "Төлөвлөлтийн нэр дэвшигчдийг шалгах үед нестингийг цуцаллаа."),
@@ -923,7 +923,7 @@ public sealed partial class CoreNestingV2Engine
         {
             // The lookup and reservation run exclusively so two workers with the same key cannot
             // both start the search; a loser gets the published evidence instead.
-            var lookup = NestingWorkContext.RunExclusive(() =>
+            var lookup = NestingWorkContext.Await(() =>
                 work.Sheet.TryBeginExactPlacementFailure(work.FailureKey));
             if (lookup.Evidence is { } evidence)
             {

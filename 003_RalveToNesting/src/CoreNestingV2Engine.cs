@@ -140,7 +140,7 @@ public sealed partial class CoreNestingV2Engine
             : null;
         try
         {
-        using var cpuLimit = NestingWorkContext.Acquire("Native thread parallelism");
+        using var cpuLimit = NestingWorkContext.Phase("Native thread parallelism");
         var workloadPolicy = _searchOptions.WorkloadPolicyOverride ?? CoreNestingV2WorkloadPolicy.ResolveDeterministicPolicy(
             _searchOptions.WorkloadProfile,
             totalParts,
@@ -370,7 +370,7 @@ public sealed partial class CoreNestingV2Engine
             // sequentially now. The finally disposes the linked source whether the join succeeds
             // or throws.
             alternative = speculativeVariant is not null
-                ? NestingWorkContext.JoinResult(speculativeVariant)
+                ? NestingWorkContext.Await(speculativeVariant)
                 : new CoreNestingV2Engine(_useNfpCandidateSearch, alternativeOptions)
                     .NestSequences(parts, sheetSource, settings, cancellationToken, groupingBudget);
         }
@@ -415,7 +415,7 @@ public sealed partial class CoreNestingV2Engine
         if (speculativeVariant is null) return;
         try
         {
-            NestingWorkContext.JoinResult(speculativeVariant);
+            NestingWorkContext.Await(speculativeVariant);
         }
         catch
         {

@@ -497,8 +497,8 @@ internal static partial class CoreNestingV2PostImprover
                     if (ShouldStop() || proposalTracker.WorkBudgetReached || !ReserveProposal()) break;
                     permittedIndexes.Add(index);
                 }
-                NestingWorkContext.ParallelFor(permittedIndexes.Count,
-                    NestingWorkContext.EffectiveParallelDegree(options.LastSheetCompactionParallelism),
+                NestingWorkContext.Run(permittedIndexes.Count,
+                    NestingWorkContext.WorkerLimit(options.LastSheetCompactionParallelism),
                     "post.lastSheetCompaction", cancellationToken, index =>
                 {
                     var proposalIndex = permittedIndexes[index];

@@ -29,7 +29,7 @@ public static class PatternBatchResearch
         using NestingWorkContext? context = NestingWorkContext.Current == null
             ? new NestingWorkContext(decision, true, null, null)
             : null;
-        using IDisposable scope = NestingWorkContext.Enter(NestingText.BatchScope());
+        using IDisposable scope = NestingWorkContext.Phase(NestingText.BatchScope());
         PatternBatchExecution execution = NestCore(parts, stock, settings, options, token, progress, performanceMode, enableDiagnostics);
         if (context == null)
         {

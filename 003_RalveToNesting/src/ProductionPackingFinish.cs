@@ -78,9 +78,9 @@ internal static class ProductionPackingFinish
             // other's accepted changes.
             var sourceLayout = result;
             var proposals = new (SheetInstance Source, CoreNestingV2Result Compacted, string Method, double Seconds)[indexes.Length];
-            NestingWorkContext.ForRange(indexes.Length,
+            NestingWorkContext.Run(indexes.Length,
                 ParallelSheetFinish.Enabled ? NestingWorkContext.WorkerLimit(options.LastSheetCompactionParallelism) : 1,
-                WorkKind.Compaction,
+                "compaction",
                 token,
                 i => {
                     SheetInstance source = sourceLayout.Sheets.Single(s => s.Index == indexes[i]);
@@ -141,9 +141,9 @@ internal static class ProductionPackingFinish
         {
             var sheetsBeforeSettlement = result.Sheets.ToArray();
             var finalSheets = new SheetInstance[sheetsBeforeSettlement.Length];
-            NestingWorkContext.ForRange(sheetsBeforeSettlement.Length,
+            NestingWorkContext.Run(sheetsBeforeSettlement.Length,
                 ParallelSheetFinish.Enabled ? NestingWorkContext.WorkerLimit(options.LastSheetCompactionParallelism) : 1,
-                WorkKind.Compaction,
+                "compaction",
                 token,
                 i => {
                     SheetInstance before = sheetsBeforeSettlement[i];
