@@ -88,7 +88,7 @@ public sealed partial class CoreNestingV2Engine
                 "The core nesting result failed the independent final layout safety check: " +
                 $"{safety.CollisionCount} part collision(s) and {safety.EdgeViolationCount} edge violation(s).");
         }
-        if (!CoreNestingV2ConstraintPolicy.IsAdmissible(result))
+        if (!CoreNestingV2ConstraintPolicy.HasEveryCompletePriorityGroup(result))
         {
             throw new InvalidOperationException(
                 "The core nesting result failed its mandatory physical feasibility check.");
@@ -198,7 +198,7 @@ public sealed partial class CoreNestingV2Engine
                     engineToken);
                 // Rescue is accepted on ties as well. Sheet signatures are updated from the old
                 // sheets before the result reference is replaced.
-                if (CoreNestingV2ConstraintPolicy.IsBetterOrEqual(result, rescued))
+                if (!CoreNestingV2ConstraintPolicy.IsStrictlyBetter(result, rescued))
                 {
                     CoreNestingV2SheetSource.UpdateChangedSheetSignatures(
                         result.Sheets,
@@ -216,7 +216,7 @@ public sealed partial class CoreNestingV2Engine
             // cannot reintroduce sheets beyond the budget.
             if (groupingBudget is not null)
             {
-                result = CoreNestingV2ConstraintPolicy.ApplyGroupingBudget(result, groupingBudget);
+                result = CoreNestingV2ConstraintPolicy.WithAccumulatedGroupingBudget(result, groupingBudget);
             }
             if (fillOptionalQuantities)
             {
@@ -380,7 +380,7 @@ public sealed partial class CoreNestingV2Engine
         }
         // The alternative replaces the base result only when it is strictly better; ties keep the
         // base variant.
-        var alternativeWins = CoreNestingV2ConstraintPolicy.IsBetter(alternative, result);
+        var alternativeWins = CoreNestingV2ConstraintPolicy.IsStrictlyBetter(alternative, result);
         var winner = alternativeWins ? alternative : result;
         // When the alternative ran in parallel, elapsed time is the longer of the two branches;
         // when run one after the other, the times are added. Counters are summed under checked, so
@@ -685,7 +685,7 @@ public sealed partial class CoreNestingV2Engine
         // Under priority grouping, a post-improvement result that is worse than the current best
         // is discarded and reported as not accepted.
         if (priorityGroupingApplied &&
-            !CoreNestingV2ConstraintPolicy.IsBetterOrEqual(best, postImprovementOutcome.Result))
+            CoreNestingV2ConstraintPolicy.IsStrictlyBetter(best, postImprovementOutcome.Result))
         {
             postImprovementOutcome = postImprovementOutcome with
             {

@@ -82,7 +82,7 @@ internal static partial class CoreNestingV2PostImprover
                 if (candidate != null
                     && SheetRuinRepack.SameInventory(result.Sheets, candidate.Sheets)
                     && result.Unplaced.SequenceEqual(candidate.Unplaced)
-                    && CoreNestingV2ConstraintPolicy.Preserve(result, candidate)
+                    && CoreNestingV2ConstraintPolicy.CanApplyBalancing(result, candidate)
                     && FinalLayoutSafety.Validate(candidate.Sheets, settings).IsSafe
                     && CoreNestingV2Quality.Compare(candidate, baseline) >= 0
                     && SheetRuinRepack.Compare(candidate.Sheets, best.Sheets) > 0)
@@ -137,7 +137,7 @@ internal static partial class CoreNestingV2PostImprover
                 // the accepted pair result rather than the original.
                 if (SheetRuinRepack.SameInventory(best.Sheets, rebuilt.Sheets)
                     && best.Unplaced.SequenceEqual(rebuilt.Unplaced)
-                    && CoreNestingV2ConstraintPolicy.Preserve(best, rebuilt)
+                    && CoreNestingV2ConstraintPolicy.CanApplyBalancing(best, rebuilt)
                     && FinalLayoutSafety.Validate(rebuilt.Sheets, settings).IsSafe
                     && CoreNestingV2Quality.Compare(rebuilt, best) >= 0
                     && SheetRuinRepack.Compare(rebuilt.Sheets, best.Sheets) > 0)

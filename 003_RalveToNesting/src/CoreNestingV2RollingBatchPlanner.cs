@@ -146,7 +146,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
         // The full-stock result replaces the limited one only when it is strictly better globally;
         // a tie keeps the limited layout.
         if (_retryUsesAllSheets && _limitedCandidate is not null &&
-            !CoreNestingV2ConstraintPolicy.IsStrictlyBetterGlobalLayout(
+            !CoreNestingV2ConstraintPolicy.IsStrictlyBetter(
                 candidate.GlobalResult,
                 _limitedCandidate.GlobalResult))
         {

@@ -180,7 +180,7 @@ internal static class CoreNestingV2RollingBatchRunner
 		// rather than returning a partial layout.
 		var safety=FinalLayoutSafety.Validate(result.Sheets,settings);
 		if(!safety.IsSafe) throw new InvalidOperationException(vj.avp.Ha()+vj.avp.bx()+safety.CollisionCount+vj.avp.bY()+safety.EdgeViolationCount+vj.avp.by());
-		if(!CoreNestingV2ConstraintPolicy.Satisfies(result)) throw new InvalidOperationException(vj.avp.HB());
+		if(!CoreNestingV2ConstraintPolicy.HasEveryCompletePriorityGroup(result)) throw new InvalidOperationException(vj.avp.HB());
 		if(result.UsedSheetCount!=expectedUsedSheetCount) throw new InvalidOperationException(vj.avp.Hb());
 		foreach(var sheet in result.Sheets) foreach(var placed in sheet.Placed)
 		{

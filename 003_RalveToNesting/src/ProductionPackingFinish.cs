@@ -125,7 +125,7 @@ internal static class ProductionPackingFinish
                 bool accepted = !ReferenceEquals(source, changed)
                     && SheetRuinRepack.Compare([changed], [source]) > 0
                     && SheetRuinRepack.SameInventory([source], [changed])
-                    && CoreNestingV2ConstraintPolicy.PreservesHard(result, before)
+                    && CoreNestingV2ConstraintPolicy.CanApplyBalancing(result, before)
                     && FinalLayoutSafety.Validate([changed], settings).IsSafe;
                 if (accepted) result = before;
                 sheetRows.Add(new SheetFinishRow(index, source.Placed.Count,
