@@ -20,7 +20,7 @@ internal static class CoreNestingV2RepeatedSetRefiner
         if (parts.Count < 2 || parts.Count > 16 || parts[0].Quantity < 2 ||
             parts.Any(part => part.Quantity != parts[0].Quantity) ||
             parts.Sum(part => (long)part.Quantity) > 600 ||
-            PatternBatchResearch.Discover(parts, sheets, settings) is not null ||
+            PatternBatchResearch.UnsupportedReason(parts, sheets, settings) is null ||
             parts.Select(part => part.Outline).Distinct().Count() != parts.Count ||
             parts[0].Quantity > Math.Min(sheets[0].Quantity, settings.MaxSheetInstances))
         {
@@ -76,18 +76,18 @@ internal static class CoreNestingV2RepeatedSetRefiner
                 item => item.Outline, item => item.index);
             // Repair runs before the overlap check, so the check sees the layout that will
             // actually be captured and copied.
-            PatternBatchResearch.RepairSheet(
-                ordinary.Result.Sheets, counts, parts.Select(_ => 1).ToArray(), settings,
+            PatternBatchResearch.ValidateSheets(
+                ordinary.Result.Sheets, counts, parts.Select(_ => 1).ToArray(), settings, false,
                 useTargetedRotationRescue: ordinary.SearchOptions.UseTargetedRotationRescue);
             var sheet = ordinary.Result.Sheets.Single(item => item.IsUsed);
             if (HasNoOverlap(sheet))
             {
-                var pattern = PatternBatchResearch.CaptureOrdered(sheet, counts, parts.Count);
-                var pack = PatternBatchResearch.ComposeBatchRun(
+                var pattern = PatternBatchResearch.CapturePattern(sheet, counts, parts.Count);
+                var pack = PatternBatchResearch.ReplayRuns(
                     [new Run([pattern], copies)], parts.ToArray(), sheets[0], settings,
                     Math.Min(sheets[0].Quantity, settings.MaxSheetInstances), cancellationToken);
-                PatternBatchResearch.RepairSheet(
-                    pack, counts, parts.Select(part => part.Quantity).ToArray(), settings,
+                PatternBatchResearch.ValidateSheets(
+                    pack, counts, parts.Select(part => part.Quantity).ToArray(), settings, false,
                     useTargetedRotationRescue: ordinary.SearchOptions.UseTargetedRotationRescue);
                 var candidateResult = original with
                 {

@@ -55,7 +55,7 @@ public static class FuturePlacementResearch
             {
                 var p=order[i];
                 if(!Eligible(p)||p.Priority!=current.Part.Priority)break;
-                if(sheet.Accepts(p)&&CoreNestingV2PlacementLookahead.Accepts(p))next.Add((i,p));
+                if(sheet.Accepts(p)&&CoreNestingV2PlacementLookahead.HasAdvancedGeometry(p))next.Add((i,p));
             }
             // With fewer than two followers no alternative can beat the base by the two-follower
             // rule applied at the end.

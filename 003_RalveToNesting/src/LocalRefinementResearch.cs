@@ -174,17 +174,17 @@ public static class LocalRefinementResearch
                         }
                         else
                         {
-                        var contact = ContactPlacementSearch.FindFeasible(
+                        var contact = ContactPlacementSearch.Suggest(
                             incoming.Candidate.Part,
                             receiver,
                             settings,
                             candidateCentre,
                             new ContactPlacementLimits(
-                                MaximumAttempts: 4,
-                                MaximumAngles: 24,
+                                MaximumAngles: 4,
+                                MaximumEdges: 24,
                                 MaximumTrials: 1024,
-                                MaximumResults: 4,
-                                MaximumClearanceChecks: 8192),
+                                MaximumSuggestions: 4,
+                                MaximumInputEdges: 8192),
                             token);
                         evaluations = contact.Statistics.Trials;
                         suggestions = contact.Suggestions;
@@ -211,18 +211,18 @@ public static class LocalRefinementResearch
                     }
                     else if (mode == LocalRefinementMode.Neighborhood)
                     {
-                        var repair = NeighborhoodRepacking.FindImproved(
+                        var repair = NeighborhoodRepacking.Repack(
                             candidateResult,
                             settings,
                             receiverIndex,
                             slot,
                             candidateCentre,
                             new NeighborhoodRepackingLimits(
-                                MaximumDisplacementAttempts: 24000,
-                                MaximumAngles: 192,
-                                ContactSlideIterations: 2,
-                                BlockingSeedsPerStrategy: 6,
-                                MaximumCollisionChecks: 320),
+                                MaximumTrials: 24000,
+                                MaximumStates: 192,
+                                BeamWidth: 2,
+                                MaximumNeighbors: 6,
+                                TrialsPerPlacement: 320),
                             token,
                             plan?.Blockers);
                         refinedResult = repair.BestFeasible;
@@ -256,9 +256,9 @@ public static class LocalRefinementResearch
                             receiverIndex,
                             new CompressionGoal(receiver.EffectiveWidth, receiver.EffectiveHeight, slot),
                             new CompressionRepairLimits(
-                                MaximumWholeLayoutEvaluations: 2000,
-                                MaximumSingleMovements: 48,
-                                BeamWidth: 2),
+                                MaximumEvaluations: 2000,
+                                MaximumIterations: 48,
+                                Restarts: 2),
                             token,
                             plan?.Region);
                         refinedResult = repair.BestFeasible;
@@ -320,9 +320,9 @@ public static class LocalRefinementResearch
                         last.Index,
                         goal,
                         new CompressionRepairLimits(
-                            MaximumWholeLayoutEvaluations: 2000,
-                            MaximumSingleMovements: 48,
-                            BeamWidth: 2),
+                            MaximumEvaluations: 2000,
+                            MaximumIterations: 48,
+                            Restarts: 2),
                         token);
                     bool attemptAccepted = repair.BestFeasible is not null &&
                         Accept(limited, repair.BestFeasible);
@@ -357,10 +357,10 @@ public static class LocalRefinementResearch
                     yield return (seed, null);
             else
             {
-                var planned = LocalRegionPlanner.Propose(
+                var planned = LocalRegionPlanner.Plan(
                     sheet, part, settings,
-                    RegionLimit: 384,
-                    BlockerDepth: 2,
+                    proposalBudget: 384,
+                    maxPlans: 2,
                     token);
                 // These counters are updated lazily while the centres are enumerated, so they only
                 // reflect the centres actually visited.
@@ -386,7 +386,7 @@ public static class LocalRefinementResearch
             Dictionary<int, SheetInstance> map = candidate.Sheets.ToDictionary(sheet => sheet.Index);
             if (map.Count != before.Sheets.Count || before.Sheets.Any(sheet => !map.ContainsKey(sheet.Index)))
                 return false;
-            if (!NeighborhoodRepacking.PreservesReconstructionParameters(before, candidate))
+            if (!NeighborhoodRepacking.Verify(before, candidate))
                 return false;
             // Original parts are trusted by reference. Only newly created placements need finite
             // coordinates and an angle that the engine allows for that part.

@@ -51,7 +51,7 @@ public static class LongStripPackingResearch
             candidates.Add(item.Candidate.Part, values);
         }
         eligible = true;
-        var shapeKeys = candidates.ToDictionary(static j => j.Key, static j => PairGeometryWork.ShapeKey.Create(j.Key, j.Value));
+        var shapeKeys = candidates.ToDictionary(static j => j.Key, static j => PairGeometryWork.ShapeKey.From(j.Key, j.Value));
         var failure = FinalLayoutSafety.Validate(original, settings);
         if (!failure.IsSafe) return Report("original not final:");
         double gap = PolygonNestingEngine.SearchGap(settings);
@@ -241,7 +241,7 @@ public static class LongStripPackingResearch
             // Leaves two members of an even group or three of an odd group for the inventory
             // search; the rest pair into rows.
             var harmonisationGroups = groups.Select(static j => j.TakeLast(Math.Min(j.Length, j.Length % 2 == 0 ? 2 : 3)).ToArray()).ToArray();
-            var used = LongStripInventorySearch.PackIndependentProducts(stock, harmonisationGroups, candidates, Place, token);
+            var used = LongStripInventorySearch.Assemble(stock, harmonisationGroups, candidates, Place, token);
             if (used != null)
             {
                 var harmonisation = new List<PlacedPart[]>();
@@ -335,7 +335,7 @@ public static class LongStripPackingResearch
             // The cache key includes stock size, gap and hole nesting because each changes the
             // solved pair layout.
             var key = new PairGeometryWork.PairKey(shapeKeys[a], shapeKeys[b], stock.EffectiveWidth, stock.EffectiveHeight, gap, settings.AllowHoleNesting);
-            var layout = PairGeometryWork.Current.Get(key, () =>
+            var layout = PairGeometryWork.Current.GetOrBuild(key, () =>
             {
                 PlacedPart[]? winner = null; double cost = double.PositiveInfinity;
                 foreach (var candidate in candidates[a]) foreach (double position in new[] { 0.0, 1.0 })

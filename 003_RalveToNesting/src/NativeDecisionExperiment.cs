@@ -11,10 +11,10 @@ namespace RalveTo.Nesting;
 public static class NativeDecisionExperiment
 {
     /// <summary>
-    /// The library is built at most once per process and the result is shared; A returns null when
-    /// it is absent.
+    /// The library is built at most once per process and the result is shared; TryOpen returns null
+    /// when it is absent.
     /// </summary>
-    private static readonly Lazy<Library?> LibraryInstance = new(static () => new Library(ProtectedNativeLibrary.A()));
+    private static readonly Lazy<Library?> LibraryInstance = new(static () => ProtectedNativeLibrary.TryOpen() is { } file ? new Library(file) : null);
     private static long _calls;
     public static long Calls => Interlocked.Read(ref _calls);
     public static string? LibraryPath => LibraryInstance.Value?.Path;

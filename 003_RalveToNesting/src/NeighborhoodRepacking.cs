@@ -283,7 +283,7 @@ internal static class NeighborhoodRepacking
         }
         NeighborhoodRepackingResult Result(string? reason) => new(best, feasible, !ReferenceEquals(best, baseline), new(trials, states, contactTrials, contactSuggestions, completed, unsafeCount, [.. sizes], budgetReached, reason));
     }
-    private static bool Verify(CoreNestingV2Result left, CoreNestingV2Result right)
+    internal static bool Verify(CoreNestingV2Result left, CoreNestingV2Result right)
     {
         // Parts are counted with unplaced ones included, so moving a part between sheets keeps the
         // counts equal.

@@ -39,7 +39,7 @@ public static class PairAngleResearch
         var anchored = new List<(AnglePair Pair, int Tie)>();
         for (int i=0;i<aAngles.Length;i++) {
             token.ThrowIfCancellationRequested();
-            Candidate a = candidates[aAngles[i]];
+            Candidate a = candidates.Get(aAngles[i]);
             // Each first-part angle gets a sheet sized exactly to that part, so the pocket ranking
             // only sees the space it leaves.
             var sheet = SheetInstance.CreateSingle(a.Width,a.Height,0,part.Thickness,0,0,0,500,

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using RalveTo.Core;
+using RalveTo.Nesting.Text;
 
 namespace RalveTo.Nesting;
 
@@ -77,8 +78,10 @@ public static class PatternBatchResearch
                 0,
                 0,
                 true,
-                reason);
-            fallbackExecution.PreprocessingPasses = preprocessing.ToArray();
+                reason)
+            {
+                PreprocessingPasses = preprocessing.ToArray()
+            };
             return fallbackExecution;
         }
 
@@ -94,7 +97,7 @@ public static class PatternBatchResearch
             return Fallback(NestingText.TooFewParts());
         }
 
-        if (options.Mode is PatternBatchMode.SparseWholeSeed or PatternBatchMode.Portfolio or PatternBatchMode.PortfolioDense)
+        if (options.Mode is PatternBatchMode.Optimized or PatternBatchMode.OptimizedRelaxed or PatternBatchMode.OptimizedCanonical)
         {
             return PatternPortfolioResearch.Nest(parts, stock, settings, options, token, progress, performanceMode, enableDiagnostics);
         }
@@ -361,8 +364,10 @@ public static class PatternBatchResearch
             patternCount,
             tailCount,
             false,
-            null);
-        execution.PreprocessingPasses = preprocessing.ToArray();
+            null)
+        {
+            PreprocessingPasses = preprocessing.ToArray()
+        };
         return execution;
     }
 

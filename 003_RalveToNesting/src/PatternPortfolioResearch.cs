@@ -17,7 +17,7 @@ internal static class PatternPortfolioResearch
         bool enableDiagnostics)
     {
         var watch = Stopwatch.StartNew();
-        var joint = options.Mode is PatternBatchMode.PortfolioMulti or PatternBatchMode.OptimizedCanonical;
+        var joint = options.Mode is PatternBatchMode.OptimizedRelaxed or PatternBatchMode.OptimizedCanonical;
         var canonicalComparison = options.Mode == PatternBatchMode.OptimizedCanonical;
         var demand = parts.Select(static part => part.Quantity).ToArray();
         // Proxies copy each part with some fields reset, such as the two zeros, the false flag and
@@ -53,7 +53,7 @@ internal static class PatternPortfolioResearch
             .Distinct()
             .Take(options.MaximumSeedRounds)
             .ToArray();
-        var samples = seedSizes.Select(size => PatternBatchResearch.CappedSample(demand, size, areas)).ToArray();
+        var samples = seedSizes.Select(size => PatternBatchResearch.AllocateSeedCounts(demand, size, areas)).ToArray();
         var totalLargeQuantity = Enumerable.Range(0, demand.Length).Where(index => samples.All(sample => sample[index] == 0))
             .Sum(index => (long)demand[index]);
         // Parts that appear in no sample must be placed entirely by the refill. In canonical mode,
@@ -85,7 +85,7 @@ internal static class PatternPortfolioResearch
                 performanceMode,
                 NestingRunProtection.Active ? (result, searchOptions) =>
                 {
-                    PatternBatchResearch.Complete(result.Sheets, rows, quantities, runSettings, retrying: true,
+                    PatternBatchResearch.ValidateSheets(result.Sheets, rows, quantities, runSettings, allowFewer: true,
                         searchOptions.UseTargetedRotationRescue);
                 } : null,
                 options.FinishMixedSheets);
@@ -93,10 +93,10 @@ internal static class PatternPortfolioResearch
             // A seed that leaves any required part unplaced cannot repeat as a full pattern, so it
             // adds nothing to the library.
             if (engine.Result.UnplacedRequiredCount != 0) continue;
-            PatternBatchResearch.Complete(engine.Result.Sheets, rows, quantities, runSettings, retrying: false,
+            PatternBatchResearch.ValidateSheets(engine.Result.Sheets, rows, quantities, runSettings, allowFewer: false,
                 engine.SearchOptions.UseTargetedRotationRescue);
             var patterns = Enumerable.Where(engine.Result.Sheets, static sheet => sheet.IsUsed).OrderBy(static sheet => sheet.Index)
-                .Select(sheet => PatternBatchResearch.Extract(sheet, rows, parts.Count)).ToArray();
+                .Select(sheet => PatternBatchResearch.CapturePattern(sheet, rows, parts.Count)).ToArray();
             // Track deduplicates by placement sequence, so identical sheets from different seeds
             // share one library index.
             var libraryIndices = patterns.Select(Track).ToArray();
@@ -126,12 +126,12 @@ internal static class PatternPortfolioResearch
         // Joint modes solve every library pattern together. Otherwise the uniform-sheet-constraint
         // solver is used. Both are capped at limit sheets of the first stock's area.
         var exactAllocations = joint
-            ? PatternMultiplicityOptimizer.SolveExact(
+            ? PatternMultiplicityOptimizer.Optimize(
                 library.Select(static pattern => pattern.Counts).ToArray(),
                 library.Select(static pattern => pattern.Area).ToArray(),
                 proxies.Select(static part => part.Area).ToArray(), demand, limit,
                 stock[0].Width * stock[0].Height, token)
-            : PatternMultiplicityOptimizer.SolveUniformSheetConstraints(
+            : PatternMultiplicityOptimizer.OptimizeGreedy(
                 library.Select(static pattern => pattern.Counts).ToArray(),
                 library.Select(static pattern => pattern.Area).ToArray(),
                 proxies.Select(static part => part.Area).ToArray(), demand, limit,
@@ -213,7 +213,7 @@ internal static class PatternPortfolioResearch
                 RawWasteArea = result.WasteArea,
                 CanonicalPlacedArea = placed,
                 CanonicalWasteArea = Math.Max(0.0, result.UsedSheetArea - placed),
-                WeightedRemnantArea = CoreNestingV2Quality.WeightedRemnantArea(result),
+                WeightedRemnantArea = CoreNestingV2Quality.AdjustedRemnantArea(result),
                 RawComparisonAgainstBest = comparison,
                 ComparisonAgainstBest = acceptedComparison,
                 PrimaryQualityGuardAccepted = guard
@@ -240,7 +240,7 @@ internal static class PatternPortfolioResearch
         {
             NestingTimeObservation.Mark("Whole", "SparseRepair");
             var refinement = Stopwatch.StartNew();
-            var refined = SparsePatternRefinement.Improve(winningPlan!.Runs, proxies, stock[0],
+            var refined = SparsePatternRefinement.Refine(winningPlan!.Runs, proxies, stock[0],
                 runSettings, token, performanceMode, options.FinishMixedSheets);
             sparseRefinement = refined.Metrics;
             preprocessing.AddRange(refined.Preprocessing);
@@ -264,7 +264,7 @@ internal static class PatternPortfolioResearch
                     RawWasteArea = refinedResult.WasteArea,
                     CanonicalPlacedArea = refinedEvaluation.CanonicalArea,
                     CanonicalWasteArea = Math.Max(0.0, refinedResult.UsedSheetArea - refinedEvaluation.CanonicalArea),
-                    WeightedRemnantArea = CoreNestingV2Quality.WeightedRemnantArea(refinedResult),
+                    WeightedRemnantArea = CoreNestingV2Quality.AdjustedRemnantArea(refinedResult),
                     RawComparisonAgainstBest = CoreNestingV2Quality.Compare(refinedResult, best!),
                     ComparisonAgainstBest = comparison,
                     PrimaryQualityGuardAccepted = guard
@@ -336,10 +336,10 @@ internal static class PatternPortfolioResearch
             // The first seed's whole pattern set repeats as one cycle. Cycles are capped by the
             // sheet limit divided by the pattern count and by how many full copies of the seed
             // demand fit in the remaining demand.
-            var cycles = PatternBatchResearch.CommonCapacity(remaining, seed.Demand, limit / seed.Patterns.Length);
+            var cycles = PatternBatchResearch.MaximumRepetitions(remaining, seed.Demand, limit / seed.Patterns.Length);
             if (cycles == 0) return null;
             runs.Add(new PatternBatchResearch.Run(seed.Patterns, cycles));
-            PatternBatchResearch.Subtract(remaining, seed.Demand, cycles);
+            PatternBatchResearch.Consume(remaining, seed.Demand, cycles);
             // The leftover must fit within one seed-sized refill, the same bound used for
             // allocations.
             if (remaining.Sum() > options.SeedSize) return null;
@@ -352,7 +352,7 @@ internal static class PatternPortfolioResearch
         {
             var budget = NestingTimeObservation.SampleGate("Whole")
                 ? Stopwatch.StartNew() : null;
-            var sheets = PatternBatchResearch.Materialize(plan.Runs, proxies, stock[0], runSettings,
+            var sheets = PatternBatchResearch.ReplayRuns(plan.Runs, proxies, stock[0], runSettings,
                 limit, token);
             if (budget is not null)
             {
@@ -389,7 +389,7 @@ internal static class PatternPortfolioResearch
                         CoreNestingV2CheckpointStage.EngineCompleted, token, null, null);
                     if (options.FinishMixedSheets && PackingFinishPolicy.MixedSheets)
                     {
-                        completed = ProductionPackingFinish.Finish(completed, runSettings, search, token,
+                        completed = ProductionPackingFinish.Apply(completed, runSettings, search, token,
                             false, false, true, false);
                     }
                     // Keep every used sheet except the last, then append the re-nested sheets. The
@@ -408,16 +408,16 @@ internal static class PatternPortfolioResearch
             var placedCounts = new int[parts.Count];
             // Reconcile fills placedCounts. Copies beyond that count, up to demand, become
             // unplaced entries.
-            sheets = PatternBatchResearch.Reconcile(sheets, proxies, rows, placedCounts, token);
+            sheets = PatternBatchResearch.Renumber(sheets, proxies, rows, placedCounts, token);
             var unplaced = new List<PartShape>();
             for (var partIndex = 0; partIndex < parts.Count; partIndex++)
             {
                 for (var copy = placedCounts[partIndex]; copy < demand[partIndex]; copy++)
                 {
-                    unplaced.Add(PatternBatchResearch.Copy(proxies[partIndex], copy));
+                    unplaced.Add(PatternBatchResearch.Instance(proxies[partIndex], copy));
                 }
             }
-            PatternBatchResearch.Complete(sheets, rows, demand, runSettings, retrying: true,
+            PatternBatchResearch.ValidateSheets(sheets, rows, demand, runSettings, allowFewer: true,
                 search.UseTargetedRotationRescue);
             // Reject any result that uses more sheets than allowed or where a sheet index appears
             // twice after splicing.
@@ -451,7 +451,7 @@ internal static class PatternPortfolioResearch
             // done here are kept.
             var execution = PatternBatchResearch.Nest(parts, stock, settings,
                 options with { Mode = canonicalComparison
-                    ? PatternBatchMode.NormalCanonical : PatternBatchMode.Normal },
+                    ? PatternBatchMode.DenseWholeSeed : PatternBatchMode.RecycleTail },
                 token, progress, performanceMode, enableDiagnostics);
             return execution with
             {

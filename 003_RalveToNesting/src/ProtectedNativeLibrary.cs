@@ -8,6 +8,17 @@ internal static class ProtectedNativeLibrary
 {
     internal const string FileName = "DrareRix.NativeDecisions.dll";
 
+    /// <summary>Manifest resource holding the hex SHA-256 digest of <see cref="FileName"/>.</summary>
+    internal const string IdentityResourceName = FileName + ".sha256";
+
+    /// <summary>Null where the library cannot be used: off Windows x64 or with no file beside the
+    /// assembly; otherwise the verified stream from <see cref="Open"/>.</summary>
+    internal static FileStream? TryOpen() =>
+        OperatingSystem.IsWindows() && RuntimeInformation.ProcessArchitecture == Architecture.X64 &&
+        File.Exists(Path.Combine(AppContext.BaseDirectory, FileName))
+            ? Open()
+            : null;
+
     internal static FileStream Open()
     {
         // The check below runs only on Windows x64 and throws on any other platform or
@@ -32,7 +43,7 @@ internal static class ProtectedNativeLibrary
         try
         {
             using Stream resource = typeof(ProtectedNativeLibrary).Assembly
-                .GetManifestResourceStream(NativeLibrary.IdentityResourceName)
+                .GetManifestResourceStream(IdentityResourceName)
                 ?? throw new InvalidDataException("Protected native identity is absent.");
             using StreamReader reader = new(resource);
             // The embedded resource holds a hex SHA-256 digest; a digest of the wrong length is
