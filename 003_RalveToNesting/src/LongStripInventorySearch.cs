@@ -73,7 +73,7 @@ internal static class LongStripInventorySearch
                             var counts = pattern.Counts + (1 << (2 * g));
                             // Each extension works on its own copy, so sibling branches never
                             // share a strip.
-                            var strip = SheetRuinRepack.RepairedCopy(
+                            var strip = SheetRuinRepack.Replace(
                                 pattern.Strip, _ => true);
                             strip.Add(pp);
                             if (!next.TryGetValue(counts, out var list))

@@ -195,7 +195,7 @@ public static class LongStripPackingResearch
                                         var item = Place(candidate, state.Sheet, stock.MinX + (stock.EffectiveWidth - candidate.Width) * position);
                                         if (item != null)
                                         {
-                                            var sheet = SheetRuinRepack.CopyKeeping(state.Sheet, static _ => true);
+                                            var sheet = SheetRuinRepack.Replace(state.Sheet, static _ => true);
                                             sheet.Add(item);
                                             next.Add((state.Mask | (1 << i), sheet));
                                         }
@@ -288,7 +288,7 @@ public static class LongStripPackingResearch
                                     double x = target.MinX + (target.EffectiveWidth - item.Width) * position;
                                     var add = Place(item, target, x);
                                     if (add == null) continue;
-                                    var after = SheetRuinRepack.CopyKeeping(target, static _ => true); after.Add(add);
+                                    var after = SheetRuinRepack.Replace(target, static _ => true); after.Add(add);
                                     var left = new List<PartShape>(state.Remaining); left.Remove(shape);
                                     next.Add((after, left));
                                 }

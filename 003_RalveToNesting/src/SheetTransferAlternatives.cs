@@ -203,7 +203,7 @@ internal static partial class SheetTransferAlternatives
                     // Several complete sheet frontiers may be open concurrently. They must not
                     // share a placement list; otherwise footprints in one state contaminate
                     // every other branch.
-                    state[index] = SheetRuinRepack.Retain(sheet, _ => true);
+                    state[index] = SheetRuinRepack.Replace(sheet, _ => true);
                     state[index].Add(part);
                     next.Add(state);
                     search.States++;
