@@ -60,6 +60,23 @@ internal sealed class CompactSearchMemo : IDisposable
     internal long Hits => Interlocked.Read(ref _hits);
     internal long Misses => Interlocked.Read(ref _misses);
 
+    /// <summary>
+    /// Looks up a stored attempt for the key and counts the hit or miss; a disabled memo always
+    /// misses.
+    /// </summary>
+    internal bool TryGet(Key key, out Entry entry)
+    {
+        if (_enabled && _entries.TryGetValue(key, out entry))
+        {
+            Interlocked.Increment(ref _hits);
+            return true;
+        }
+
+        Interlocked.Increment(ref _misses);
+        entry = default;
+        return false;
+    }
+
     internal void Add(Key key, Entry entry)
     {
         if (!_enabled)

@@ -34,7 +34,7 @@ internal static partial class CoreNestingV2PostImprover
         var trimmedSource = WithoutPlacement(source, placementIndex);
         foreach (var originalTarget in result.Sheets
                      .Where(sheet => sheet.Index != sourceSheetNumber)
-                     .OrderBy(sheet => sheet.SheetNumber))
+                     .OrderBy(sheet => sheet.Index))
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (!originalTarget.Accepts(part.Candidate.Part))
@@ -44,7 +44,7 @@ internal static partial class CoreNestingV2PostImprover
 
             // The target is copied so a failed or discarded attempt never changes a sheet of the
             // incoming result.
-            var trimmedTarget = CopySheet(originalTarget);
+            var trimmedTarget = CloneSheet(originalTarget);
             var placement = FindCompactPosition(
                 part.Candidate.Part,
                 trimmedTarget,
@@ -64,7 +64,7 @@ internal static partial class CoreNestingV2PostImprover
             // target entries are swapped.
             var sheets = new List<SheetInstance>(result.Sheets);
             var sourceIndex = sheets.FindIndex(sheet => sheet.Index == sourceSheetNumber);
-            var targetIndex = sheets.FindIndex(sheet => sheet.Index == originalTarget.SheetNumber);
+            var targetIndex = sheets.FindIndex(sheet => sheet.Index == originalTarget.Index);
             if (sourceIndex < 0 || targetIndex < 0)
             {
                 return null;
@@ -114,18 +114,18 @@ internal static partial class CoreNestingV2PostImprover
                 continue;
             }
 
-            foreach (var coordinates in EnumerateCompactPackingCoordinates(
+            foreach (var coordinates in Positions(
                          candidate,
                          target,
                          spacing,
                          settings,
                          cancellationToken,
-                         targetAlreadyLeftDown: true,
-                         maximumCoordinates: MaximumCompactCandidates,
+                         preferSelfNesting: true,
+                         maximumCompactCandidates: MaximumCompactCandidates,
                          workloadPolicy: workloadPolicy))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (!CanPlaceWithinSheet(candidate, coordinates.X, coordinates.Y, target))
+                if (!IsCandidatePositionInsideSheet(candidate, coordinates.X, coordinates.Y, target))
                 {
                     continue;
                 }
@@ -163,9 +163,9 @@ internal static partial class CoreNestingV2PostImprover
                     settings.AllowHoleNesting,
                     settings.ConcavityThreshold,
                     cancellationToken,
-                    strictOrigin: null,
+                    null,
                     settings.UseExactGridSearch,
-                    targetAlreadyLeftDown: true);
+                    true);
                 if (coordinates == null)
                 {
                     continue;
@@ -201,7 +201,7 @@ internal static partial class CoreNestingV2PostImprover
         SheetInstance source,
         int placementIndex)
     {
-        var sheet = CreateTarget(source);
+        var sheet = CreateEmptyCopy(source);
         for (var index = 0; index < source.Placed.Count; index++)
         {
             if (index == placementIndex)
@@ -251,9 +251,7 @@ internal static partial class CoreNestingV2PostImprover
         foreach (var afterTiming in after)
         {
             var beforeTiming = before.FirstOrDefault(candidate =>
-                candidate.Operation.Equals(
-                    afterTiming.Operation,
-                    StringComparison.Ordinal));
+                candidate.Operation == afterTiming.Operation);
             var calls = afterTiming.Calls - beforeTiming.Calls;
             var elapsed = afterTiming.Elapsed - beforeTiming.Elapsed;
             if (calls > 0 || elapsed > TimeSpan.Zero)
@@ -309,7 +307,7 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2Result current,
         IReadOnlyCollection<int> selectedSheetIndexes)
     {
-        // Matched on SheetNumber, so the collection holds sheet numbers despite its name.
+        // Matched on the sheet Index.
         var placed = current.Sheets
             .Where(sheet => selectedSheetIndexes.Contains(sheet.Index))
             .SelectMany(sheet => sheet.Placed)
@@ -336,26 +334,26 @@ internal static partial class CoreNestingV2PostImprover
             .ThenBy(part => part.Id, StringComparer.Ordinal)
             .ToArray());
         orders.Add(parts
-            .OrderByDescending(part => part.BoundingBox.Width * part.BoundingBox.Height)
+            .OrderByDescending(part => part.Width * part.Height)
             .ThenByDescending(part => part.Area)
             .ThenBy(part => part.Id, StringComparer.Ordinal)
             .ToArray());
         orders.Add(parts
             .OrderByDescending(LongestSide)
             .ThenByDescending(part =>
-                Math.Min(part.BoundingBox.Width, part.BoundingBox.Height))
+                Math.Min(part.Width, part.Height))
             .ThenBy(part => part.Id, StringComparer.Ordinal)
             .ToArray());
         orders.Add(parts
             .OrderBy(part =>
-                Math.Min(part.BoundingBox.Width, part.BoundingBox.Height))
+                Math.Min(part.Width, part.Height))
             .ThenBy(part => part.Id, StringComparer.Ordinal)
             .ToArray());
         // Reading order of the current layout, bottom row first, so the existing arrangement is
         // one of the candidates.
         orders.Add(placed
-            .OrderBy(value => value.Y)
-            .ThenBy(value => value.X)
+            .OrderBy(value => value.MinY)
+            .ThenBy(value => value.MinX)
             .Select(value => value.Candidate.Part)
             .ToArray());
 

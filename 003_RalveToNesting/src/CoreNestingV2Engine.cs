@@ -725,10 +725,10 @@ public sealed partial class CoreNestingV2Engine
             PostImprovementElapsed = postImprovementOutcome.Elapsed,
             PostImprovementPhaseBreakdown = string.Join(
                 ", ",
-                postImprovementOutcome.Phases.Select(phase => phase.Kind.ToString())),
+                postImprovementOutcome.Phases.Select(phase => phase.Name)),
             PostImprovementPhaseOperations = postImprovementOutcome.Phases
                 .Where(phase => phase.Operations is not null)
-                .Select(phase => (phase.Kind.ToString(), phase.Operations!))
+                .Select(phase => (phase.Name, phase.Operations!))
                 .ToArray(),
             PostImprovementBestObservedRemnantArea = postImprovementOutcome.BestObservedRemnantArea,
             PostImprovementBestObservedUnrecoverableWaste =

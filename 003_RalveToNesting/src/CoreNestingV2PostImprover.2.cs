@@ -16,8 +16,8 @@ internal static partial class CoreNestingV2PostImprover
         foreach (var (compact, reverse) in new[] { (false, true), (true, false), (true, true) })
         {
             cancellationToken.ThrowIfCancellationRequested(); if (tracker.WorkBudgetReached || !BeginProposal()) break;
-            var r = Recompact(start, settings, compact, reverse); FinishProposal(r, true);
-            if (r is not null && (IsBetter(r, comps) || IsTieBreakBetter(r, comps))) comps = r;
+            var r = Stabilize(start, settings, compact, reverse); FinishProposal(r, true);
+            if (r is not null && (IsAcceptedImprovement(r, comps) || IsTieBreakBetter(r, comps))) comps = r;
         }
         var changed = new HashSet<string>(StringComparer.Ordinal);
         for (int pass = 0; pass < 6 && !tracker.WorkBudgetReached; pass++)
@@ -28,37 +28,37 @@ internal static partial class CoreNestingV2PostImprover
             // targeted at most once across the six passes. The score is the remnant gain over the
             // current area; for example, a remnant of 1.20 after removal against 1.00 before gives
             // 0.20.
-            for (int i = 0; i < src.Placed.Count; i++) { cancellationToken.ThrowIfCancellationRequested(); string id = src.Placed[i].Candidate.Part.Id; if (!changed.Contains(id)) { var without = WithoutPart(src, i); ordered.Add((i, without.BestRemnantShape.Area - before, RemovalPriority(src, i))); } }
+            for (int i = 0; i < src.Placed.Count; i++) { cancellationToken.ThrowIfCancellationRequested(); string id = src.Placed[i].Candidate.Part.Id; if (!changed.Contains(id)) { var without = WithoutPlacement(src, i); ordered.Add((i, without.BestRemnantShape.Area - before, DistanceToNeighbor(src, i))); } }
             var ordinal = ordered.OrderByDescending(static x => x.Area).ThenByDescending(static x => x.Function).ThenByDescending(x => src.Placed[x.Index].Candidate.Part.Width * src.Placed[x.Index].Candidate.Part.Height).Cast<(int Index, double Area, double Function)?>().FirstOrDefault();
             // Running out of unchosen parts ends the passes early. The Id is marked before the
             // proposal runs, so a failed repack is not retried.
             if (ordinal is null) break; var target = ordinal.Value; string targetId = src.Placed[target.Index].Candidate.Part.Id; changed.Add(targetId);
-            if (!BeginProposal()) break; var proposal = RepackWithoutPart(comps, src.Index + 1, target.Index, settings, cancellationToken, options.WorkloadPolicyOverride); FinishProposal(proposal, true);
+            if (!BeginProposal()) break; var proposal = RepositionPart(comps, src.Index, target.Index, settings, cancellationToken, options.WorkloadPolicyOverride); FinishProposal(proposal, true);
             // A single-part repack is accepted only if the remnant stays at least the starting
-            // area, within Eps, and IsBetter holds. Tie-breaks are not enough here, unlike the
+            // area, within Eps, and IsAcceptedImprovement holds. Tie-breaks are not enough here, unlike the
             // recompact and top-left stages.
-            if (proposal is not null && proposal.LastRecoverableRemnantArea + Eps >= baselineArea && IsBetter(proposal, comps)) comps = proposal;
+            if (proposal is not null && proposal.LastRecoverableRemnantArea + Eps >= baselineArea && IsAcceptedImprovement(proposal, comps)) comps = proposal;
         }
         // The single-part stage below starts from the winner of the repack passes, not from the
         // input sheet. Its hints are scored against the original baselineArea, not the current
         // area.
         var continuation = comps; var final = comps; original = continuation.Sheets.Where(static s => s.Placed.Count > 0).OrderByDescending(static s => s.Index).First();
         var reduceHints = new List<(int Index, double Area, double Function)>();
-        for (int i = 0; i < original.Placed.Count; i++) { cancellationToken.ThrowIfCancellationRequested(); reduceHints.Add((i, WithoutPart(original, i).BestRemnantShape.Area - baselineArea, RemovalPriority(original, i))); }
+        for (int i = 0; i < original.Placed.Count; i++) { cancellationToken.ThrowIfCancellationRequested(); reduceHints.Add((i, WithoutPlacement(original, i).BestRemnantShape.Area - baselineArea, DistanceToNeighbor(original, i))); }
         // At most 12 removal hints are tried, with the largest remnant gain first. Ties go to a
         // higher removal priority, then to a larger bounding box.
         foreach (var hint in reduceHints.OrderByDescending(static x => x.Area).ThenByDescending(static x => x.Function).ThenByDescending(x => original.Placed[x.Index].Candidate.Part.Width * original.Placed[x.Index].Candidate.Part.Height).Take(12))
         {
             cancellationToken.ThrowIfCancellationRequested(); if (tracker.WorkBudgetReached) break; if (!BeginProposal()) break;
-            var placed = original.Placed[hint.Index]; var without = WithoutPart(original, hint.Index);
+            var placed = original.Placed[hint.Index]; var without = WithoutPlacement(original, hint.Index);
             foreach (var placement in FindPlacements(placed.Candidate.Part, without, settings, cancellationToken, 4, true, true, true, MaximumCompactCandidates, null, false, options.WorkloadPolicyOverride))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var trial = CloneSheet(without); trial.Add(PlacedPart.Create(placement.Candidate, placement.X, placement.Y));
                 // Every placement is observed for best-area statistics. A proposal that is not
                 // accepted still counts toward bestObservedArea.
-                var proposal = ReplaceSheet(continuation, sheetNumber, trial); ObserveProposal(proposal);
-                if (proposal.LastRecoverableRemnantArea + Eps >= baselineArea && IsBetter(proposal, final)) final = proposal;
+                var proposal = WithSheet(continuation, sheetNumber - 1, trial); ObserveProposal(proposal);
+                if (proposal.LastRecoverableRemnantArea + Eps >= baselineArea && IsAcceptedImprovement(proposal, final)) final = proposal;
             }
             // One BeginProposal covers all placements for a hint, so the attempt and completed
             // counters advance once per hint, not once per placement.
@@ -70,7 +70,7 @@ internal static partial class CoreNestingV2PostImprover
         {
             // The targets are derived from the sheet after the earlier stages and from its current
             // recoverable area. The search is skipped entirely once the budget is exhausted.
-            var targets = TopLeftPackingTarget.Collect(comps.Sheets.First(s => s.Index + 1 == sheetNumber), comps.LastRecoverableRemnantArea, settings.GridStep);
+            var targets = TopLeftPackingTarget.Create(comps.Sheets.First(s => s.Index + 1 == sheetNumber), comps.LastRecoverableRemnantArea, settings.GridStep);
             if (targets.Count > 0)
             {
                 // Each top-left proposal is built from this fixed baseline, not chained onto the
@@ -82,7 +82,7 @@ internal static partial class CoreNestingV2PostImprover
                     {
                         cancellationToken.ThrowIfCancellationRequested(); if (tracker.WorkBudgetReached) break; if (!BeginProposal()) break;
                         var proposal = PackIntoTopLeftTarget(baseline, sheetNumber, target, settings, cancellationToken, options.WorkloadPolicyOverride); FinishProposal(proposal, true);
-                        if (proposal is not null && (IsBetter(proposal, comps) || IsTieBreakBetter(proposal, comps))) comps = proposal;
+                        if (proposal is not null && (IsAcceptedImprovement(proposal, comps) || IsTieBreakBetter(proposal, comps))) comps = proposal;
                     }
                 }
                 // Relocation and group repacking run only while the bottom-right recoverable area
@@ -95,20 +95,20 @@ internal static partial class CoreNestingV2PostImprover
                         cancellationToken.ThrowIfCancellationRequested(); if (tracker.WorkBudgetReached) break; if (!BeginProposal()) break;
                         var proposal = RelocateIntoTopLeftTarget(baseline, sheetNumber, target, settings, cancellationToken, options.WorkloadPolicyOverride); FinishProposal(proposal, true);
                         // The first accepted relocation ends the target loop.
-                        if (proposal is not null && (IsBetter(proposal, comps) || IsTieBreakBetter(proposal, comps))) { comps = proposal; break; }
+                        if (proposal is not null && (IsAcceptedImprovement(proposal, comps) || IsTieBreakBetter(proposal, comps))) { comps = proposal; break; }
                     }
                     if (comps.LastBottomRightRecoverableArea + Eps < baseline.LastRecoverableRemnantArea)
                     {
-                        var groups = EnumeratePartGroups(baseline, [sheetNumber]).Take(8).ToArray();
+                        var groups = EnumerateCompactionOrders(baseline, [sheetNumber - 1]).Take(8).ToArray();
                         foreach (var target in targets)
                         {
                             foreach (var group in groups)
                             {
                                 cancellationToken.ThrowIfCancellationRequested(); if (tracker.WorkBudgetReached) break; if (!BeginProposal()) break;
-                                var proposal = RepackPartsIntoSheet(baseline, sheetNumber, group, settings, cancellationToken, true, true, true, target, options.WorkloadPolicyOverride); FinishProposal(proposal, true);
+                                var proposal = RepackSheet(baseline, sheetNumber - 1, group, settings, cancellationToken, true, true, true, target, options.WorkloadPolicyOverride); FinishProposal(proposal, true);
                                 // This break leaves only the group loop. The outer target loop
                                 // continues, so a later target can still replace comps.
-                                if (proposal is not null && (IsBetter(proposal, comps) || IsTieBreakBetter(proposal, comps))) { comps = proposal; break; }
+                                if (proposal is not null && (IsAcceptedImprovement(proposal, comps) || IsTieBreakBetter(proposal, comps))) { comps = proposal; break; }
                             }
                         }
                     }
@@ -159,10 +159,10 @@ internal static partial class CoreNestingV2PostImprover
         if (units.Length == 0) return null;
         PackingUnit[][] orders =
         [
-            units.OrderByDescending(static u => u.Second is not null).ThenByDescending(static u => u.First.BoundingWidth * u.First.BoundingHeight).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray(),
-            units.OrderByDescending(static u => u.First.BoundingWidth * u.First.BoundingHeight).ThenByDescending(static u => u.First.BoundingHeight).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray(),
-            units.OrderByDescending(static u => u.First.BoundingHeight).ThenByDescending(static u => u.First.BoundingWidth).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray(),
-            units.OrderByDescending(static u => u.First.BoundingWidth).ThenByDescending(static u => u.First.BoundingHeight).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray()
+            units.OrderByDescending(static u => u.Second is not null).ThenByDescending(static u => u.First.Width * u.First.Height).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray(),
+            units.OrderByDescending(static u => u.First.Width * u.First.Height).ThenByDescending(static u => u.First.Height).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray(),
+            units.OrderByDescending(static u => u.First.Height).ThenByDescending(static u => u.First.Width).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray(),
+            units.OrderByDescending(static u => u.First.Width).ThenByDescending(static u => u.First.Height).ThenBy(static u => u.First.Id, StringComparer.Ordinal).ToArray()
         ];
         foreach (var order in orders)
         {
@@ -191,7 +191,7 @@ internal static partial class CoreNestingV2PostImprover
             {
                 var rebuilt = CreateEmptyCopy(old);
                 foreach (var placed in area.Placed) rebuilt.Add(placed);
-                var next = ReplaceSheet(result, sheetNumber, rebuilt);
+                var next = WithSheet(result, sheetNumber - 1, rebuilt);
                 // A full pack still counts only if the bottom-right remnant reaches the target's
                 // required area. Otherwise the next order is tried.
                 if (next.LastBottomRightRecoverableArea + Eps >= target.RequiredArea) return next;
@@ -233,7 +233,7 @@ internal static partial class CoreNestingV2PostImprover
             }
             if (relocated)
             {
-                var next = ReplaceSheet(result, sheetNumber, trial);
+                var next = WithSheet(result, sheetNumber - 1, trial);
                 if (next.LastBottomRightRecoverableArea + Eps >= target.RequiredArea) return next;
             }
         }

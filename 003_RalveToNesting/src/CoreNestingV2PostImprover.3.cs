@@ -19,7 +19,7 @@ internal static partial class CoreNestingV2PostImprover
         };
     }
 
-    private static CoreNestingV2Result? TryImproveLastSheetSlots(
+    private static CoreNestingV2Result? RepackSheet(
         CoreNestingV2Result solution,
         int selectedSheetIndex,
         IReadOnlyList<RalveTo.Core.PartShape> slotParts,
@@ -34,7 +34,7 @@ internal static partial class CoreNestingV2PostImprover
         var selected = solution.Sheets.FirstOrDefault(s => s.Index == selectedSheetIndex);
         if (selected is null)
             return null;
-        var candidateSheets = new List<SheetInstance> { Clone(selected) };
+        var candidateSheets = new List<SheetInstance> { CreateEmptyCopy(selected) };
         foreach (var part in slotParts)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -46,19 +46,19 @@ internal static partial class CoreNestingV2PostImprover
                 var seedLimit = packSheetFromTopLeft && !fillEarliestCompatibleSheets ? 8 :
                     fillEarliestCompatibleSheets ? 6 :
                     4;
-                foreach (var proposal in TryBuildPositionProposals(part, sheet, settings, cancellationToken,
+                foreach (var proposal in FindPlacements(part, sheet, settings, cancellationToken,
                              seedLimit,
-                             includeLowerRightSeeds: reorderRepeatedBatches,
-                             includeAntidiagonalRepeatedBatches: packSheetFromTopLeft,
-                             preferTopLeft: !fillEarliestCompatibleSheets,
-                             maximumPositionCandidates: fillEarliestCompatibleSheets ? FastPositionCandidates : MaximumCompactCandidates,
-                             topLeftPackingTarget: requiredTopLeftTarget,
-                             emptySheetTopLeftSeeds: fillEarliestCompatibleSheets && !sheet.Placed.Any(placed => placed.Candidate.Part.Id == part.Id),
+                             reorderRepeatedBatches,
+                             packSheetFromTopLeft,
+                             !fillEarliestCompatibleSheets,
+                             fillEarliestCompatibleSheets ? FastPositionCandidates : MaximumCompactCandidates,
+                             requiredTopLeftTarget,
+                             fillEarliestCompatibleSheets && !sheet.Placed.Any(placed => placed.Candidate.Part.Id == part.Id),
                              workloadPolicy))
                 {
                     // Each proposal gets its own detached copy, so sibling candidates never share
                     // placement state.
-                    var augmented = CloneDetached(sheet);
+                    var augmented = CloneSheet(sheet);
                     augmented.Add(PlacedPart.Create(proposal.Candidate, proposal.X, proposal.Y));
                     augmentedSheets.Add(augmented);
                 }
@@ -194,7 +194,7 @@ internal static partial class CoreNestingV2PostImprover
         IReadOnlyList<RalveTo.Core.PartShape> slotParts,
         RalveTo.Core.NestingSettings settings,
         CancellationToken cancellationToken,
-        CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
+        CoreNestingV2ResolvedWorkloadPolicy? workloadPolicy)
     {
         var rebuiltSheets = CloneSheets(solution.Sheets);
         var selectedSheets = rebuiltSheets
@@ -300,8 +300,8 @@ internal static partial class CoreNestingV2PostImprover
         // Clone(source) is used as the base for re-adding transformed parts. This works only if
         // Clone yields a sheet without the source's placements; otherwise each part would collide
         // with its own original.
-        var rebuiltSheet = Clone(source);
-        var exactSettings = PolygonNestingEngine.CreateRotationExactSettings(settings);
+        var rebuiltSheet = CreateEmptyCopy(source);
+        var exactGap = PolygonNestingEngine.SearchGap(settings);
         foreach (var (candidate, baseX, baseY) in transformed)
         {
             var x = baseX + deltaX;
@@ -309,8 +309,8 @@ internal static partial class CoreNestingV2PostImprover
             // Pairwise group translations cannot verify complete multi-group
             // containment of holes.  Re-run the same exact sheet membership
             // test used by the ordinary expansion path for every part.
-            if (!IsWithinUsableRegion(candidate, x, y, rebuiltSheet) ||
-                rebuiltSheet.Blocking(candidate, x, y, exactSettings, settings.AllowHoleNesting) is not null)
+            if (!IsCandidatePositionInsideSheet(candidate, x, y, rebuiltSheet) ||
+                rebuiltSheet.FirstBlocker(candidate, x, y, exactGap, settings.AllowHoleNesting) is not null)
             {
                 return null;
             }
@@ -345,7 +345,7 @@ internal static partial class CoreNestingV2PostImprover
         if (originalLast is null)
             return null;
 
-        var last = CloneDetached(originalLast);
+        var last = CloneSheet(originalLast);
         if (last.Placed.Count < 2)
             return null;
 
@@ -400,7 +400,7 @@ internal static partial class CoreNestingV2PostImprover
             // The first trial enables bounding-box scoring and the second disables it. With an Eps
             // margin, ties keep the first.
             var trialOptions = options with { UseDeepnestBoundingBoxScoring = pack90Left };
-            var solution = new CoreNestingV2Engine(enableParallel: true, trialOptions)
+            var solution = new CoreNestingV2Engine(true, trialOptions)
                 .Nest(slotParts, new SingleItemList<RalveTo.Core.SheetDefinition>(sheet), settings, cancellationToken);
             var placedSheets = solution.Sheets.Where(s => s.Placed.Count > 0).ToArray();
             // Only a trial that fits every slot part onto exactly one sheet is a candidate.
@@ -428,5 +428,27 @@ internal static partial class CoreNestingV2PostImprover
         }
 
         return best;
+    }
+
+    /// <summary>
+    /// Nests the parts alone on one sheet like <paramref name="sheet"/> but only
+    /// <paramref name="envelopeHeight"/> tall. The solo result counts only when every part lands
+    /// on that one sheet; irregular stock has no such envelope.
+    /// </summary>
+    private static CoreNestingV2Result? PackTighterIntoEnvelope(
+        RalveTo.Core.PartShape[] parts,
+        double envelopeHeight,
+        SheetInstance sheet,
+        RalveTo.Core.NestingSettings settings,
+        CoreNestingV2SearchOptions options,
+        CancellationToken cancellationToken)
+    {
+        if (envelopeHeight <= Eps || envelopeHeight > sheet.Height + Eps || sheet.Stock?.Geometry is not null)
+            return null;
+        var envelope = new RalveTo.Core.SheetDefinition(sheet.Width, envelopeHeight, 1, sheet.Priority, sheet.Thickness,
+            sheet.Material, sheet.Stock, sheet.CuttingToolDiameter);
+        var solo = new CoreNestingV2Engine(true, options)
+            .Nest(parts, new SingleItemList<RalveTo.Core.SheetDefinition>(envelope), settings, cancellationToken);
+        return solo.Unplaced.Count == 0 && solo.Sheets.Count(s => s.Placed.Count > 0) == 1 ? solo : null;
     }
 }

@@ -8,11 +8,10 @@ namespace RalveTo.Nesting;
 
 internal static partial class CoreNestingV2PostImprover
 {
-    private static CoreNestingV2Result A(CoreNestingV2Result result, NestingSettings settings, bool requireFullEvacuation, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, EvacuationOrder order = EvacuationOrder.LargestWastedFootprintFirst)
+    private static CoreNestingV2Result? RuinAndRepackSheets(CoreNestingV2Result result, NestingSettings settings, bool requireFullEvacuation, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, EvacuationOrder order = EvacuationOrder.LargestWastedFootprintFirst)
     {
-        var state = new adg();
-        var sheets = A(result.Sheets);
-        SheetInstance[] lockedSheets = sheets.Where(a => a.SupportsLowerBoundCompletionLock).OrderBy(a => a.Index).ToArray();
+        var sheets = CloneSheets(result.Sheets);
+        SheetInstance[] lockedSheets = sheets.Where(a => a.IsUsed).OrderBy(a => a.Index).ToArray();
         if (lockedSheets.Length < 2)
             return null;
 
@@ -21,23 +20,23 @@ internal static partial class CoreNestingV2PostImprover
         if (lastSheet.Placed.Count == 0)
             return null;
 
-        state.original = lastSheet.Placed.ToArray();
+        PlacedPart[] original = lastSheet.Placed.ToArray();
         // Full evacuation always uses largest-area-first, whatever order was asked for. Ties are
         // broken by the ordinal key, so runs repeat the same order.
         int[] evacuationIndices = ((requireFullEvacuation ? EvacuationOrder.LargestAreaFirst : order) == EvacuationOrder.LargestAreaFirst
-                ? Enumerable.Range(0, state.original.Length).OrderByDescending(state.A)
-                : Enumerable.Range(0, state.original.Length).OrderByDescending(state.a).ThenByDescending(state.B))
-            .ThenBy(state.b, StringComparer.Ordinal)
+                ? Enumerable.Range(0, original.Length).OrderByDescending(slot => original[slot].Candidate.Part.Area)
+                : Enumerable.Range(0, original.Length).OrderByDescending(slot => WastedFootprint(original[slot])).ThenByDescending(slot => Footprint(original[slot])))
+            .ThenBy(slot => original[slot].Candidate.Part.Id, StringComparer.Ordinal)
             .ToArray();
         var moved = new HashSet<int>();
         foreach (var index in evacuationIndices)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var part = state.original[index].Candidate.Part;
+            var part = original[index].Candidate.Part;
             Placement? placement = null;
             foreach (var donor in donorSheets)
             {
-                placement = B(part, donor, settings, cancellationToken, workloadPolicy) ?? A(part, donor, settings, cancellationToken);
+                placement = FindCachedPlacement(part, donor, settings, cancellationToken, workloadPolicy) ?? FindGridPlacement(part, donor, settings, cancellationToken);
                 if (placement is not null)
                     break;
             }
@@ -62,11 +61,11 @@ internal static partial class CoreNestingV2PostImprover
 
         // The unmoved parts are first collected on a separate sheet so the last sheet's list is
         // not changed while its original parts are still being read.
-        SheetInstance remaining = A(lastSheet);
-        for (int slot = 0; slot < state.original.Length; slot++)
+        SheetInstance remaining = CreateEmptyCopy(lastSheet);
+        for (int slot = 0; slot < original.Length; slot++)
         {
             if (!moved.Contains(slot))
-                remaining.Add(state.original[slot]);
+                remaining.Add(original[slot]);
         }
 
         // The last sheet is rebuilt in place from the unmoved parts, in their original order, so
@@ -78,9 +77,9 @@ internal static partial class CoreNestingV2PostImprover
         return result with { Sheets = sheets };
     }
 
-    private static CoreNestingV2Result a(CoreNestingV2Result result, NestingSettings settings, CoreNestingV2SearchOptions searchOptions, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, CancellationToken cancellationToken)
+    private static CoreNestingV2Result? TryConsolidateBottomRightBoundary(CoreNestingV2Result result, NestingSettings settings, CoreNestingV2SearchOptions searchOptions, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, CancellationToken cancellationToken)
     {
-        SheetInstance[] lockedSheets = result.Sheets.Where(a => a.SupportsLowerBoundCompletionLock).OrderBy(a => a.Index).ToArray();
+        SheetInstance[] lockedSheets = result.Sheets.Where(a => a.IsUsed).OrderBy(a => a.Index).ToArray();
         if (lockedSheets.Length < 2)
             return null;
 
@@ -105,23 +104,22 @@ internal static partial class CoreNestingV2PostImprover
 
         // Only the two donor sheets nearest the last sheet are tried, nearest first.
         SheetInstance[] donorSheets = lockedSheets.Take(lockedSheets.Length - 1).Reverse().Take(2).ToArray();
-        CoreNestingV2Result best = null;
+        CoreNestingV2Result? best = null;
         foreach (var outgoingSlot in outgoingSlots)
         {
-            var filter = new adh();
-            filter.outgoingType = B(lastSheet.Placed[outgoingSlot]);
+            var outgoingType = BaseName(lastSheet.Placed[outgoingSlot]);
             foreach (SheetInstance donor in donorSheets)
             {
                 // At most four incoming parts are tried per donor, one per name and largest first.
-                // The filter delegate is built once and cached on the closure.
-                int[] incomingSlots = donor.Placed.Select((part, index) => (Part: part, Index: index)).Where(filter.cut ??= filter.A).GroupBy(entry => entry.Part.Candidate.Part.Name, StringComparer.Ordinal)
+                // Parts that share the outgoing part's base name are skipped.
+                int[] incomingSlots = donor.Placed.Select((part, index) => (Part: part, Index: index)).Where(entry => !string.Equals(BaseName(entry.Part), outgoingType, StringComparison.Ordinal)).GroupBy(entry => entry.Part.Candidate.Part.Id, StringComparer.Ordinal)
                     .Select(group => group.OrderByDescending(entry => entry.Part.Candidate.Part.Area).ThenBy(entry => entry.Index).First())
-                    .OrderByDescending(entry => entry.Part.Candidate.Part.Area).ThenBy(entry => entry.Part.Candidate.Part.Name, StringComparer.Ordinal)
+                    .OrderByDescending(entry => entry.Part.Candidate.Part.Area).ThenBy(entry => entry.Part.Candidate.Part.Id, StringComparer.Ordinal)
                     .Take(4).Select(entry => entry.Index).ToArray();
                 foreach (int incomingSlot in incomingSlots)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    CoreNestingV2Result candidate = A(result, lastSheet.Index, donor.Index, outgoingSlot, incomingSlot, settings, searchOptions, workloadPolicy, cancellationToken);
+                    CoreNestingV2Result? candidate = TrySwapParts(result, lastSheet.Index, donor.Index, outgoingSlot, incomingSlot, settings, searchOptions, workloadPolicy, cancellationToken);
                     // A candidate must score strictly better than the current best to replace it,
                     // so on a tie the first one found is kept.
                     if (candidate is null || best is not null && CoreNestingV2Quality.Compare(candidate, best) <= 0)
@@ -135,14 +133,11 @@ internal static partial class CoreNestingV2PostImprover
         return best;
     }
 
-    private static CoreNestingV2Result A(CoreNestingV2Result result, int lastSheetIndex, int donorSheetIndex, int outgoingSlot, int incomingSlot, NestingSettings settings, CoreNestingV2SearchOptions searchOptions, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, CancellationToken cancellationToken)
+    private static CoreNestingV2Result? TrySwapParts(CoreNestingV2Result result, int lastSheetIndex, int donorSheetIndex, int outgoingSlot, int incomingSlot, NestingSettings settings, CoreNestingV2SearchOptions searchOptions, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, CancellationToken cancellationToken)
     {
-        var sheetSelector = new adi();
-        sheetSelector.lastSheetIndex = lastSheetIndex;
-        sheetSelector.donorSheetIndex = donorSheetIndex;
-        var sheets = A(result.Sheets);
-        SheetInstance lastSheet = sheets.First(sheetSelector.A);
-        SheetInstance donorSheet = sheets.First(sheetSelector.a);
+        var sheets = CloneSheets(result.Sheets);
+        SheetInstance lastSheet = sheets.First(sheet => sheet.Index == lastSheetIndex);
+        SheetInstance donorSheet = sheets.First(sheet => sheet.Index == donorSheetIndex);
         // The slots were chosen from the layout passed in; a slot past the end of the copied sheet
         // gives no candidate.
         if (outgoingSlot >= lastSheet.Placed.Count || incomingSlot >= donorSheet.Placed.Count)
@@ -152,16 +147,16 @@ internal static partial class CoreNestingV2PostImprover
         PartShape incomingPart = donorSheet.Placed[incomingSlot].Candidate.Part;
         // The incoming part is taken off the donor before the outgoing part is placed, so the
         // outgoing part can use the space it frees.
-        B(donorSheet, incomingSlot);
-        Placement outgoingPlacement = B(outgoingPart, donorSheet, settings, cancellationToken, workloadPolicy);
+        RemovePlacementAt(donorSheet, incomingSlot);
+        Placement? outgoingPlacement = FindCachedPlacement(outgoingPart, donorSheet, settings, cancellationToken, workloadPolicy);
         if (outgoingPlacement is null)
             return null;
 
         outgoingPlacement.Sheet.Add(PlacedPart.Create(outgoingPlacement.Candidate, outgoingPlacement.X, outgoingPlacement.Y));
         // The outgoing part is removed only once it has a place on the donor, so a failed swap
         // leaves the last sheet whole.
-        B(lastSheet, outgoingSlot);
-        Placement incomingPlacement = B(incomingPart, lastSheet, settings, cancellationToken, workloadPolicy) ?? A(incomingPart, lastSheet, settings, cancellationToken);
+        RemovePlacementAt(lastSheet, outgoingSlot);
+        Placement? incomingPlacement = FindCachedPlacement(incomingPart, lastSheet, settings, cancellationToken, workloadPolicy) ?? FindGridPlacement(incomingPart, lastSheet, settings, cancellationToken);
         if (incomingPlacement is null)
             return null;
 
@@ -169,20 +164,18 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2Result swapped = result with { Sheets = sheets };
         // After a swap, a second evacuation pass is tried on the new layout; if it finds nothing,
         // the swap alone is the result.
-        return A(swapped, settings, searchOptions, workloadPolicy, cancellationToken) ?? swapped;
+        return TryImproveFullArea(swapped, settings, searchOptions, workloadPolicy, cancellationToken) ?? swapped;
     }
 
-    private static void B(SheetInstance sheet, int slot)
+    private static void RemovePlacementAt(SheetInstance sheet, int slot)
     {
-        var filter = new adj();
-        filter.slot = slot;
-        PlacedPart[] kept = sheet.Placed.Where(filter.A).ToArray();
+        PlacedPart[] kept = sheet.Placed.Where((_, index) => index != slot).ToArray();
         sheet.RemoveTrailing(sheet.Placed.Count);
         foreach (var part in kept)
             sheet.Add(part);
     }
 
-    private static Placement A(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken)
+    private static Placement? FindGridPlacement(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken)
     {
         // The settings are adjusted for this sheet before any size or spacing is read from them.
         settings = sheet.ApplyCuttingTool(settings);
@@ -269,12 +262,12 @@ internal static partial class CoreNestingV2PostImprover
         return null;
     }
 
-    internal static CoreNestingV2Result A(CoreNestingV2Result result, int[] targetIndices, NestingSettings settings, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, CancellationToken cancellationToken, int maximumAttempts)
+    private static CoreNestingV2Result? TryRepackIntoFewerSheets(CoreNestingV2Result result, int[] targetIndices, NestingSettings settings, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy, CancellationToken cancellationToken, int maximumAttempts)
     {
-        foreach (IReadOnlyList<PartShape> parts in A(result, targetIndices).Take(maximumAttempts))
+        foreach (IReadOnlyList<PartShape> parts in EnumerateCompactionOrders(result, targetIndices).Take(maximumAttempts))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            CoreNestingV2Result candidate = A(result, targetIndices, parts, settings, cancellationToken, workloadPolicy);
+            CoreNestingV2Result? candidate = TryRebuildSelectedSheets(result, targetIndices, parts, settings, cancellationToken, workloadPolicy);
             // Only a result that uses fewer sheets is accepted; an equal count counts as no
             // improvement.
             if (candidate is not null && candidate.UsedSheetCount < result.UsedSheetCount)
@@ -284,25 +277,25 @@ internal static partial class CoreNestingV2PostImprover
         return null;
     }
 
-    internal static (Candidate Candidate, double X, double Y)? a(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
+    private static (Candidate Candidate, double X, double Y)? FindPlacementSpot(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
     {
-        Placement placement = B(part, sheet, settings, cancellationToken, workloadPolicy) ?? A(part, sheet, settings, cancellationToken);
+        Placement? placement = FindCachedPlacement(part, sheet, settings, cancellationToken, workloadPolicy) ?? FindGridPlacement(part, sheet, settings, cancellationToken);
         return placement is null ? null : (placement.Candidate, placement.X, placement.Y);
     }
 
-    private static Placement A(PartShape part, IReadOnlyList<SheetInstance> sheets, NestingSettings settings, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
+    private static Placement? TryChoosePlacement(PartShape part, IReadOnlyList<SheetInstance> sheets, NestingSettings settings, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
     {
         // Locked sheets are tried before open ones, each group in index order.
-        foreach (SheetInstance lockedSheet in sheets.Where(a => a.SupportsLowerBoundCompletionLock).OrderBy(a => a.Index))
+        foreach (SheetInstance lockedSheet in sheets.Where(a => a.IsUsed).OrderBy(a => a.Index))
         {
-            Placement placement = B(part, lockedSheet, settings, cancellationToken, workloadPolicy);
+            Placement? placement = FindCachedPlacement(part, lockedSheet, settings, cancellationToken, workloadPolicy);
             if (placement is not null)
                 return placement;
         }
 
-        foreach (SheetInstance openSheet in sheets.Where(a => !a.SupportsLowerBoundCompletionLock).OrderBy(a => a.Index))
+        foreach (SheetInstance openSheet in sheets.Where(a => !a.IsUsed).OrderBy(a => a.Index))
         {
-            Placement placement = B(part, openSheet, settings, cancellationToken, workloadPolicy);
+            Placement? placement = FindCachedPlacement(part, openSheet, settings, cancellationToken, workloadPolicy);
             if (placement is not null)
                 return placement;
         }
@@ -310,16 +303,16 @@ internal static partial class CoreNestingV2PostImprover
         return null;
     }
 
-    private static Placement B(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
+    private static Placement? FindCachedPlacement(PartShape part, SheetInstance sheet, NestingSettings settings, CancellationToken cancellationToken, CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
     {
         var memo = CompactSearchMemo.Current;
         if (memo is null || !memo.IsEnabled)
-            return A(part, sheet, settings, cancellationToken, 1, false, false, true, MaximumCompactCandidates, null, false, workloadPolicy).FirstOrDefault();
+            return FindPlacements(part, sheet, settings, cancellationToken, 1, false, false, true, MaximumCompactCandidates, null, false, workloadPolicy).FirstOrDefault();
 
-        var key = CompactSearchMemo.Key.A(sheet, part, settings, workloadPolicy);
+        var key = CompactSearchMemo.Key.Create(sheet, part, settings, workloadPolicy);
         // A cached miss is final, so a part that did not fit on this sheet once is not searched
         // again for the same key.
-        if (memo.A(key, out CompactSearchMemo.Entry cached))
+        if (memo.TryGet(key, out CompactSearchMemo.Entry cached))
         {
             if (!cached.Found)
                 return null;
@@ -333,8 +326,8 @@ internal static partial class CoreNestingV2PostImprover
             return new Placement(sheet, candidate, cached.X, cached.Y);
         }
 
-        Placement placement = A(part, sheet, settings, cancellationToken, 1, false, false, true, MaximumCompactCandidates, null, false, workloadPolicy).FirstOrDefault();
-        memo.A(key, placement is null ? new CompactSearchMemo.Entry(false, 0, 0, 0) : new CompactSearchMemo.Entry(true, placement.Candidate.AngleDegrees, placement.X, placement.Y));
+        Placement? placement = FindPlacements(part, sheet, settings, cancellationToken, 1, false, false, true, MaximumCompactCandidates, null, false, workloadPolicy).FirstOrDefault();
+        memo.Add(key, placement is null ? new CompactSearchMemo.Entry(false, 0, 0, 0) : new CompactSearchMemo.Entry(true, placement.Candidate.AngleDegrees, placement.X, placement.Y));
         return placement;
     }
 }

@@ -5,7 +5,7 @@ namespace RalveTo.Nesting;
 
 internal static partial class CoreNestingV2PostImprover
 {
-    private static IReadOnlyList<Placement> Plan(
+    private static IReadOnlyList<Placement> FindPlacements(
         PartShape part,
         SheetInstance sheet,
         NestingSettings settings,
@@ -23,7 +23,7 @@ internal static partial class CoreNestingV2PostImprover
         if (!sheet.Accepts(part))
             return Array.Empty<Placement>();
 
-        double gridStep = PolygonNestingEngine.Normalize(settings);
+        double gridStep = PolygonNestingEngine.SearchGap(settings);
         var compact = new List<CompactPlacement>();
         IEnumerable<CompactPlacement> exactCandidates;
         int selectionLimit;
@@ -65,7 +65,7 @@ internal static partial class CoreNestingV2PostImprover
                 // With a packing target, the target alone decides. Without one, every spot counts
                 // as inside unless bottom-right remnant is preferred, in which case it must meet
                 // the bottom-right edge preference.
-                bool insideTarget = packingTarget?.Contains(candidate, x, y) ?? !preferBottomRightRemnant || IsBottomRightEdgePreference(candidate, x, y, sheet);
+                bool insideTarget = packingTarget?.Fits(candidate, x, y) ?? !preferBottomRightRemnant || IsBottomRightEdgePreference(candidate, x, y, sheet);
                 if (!IsCandidatePositionInsideSheet(candidate, x, y, sheet))
                     continue;
                 // Filter for exact legality before sorting.
@@ -127,9 +127,9 @@ internal static partial class CoreNestingV2PostImprover
                             settings.GridStep,
                             settings.AllowHoleNesting,
                             settings.ConcavityThreshold,
-                            widthStable: null,
-                            useExactGridSearch: settings.UseExactGridSearch,
-                            preferExistingBlockers: true)
+                            cancellationToken,
+                            exactScan: settings.UseExactGridSearch,
+                            exactJumpTarget: true)
                         : ExactBottomRightPosition(candidate, sheet, gridStep, settings, cancellationToken);
                     if (accepted is { } point && IsCandidatePositionInsideSheet(candidate, point.X, point.Y, sheet)
                         && (!preferBottomRightRemnant || IsBottomRightEdgePreference(candidate, point.X, point.Y, sheet))
@@ -431,7 +431,7 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2ResolvedWorkloadPolicy? workloadPolicy = null)
     {
         settings = sheet.ApplyCuttingTool(settings);
-        gridStep = sheet.Normalize(gridStep);
+        gridStep = sheet.SearchGap(gridStep);
         bool allowHoleNesting = settings.AllowHoleNesting;
         double minX = packingTarget?.MinX ?? sheet.MinX;
         double minY = packingTarget?.MinY ?? sheet.MinY;
@@ -458,7 +458,7 @@ internal static partial class CoreNestingV2PostImprover
             int clampedMaxY = (int)Math.Round(maxY);
             x = Math.Min(x, clampedMaxX);
             y = Math.Min(y, clampedMaxY);
-            (long keyX, long keyY) = CandidateKey.Position(x, y);
+            (long keyX, long keyY) = ((long)Math.Round(x * 1000.0), (long)Math.Round(y * 1000.0));
             // The first value added for a key wins. The four sheet corners are added first, so
             // they take precedence over anchors that quantize to the same key.
             positions.TryAdd((keyX, keyY), (x, y));
@@ -574,16 +574,18 @@ internal static partial class CoreNestingV2PostImprover
         SheetRemnantShape bottomRightRemnant = placement.Sheet.BestBottomRightRemnantShape;
         // Remove exactly the one part added above, restoring the sheet before the clone is scored.
         placement.Sheet.RemoveTrailing(1);
-        CompactPlacement projected = placement.Clone();
-        projected.ProjectedRecoverableArea = remnant.Area;
-        projected.ProjectedMinimumArm = remnant.MinimumArmWidth;
-        projected.ProjectedRemnantKind = remnant.Kind;
-        projected.ProjectedBottomRightRecoverableArea = bottomRightRemnant.Area;
-        projected.ProjectedBottomRightEdgePreference = bottomRightRemnant.BottomRightEdgePreference(
-            placement.Sheet.MinX,
-            placement.Sheet.MinY,
-            placement.Sheet.EffectiveWidth,
-            placement.Sheet.EffectiveHeight);
+        CompactPlacement projected = placement with
+        {
+            ProjectedRecoverableArea = remnant.Area,
+            ProjectedMinimumArm = remnant.MinimumArmWidth,
+            ProjectedRemnantKind = remnant.Kind,
+            ProjectedBottomRightRecoverableArea = bottomRightRemnant.Area,
+            ProjectedBottomRightEdgePreference = bottomRightRemnant.BottomRightEdgePreference(
+                placement.Sheet.MinX,
+                placement.Sheet.MinY,
+                placement.Sheet.EffectiveWidth,
+                placement.Sheet.EffectiveHeight),
+        };
         return projected;
     }
 
@@ -598,4 +600,40 @@ internal static partial class CoreNestingV2PostImprover
         return HasSameSheetLayout(first, second)
                && PartSignatures(first).SequenceEqual(PartSignatures(second));
     }
+
+    /// <summary>
+    /// Length of the candidate box's edges that lie against a placed part's box or the usable
+    /// sheet edge. Boxes count as touching when the gap between them is within the sheet's search
+    /// gap (at least 1) plus 1.
+    /// </summary>
+    private static double ComputeContactLength(SheetInstance sheet, Candidate candidate, double x, double y)
+    {
+        var touch = Math.Max(1.0, sheet.SearchGap(0.0)) + 1.0;
+        double maxX = x + candidate.Width, maxY = y + candidate.Height, contact = 0.0;
+        if (Math.Abs(x - sheet.MinX) <= touch) contact += candidate.Height;
+        if (Math.Abs(y - sheet.MinY) <= touch) contact += candidate.Width;
+        if (Math.Abs(sheet.MinX + sheet.EffectiveWidth - maxX) <= touch) contact += candidate.Height;
+        if (Math.Abs(sheet.MinY + sheet.EffectiveHeight - maxY) <= touch) contact += candidate.Width;
+        foreach (var placed in sheet.Placed)
+        {
+            var overlapX = Math.Min(maxX, placed.MaxX) - Math.Max(x, placed.MinX);
+            var overlapY = Math.Min(maxY, placed.MaxY) - Math.Max(y, placed.MinY);
+            if (overlapY > 0.0 && (Math.Abs(x - placed.MaxX) <= touch || Math.Abs(placed.MinX - maxX) <= touch))
+                contact += overlapY;
+            if (overlapX > 0.0 && (Math.Abs(y - placed.MaxY) <= touch || Math.Abs(placed.MinY - maxY) <= touch))
+                contact += overlapX;
+        }
+        return contact;
+    }
+
+    /// <summary>
+    /// Self-nesting affinity of a trial spot: the engagement of the candidate's box with every
+    /// placed part of the same geometry, as the quality ranking measures it.
+    /// </summary>
+    private static double ContactExposure(SheetInstance sheet, Candidate candidate, double x, double y) =>
+        sheet.Placed
+            .Where(placed => placed.Candidate.Part.GeometryVersion == candidate.Part.GeometryVersion)
+            .Sum(placed => CoreNestingV2Quality.SameGeometryEngagement(
+                x, y, x + candidate.Width, y + candidate.Height, candidate.Width * candidate.Height,
+                placed.MinX, placed.MinY, placed.MaxX, placed.MaxY, placed.Candidate.Width * placed.Candidate.Height));
 }

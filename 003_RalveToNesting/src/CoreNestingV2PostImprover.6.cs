@@ -9,33 +9,33 @@ internal static partial class CoreNestingV2PostImprover
     /// <summary>
     /// True when the current result uses no original stock. Otherwise, every original sheet used
     /// before must still exist in the current result with the same stock key. A sheet with stock
-    /// geometry must also have no parts whose OriginalCopyCount is zero.
+    /// geometry must also have no parts whose Quantity is zero.
     /// </summary>
-    private static bool B(CoreNestingV2Result previous, CoreNestingV2Result current)
+    private static bool HasSameSheetLayout(CoreNestingV2Result previous, CoreNestingV2Result current)
     {
         if (!current.Sheets.Any(IsUsedOriginalStock))
             return true;
 
         foreach (var sheet in previous.Sheets.Where(IsUsedOriginalStock))
         {
-            var match = current.Sheets.FirstOrDefault(s => s.Index == sheet.SheetId);
+            var match = current.Sheets.FirstOrDefault(s => s.Index == sheet.Index);
             if (match == null || match.Stock?.Key != sheet.Stock?.Key) return false;
-            if (sheet.Stock?.Geometry != null && sheet.Placed.Any(p => p.Candidate.OriginalCopyCount == 0))
+            if (sheet.Stock?.Geometry != null && sheet.Placed.Any(p => p.Candidate.Part.Quantity == 0))
                 return false;
         }
         return true;
     }
 
-	    private static IEnumerable<string> b(CoreNestingV2Result result)
+	    private static IEnumerable<string> PartSignatures(CoreNestingV2Result result)
 	    {
 	        // Ordinal sorting turns the placed and unplaced parts into a sequence that two results
 	        // can compare item by item.
-	        return result.Sheets.SelectMany(s => s.Placed).Select(part => A(part.Candidate.Part))
-	            .Concat(result.Unplaced.Select(A))
+	        return result.Sheets.SelectMany(s => s.Placed).Select(part => PartSignature(part.Candidate.Part))
+	            .Concat(result.Unplaced.Select(PartSignature))
 	            .OrderBy(s => s, StringComparer.Ordinal);
 	    }
 
-    private static string A(PartShape part) =>
+    private static string PartSignature(PartShape part) =>
         $"{part.Id}\u001f{part.GeometryVersion}\u001f{BitConverter.DoubleToInt64Bits(part.Thickness)}\u001f{part.MaterialKey}";
 
     /// <summary>
@@ -43,9 +43,9 @@ internal static partial class CoreNestingV2PostImprover
     /// preference of at least 20 that strictly beats the incumbent, recoverable area no smaller
     /// than the incumbent's, and a remnant arm width of at least 200.
     /// </summary>
-    private static bool b(CoreNestingV2Result challenger, CoreNestingV2Result incumbent)
+    private static bool IsTieBreakBetter(CoreNestingV2Result challenger, CoreNestingV2Result incumbent)
     {
-        if (!a(challenger, incumbent) ||
+        if (!HasSamePlacements(challenger, incumbent) ||
             challenger.Unplaced.Count != incumbent.Unplaced.Count ||
             challenger.PlacedCount != incumbent.PlacedCount ||
             challenger.UsedSheetCount != incumbent.UsedSheetCount ||
@@ -68,7 +68,7 @@ internal static partial class CoreNestingV2PostImprover
     /// <summary>
     /// Each copy receives the placed parts in their original order.
     /// </summary>
-    private static List<SheetInstance> A(IReadOnlyList<SheetInstance> sheets)
+    private static List<SheetInstance> CloneSheets(IReadOnlyList<SheetInstance> sheets)
     {
         var clone = new List<SheetInstance>(sheets.Count);
         foreach (var sheet in sheets)
@@ -82,23 +82,23 @@ internal static partial class CoreNestingV2PostImprover
         return clone;
     }
 
-    private static SheetInstance A(SheetInstance sheet) => DeferredSheetStock.Clone(sheet);
+    private static SheetInstance CreateEmptyCopy(SheetInstance sheet) => DeferredSheetStock.Clone(sheet);
 
-    private static SheetInstance a(SheetInstance sheet)
+    private static SheetInstance CloneSheet(SheetInstance sheet)
     {
-        var clone = A(sheet);
+        var clone = CreateEmptyCopy(sheet);
         foreach (var part in sheet.Placed)
             clone.Add(part);
         return clone;
     }
 
-    private static bool A(Candidate candidate, double x, double y, SheetInstance sheet) =>
+    private static bool IsCandidatePositionInsideSheet(Candidate candidate, double x, double y, SheetInstance sheet) =>
         sheet.FitsBoundary(candidate, x, y) &&
         x >= sheet.MinX - Eps && y >= sheet.MinY - Eps &&
         x + candidate.Width <= sheet.MinX + sheet.EffectiveWidth + Eps &&
         y + candidate.Height <= sheet.MinY + sheet.EffectiveHeight + Eps;
 
-    private static IReadOnlyList<(double X, double Y)> A(
+    private static IReadOnlyList<(double X, double Y)> ExactTopLeftToolCollisionAnchors(
         Candidate candidate,
         SheetInstance sheet,
         double margin,
@@ -143,7 +143,7 @@ internal static partial class CoreNestingV2PostImprover
             // the placements found so far are returned.
             if (++positionChecks > maxBudget)
                 return placements;
-            if (!target.A(candidate, x, y))
+            if (!target.Fits(candidate, x, y))
                 continue;
             if (sheet.FirstBlocker(candidate, x, y, margin, settings.AllowHoleNesting) is not null)
                 continue;
@@ -173,7 +173,7 @@ internal static partial class CoreNestingV2PostImprover
         }
     }
 
-    private static bool a(Candidate candidate, double x, double y, SheetInstance sheet)
+    private static bool IsBottomRightEdgePreference(Candidate candidate, double x, double y, SheetInstance sheet)
     {
         // Excludes a bottom band of max(200, 25% of height) and a right column of max(200, 8% of
         // width). Example: a 3000×1500 sheet leaves y ≥ 375 and x + width ≤ 2760.
@@ -186,7 +186,7 @@ internal static partial class CoreNestingV2PostImprover
                y + candidate.Height <= sheet.MinY + sheet.EffectiveHeight + Eps;
     }
 
-    private static (double X, double Y)? A(
+    private static (double X, double Y)? ExactBottomRightPosition(
         Candidate candidate,
         SheetInstance sheet,
         double margin,
@@ -213,7 +213,7 @@ internal static partial class CoreNestingV2PostImprover
         var candidateOrdinal = 0;
         try
         {
-            foreach (var y in a(maxY, minY, gridStep))
+            foreach (var y in DescendingSteps(maxY, minY, gridStep))
             {
             ct.ThrowIfCancellationRequested();
             // Once a sweep exists, it handles the row and the per-row blocker filter is skipped.
@@ -233,7 +233,7 @@ internal static partial class CoreNestingV2PostImprover
                         nearbyBlockers.Add(blocker);
                 }
             }
-            foreach (var x in A(minX, maxX, gridStep))
+            foreach (var x in AscendingSteps(minX, maxX, gridStep))
             {
                 candidateOrdinal++;
                 // The sweep is created at most once, when CollisionRowSweep.A decides the blocker
@@ -279,31 +279,31 @@ internal static partial class CoreNestingV2PostImprover
         double RequiredArea,
         bool IsFeasible)
     {
-        public static TopLeftPackingTarget A(SheetInstance sheet, double margin, double requiredArea)
+        public static TopLeftPackingTarget First(SheetInstance sheet, double margin, double requiredArea)
         {
-            return a(sheet, margin, requiredArea).FirstOrDefault();
+            return Create(sheet, requiredArea, margin).FirstOrDefault();
         }
     }
 
-    internal static IReadOnlyList<IReadOnlyList<PartShape>> A(
+    internal static IReadOnlyList<IReadOnlyList<PartShape>> CollectOrderings(
         IEnumerable<IReadOnlyList<PartShape>> clusters)
     {
         return clusters.ToArray();
     }
 
-    internal static bool B(double left, double right)
+    internal static bool SameBits(double left, double right)
     {
         // Compares exact bit patterns. NaN equals an identical NaN, while 0.0 and -0.0 differ.
         return BitConverter.DoubleToInt64Bits(left) == BitConverter.DoubleToInt64Bits(right);
     }
 
-    internal static bool A(double? left, double? right)
+    internal static bool SameBits(double? left, double? right)
     {
         // Two nulls are equal. A null never equals a value.
-        return left.HasValue == right.HasValue && (!left.HasValue || B(left.Value, right.Value));
+        return left.HasValue == right.HasValue && (!left.HasValue || SameBits(left.Value, right.Value));
     }
 
-    private static PackingUnit[] A(
+    private static PackingUnit[] BuildPackingUnits(
         IEnumerable<PartShape> parts,
         NestingSettings settings,
         TopLeftPackingTarget packingTarget,
@@ -311,7 +311,7 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2ResolvedWorkloadPolicy workloadPolicy)
     {
         var units = new List<PackingUnit>();
-        foreach (var family in parts.GroupBy(p => (p.GeometryVersion, p.Thickness, p.MaterialKey, p.IsRectangularSheetCandidate)))
+        foreach (var family in parts.GroupBy(p => (p.GeometryVersion, p.Thickness, p.MaterialKey, p.Holes.Length == 0 && Math.Abs(p.Area - p.Width * p.Height) <= Eps)))
         {
             // Sorting by Id makes the pairing of members deterministic for the same input.
             var members = family.OrderBy(p => p.Id, StringComparer.Ordinal).ToArray();
@@ -323,21 +323,21 @@ internal static partial class CoreNestingV2PostImprover
                     .PairTemplate;
             }
             if (template is not null)
-                template = A(members[0], template, settings, packingTarget);
+                template = FitPairTemplate(members[0], template, settings, packingTarget);
             // Pairs consume members two at a time. With an odd count, or with no template, the
             // remaining members become single units.
             var index = 0;
             if (template is not null)
                 for (; index + 1 < members.Length; index += 2)
-                    units.Add(PackingUnit.A(members[index], members[index + 1], template));
+                    units.Add(PackingUnit.Pair(members[index], members[index + 1], template));
             for (; index < members.Length; index++)
-                units.Add(PackingUnit.A(members[index]));
+                units.Add(PackingUnit.Single(members[index]));
         }
 
         return units.ToArray();
     }
 
-    private static PartPairTemplate A(
+    private static PartPairTemplate FitPairTemplate(
         PartShape shape,
         PartPairTemplate seed,
         NestingSettings settings,
@@ -349,14 +349,14 @@ internal static partial class CoreNestingV2PostImprover
         // Angles are normalised to 0..360 and keyed in thousandths of a degree. This lets rotated
         // angles match the allowed set despite floating-point drift, for example 359.9999 and
         // 0.0001 against 0.
-        var allowed = profile.AllowedAngles.Select(angle => (long)Math.Round(A(angle) * 1000)).ToHashSet();
+        var allowed = profile.AllowedAngles.Select(angle => (long)Math.Round(NormalizeAngle(angle) * 1000)).ToHashSet();
         var best = seed;
         var bestScore = Score(seed);
         for (var turn = 1; turn < 4; turn++)
         {
-            var candidate = A(shape, seed, turn);
-            if (!allowed.Contains((long)Math.Round(A(candidate.AngleA) * 1000)) ||
-                !allowed.Contains((long)Math.Round(A(candidate.AngleB) * 1000)))
+            var candidate = RotatePairTemplate(shape, seed, turn);
+            if (!allowed.Contains((long)Math.Round(NormalizeAngle(candidate.AngleA) * 1000)) ||
+                !allowed.Contains((long)Math.Round(NormalizeAngle(candidate.AngleB) * 1000)))
             {
                 continue;
             }
@@ -380,14 +380,14 @@ internal static partial class CoreNestingV2PostImprover
                 pair.CombinedHeight / Math.Max(1, targetHeight));
     }
 
-    internal static PartPairTemplate A(PartShape shape, PartPairTemplate seed, int turns)
+    internal static PartPairTemplate RotatePairTemplate(PartShape shape, PartPairTemplate seed, int turns)
     {
         // Folds any integer into 0..3, so -1 turns is treated as 3 turns and 5 turns as 1.
         turns = ((turns % 4) + 4) % 4;
         var first = Candidate.Create(shape, seed.AngleA);
         var second = Candidate.Create(shape, seed.AngleB);
-        var (ax, ay, aw, ah) = A(seed.OffsetAX, seed.OffsetAY, first.Width, first.Height, turns);
-        var (bx, by, bw, bh) = A(seed.OffsetBX, seed.OffsetBY, second.Width, second.Height, turns);
+        var (ax, ay, aw, ah) = RotateBox(seed.OffsetAX, seed.OffsetAY, first.Width, first.Height, turns);
+        var (bx, by, bw, bh) = RotateBox(seed.OffsetBX, seed.OffsetBY, second.Width, second.Height, turns);
         // Both rotated boxes are shifted so that the pair's combined bounding box starts at (0,
         // 0). The last two values are the combined width and height.
         var minX = Math.Min(ax, bx);
@@ -395,7 +395,7 @@ internal static partial class CoreNestingV2PostImprover
         var maxX = Math.Max(ax + aw, bx + bw);
         var maxY = Math.Max(ay + ah, by + bh);
         var transform = turns * 90.0;
-        return new(A(seed.AngleA + transform), A(seed.AngleB + transform),
+        return new(NormalizeAngle(seed.AngleA + transform), NormalizeAngle(seed.AngleB + transform),
             ax - minX, ay - minY, bx - minX, by - minY, maxX - minX, maxY - minY,
             seed.SavingsRatio);
     }
@@ -405,7 +405,7 @@ internal static partial class CoreNestingV2PostImprover
     /// corner and size. Width and height swap on odd turns. Example: the box at (2, 3) sized 4×1
     /// becomes (-4, 2) sized 1×4 after one turn.
     /// </summary>
-    internal static (double X, double Y, double Width, double Height) A(
+    internal static (double X, double Y, double Width, double Height) RotateBox(
         double x, double y, double width, double height, int turns) => turns switch
         {
             1 => (-y - height, x, height, width),
@@ -417,13 +417,13 @@ internal static partial class CoreNestingV2PostImprover
     /// <summary>
     /// Maps any angle into [0, 360). Example: -90 becomes 270.
     /// </summary>
-    internal static double A(double degrees)
+    internal static double NormalizeAngle(double degrees)
     {
         var value = degrees % 360.0;
         return value < 0 ? value + 360.0 : value;
     }
 
-    internal static bool A(SheetInstance sheet, Candidate firstCandidate, Candidate secondCandidate,
+    internal static bool TryAddPair(SheetInstance sheet, Candidate firstCandidate, Candidate secondCandidate,
         PartPairTemplate pair, double x, double y, NestingSettings settings)
     {
         var margin = PolygonNestingEngine.SearchGap(settings);
@@ -434,7 +434,7 @@ internal static partial class CoreNestingV2PostImprover
         // Both halves are checked against the sheet bounds, then against existing parts, then
         // against each other. Only after all checks pass is either half added, so a failed pair
         // never leaves one part on the sheet.
-        if (!A(firstCandidate, firstX, firstY, sheet) || !A(secondCandidate, secondX, secondY, sheet))
+        if (!IsCandidatePositionInsideSheet(firstCandidate, firstX, firstY, sheet) || !IsCandidatePositionInsideSheet(secondCandidate, secondX, secondY, sheet))
             return false;
         if (sheet.FirstBlocker(firstCandidate, firstX, firstY, margin, settings.AllowHoleNesting) is not null ||
             sheet.FirstBlocker(secondCandidate, secondX, secondY, margin, settings.AllowHoleNesting) is not null)
@@ -458,7 +458,7 @@ internal static partial class CoreNestingV2PostImprover
         return true;
     }
 
-    internal static PartShape[] A(PartShape[] parts,
+    internal static PartShape[] CreateGroupedCompactionOrder(PartShape[] parts,
         Func<IEnumerable<PartShape>, double> familySlender)
     {
         return parts.GroupBy(p => (p.GeometryVersion, p.Thickness, p.MaterialKey))
@@ -468,7 +468,7 @@ internal static partial class CoreNestingV2PostImprover
             .ToArray();
     }
 
-    internal static double a(PartShape part)
+    internal static double SlenderScore(PartShape part)
     {
         // The 1e-9 floors keep zero-sized parts from dividing by zero.
         var box = Math.Max(1e-9, part.Width * part.Height);
@@ -480,10 +480,10 @@ internal static partial class CoreNestingV2PostImprover
         return solidity * 4.0 + Math.Min(8.0, slender);
     }
 
-    internal static double B(PartShape part) =>
+    internal static double AspectRatio(PartShape part) =>
         Math.Max(part.Width, part.Height) / Math.Max(1e-9, Math.Min(part.Width, part.Height));
 
-    internal static double B(SheetInstance sheet)
+    internal static double ExtentKey(SheetInstance sheet)
     {
         // Returns early for an unused sheet, because Min and Max over no placed parts would throw.
         if (!sheet.IsUsed) return 0;
@@ -494,7 +494,7 @@ internal static partial class CoreNestingV2PostImprover
         return (maxX - minX) * (maxY - minY);
     }
 
-    internal static double b(SheetInstance sheet)
+    internal static double RemnantAreaKey(SheetInstance sheet)
     {
         // An empty sheet counts its whole effective area.
         if (!sheet.IsUsed) return sheet.EffectiveWidth * sheet.EffectiveHeight;
@@ -510,19 +510,20 @@ internal static partial class CoreNestingV2PostImprover
         return right + bottom - (right > 0 && bottom > 0 ? width * height : 0.0);
     }
 
-    internal static string C(SheetInstance sheet) =>
-        string.Join('|', sheet.Placed.Select(PlacedPart.G));
+    internal static string LayoutSignature(SheetInstance sheet) =>
+        string.Join('|', sheet.Placed.Select(placed => FormattableString.Invariant(
+            $"{placed.Candidate.Part.Id}@{placed.Candidate.AngleDegrees:R}:{placed.MinX:R},{placed.MinY:R}")));
 
-    internal static double c(SheetInstance sheet) => CoreNestingV2Quality.A(sheet);
+    internal static double FillKey(SheetInstance sheet) => sheet.Utilization;
 
-    internal static double A(PlacedPart part) =>
+    internal static double WastedFootprint(PlacedPart part) =>
         part.Candidate.Width * part.Candidate.Height - part.Candidate.Part.Area;
 
-    internal static double a(PlacedPart part) => part.Candidate.Width * part.Candidate.Height;
+    internal static double Footprint(PlacedPart part) => part.Candidate.Width * part.Candidate.Height;
 
-    internal static string B(PlacedPart part) => PartAccounting.BaseName(part.Candidate.Part.Id);
+    internal static string BaseName(PlacedPart part) => PartAccounting.BaseName(part.Candidate.Part.Id);
 
-    internal static bool b(double left, double right)
+    internal static bool AngleMatches(double left, double right)
     {
         // Compares angles modulo 360 along the shorter way round, so 359.9999995 and 0 count as
         // equal.
@@ -531,7 +532,7 @@ internal static partial class CoreNestingV2PostImprover
         return diff <= 1e-6;
     }
 
-    internal static IEnumerable<double> A(double min, double max, double step)
+    internal static IEnumerable<double> AscendingSteps(double min, double max, double step)
     {
         // Step must be positive. Math.Min only pulls values back when rounding pushes them past
         // max.
@@ -545,7 +546,7 @@ internal static partial class CoreNestingV2PostImprover
         }
     }
 
-    internal static IEnumerable<double> a(double max, double min, double step)
+    internal static IEnumerable<double> DescendingSteps(double max, double min, double step)
     {
         var count = (int)Math.Floor((max - min) / step);
         for (var i = 0; i <= count; i++)
@@ -556,4 +557,11 @@ internal static partial class CoreNestingV2PostImprover
                 yield return value + step;
         }
     }
+
+    private static bool IsUsedOriginalStock(SheetInstance sheet) => sheet.IsUsed && sheet.Stock is not null;
+
+    private static bool MatchesTopLeftTarget(SheetInstance sheet, TopLeftPackingTarget target) =>
+        sheet.Placed.All(placed => target.Fits(placed.Candidate, placed.MinX, placed.MinY));
+
+    private static double LongestSide(PartShape part) => Math.Max(part.Width, part.Height);
 }

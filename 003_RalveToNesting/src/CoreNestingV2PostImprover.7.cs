@@ -155,22 +155,22 @@ namespace RalveTo.Nesting
             /// </summary>
             public override int GetHashCode()
             {
-                return ((((EqualityComparer<double>.Default.GetHashCode(cko) * -1521134295
-                    + EqualityComparer<double>.Default.GetHashCode(ckp)) * -1521134295
-                    + EqualityComparer<double>.Default.GetHashCode(ckq)) * -1521134295
-                    + EqualityComparer<double>.Default.GetHashCode(ckr)) * -1521134295
-                    + EqualityComparer<double>.Default.GetHashCode(cks)) * -1521134295
-                    + EqualityComparer<bool>.Default.GetHashCode(ckt);
+                return ((((EqualityComparer<double>.Default.GetHashCode(MinX) * -1521134295
+                    + EqualityComparer<double>.Default.GetHashCode(MinY)) * -1521134295
+                    + EqualityComparer<double>.Default.GetHashCode(MaxX)) * -1521134295
+                    + EqualityComparer<double>.Default.GetHashCode(MaxY)) * -1521134295
+                    + EqualityComparer<double>.Default.GetHashCode(RequiredArea)) * -1521134295
+                    + EqualityComparer<bool>.Default.GetHashCode(IsFeasible);
             }
 
             public bool Equals(TopLeftPackingTarget other)
             {
-                return EqualityComparer<double>.Default.Equals(cko, other.cko)
-                    && EqualityComparer<double>.Default.Equals(ckp, other.ckp)
-                    && EqualityComparer<double>.Default.Equals(ckq, other.ckq)
-                    && EqualityComparer<double>.Default.Equals(ckr, other.ckr)
-                    && EqualityComparer<double>.Default.Equals(cks, other.cks)
-                    && EqualityComparer<bool>.Default.Equals(ckt, other.ckt);
+                return EqualityComparer<double>.Default.Equals(MinX, other.MinX)
+                    && EqualityComparer<double>.Default.Equals(MinY, other.MinY)
+                    && EqualityComparer<double>.Default.Equals(MaxX, other.MaxX)
+                    && EqualityComparer<double>.Default.Equals(MaxY, other.MaxY)
+                    && EqualityComparer<double>.Default.Equals(RequiredArea, other.RequiredArea)
+                    && EqualityComparer<bool>.Default.Equals(IsFeasible, other.IsFeasible);
             }
 
             public void Deconstruct(out double MinX, out double MinY, out double MaxX, out double MaxY, out double RequiredArea, out bool IsFeasible)
@@ -280,6 +280,15 @@ namespace RalveTo.Nesting
             double ProjectedBottomRightRecoverableArea,
             double ProjectedBottomRightEdgePreference)
         {
+            // Ranking measures of the compact search: part area over the used extent, contact
+            // over the candidate's box perimeter, the extent's long and short sides, and the
+            // useful free strip as a share of the sheet.
+            public double AreaRatio => Candidate.Part.Area / Math.Max(Eps, ProjectedUsedExtentArea);
+            public double ContactRatio => ContactLength / Math.Max(Eps, 2.0 * (Candidate.Width + Candidate.Height));
+            public double MaximumExtent => ProjectedLongestSpan;
+            public double MinimumExtent => ProjectedUsedExtentArea / Math.Max(Eps, ProjectedLongestSpan);
+            public double FreeAreaRatio => ProjectedUsefulStripArea / Math.Max(Eps, Sheet.EffectiveWidth * Sheet.EffectiveHeight);
+
             public static CompactPlacement Create(
                 SheetInstance sheet,
                 Candidate candidate,

@@ -49,7 +49,7 @@ internal static partial class CoreNestingV2PostImprover
             return (result, new TerminalPairRepackMetrics(TimeSpan.Zero, 0, 0, false, [], 0,
                 TerminalPairRepackSkipReason.NoTerminalBoundaryPair));
         var stopwatch = Stopwatch.StartNew();
-        var compactMemo = CompactSearchMemo.Acquire();
+        var compactMemo = CompactSearchMemo.Start();
         try
         {
             var workloadPolicy = options.UseImportPairHints
@@ -67,11 +67,13 @@ internal static partial class CoreNestingV2PostImprover
             var best = baseline;
             var candidateCount = 0;
             var acceptedCandidateCount = 0;
-            foreach (var ordering in GroupedGuideOrderings(baseline, sourceIndexes).Take(4))
+            // ChoosePair reports sheet numbers (index plus one); the repack works on sheet indexes.
+            var sheetIndexes = sourceIndexes.Select(number => number - 1).ToArray();
+            foreach (var ordering in EnumerateCompactionOrders(baseline, sheetIndexes).Take(4))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 ++candidateCount;
-                var candidate = TryRepackOrdering(baseline, sourceIndexes, ordering, settings,
+                var candidate = TryRebuildSelectedSheets(baseline, sheetIndexes, ordering, settings,
                     cancellationToken, workloadPolicy);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (candidate != null) ++acceptedCandidateCount;
@@ -118,10 +120,10 @@ internal static partial class CoreNestingV2PostImprover
                     settings,
                     options,
                     cancellationToken,
-                    unifyPairBoundariesOverride: false,
-                    compactLastSheetsOverride: true,
-                    forceFullBudgetOverride: false,
-                    allowWhenPlannerInhibitedOverride: false);
+                    useLongStrips: false,
+                    polishEverySheet: true,
+                    useMixedSheets: false,
+                    useTerminalPairRepack: false);
                 finishStopwatch.Stop();
                 finalFinishSeconds = finishStopwatch.Elapsed.TotalSeconds;
                 cancellationToken.ThrowIfCancellationRequested();
@@ -182,8 +184,8 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2SearchOptions options,
         CancellationToken cancellationToken)
     {
-        using (NestingWorkContext.Enter())
-        using (CompactSearchMemo.Acquire())
+        using (NestingWorkContext.Phase(nameof(Improve)))
+        using (CompactSearchMemo.Start())
         {
         var workloadProfile = options.WorkloadPolicyOverride ?? CoreNestingV2WorkloadPolicy.ResolveDeterministicPolicy(
             options.WorkloadProfile, checked(result.PlacedCount + result.Unplaced.Count),
@@ -194,7 +196,7 @@ internal static partial class CoreNestingV2PostImprover
         options = options with { WorkloadPolicyOverride = options.UseImportPairHints ? workloadProfile : null };
         var workBudget = workloadProfile.CreateBudget(CoreNestingV2WorkUnit.PostImprovementProposalStarted, long.MaxValue);
         var fastRepair = options.UseFastLastSheetRepair
-            ? TryImproveLastSheetFast(result, settings, options, workBudget, cancellationToken)
+            ? ImproveLastSheet(result, settings, options, workBudget, cancellationToken)
             : null;
         var searchStart = fastRepair?.Result ?? result;
         // With post improvement off, the full search still runs when the last sheet is nearly
@@ -338,7 +340,7 @@ internal static partial class CoreNestingV2PostImprover
         // proposals that change nothing do not count toward this run.
         bool ShouldStop() => consecutiveUnproductiveCompletedProposals >= MaximumConsecutiveUnproductiveProposals;
 
-        bool ReserveProposal() => proposalTracker.TryReserveProposal();
+        bool ReserveProposal() => proposalTracker.TryStart();
 
         void RecordProposal(CoreNestingV2Result? candidate)
         {
@@ -371,16 +373,16 @@ internal static partial class CoreNestingV2PostImprover
                 if (ShouldStop() || proposalTracker.WorkBudgetReached) return true;
                 var candidate = factory(best, ordering);
                 var outcome = EvaluateProposal(best, candidate, settings, cancellationToken);
-                var gain = PostProposalGainPolicy.IsMaterialGain(NonEmptySheetCount(best), outcome.UsedSheetCount,
+                var gain = PostProposalGainPolicy.IsMaterialGain(best.UsedSheetCount, outcome.UsedSheetCount,
                     outcome.Result.LastRecoverableRemnantArea - best.LastRecoverableRemnantArea);
                 var unrecoverableImprovement = best.LastUnrecoverableWasteArea -
                     outcome.Result.LastUnrecoverableWasteArea;
                 var unrecoverableGain = PostProposalGainPolicy.IsMaterialUnrecoverableGain(
-                    NonEmptySheetCount(best), outcome.UsedSheetCount,
+                    best.UsedSheetCount, outcome.UsedSheetCount,
                     unrecoverableImprovement, MaterialGainArea);
                 var meaningfulProgress = gain || unrecoverableGain;
                 ++attempts;
-                proposalTracker.RecordAttempt(result.UsedSheetCount - outcome.UsedSheetCount, outcome.CandidateWasScored);
+                proposalTracker.Complete();
                 // A proposal counts as completed only when it differs from the current best.
                 if (!ReferenceEquals(outcome.Candidate, best)) ++completedProposals;
                 if (meaningfulProgress)
@@ -414,7 +416,7 @@ internal static partial class CoreNestingV2PostImprover
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (ShouldStop() || proposalTracker.WorkBudgetReached) break;
-            if (Evaluate(CollectOrderings(GroupedGuideOrderings(best, [compactedSheet])),
+            if (Evaluate(CollectOrderings(EnumerateCompactionOrders(best, [compactedSheet])),
                     (baseline, ordering) => RepackSheet(baseline, compactedSheet, ordering, settings, cancellationToken)))
                 break;
         }
@@ -427,7 +429,7 @@ internal static partial class CoreNestingV2PostImprover
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (ShouldStop() || proposalTracker.WorkBudgetReached) break;
-            if (Evaluate(CollectOrderings(GroupedGuideOrderings(best, [repackedSheet])),
+            if (Evaluate(CollectOrderings(EnumerateCompactionOrders(best, [repackedSheet])),
                     (baseline, ordering) => RepackSheet(baseline, repackedSheet, ordering, settings, cancellationToken)))
                 break;
         }
@@ -440,8 +442,8 @@ internal static partial class CoreNestingV2PostImprover
             if (selected.Length > 1 && !proposalTracker.WorkBudgetReached)
             {
                 var pair = selected.Take(2).ToArray();
-                Evaluate(CollectOrderings(GroupedGuideOrderings(best, pair)),
-                    (baseline, ordering) => RepackSheets(baseline, pair, ordering, settings, cancellationToken));
+                Evaluate(CollectOrderings(EnumerateCompactionOrders(best, pair)),
+                    (baseline, ordering) => TryRebuildSelectedSheets(baseline, pair, ordering, settings, cancellationToken, options.WorkloadPolicyOverride));
             }
         }
 
@@ -449,19 +451,20 @@ internal static partial class CoreNestingV2PostImprover
         {
             if (selected.Length > 2 && !proposalTracker.WorkBudgetReached)
             {
-                Evaluate(CollectOrderings(GroupedGuideOrderings(best, selected).Take(3)),
-                    (baseline, ordering) => RepackSheets(baseline, selected, ordering, settings, cancellationToken));
+                Evaluate(CollectOrderings(EnumerateCompactionOrders(best, selected).Take(3)),
+                    (baseline, ordering) => TryRebuildSelectedSheets(baseline, selected, ordering, settings, cancellationToken, options.WorkloadPolicyOverride));
             }
         }
 
         if (LastPairRepackExperiment.Enabled && !proposalTracker.WorkBudgetReached)
         {
-            var lastPair = ChooseLastPair(best);
+            // LastTwoSheetIndexes reports sheet numbers (index plus one).
+            var lastPair = LastTwoSheetIndexes(best)?.Select(number => number - 1).ToArray();
             if (lastPair != null)
             {
                 StartPhase("lastPairRepack", best);
-                Evaluate(CollectOrderings(GroupedGuideOrderings(best, lastPair)),
-                    (baseline, ordering) => RepackSheets(baseline, lastPair, ordering, settings, cancellationToken));
+                Evaluate(CollectOrderings(EnumerateCompactionOrders(best, lastPair)),
+                    (baseline, ordering) => TryRebuildSelectedSheets(baseline, lastPair, ordering, settings, cancellationToken, options.WorkloadPolicyOverride));
             }
         }
 
@@ -472,11 +475,11 @@ internal static partial class CoreNestingV2PostImprover
             var compactBaseline = best;
             var compactBest = best;
             // At most four orderings are tried when compacting the last non-empty sheet.
-            var groupedOrderings = GroupedGuideOrderings(compactBaseline, [last]).Take(CompactBeamWidth).ToArray();
+            var groupedOrderings = EnumerateCompactionOrders(compactBaseline, [last]).Take(CompactBeamWidth).ToArray();
 
             void EvaluateCompactSelection(CoreNestingV2Result? candidate)
             {
-                if (candidate != null && Better(candidate, compactBest))
+                if (candidate != null && IsAcceptedImprovement(candidate, compactBest))
                 {
                     compactBest = candidate;
                     NotePostFullBest(candidate);
@@ -545,7 +548,7 @@ internal static partial class CoreNestingV2PostImprover
             if (proposalTracker.WorkBudgetReached || !ReserveProposal()) break;
             var candidate = Stabilize(best, settings, pair.Item1, pair.Item2);
             RecordProposal(candidate);
-            if (candidate != null && (Better(candidate, best) || EquivalentUnrecoverable(candidate, best)))
+            if (candidate != null && (IsAcceptedImprovement(candidate, best) || EquivalentUnrecoverable(candidate, best)))
             {
                 best = candidate;
                 NotePostFullBest(candidate);
@@ -560,7 +563,7 @@ internal static partial class CoreNestingV2PostImprover
             var candidate = RuinAndRepackSheets(best, settings, true, cancellationToken,
                 options.WorkloadPolicyOverride, EvacuationOrder.LargestWastedFootprintFirst);
             RecordProposal(candidate);
-            if (candidate != null && Better(candidate, best))
+            if (candidate != null && IsAcceptedImprovement(candidate, best))
             {
                 best = candidate;
                 NotePostFullBest(candidate);
@@ -580,7 +583,7 @@ internal static partial class CoreNestingV2PostImprover
             var candidate = RuinAndRepackSheets(best, settings, false, cancellationToken,
                 options.WorkloadPolicyOverride, EvacuationOrder.LargestWastedFootprintFirst);
             RecordProposal(candidate);
-            if (candidate != null && Better(candidate, best))
+            if (candidate != null && IsAcceptedImprovement(candidate, best))
             {
                 best = candidate;
                 NotePostFullBest(candidate);
@@ -594,7 +597,7 @@ internal static partial class CoreNestingV2PostImprover
         {
             var candidate = TryImproveFullArea(best, settings, options, workloadProfile, cancellationToken);
             RecordProposal(candidate);
-            if (candidate != null && Better(candidate, best))
+            if (candidate != null && IsAcceptedImprovement(candidate, best))
             {
                 best = candidate;
                 NotePostFullBest(candidate);
@@ -608,7 +611,7 @@ internal static partial class CoreNestingV2PostImprover
         {
             var candidate = TryConsolidateBottomRightBoundary(best, settings, options, workloadProfile, cancellationToken);
             RecordProposal(candidate);
-            if (candidate != null && Better(candidate, best))
+            if (candidate != null && IsAcceptedImprovement(candidate, best))
             {
                 best = candidate;
                 NotePostFullBest(candidate);
@@ -631,8 +634,7 @@ internal static partial class CoreNestingV2PostImprover
 
         // The copy gets its own elapsed time, so the time stored on the input result is left
         // unchanged.
-        var final = best with { };
-        final.EngineElapsed = result.EngineElapsed + stopwatch.Elapsed;
+        var final = best with { EngineElapsed = result.EngineElapsed + stopwatch.Elapsed };
 
         return new PostImprovementOutcome(
             final, true, accepted, attempts, completedProposals, selected, stopwatch.Elapsed,
@@ -648,5 +650,133 @@ internal static partial class CoreNestingV2PostImprover
         var last = result.Sheets.Where(sheet => sheet.Placed.Count > 0).OrderByDescending(sheet => sheet.Index)
             .First();
         return last.Utilization < NearlyEmptyLastSheetUtilization;
+    }
+
+    /// <summary>
+    /// Settles every used sheet by sliding each part, lowest first, toward the sheet origin: down
+    /// when <paramref name="slideDown"/> is set, then left when <paramref name="slideLeft"/> is
+    /// set, one grid step at a time while the part stays inside the sheet and clear of every other
+    /// part. Returns null when no part moved.
+    /// </summary>
+    private static CoreNestingV2Result? Stabilize(CoreNestingV2Result result, NestingSettings settings, bool slideDown, bool slideLeft)
+    {
+        var sheets = new List<SheetInstance>(result.Sheets);
+        var moved = false;
+        for (var sheetIndex = 0; sheetIndex < sheets.Count; sheetIndex++)
+        {
+            var sheet = sheets[sheetIndex];
+            if (!sheet.IsUsed) continue;
+            var sheetSettings = sheet.ApplyCuttingTool(settings);
+            var gap = PolygonNestingEngine.SearchGap(sheetSettings);
+            var step = Math.Max(1.0, sheetSettings.GridStep);
+            var parts = sheet.Placed.ToList();
+            var sheetMoved = false;
+            foreach (var slot in Enumerable.Range(0, parts.Count).OrderBy(index => parts[index].MinY).ThenBy(index => parts[index].MinX).ToArray())
+            {
+                var placed = parts[slot];
+                var others = parts.Where((_, index) => index != slot).ToArray();
+                double x = placed.MinX, y = placed.MinY;
+                bool Free(double probeX, double probeY) =>
+                    IsCandidatePositionInsideSheet(placed.Candidate, probeX, probeY, sheet)
+                    && Collision.FirstBlocker(placed.Candidate, probeX, probeY, others, gap, sheetSettings.AllowHoleNesting) is null;
+                while (slideDown && Free(x, y - step)) y -= step;
+                while (slideLeft && Free(x - step, y)) x -= step;
+                if (x == placed.MinX && y == placed.MinY) continue;
+                parts[slot] = PlacedPart.Create(placed.Candidate, x, y);
+                sheetMoved = true;
+            }
+            if (!sheetMoved) continue;
+            var settled = CreateEmptyCopy(sheet);
+            foreach (var part in parts) settled.Add(part);
+            sheets[sheetIndex] = settled;
+            moved = true;
+        }
+        return moved ? result with { Sheets = sheets } : null;
+    }
+
+    private sealed record ProposalEvaluation(
+        CoreNestingV2Result Result,
+        CoreNestingV2Result Candidate,
+        int UsedSheetCount,
+        bool CandidateWasScored);
+
+    /// <summary>
+    /// A proposal is scored only when it holds the same parts as the current best and its layout
+    /// passes the final safety check. No proposal, a lost or extra part, or a collision leaves the
+    /// current best in place, unscored.
+    /// </summary>
+    private static ProposalEvaluation EvaluateProposal(
+        CoreNestingV2Result best,
+        CoreNestingV2Result? candidate,
+        NestingSettings settings,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (candidate is null || !HasSamePlacements(candidate, best)
+            || !FinalLayoutSafety.Validate(candidate.Sheets, settings).IsSafe)
+            return new ProposalEvaluation(best, best, best.UsedSheetCount, false);
+        return new ProposalEvaluation(candidate, candidate, candidate.UsedSheetCount, true);
+    }
+
+    /// <summary>Same parts and a quality ranking at least equal to the current best.</summary>
+    private static bool CandidateIsAtLeastAsBest(CoreNestingV2Result candidate, CoreNestingV2Result best) =>
+        HasSamePlacements(candidate, best) && CoreNestingV2Quality.Compare(candidate, best) >= 0;
+
+    /// <summary>Same parts, same sheet count and the same unrecoverable waste within Eps.</summary>
+    private static bool EquivalentUnrecoverable(CoreNestingV2Result candidate, CoreNestingV2Result best) =>
+        HasSamePlacements(candidate, best)
+        && candidate.UsedSheetCount == best.UsedSheetCount
+        && Math.Abs(candidate.LastUnrecoverableWasteArea - best.LastUnrecoverableWasteArea) <= Eps;
+
+    /// <summary>
+    /// Guide search over the whole used area: every used sheet is emptied and its parts are
+    /// placed again in each compaction order, earlier sheets first; the first layout that needs
+    /// fewer sheets is returned.
+    /// </summary>
+    private static CoreNestingV2Result? TryImproveFullArea(
+        CoreNestingV2Result result,
+        NestingSettings settings,
+        CoreNestingV2SearchOptions options,
+        CoreNestingV2ResolvedWorkloadPolicy? workloadPolicy,
+        CancellationToken cancellationToken)
+    {
+        var usedSheets = result.Sheets.Where(sheet => sheet.IsUsed).Select(sheet => sheet.Index).ToArray();
+        return usedSheets.Length < 2
+            ? null
+            : TryRepackIntoFewerSheets(result, usedSheets, settings, workloadPolicy, cancellationToken, CompactBeamWidth);
+    }
+
+    private static class PostProposalGainPolicy
+    {
+        /// <summary>
+        /// A proposal gains materially when it frees a sheet, or keeps the sheet count and grows
+        /// the last recoverable remnant by more than <see cref="MaterialGainArea"/>.
+        /// </summary>
+        internal static bool IsMaterialGain(int sheetsBefore, int sheetsAfter, double remnantGain) =>
+            sheetsAfter < sheetsBefore || (sheetsAfter == sheetsBefore && remnantGain > MaterialGainArea);
+
+        /// <summary>
+        /// Cutting unrecoverable waste by at least the threshold counts only when no sheet is
+        /// added.
+        /// </summary>
+        internal static bool IsMaterialUnrecoverableGain(int sheetsBefore, int sheetsAfter, double wasteReduction, double threshold) =>
+            sheetsAfter <= sheetsBefore && wasteReduction >= threshold;
+    }
+
+    private static class UnrecoverableDeferralPolicy
+    {
+        internal const string EnvironmentVariable = "RALVETO_POST_DEFERRAL_DEADLINE_SECONDS";
+
+        /// <summary>
+        /// Optional wall-clock deadline, in seconds from the variable, for the orderings of a
+        /// budgeted (not shadow-only) run; unset, unreadable or non-positive gives none.
+        /// </summary>
+        internal static TimeSpan? Deadline(CoreNestingV2ResolvedWorkloadPolicy policy) =>
+            !policy.ShadowOnly
+            && double.TryParse(Environment.GetEnvironmentVariable(EnvironmentVariable),
+                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds)
+            && seconds > 0
+                ? TimeSpan.FromSeconds(seconds)
+                : null;
     }
 }

@@ -363,6 +363,23 @@ public static class CoreNestingV2Quality
         return overlap + proximity;
     }
 
+    // Sheet-level ranking keys for beam searches over single-sheet layouts, in the terms the
+    // result comparison uses for the last sheet. Higher is better except BestRemnantKindKey,
+    // where a lower enum value (a rectangle) ranks first.
+    internal static double AreaKey(SheetInstance sheet) => sheet.BestRemnantShape.Area;
+
+    internal static double RemnantKey(SheetInstance sheet) => sheet.BestRemnantShape.MinimumArmWidth;
+
+    internal static double SecondBestRemnantKey(SheetInstance sheet) => sheet.LargestUsefulRemnantRectangle.Area;
+
+    internal static double BottomRightKey(SheetInstance sheet) => sheet.BestBottomRightRemnantShape.Area;
+
+    /// <summary>Free length left beyond the used extent, along the axis that leaves more.</summary>
+    internal static double MinimumRemainingLengthKey(SheetInstance sheet) =>
+        Math.Max(sheet.EffectiveWidth - sheet.UsedWidth, sheet.EffectiveHeight - sheet.UsedHeight);
+
+    internal static int BestRemnantKindKey(SheetInstance sheet) => (int)sheet.BestRemnantShape.Kind;
+
     /// <summary>
     /// Fewer is better: a lower candidate count returns a positive value.
     /// </summary>

@@ -6,7 +6,8 @@ namespace RalveTo.Nesting;
 /// <summary>
 /// Diagnostic/log/benchmark summary for one named post-improvement phase.
 /// </summary>
-internal sealed record PostImprovementPhase(string Name, TimeSpan Elapsed, int Attempts, bool Gained)
+internal sealed record PostImprovementPhase(string Name, TimeSpan Elapsed, int Attempts, bool Gained,
+    int SheetsSaved = 0, double RemnantGain = 0, double UnrecoverableWasteReduction = 0)
 {
     /// <summary>Stable phase name, for example <c>"lp_recover_tail"</c>.</summary>
     public string Name { get; init; } = Name;
@@ -33,4 +34,10 @@ internal sealed record PostImprovementPhase(string Name, TimeSpan Elapsed, int A
     /// Defaults to <see cref="Array.Empty{T}"/>.
     /// </summary>
     public IReadOnlyList<EngineOperationTiming> Operations { get; init; } = Array.Empty<EngineOperationTiming>();
+}
+
+/// <summary>Named post-improvement stages reported by their name.</summary>
+internal enum PostImprovementPhaseKind
+{
+    ReducedNfpContinuationAndV3Reduce
 }

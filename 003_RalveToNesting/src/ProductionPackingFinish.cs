@@ -159,7 +159,7 @@ internal static class ProductionPackingFinish
         TerminalPairRepackMetrics? terminalMetrics = null;
         if (terminal)
         {
-            (result, terminalMetrics) = CoreNestingV2PostImprover.RepackTerminalPairs(result, settings, options, token, includeThree: true);
+            (result, terminalMetrics) = CoreNestingV2PostImprover.TryTerminalPairRepackCore(result, settings, options, token, enabledOverride: true);
         }
         stopwatch.Stop();
         // Any accepted change makes the earlier extent area and placement diagnostics stale, so

@@ -19,3 +19,13 @@ public sealed record TerminalPairRepackMetrics(
   /// <summary>Largest raw remnant area in the two selected sheets, used as a later waterfall tie-breaker.</summary>
   public double RawPairLargestRemnantArea { get; init; }
 }
+
+/// <summary>Why a terminal pair repack ran or was skipped, as stored in the metrics.</summary>
+internal static class TerminalPairRepackSkipReason
+{
+  internal const string Disabled = nameof(Disabled);
+  internal const string IneligibleWorkload = nameof(IneligibleWorkload);
+  internal const string RepeatedSetCopies = nameof(RepeatedSetCopies);
+  internal const string NoTerminalBoundaryPair = nameof(NoTerminalBoundaryPair);
+  internal const string Evaluated = nameof(Evaluated);
+}
