@@ -68,4 +68,23 @@ public static class NativeDecisionExperiment
         }
         Interlocked.Increment(ref _calls); return result;
     }
+
+    /// <summary>
+    /// The five fixed NFP orderings: scored by the native library where it loads, otherwise sorted
+    /// here by the same labels, each after optional state, copy kind and priority, ties by id.
+    /// </summary>
+    internal static IReadOnlyList<CoreNestingV2FixedOrdering>? CreateNfpOrderings(IReadOnlyList<PartShape> parts)
+    {
+        if (A(parts) is { } native) return native;
+        (string Label, Func<PartShape, double> Key)[] keys =
+        [
+            ("WidthDescending", static part => part.Width), ("HeightDescending", static part => part.Height),
+            ("AreaDescending", static part => part.Area), ("ConcavityDescending", static part => part.Concavity),
+            ("LargestHoleCountDescending", static part => part.Holes.Length)
+        ];
+        return keys.Select(key => new CoreNestingV2FixedOrdering(key.Label, parts
+            .OrderBy(static part => part.IsOptional).ThenBy(static part => part.ToleranceCopyKind)
+            .ThenByDescending(static part => part.Priority).ThenByDescending(key.Key)
+            .ThenBy(static part => part.Id, StringComparer.Ordinal).ToArray())).ToArray();
+    }
 }
