@@ -30,7 +30,7 @@ public sealed partial class CoreNestingV2Engine
         var angleCacheBefore = PolygonNestingEngine.AngleCacheCounters;
         var decompositionCacheBefore = ConvexDecomposition.CacheCounters;
         var nfpCacheBefore = NoFitPolygon.CacheCounters;
-        var sheets = sheetSource.Open();
+        var sheets = sheetSource.Create();
         using var decisionSequence = CoreNestingV2DecisionDiagnostics.Begin(
             winningSequenceName,
             parts,
@@ -75,7 +75,7 @@ public sealed partial class CoreNestingV2Engine
             ?? throw new InvalidOperationException(
                 "The opening-sequence I-family diagnostic must resolve exactly one workload policy.");
         // One-part repair is capped at 2000000 candidate positions across the whole run. Once the
-        // cap is hit the repair step is skipped, and the result reports a ResourceBudget
+        // cap is hit the repair step is skipped, and the result reports a WorkBudget
         // interruption.
         var onePartBudget = workloadPolicy.CreateBudget(
             CoreNestingV2WorkUnit.OnePartRepairCandidatePosition,
@@ -92,7 +92,7 @@ public sealed partial class CoreNestingV2Engine
             sheets);
         // Rollback is optional; when present it is disposed in the finally block, even if
         // cancellation or an exception leaves the loop.
-        var rollback = _searchOptions.ConstructionRollback?.Begin();
+        var rollback = _searchOptions.ConstructionRollback?.OpenSession();
         try
         {
         // Same-sheet local passes are opt-in.
@@ -103,7 +103,7 @@ public sealed partial class CoreNestingV2Engine
         {
             foreach (var sheet in sheets)
             {
-                sheet.EnableExactGeometryIndex();
+                sheet.EnableExactPlacementFailureIndex();
             }
         }
         var localPairCalls = 0;
@@ -137,20 +137,20 @@ public sealed partial class CoreNestingV2Engine
         var remaining = (RotationExperimentSwitches.FillerFollowsHost
             ? HostFillerPairs.Order(parts, settings)
             : parts.ToList())!;
+        // The value -1 means no deferral has happened. TryDefer overwrites it with the sheet index
+        // it rolled back to.
+        var rollbackSheetIndex = -1;
         if (decisionSequence is not null)
         {
             decisionSequence.Remaining = remaining;
             decisionSequence.Workload = SnapshotWorkload;
         }
-        // The value -1 means no deferral has happened. TryDefer overwrites it with the sheet index
-        // it rolled back to.
-        var rollbackSheetIndex = -1;
 
         while (remaining.Count > 0)
         {
             // A candidate NFP or pair cannot span interruption or a stock swap.
-            NestingRunProtection.Release(sheets);
-            DeferredSheetStock.Release(sheets);
+            NestingRunProtection.CaptureActive(sheets, nameof(Execute));
+            DeferredSheetStock.Reify(sheets);
             cancellationToken.ThrowIfCancellationRequested();
             var part = remaining[0];
             // One complete construction decision is one transaction.
@@ -165,15 +165,15 @@ public sealed partial class CoreNestingV2Engine
                 // Constrained target sets are searched first. The sheets allowed to open are
                 // appended as a final set, and each search only sees the last three sheets of a
                 // set.
-                foreach (var targetSheets in constraints.Targets(part, sheets)
-                             .Concat([Exact(constraints.AllowedNewSheets(part, sheets))]))
+                foreach (var targetSheets in constraints.SelectExistingSheetTiers(part, sheets)
+                             .Concat([constraints.SelectEmptySheets(part, sheets)]))
                 {
                     if (targetSheets.Count == 0 || localPairCalls >= 12 || localPairBudget.WasDenied)
                     {
                         continue;
                     }
                     localPairCalls++;
-                    var localPairSearch = CoreNestingV2ComplementaryPairs.Improve(
+                    var localPairSearch = CoreNestingV2ComplementaryPairs.Search(
                         part,
                         remaining,
                         targetSheets.TakeLast(3).ToArray(),
@@ -207,7 +207,7 @@ public sealed partial class CoreNestingV2Engine
                         false);
                     if (!proposal.Sheet.IsUsed)
                     {
-                        newSheetSelections.Add(pairPlacement.CreateSelection(
+                        newSheetSelections.Add(pairPlacement.ToNewSheetSelection(
                             part.Id + GeometryText.A("李㏨㈜㈸㈷㈵㈰㈳㈱㈫㈱㈠"
                                 ,"魢癌瑠瑠琐瘌砢盐睜睦罨磜睪矤盦脌施眔聺瘚穔珬匶琐盀疀眐睡睞皠耮砚聜眐眨皐瘒硶詈矒矰眐睨皘钶罜睪")
                             + remaining[proposal.PartnerIndex].Id));
@@ -225,11 +225,11 @@ public sealed partial class CoreNestingV2Engine
                         proposal.BY));
                     // The two most recently added entries are exactly the two pair members placed
                     // just above.
-                    rollback?.RecordAccepted(proposal.Sheet.Placed[^2]);
-                    rollback?.RecordAccepted(proposal.Sheet.Placed[^1]);
-                    proposal.Sheet.Contract();
-                    constraints.Place(part, proposal.Sheet);
-                    constraints.Place(remaining[proposal.PartnerIndex], proposal.Sheet);
+                    rollback?.Record(proposal.Sheet.Placed[^2]);
+                    rollback?.Record(proposal.Sheet.Placed[^1]);
+                    proposal.Sheet.EnableExactPlacementFailureIndex();
+                    constraints.Record(part, proposal.Sheet);
+                    constraints.Record(remaining[proposal.PartnerIndex], proposal.Sheet);
                     // The partner is removed before index 0. With the partner above index 0, this
                     // order keeps index 0 pointing at the current part when it is removed next.
                     remaining.RemoveAt(proposal.PartnerIndex);
@@ -266,20 +266,20 @@ public sealed partial class CoreNestingV2Engine
                 {
                     alternatives = profile.PairAlternatives;
                 }
-                decisionSequence?.RecordPreNestingProfile(profile);
+                decisionSequence?.RecordProfile(profile);
                 if (fourPartImportHints ?? _searchOptions.UseFourPartImportHints)
                     imported4 = profile.FourPartTemplate;
                 if (imported is not null)
                 {
                     // A partner is searched for only when the profile offered a template.
-                    partnerIndex = FindSuccessorIndex(remaining, part);
+                    partnerIndex = FindMixedPartnerIndex(remaining, part);
                 }
                 // Mixed-shape hints stop after four failures; the count is reset by a successful
                 // mixed pair below.
                 if (partnerIndex < 0 && RotationExperimentSwitches.MixedShapePairHints
                     && mixedImportFailures < 4)
                 {
-                    (partnerIndex, imported) = ImproveMixedPart(
+                    (partnerIndex, imported) = FindMixedFourPartner(
                         remaining,
                         part,
                         sheets,
@@ -306,7 +306,7 @@ public sealed partial class CoreNestingV2Engine
             {
                 pairHintAttempts++;
                 var partner = remaining[partnerIndex];
-                var pair = TryPlacePairHint(
+                var pair = FindPairPlacement(
                     part,
                     partner,
                     imported,
@@ -330,7 +330,7 @@ public sealed partial class CoreNestingV2Engine
                 }
                 if (!pair.Sheet.IsUsed)
                 {
-                    newSheetSelections.Add(pair.CreateSelection(
+                    newSheetSelections.Add(pair.ToNewSheetSelection(
                         part.Id + GeometryText.A("李㏨㈜㈸㈷㈵㈰㈳㈱㈫㈱㈠"
                             ,"魢癌瑠瑠琐瘌砢盐睜睦罨磜睪矤盦脌施眔聺瘚穔珬匶琐盀疀眐睡睞皠耮砚聜眐眨皐瘒硶詈矒矰眐睨皘钶罜睪")
                         + partner.Id));
@@ -343,16 +343,16 @@ public sealed partial class CoreNestingV2Engine
                     pair.CandidateB,
                     pair.BX,
                     pair.BY));
-                rollback?.RecordAccepted(pair.Sheet.Placed[^2]);
-                rollback?.RecordAccepted(pair.Sheet.Placed[^1]);
+                rollback?.Record(pair.Sheet.Placed[^2]);
+                rollback?.Record(pair.Sheet.Placed[^1]);
                 // Unlike complementary pairs, hint pairs are contracted only when some local
                 // placement strategy is enabled.
                 if (localPlacements != CoreNestingV2LocalPlacementStrategies.None)
                 {
-                    pair.Sheet.Contract();
+                    pair.Sheet.EnableExactPlacementFailureIndex();
                 }
-                constraints.Place(part, pair.Sheet);
-                constraints.Place(partner, pair.Sheet);
+                constraints.Record(part, pair.Sheet);
+                constraints.Record(partner, pair.Sheet);
                 // The angle check is run for each member, so a pair adds 0, 1 or 2 to
                 // acceptedAngles and at most 1 to acceptedPairs.
                 var angleA = IsMetricBenefitingAngle(part, pair.CandidateA.AngleDegrees, settings);
@@ -386,18 +386,18 @@ public sealed partial class CoreNestingV2Engine
                 }
             }
 
-            var targetSets = constraints.Targets(part, sheets);
+            var targetSets = constraints.SelectExistingSheetTiers(part, sheets);
             // The target sets can overlap. Distinct sheets by index feed the diagnostics and the
             // one-part repair.
             var distinctTargets = targetSets.SelectMany(static sheets => sheets)
                 .DistinctBy(static sheet => sheet.Index)
                 .ToArray();
-            var diagnosticStart = diagnostics?.Begin(part, distinctTargets);
+            var diagnosticStart = diagnostics?.CreateAttempt(part, distinctTargets);
             SheetPlacement? placement = null;
             foreach (var targetSheets in targetSets)
             {
                 existingSearches += targetSheets.Count;
-                placement = TryPlaceExisting(
+                placement = FindPlacement(
                     part,
                     targetSheets,
                     settings,
@@ -443,7 +443,7 @@ public sealed partial class CoreNestingV2Engine
                     if (onePartFailureCache.TryGetValue(
                         onePartKey,
                         out var cachedOnePartFailure)
-                        && CanReplayOnePartRepairFailureCacheEntry(
+                        && TryConsumeCachedOnePartRepairFailureBudget(
                             cachedOnePartFailure,
                             onePartBudget,
                             gridCandidateCounter))
@@ -456,8 +456,7 @@ public sealed partial class CoreNestingV2Engine
                     }
                     else
                     {
-                        using var onePartSearch = NestingWorkContext.Enter(
-                            NestingWorkInteractionPolicy.RecordOnly);
+                        using var onePartSearch = NestingWorkContext.Phase("One-part repair");
                         var beforeOnePart = onePartBudget.Started;
                         var beforeOnePartGrid = gridCandidateCounter.Started;
                         onePartRepair = CoreNestingV2OnePartRepair.TryAvoidNewSheet(
@@ -467,13 +466,13 @@ public sealed partial class CoreNestingV2Engine
                             cancellationToken,
                             onePartBudget,
                             gridCandidateCounter,
-                            gridStationNumerator: 18,
-                            continuationBoundaryGeometry: sheetSource.IsContinuation
-                                ? currentPiece => !CoreNestingV2GapFill.ReachesConcaveInterior(
-                                    currentPiece,
-                                    currentPiece.Translate(0, 0))
+                            maximumBlockers: 18,
+                            // A blocker compared with itself in place always reaches its own
+                            // interior, so in a continuation no blocker moves to another sheet.
+                            canRelocateBlockerToOtherSheet: sheetSource.IsContinuation
+                                ? static currentPiece => false
                                 : null,
-                            hostMemo: onePartHostMemo);
+                            hostSearches: onePartHostMemo);
                         // Only genuine failures are cached. A failure caused by budget denial
                         // might have succeeded with more budget.
                         if (onePartRepair is null && !onePartBudget.WasDenied)
@@ -497,7 +496,7 @@ public sealed partial class CoreNestingV2Engine
                     {
                         // A successful repair may remove sheet previously scanned.
                         // Later failures must not reuse cache keys evaluated earlier.
-                        rollback?.ReleaseCheckpoint();
+                        rollback?.Reset();
                         onePartSuccesses++;
                         onePartFailureCache.Clear();
                         if (IsMetricBenefitingAngle(
@@ -507,10 +506,10 @@ public sealed partial class CoreNestingV2Engine
                         {
                             acceptedAngles++;
                         }
-                        diagnostics?.Finish(
+                        diagnostics?.AddDecision(
                             diagnosticStart!,
                             onePartRepair.Value.Sheet.Index + 1,
-                            created: false);
+                            openedNewSheet: false);
                         // The repair already placed the part on an existing sheet, so only the
                         // queue is updated here.
                         remaining.RemoveAt(0);
@@ -523,7 +522,7 @@ public sealed partial class CoreNestingV2Engine
                     && gapFillRuns < 8 && !gapFillBudget.WasDenied && distinctTargets.Length > 0)
                 {
                     gapFillRuns++;
-                    var gapFill = CoreNestingV2GapFill.Find(
+                    var gapFill = CoreNestingV2GapFill.TryPlaceFirstRemaining(
                         remaining,
                         sheets,
                         constraints,
@@ -539,11 +538,11 @@ public sealed partial class CoreNestingV2Engine
                             gapPlacement.Candidate,
                             gapPlacement.X,
                             gapPlacement.Y));
-                        rollback?.RecordAccepted(gapPlacement.Sheet.Placed[^1]);
-                        gapPlacement.Sheet.Contract();
+                        rollback?.Record(gapPlacement.Sheet.Placed[^1]);
+                        gapPlacement.Sheet.EnableExactPlacementFailureIndex();
                         // Gap fill may choose any queued part, not just the front one, so that
                         // part's own index is used here.
-                        constraints.Place(remaining[gapPlacement.RemainingIndex], gapPlacement.Sheet);
+                        constraints.Record(remaining[gapPlacement.RemainingIndex], gapPlacement.Sheet);
                         remaining.RemoveAt(gapPlacement.RemainingIndex);
                         onePartFailureCache.Clear();
                         gapFillPlacements++;
@@ -557,20 +556,20 @@ public sealed partial class CoreNestingV2Engine
                 {
                     if (diagnostics is not null)
                     {
-                        diagnostics.Finish(diagnosticStart!, rollbackSheetIndex + 1, created: false);
+                        diagnostics.AddDecision(diagnosticStart!, rollbackSheetIndex + 1, openedNewSheet: false);
                     }
                     continue;
                 }
 
                 // Only sheets the constraints allow to open are searched, using the same placement
                 // routine as existing sheets.
-                var newSheets = Exact(constraints.AllowedNewSheets(part, sheets));
+                var newSheets = constraints.SelectEmptySheets(part, sheets).ToArray();
                 if (diagnosticStart is not null)
                 {
                     diagnosticStart.UnopenedSheetsTried = newSheets.Length;
                 }
                 newSearches += newSheets.Length;
-                placement = TryPlaceExisting(
+                placement = FindPlacement(
                     part,
                     newSheets,
                     settings,
@@ -598,14 +597,14 @@ public sealed partial class CoreNestingV2Engine
             if (placement is null)
             {
                 overflow.Add(part);
-                diagnostics?.Finish(diagnosticStart!, null);
+                diagnostics?.AddDecision(diagnosticStart!, null, false);
                 remaining.RemoveAt(0);
                 continue;
             }
 
             // The future session may commit the placement together with following queued parts as
             // a single decision.
-            var futureDecision = futureSession?.EvaluateCommittedPlacement(
+            var futureDecision = futureSession?.Improve(
                 placement.Sheet,
                 placement.Candidate,
                 placement.X,
@@ -622,19 +621,19 @@ public sealed partial class CoreNestingV2Engine
                     // piece's minimum corner rather than the searched position.
                     newSheetSelections.Add((placement
                         with { X = futurePlacement.First.MinX, Y = futurePlacement.First.MinY })
-                        .CreateSelection(part.Id));
+                        .ToNewSheetSelection(part.Id));
                 }
                 foreach (var futureCommit in new[] { futurePlacement.First }.Concat(
-                    futurePlacement.Following.Select(static follow => follow.Placed)))
+                    futurePlacement.Following.Select(static follow => follow.Placement)))
                 {
                     placement.Sheet.Add(futureCommit);
-                    rollback?.RecordAccepted(futureCommit);
-                    constraints.Place(futureCommit.Candidate.Part, placement.Sheet);
+                    rollback?.Record(futureCommit);
+                    constraints.Record(futureCommit.Candidate.Part, placement.Sheet);
                 }
-                placement.Sheet.Contract();
+                placement.Sheet.EnableExactPlacementFailureIndex();
                 onePartFailureCache.Clear();
-                diagnostics?.Finish(
-                    diagnosticStart!, placement.Sheet.Index + 1, created: openedFutureSheet);
+                diagnostics?.AddDecision(
+                    diagnosticStart!, placement.Sheet.Index + 1, openedNewSheet: openedFutureSheet);
                 // Followers are removed in descending index order so that each removal leaves the
                 // lower indices valid. Index 0 goes last.
                 foreach (var followIndex in futurePlacement.Following
@@ -656,7 +655,7 @@ public sealed partial class CoreNestingV2Engine
                 var currentCandidate = placement.Candidate;
                 var bottomLeftX = placement.X;
                 var bottomLeftY = placement.Y;
-                var lookahead = CoreNestingV2PlacementLookahead.Improve(
+                var lookahead = CoreNestingV2PlacementLookahead.Evaluate(
                     currentSheet,
                     currentCandidate,
                     bottomLeftX,
@@ -687,7 +686,7 @@ public sealed partial class CoreNestingV2Engine
             var openedNewSheet = !placement.Sheet.IsUsed;
             if (openedNewSheet)
             {
-                newSheetSelections.Add(placement.CreateSelection(part.Id));
+                newSheetSelections.Add(placement.ToNewSheetSelection(part.Id));
             }
             PlacementTrace?.Invoke(
                 part.Id,
@@ -703,18 +702,19 @@ public sealed partial class CoreNestingV2Engine
                     placement.Candidate,
                     placement.X,
                     placement.Y,
-                    placement.Sheet);
+                    placement.Sheet,
+                    settings.MinGap);
             placement.Sheet.Add(PlacedPart.Create(
                 placement.Candidate,
                 placement.X,
                 placement.Y));
-            rollback?.RecordAccepted(placement.Sheet.Placed[^1]);
+            rollback?.Record(placement.Sheet.Placed[^1]);
             if (localPlacements != CoreNestingV2LocalPlacementStrategies.None)
             {
-                placement.Sheet.Contract();
+                placement.Sheet.EnableExactPlacementFailureIndex();
             }
             onePartFailureCache.Clear();
-            constraints.Place(part, placement.Sheet);
+            constraints.Record(part, placement.Sheet);
             if (IsMetricBenefitingAngle(part, placement.Candidate.AngleDegrees, settings))
             {
                 acceptedAngles++;
@@ -727,7 +727,7 @@ public sealed partial class CoreNestingV2Engine
             {
                 concavityPlacements++;
             }
-            diagnostics?.Finish(diagnosticStart!, placement.Sheet.Index + 1, created: openedNewSheet);
+            diagnostics?.AddDecision(diagnosticStart!, placement.Sheet.Index + 1, openedNewSheet: openedNewSheet);
             remaining.RemoveAt(0);
 
             // Before deferring, the current checkpoint is released. On success the rollback has
@@ -736,21 +736,24 @@ public sealed partial class CoreNestingV2Engine
             bool TryDefer(PartShape deferredPart)
             {
                 // One complete exact construction is committed before it defers.
-                rollback?.ReleaseCheckpoint();
-                if (_searchOptions.ConstructionRollback?.TryDefer(
-                    sheets,
-                    remaining,
+                if (rollback?.TryRollback(
                     deferredPart,
-                    out rollbackSheetIndex) != true)
+                    sheets,
+                    settings,
+                    _searchOptions,
+                    cancellationToken) is not { } rolledBack)
                 {
                     return false;
                 }
+                rollbackSheetIndex = rolledBack.Index;
+                sheets[sheets.FindIndex(sheet => sheet.Index == rolledBack.Index)] = rolledBack;
+                remaining.Remove(deferredPart);
                 constraints = new CoreNestingV2ConstraintSession(
                     strictPatternBiasedCompaction,
                     sheets);
                 foreach (var committedPart in remaining)
                 {
-                    constraints.Place(committedPart, sheets[0]);
+                    constraints.Record(committedPart, sheets[0]);
                 }
                 onePartFailureCache.Clear();
                 return true;
@@ -758,8 +761,8 @@ public sealed partial class CoreNestingV2Engine
         }
 
         totalStopwatch.Stop();
-        DeferredSheetStock.Release(sheets);
-        NestingRunProtection.Release(sheets);
+        DeferredSheetStock.Reify(sheets);
+        NestingRunProtection.CaptureActive(sheets, nameof(Execute));
         return new CoreNestingV2Result(
             sheets,
             overflow,
@@ -813,7 +816,7 @@ public sealed partial class CoreNestingV2Engine
             WinningSequenceName = winningSequenceName,
             Workload = SnapshotWorkload(),
             InterruptionCause = onePartBudget.WasDenied
-                ? CoreNestingV2InterruptionCause.ResourceBudget
+                ? CoreNestingV2InterruptionCause.WorkBudget
                 : CoreNestingV2InterruptionCause.None
         };
 
@@ -829,25 +832,21 @@ public sealed partial class CoreNestingV2Engine
         {
             // Each angle query owns its own bounded angle cache. Keep this
             // call outside the selected candidate's validation window.
-            using var search = NestingWorkContext.Enter(
-                NestingWorkInteractionPolicy.RecordOnly);
-            var source = Candidate.Build(partShape, [angle], pieceSettings).Source;
-            var source90 = source.Rotate(Math.PI / 2.0);
-            for (var contactIndex = 0; contactIndex < source.Segments.Count; contactIndex++)
+            using var search = NestingWorkContext.Phase("Angle contact check");
+            var source = Candidate.Create(partShape, angle).OutlineEdges;
+            var source90 = Candidate.Create(partShape, angle + 90.0).OutlineEdges;
+            for (var contactIndex = 0; contactIndex < source.Length; contactIndex++)
             {
                 for (
-                    var firstIndex = source90.Segments.Count - 1;
+                    var firstIndex = source90.Length - 1;
                     firstIndex >= 0;
                     firstIndex--)
                 {
-                    var candidate = source90.Translate(
-                        source.Segments[contactIndex].A.X
-                            - source90.Segments[firstIndex].A.X,
-                        source.Segments[contactIndex].A.Y
-                            - source90.Segments[firstIndex].A.Y);
-                    if (RalveTo.Core.Nesting.CandidateAcceptance.CountContacts(
+                    if (CountContacts(
                         source,
-                        candidate)
+                        source90,
+                        source[contactIndex].X1 - source90[firstIndex].X1,
+                        source[contactIndex].Y1 - source90[firstIndex].Y1)
                         >= 2)
                     {
                         return true;
@@ -855,22 +854,55 @@ public sealed partial class CoreNestingV2Engine
                 }
             }
             return false;
+
+            // Pairs of touching segments of the part and the translated rotated copy; counting
+            // stops at two.
+            static int CountContacts(Edge[] part, Edge[] copy, double offsetX, double offsetY)
+            {
+                var contacts = 0;
+                foreach (var a in part)
+                {
+                    foreach (var b in copy)
+                    {
+                        if (GeometryMath.SegmentSegmentDistanceSquared(
+                                a.X1, a.Y1, a.X2, a.Y2,
+                                b.X1 + offsetX, b.Y1 + offsetY, b.X2 + offsetX, b.Y2 + offsetY) <= 1e-12 &&
+                            ++contacts >= 2)
+                        {
+                            return contacts;
+                        }
+                    }
+                }
+                return contacts;
+            }
         }
 
         CoreNestingV2WorkloadSnapshot SnapshotWorkload()
         {
-            return new CoreNestingV2WorkloadSnapshot(
-                candidateChecks,
-                gridCircleChecks,
-                gridAreaChecks,
-                nfpCandidatePositions,
-                holeAndConcaveSearches,
-                holeAndConcavePositions,
-                remaining.Count,
-                rollbackSheetIndex >= 0 ? rollbackSheetIndex : sheets.Count,
-                nfpRejectedCandidates,
-                holeAndConcaveRejected,
-                ExactFailureIndexHits: exactFailureHits);
+            return CoreNestingV2WorkloadSnapshot.Create(
+                (CoreNestingV2WorkUnit.NestingPass, 1),
+                (CoreNestingV2WorkUnit.PlacementCandidateCheck, candidateChecks),
+                (CoreNestingV2WorkUnit.NfpCandidatePosition, nfpCandidatePositions),
+                (CoreNestingV2WorkUnit.GridFallbackSearch, gridFallbacks),
+                (CoreNestingV2WorkUnit.GridCandidatePosition, gridCandidateCounter.Started),
+                (CoreNestingV2WorkUnit.HoleAndConcavityCandidatePosition, holeAndConcavePositions),
+                (CoreNestingV2WorkUnit.PairHintAttempt, pairHintAttempts),
+                (CoreNestingV2WorkUnit.FourPartHintCandidatePosition, fourPartHintCandidatePositions),
+                (CoreNestingV2WorkUnit.OnePartRepairAttempt, onePartAttempts),
+                (CoreNestingV2WorkUnit.OnePartRepairCandidatePosition, onePartBudget.Started),
+                (CoreNestingV2WorkUnit.LocalPairSearch, localPairCalls),
+                (CoreNestingV2WorkUnit.LocalPairPlacement, localPairPlacements),
+                (CoreNestingV2WorkUnit.LocalMixedPairPlacement, localMixedPairs),
+                (CoreNestingV2WorkUnit.LocalPairCandidatePosition, localPairBudget.Started),
+                (CoreNestingV2WorkUnit.LocalLookaheadSearch, lookaheadSearches),
+                (CoreNestingV2WorkUnit.LocalLookaheadChanged, lookaheadChanges),
+                (CoreNestingV2WorkUnit.LocalLookaheadCandidatePosition, lookaheadBudget.Started),
+                (CoreNestingV2WorkUnit.LocalGapFillSearch, gapFillSearches),
+                (CoreNestingV2WorkUnit.LocalGapFillPlacement, gapFillPlacements),
+                (CoreNestingV2WorkUnit.LocalGapFillIndexHit, gapFillIndexHits),
+                (CoreNestingV2WorkUnit.LocalGapFillCandidatePosition, gapFillBudget.Started))
+                .Add(rollback?.Snapshot() ?? CoreNestingV2WorkloadSnapshot.Empty)
+                .Add(futureSession?.Snapshot() ?? CoreNestingV2WorkloadSnapshot.Empty);
         }
         }
         finally

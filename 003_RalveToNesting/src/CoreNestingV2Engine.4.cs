@@ -50,7 +50,7 @@ public sealed partial class CoreNestingV2Engine
             // Only the first partner of each geometry version is considered, and the part's own
             // version is seeded so identical copies never pair with it.
             if (!seenGeometryVersions.Add(partner.GeometryVersion) ||
-                !MixedPartPairing.IsComplementary(part, partner))
+                !MixedPartPairing.ArePartsCompatible(part, partner))
             {
                 continue;
             }
@@ -82,7 +82,7 @@ public sealed partial class CoreNestingV2Engine
                 break;
             }
 
-            var template = MixedPartPairing.FindComplementaryPair(
+            var template = MixedPartPairing.TryCreateBestFiller(
                 part,
                 parts[partnerIndex],
                 settings,
@@ -245,7 +245,7 @@ public sealed partial class CoreNestingV2Engine
         // placement wins; the widened preparation sheets are the last resort.
         if (alternatives is { Count: > 1 })
         {
-            foreach (var eligibleSheets in constraints.CreateSheetTiers(partA, sheets))
+            foreach (var eligibleSheets in constraints.SelectExistingSheetTiers(partA, sheets))
             {
                 var selected = FindPairPlacement(
                     partA,
@@ -272,7 +272,7 @@ public sealed partial class CoreNestingV2Engine
                 alternatives,
                 fourTemplate,
                 BuildPreparationSheets(
-                    constraints.ApplyPartRules(partA, sheets)),
+                    constraints.SelectEmptySheets(partA, sheets)),
                 settings,
                 future ?? Array.Empty<PartShape>(),
                 ref gridFallbacks,
@@ -283,7 +283,7 @@ public sealed partial class CoreNestingV2Engine
         var candidateA = Candidate.Create(partA, template.AngleA);
         var candidateB = Candidate.Create(partB, template.AngleB);
 
-        foreach (var eligibleSheets in constraints.CreateSheetTiers(partA, sheets))
+        foreach (var eligibleSheets in constraints.SelectExistingSheetTiers(partA, sheets))
         {
             var selected = FindPairPlacement(
                 eligibleSheets,
@@ -303,7 +303,7 @@ public sealed partial class CoreNestingV2Engine
 
         return FindPairPlacement(
             BuildPreparationSheets(
-                constraints.ApplyPartRules(partA, sheets)),
+                constraints.SelectEmptySheets(partA, sheets)),
             candidateA,
             candidateB,
             template,
@@ -317,18 +317,17 @@ public sealed partial class CoreNestingV2Engine
     private static SheetInstance[] BuildPreparationSheets(
         IEnumerable<SheetInstance> sheets)
     {
-        // Sheets sharing size, thickness, grain, material, limits and operation are reduced to
-        // one, the first by input order, then sorted by highest priority and lowest index.
+        // Sheets sharing size, thickness, material, stock and cutting tool are reduced to one, the
+        // first by input order, then sorted by highest priority and lowest index.
         return sheets
             .GroupBy(sheet => (
                 sheet.Width,
                 sheet.Height,
                 sheet.Thickness,
-                sheet.GrainDirection,
                 sheet.MaterialKey,
-                sheet.MinimumSheetArea,
-                sheet.MinimumPartDimension,
-                sheet.OperationKey))
+                sheet.Stock?.Key,
+                sheet.CuttingToolDiameter,
+                sheet.CuttingGap))
             .Select(sheet => sheet.First())
             .OrderByDescending(sheet => sheet.Priority)
             .ThenBy(sheet => sheet.Index)
@@ -379,7 +378,7 @@ public sealed partial class CoreNestingV2Engine
             var positions = new Dictionary<(long X, long Y), (double DownX, double DownY, bool Reflected)>();
             if (candidate is not null)
             {
-                Add(candidate.Value.DownX, candidate.Value.DownY, reflected: false);
+                Add(candidate.Value.originX, candidate.Value.originY, reflected: false);
             }
 
             if (fourTemplate is not null)
@@ -415,19 +414,19 @@ public sealed partial class CoreNestingV2Engine
                 var downY = anchorDownY + template.OffsetAY;
                 var upX = anchorDownX + template.OffsetBX;
                 var upY = anchorDownY + template.OffsetBY;
-                if (!IsInsideAndFree(candidateA, downX, downY, sheet) ||
-                    !IsInsideAndFree(candidateB, upX, upY, sheet))
+                if (!IsWithinSheet(candidateA, downX, downY, sheet) ||
+                    !IsWithinSheet(candidateB, upX, upY, sheet))
                 {
                     continue;
                 }
 
-                if (sheet.FindCollisionWithCachedForeignParts(
+                if (sheet.FirstBlocker(
                         candidateA,
                         downX,
                         downY,
                         offset,
                         settings.AllowHoleNesting) is not null ||
-                    sheet.FindCollisionWithCachedForeignParts(
+                    sheet.FirstBlocker(
                         candidateB,
                         upX,
                         upY,
@@ -460,7 +459,7 @@ public sealed partial class CoreNestingV2Engine
                     upX,
                     upY,
                     reflected);
-                if (selected is null || IsBetterPairPlacement(current, selected))
+                if (selected is null || IsBetter(current, selected))
                 {
                     selected = current;
                 }
@@ -471,8 +470,8 @@ public sealed partial class CoreNestingV2Engine
             void Add(double downX, double downY, bool reflected)
             {
                 var key = (
-                    (long)Math.Round(downX * PolygonGeometry.ScaleFactorToClipper),
-                    (long)Math.Round(downY * PolygonGeometry.ScaleFactorToClipper));
+                    (long)Math.Round(downX * 1000.0),
+                    (long)Math.Round(downY * 1000.0));
                 positions.TryAdd(key, (downX, downY, reflected));
             }
         }
@@ -543,7 +542,7 @@ public sealed partial class CoreNestingV2Engine
                     continue;
                 }
 
-                var capacityAtPlacement = PairPortfolioResearch.CountMatchingFuturePairSlots(
+                var capacityAtPlacement = PairPortfolioResearch.CountNarrowAnchors(
                     sheet,
                     PlacedPart.Create(placement.CandidateA, placement.AX, placement.AY),
                     PlacedPart.Create(placement.CandidateB, placement.BX, placement.BY),
@@ -557,7 +556,7 @@ public sealed partial class CoreNestingV2Engine
                     (sheet.Priority == selected.Sheet.Priority &&
                      (capacityAtPlacement > selectedCapacityAtPlacement ||
                       (capacityAtPlacement == selectedCapacityAtPlacement &&
-                       IsBetterPairPlacement(placement, selected)))))
+                       IsBetter(placement, selected)))))
                 {
                     selected = placement;
                     selectedCapacityAtPlacement = capacityAtPlacement;
@@ -611,7 +610,7 @@ public sealed partial class CoreNestingV2Engine
             // before any rotation is prepared.
             if (sheet.EffectiveWidth * sheet.EffectiveHeight - sheet.PlacedArea + 1e-7 < part.Area)
             {
-                trace?.RecordAngle(new DecisionAngle(
+                trace?.TracePartAngle(new DecisionAngle(
                     sheet.Index,
                     null,
                     W.Txt(
@@ -627,7 +626,7 @@ public sealed partial class CoreNestingV2Engine
                 continue;
             }
 
-            var angles = preparation.Prepare(sheet);
+            var angles = preparation.Get(sheet);
             foreach (var angleChoice in angles)
             {
                 var candidateDocument = angleChoice.Candidate;
@@ -639,7 +638,7 @@ public sealed partial class CoreNestingV2Engine
                         candidateDocument.Holes,
                         candidateDocument.AngleDegrees))
                 {
-                    trace?.RecordAngle(new DecisionAngle(
+                    trace?.TracePartAngle(new DecisionAngle(
                         sheet.Index,
                         candidateDocument.AngleDegrees,
                         angleChoice.ExceedsSheetBounds
@@ -655,8 +654,8 @@ public sealed partial class CoreNestingV2Engine
                     Reject(
                         sheet,
                         angleChoice.ExceedsSheetBounds
-                            ? V2PlacementRejection.ZeroFreeCenterArea
-                            : V2PlacementRejection.CachedExactFailure,
+                            ? V2PlacementRejection.TooLarge
+                            : V2PlacementRejection.PreviouslyFailed,
                         1);
                     continue;
                 }
@@ -707,7 +706,7 @@ public sealed partial class CoreNestingV2Engine
             // retained proposal never masks a known failure.
             if (evaluationKeys is not null && !work.CachedFailure.HasValue)
             {
-                var evaluationKey = PlacementEvaluationKey.Create(
+                var evaluationKey = PlacementEvaluationKey.From(
                     work.AngleChoice.Candidate,
                     work.AngleChoice.PreferenceRank,
                     settings,
@@ -871,8 +870,8 @@ public sealed partial class CoreNestingV2Engine
 
             // The best proposal is chosen in work-item order, sheet then rotation, so the result
             // does not depend on which thread finished first.
-            var improved = evaluation.Proposal is not null && IsBetterPlacement(evaluation.Proposal, best);
-            trace?.RecordAngle(new DecisionAngle(
+            var improved = evaluation.Proposal is not null && IsBetter(evaluation.Proposal, best);
+            trace?.TracePartAngle(new DecisionAngle(
                 currentSheet.Index,
                 workItems[index].AngleChoice.Candidate.AngleDegrees,
                 evaluation.FromExactFailureIndex
@@ -889,7 +888,7 @@ public sealed partial class CoreNestingV2Engine
                 evaluation.NfpCandidatePositions,
                 evaluation.GridCandidatePositions,
                 evaluation.HoleCandidatePositions,
-                CreatePlacementSummary(evaluation.Proposal),
+                ToDecision(evaluation.Proposal),
                 improved,
                 null));
             if (improved)
@@ -902,7 +901,8 @@ public sealed partial class CoreNestingV2Engine
 
         void Reject(SheetInstance sheet, V2PlacementRejection rejection, int count)
         {
-            diagnostics?.Record(diagnosticAttempt, sheet, rejection, count);
+            diagnostics?.AddSheetRejection(sheet.Index + 1, rejection, count);
+            diagnosticAttempt?.AddRejection(rejection, count);
         }
     }
 
@@ -915,7 +915,7 @@ public sealed partial class CoreNestingV2Engine
     {
         if (work.CachedFailure is { } cachedFailure)
         {
-            return CreatePlacementEvaluation(cachedFailure);
+            return FromCachedFailure(cachedFailure);
         }
 
         var reservation = default(ExactSheetPlacementFailureReservation);
@@ -924,10 +924,10 @@ public sealed partial class CoreNestingV2Engine
             // The lookup and reservation run exclusively so two workers with the same key cannot
             // both start the search; a loser gets the published evidence instead.
             var lookup = NestingWorkContext.Await(() =>
-                work.Sheet.TryBeginExactPlacementFailure(work.FailureKey));
+                work.Sheet.LookupExactPlacementFailure(work.FailureKey, cancellationToken));
             if (lookup.Evidence is { } evidence)
             {
-                return CreatePlacementEvaluation(evidence);
+                return FromCachedFailure(evidence);
             }
 
             reservation = lookup.Reservation;
@@ -943,7 +943,7 @@ public sealed partial class CoreNestingV2Engine
                 _placementCandidateLimiter.Wait(cancellationToken);
                 try
                 {
-                    evaluation = EvaluateAngleChoice(
+                    evaluation = EvaluateCandidateForPlacement(
                         work,
                         settings,
                         placementGap,
@@ -956,7 +956,7 @@ public sealed partial class CoreNestingV2Engine
             }
             else
             {
-                evaluation = EvaluateAngleChoice(
+                evaluation = EvaluateCandidateForPlacement(
                     work,
                     settings,
                     placementGap,
@@ -968,7 +968,7 @@ public sealed partial class CoreNestingV2Engine
             if (reservation is not null &&
                 evaluation.MarkCandidateFailed)
             {
-                reservation.Publish(CreateExactPlacementFailureEvidence(evaluation));
+                reservation.CompleteFailed(CreateExactPlacementFailureEvidence(evaluation));
             }
 
             return evaluation;

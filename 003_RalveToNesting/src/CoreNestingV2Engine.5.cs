@@ -22,7 +22,7 @@ namespace RalveTo.Nesting
             var gridCandidateCounter = new CoreNestingV2WorkBudget(CoreNestingV2WorkUnit.GridCandidatePosition, long.MaxValue);
             var sheet = work.Sheet;
             settings = sheet.ApplyCuttingTool(settings);
-            partArea = sheet.ResolveArea(partArea);
+            partArea = sheet.SearchGap(partArea);
             var angleChoice = work.AngleChoice;
             var candidate = angleChoice.Candidate;
             var nfpSearches = 0;
@@ -80,7 +80,7 @@ namespace RalveTo.Nesting
                     candidate,
                     sheet,
                     partArea,
-                    hasNfpResult: true,
+                    allowHoleNesting: true,
                     cancellationToken);
                 holeCandidatePositions += holeSearch.CandidateCount;
                 holeRejectedCandidates += holeSearch.CollisionRejectedCount;
@@ -110,7 +110,7 @@ namespace RalveTo.Nesting
                     cancellationToken,
                     () => gridCandidateCounter.TryStart(),
                     settings.UseExactGridSearch,
-                    continueAfterFailedCoarseCandidate: true);
+                    exactJumpTarget: true);
                 gridNoPosition = !position.HasValue;
                 if (position.HasValue)
                 {
@@ -142,7 +142,7 @@ namespace RalveTo.Nesting
             // Same final edge and trial-place check as the sequential path; a failure here is
             // reported separately from a plain no-position.
             if (!IsWithinSheet(candidate, position.Value.X, position.Value.Y, sheet) ||
-                sheet.TryPlacePart(candidate, position.Value.X, position.Value.Y, partArea, settings.AllowHoleNesting) is not null)
+                sheet.FirstBlocker(candidate, position.Value.X, position.Value.Y, partArea, settings.AllowHoleNesting) is not null)
             {
                 finalCollisionOrEdge = true;
                 return new PlacementCandidateEvaluation(
@@ -261,18 +261,18 @@ namespace RalveTo.Nesting
             CoreNestingV2WorkBudget gridCandidateCounter,
             System.Threading.CancellationToken cancellationToken)
         {
-            using var currentDecision = CoreNestingV2DecisionDiagnostics.Sequence.Value?.BeginPlacementSearch(
+            using var currentDecision = CoreNestingV2DecisionDiagnostics.Sequence.Value?.BeginSearch(
                 part,
                 usedSheetSnapshot,
                 preferredAngles,
                 gridCandidateCounter,
                 _useNfpCandidateSearch,
-                WorkerCount: _placementCandidateParallelism);
+                _placementCandidateParallelism);
             // With more than one worker and at least one sheet, the whole search goes to the
             // parallel path, which records its own angles. Only the finish is recorded here.
             if (_placementCandidateParallelism > 1 && usedSheetSnapshot.Count > 0)
             {
-                var parallelPlacement = FindPlacementParallel(
+                var parallelPlacement = FindBestPlacement(
                     part,
                     usedSheetSnapshot,
                     settings,
@@ -294,10 +294,10 @@ namespace RalveTo.Nesting
                     gridCandidateCounter,
                     cancellationToken,
                     currentDecision);
-                currentDecision?.FinishPlacementSearch(ToDecision(parallelPlacement), gridCandidateCounter.Started, gridCandidateCounter.DeniedRequests);
+                currentDecision?.TracePartDecision(ToDecision(parallelPlacement), gridCandidateCounter.Started, gridCandidateCounter.DeniedRequests);
                 return parallelPlacement;
             }
-            var allowedAreaRatio = PolygonNestingEngine.GetAllowedAreaRatio(settings);
+            var allowedAreaRatio = PolygonNestingEngine.SearchGap(settings);
             SheetPlacement? best = null;
             // The preferred angle is keyed by part id; a missing map or a missing entry leaves no
             // preference.
@@ -307,26 +307,26 @@ namespace RalveTo.Nesting
 
             foreach (var sheet in usedSheetSnapshot)
             {
-                var partArea = sheet.ResolveArea(allowedAreaRatio);
+                var partArea = sheet.SearchGap(allowedAreaRatio);
                 cancellationToken.ThrowIfCancellationRequested();
                 // Cheap area prefilter: skip the sheet when its free area cannot hold the part.
                 // The 1e-7 slack keeps an exact fit from being rejected by rounding. Example: 100
                 // x 50 sheet with 4000 placed leaves 1000, so a part of area 1000 still passes.
                 if (sheet.EffectiveWidth * sheet.EffectiveHeight - sheet.PlacedArea + 1e-7 < part.Area)
                 {
-                    currentDecision?.RecordAngle(new DecisionAngle(
+                    currentDecision?.TracePartAngle(new DecisionAngle(
                         sheet.Index,
                         null,
                         V2PlacementRejection.InsufficientFreeArea.ToString(),
                         0,
                         0,
                         0));
-                    diagnostics?.Record(sheet.Index + 1, V2PlacementRejection.InsufficientFreeArea);
-                    diagnosticAttempt?.Record(V2PlacementRejection.InsufficientFreeArea);
+                    diagnostics?.AddSheetRejection(sheet.Index + 1, V2PlacementRejection.InsufficientFreeArea);
+                    diagnosticAttempt?.AddRejection(V2PlacementRejection.InsufficientFreeArea);
                     continue;
                 }
 
-                foreach (var angleChoice in rotationPreparation.OrderCandidates(sheet))
+                foreach (var angleChoice in rotationPreparation.Get(sheet))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     var candidate = angleChoice.Candidate;
@@ -336,11 +336,11 @@ namespace RalveTo.Nesting
                         sheet.HasFailedBefore(candidate.Outline, candidate.Holes, candidate.AngleDegrees))
                     {
                         var prefilterRejection = angleChoice.ExceedsSheetBounds
-                            ? V2PlacementRejection.ExceedsSheetBounds
-                            : V2PlacementRejection.ConfirmedNoPositionCache;
-                        diagnostics?.Record(sheet.Index + 1, prefilterRejection);
-                        diagnosticAttempt?.Record(prefilterRejection);
-                        currentDecision?.RecordAngle(new DecisionAngle(
+                            ? V2PlacementRejection.TooLarge
+                            : V2PlacementRejection.PreviouslyFailed;
+                        diagnostics?.AddSheetRejection(sheet.Index + 1, prefilterRejection);
+                        diagnosticAttempt?.AddRejection(prefilterRejection);
+                        currentDecision?.TracePartAngle(new DecisionAngle(
                             sheet.Index, candidate.AngleDegrees,
                             prefilterRejection.ToString(), 0, 0, 0));
                         continue;
@@ -390,29 +390,29 @@ namespace RalveTo.Nesting
                             exactFailureReplayedGridCandidates += failureEvidence.GridCandidatePositions;
                             if (failureEvidence.NfpRejectedCandidates > 0)
                             {
-                                diagnostics?.Record(
+                                diagnostics?.AddSheetRejection(
                                     sheet.Index + 1,
                                     V2PlacementRejection.NfpCollisionRejected,
                                     failureEvidence.NfpRejectedCandidates);
-                                diagnosticAttempt?.Record(
+                                diagnosticAttempt?.AddRejection(
                                     V2PlacementRejection.NfpCollisionRejected,
                                     failureEvidence.NfpRejectedCandidates);
                             }
                             if (failureEvidence.NfpNoPosition)
                             {
-                                diagnostics?.Record(sheet.Index + 1, V2PlacementRejection.NfpNoPosition);
-                                diagnosticAttempt?.Record(V2PlacementRejection.NfpNoPosition);
+                                diagnostics?.AddSheetRejection(sheet.Index + 1, V2PlacementRejection.NfpNoPosition);
+                                diagnosticAttempt?.AddRejection(V2PlacementRejection.NfpNoPosition);
                             }
                             if (failureEvidence.GridNoPosition)
                             {
-                                diagnostics?.Record(sheet.Index + 1, V2PlacementRejection.GridNoPosition);
-                                diagnosticAttempt?.Record(V2PlacementRejection.GridNoPosition);
+                                diagnostics?.AddSheetRejection(sheet.Index + 1, V2PlacementRejection.GridNoPosition);
+                                diagnosticAttempt?.AddRejection(V2PlacementRejection.GridNoPosition);
                             }
                             // The cheap per-sheet failure mark is also set on a replay, so later
                             // passes over this sheet skip the angle at the prefilter without a
                             // cache lookup.
                             sheet.MarkCandidateFailed(candidate.Outline, candidate.Holes, candidate.AngleDegrees);
-                            currentDecision?.RecordAngle(new DecisionAngle(
+                            currentDecision?.TracePartAngle(new DecisionAngle(
                                 sheet.Index,
                                 candidate.AngleDegrees,
                                 CoreNestingV2DecisionAngleOutcome.CachedNoPosition.ToString(),
@@ -470,18 +470,18 @@ namespace RalveTo.Nesting
                         nfpElapsed += nfpSearch.Elapsed;
                         if (nfpSearch.CollisionRejectedCount > 0)
                         {
-                            diagnostics?.Record(
+                            diagnostics?.AddSheetRejection(
                                 sheet.Index + 1,
                                 V2PlacementRejection.NfpCollisionRejected,
                                 nfpSearch.CollisionRejectedCount);
-                            diagnosticAttempt?.Record(
+                            diagnosticAttempt?.AddRejection(
                                 V2PlacementRejection.NfpCollisionRejected,
                                 nfpSearch.CollisionRejectedCount);
                         }
                         if (!position.HasValue)
                         {
-                            diagnostics?.Record(sheet.Index + 1, V2PlacementRejection.NfpNoPosition);
-                            diagnosticAttempt?.Record(V2PlacementRejection.NfpNoPosition);
+                            diagnostics?.AddSheetRejection(sheet.Index + 1, V2PlacementRejection.NfpNoPosition);
+                            diagnosticAttempt?.AddRejection(V2PlacementRejection.NfpNoPosition);
                         }
                         if (position.HasValue)
                         {
@@ -500,7 +500,7 @@ namespace RalveTo.Nesting
                             candidate,
                             sheet,
                             partArea,
-                            hasNfpResult: true,
+                            allowHoleNesting: true,
                             cancellationToken);
                         holeCandidatePositions += holeSearch.CandidateCount;
                         holeRejectedCandidates += holeSearch.CollisionRejectedCount;
@@ -532,11 +532,11 @@ namespace RalveTo.Nesting
                             cancellationToken,
                             () => gridCandidateCounter.TryStart(),
                             settings.UseExactGridSearch,
-                            continueAfterFailedCoarseCandidate: true);
+                            exactJumpTarget: true);
                         if (!position.HasValue)
                         {
-                            diagnostics?.Record(sheet.Index + 1, V2PlacementRejection.GridNoPosition);
-                            diagnosticAttempt?.Record(V2PlacementRejection.GridNoPosition);
+                            diagnostics?.AddSheetRejection(sheet.Index + 1, V2PlacementRejection.GridNoPosition);
+                            diagnosticAttempt?.AddRejection(V2PlacementRejection.GridNoPosition);
                         }
                         if (position.HasValue)
                         {
@@ -550,7 +550,7 @@ namespace RalveTo.Nesting
                         sheet.MarkCandidateFailed(candidate.Outline, candidate.Holes, candidate.AngleDegrees);
                         // The outcome is budget-exhausted if the grid counter refused any request
                         // during this angle, otherwise plain no-position.
-                        currentDecision?.RecordAngle(new DecisionAngle(
+                        currentDecision?.TracePartAngle(new DecisionAngle(
                             sheet.Index, candidate.AngleDegrees,
                             gridCandidateCounter.DeniedRequests > startingGridBudgetDenials
                                 ? CoreNestingV2DecisionAngleOutcome.CandidateBudgetExhausted.ToString()
@@ -581,7 +581,7 @@ namespace RalveTo.Nesting
                             // otherwise straight into the sheet's index.
                             if (failureReservation is not null)
                             {
-                                failureReservation.Store(evidence);
+                                failureReservation.CompleteFailed(evidence);
                             }
                             else
                             {
@@ -594,11 +594,11 @@ namespace RalveTo.Nesting
                     // place before it is accepted, whichever search produced it. TryPlacePart
                     // returning non-null means the place failed.
                     if (!IsWithinSheet(candidate, position.Value.X, position.Value.Y, sheet) ||
-                        sheet.TryPlacePart(candidate, position.Value.X, position.Value.Y, partArea, settings.AllowHoleNesting) is not null)
+                        sheet.FirstBlocker(candidate, position.Value.X, position.Value.Y, partArea, settings.AllowHoleNesting) is not null)
                     {
-                        diagnostics?.Record(sheet.Index + 1, V2PlacementRejection.FinalCollisionOrEdge);
-                        diagnosticAttempt?.Record(V2PlacementRejection.FinalCollisionOrEdge);
-                        currentDecision?.RecordAngle(new DecisionAngle(
+                        diagnostics?.AddSheetRejection(sheet.Index + 1, V2PlacementRejection.FinalCollisionOrEdge);
+                        diagnosticAttempt?.AddRejection(V2PlacementRejection.FinalCollisionOrEdge);
+                        currentDecision?.TracePartAngle(new DecisionAngle(
                             sheet.Index, candidate.AngleDegrees,
                             CoreNestingV2DecisionAngleOutcome.FinalCollisionOrEdge.ToString(),
                             nfpCandidatePositions - startingNfpCandidatePositions,
@@ -612,7 +612,7 @@ namespace RalveTo.Nesting
                     // successful placement always wins because IsBetter treats a null current as
                     // worse.
                     var isBetter = IsBetter(resultPlacement, best);
-                    currentDecision?.RecordAngle(new DecisionAngle(
+                    currentDecision?.TracePartAngle(new DecisionAngle(
                         sheet.Index, candidate.AngleDegrees,
                         CoreNestingV2DecisionAngleOutcome.Placed.ToString(),
                         nfpCandidatePositions - startingNfpCandidatePositions,
@@ -625,7 +625,7 @@ namespace RalveTo.Nesting
                     }
                 }
             }
-            currentDecision?.FinishPlacementSearch(ToDecision(best), gridCandidateCounter.Started, gridCandidateCounter.DeniedRequests);
+            currentDecision?.TracePartDecision(ToDecision(best), gridCandidateCounter.Started, gridCandidateCounter.DeniedRequests);
             return best;
         }
 
@@ -800,8 +800,8 @@ namespace RalveTo.Nesting
         /// </summary>
         private static void ValidatePartQuantityNesting(IReadOnlyList<PartShape> parts)
         {
-            if (!CoreNestingV2ConstraintPolicy.SupportsParts(parts) ||
-                parts.Any(static part => !part.AllowRotation ||
+            if (CoreNestingV2ConstraintPolicy.ConstraintsRequireProducer(parts) ||
+                parts.Any(static part => part.GrainLocked ||
                     part.Outline.Any(static point => !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.X) ||
                                                      !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.Y)) ||
                     part.Holes.Any(static hole => hole.Points.Any(static point => !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.X) || !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.Y)))))

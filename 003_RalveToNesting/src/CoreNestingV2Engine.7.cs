@@ -8,11 +8,7 @@ public sealed partial class CoreNestingV2Engine
 {
     private sealed partial record SheetPlacement
     {
-        public CoreNestingV2PlacementSource Source
-        {
-            get => bni;
-            init => bni = value;
-        }
+        public CoreNestingV2PlacementSource Source { get; init; } = Source;
 
         /// <summary>
         /// A sheet that is already in use adds no waste; an unused sheet adds everything the part
@@ -113,8 +109,8 @@ public sealed partial class CoreNestingV2Engine
                 ProjectedUsefulRemnantArea,
                 UnrecoverableWasteArea,
                 ProjectedUsefulRemnantArea > 0.0
-                    ? CoreNestingV2NewSheetSelectionSource.FutureRemnantUse
-                    : CoreNestingV2NewSheetSelectionSource.OpenedNewSheet);
+                    ? CoreNestingV2NewSheetSelectionSource.FutureRemnantUse.ToString()
+                    : CoreNestingV2NewSheetSelectionSource.OpenedNewSheet.ToString());
 
         private double ProjectedMaxX => Math.Max(Sheet.UsedMaxX, X + Candidate.Width);
         private double ProjectedMaxY => Math.Max(Sheet.UsedMaxY, Y + Candidate.Height);
@@ -255,8 +251,8 @@ public sealed partial class CoreNestingV2Engine
                 ProjectedUsefulRemnantArea,
                 UnrecoverableWasteArea,
                 ProjectedUsefulRemnantArea > 0.0
-                    ? CoreNestingV2NewSheetSelectionSource.FutureRemnantUse
-                    : CoreNestingV2NewSheetSelectionSource.OpenedNewSheet);
+                    ? CoreNestingV2NewSheetSelectionSource.FutureRemnantUse.ToString()
+                    : CoreNestingV2NewSheetSelectionSource.OpenedNewSheet.ToString());
 
         private SheetFreeSpaceAnalysis NewSheetFreeSpace =>
             _newSheetFreeSpace ??= CreateNewSheetFreeSpace();

@@ -15,3 +15,10 @@ public sealed record CoreNestingV2NewSheetSelection(
     double ProjectedUsefulRemnantArea,
     double UnrecoverableWasteArea,
     string Basis);
+
+/// <summary>Basis recorded for a new sheet selection.</summary>
+public enum CoreNestingV2NewSheetSelectionSource
+{
+    FutureRemnantUse,
+    OpenedNewSheet
+}

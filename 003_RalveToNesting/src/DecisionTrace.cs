@@ -36,3 +36,13 @@ internal abstract class DecisionSearch : IDisposable
     internal abstract void TracePartDecision(DecisionPlacement p, long activeCost, long activeFeasible);
     public abstract void Dispose();
 }
+
+/// <summary>Outcome names recorded for one angle of a placement search.</summary>
+internal enum CoreNestingV2DecisionAngleOutcome
+{
+    CachedNoPosition,
+    CandidateBudgetExhausted,
+    NoPosition,
+    FinalCollisionOrEdge,
+    Placed
+}
