@@ -31,6 +31,10 @@ internal static class CoreNestingV2ConstraintPolicy
     /// grouped result sitting exactly at its limit nor yields a percentage against a zero baseline.
     /// </summary>
     private const double Epsilon = 0.0000001;
+    /// <summary>Part coordinates the NFP search accepts: finite and within 5,000 mm of the origin.</summary>
+    public static bool IsNfpEligibleCoordinate(double value) =>
+        double.IsFinite(value) && Math.Abs(value) <= 5000.0;
+
     public static bool ConstraintsRequireProducer(IReadOnlyList<PartShape> parts) =>
         parts.Any(part =>
             part.IsOptional ||

@@ -24,7 +24,7 @@ public sealed partial class CoreNestingV2Engine
                 && _searchOptions.CompareFourPartHintsWithPairBaseline
                 && HasUsefulFourPartHint(sequences[0].Parts, settings, cancellationToken))
             {
-                var hintResult = FixedOrderingPortfolio(
+                var hintResult = Execute(
                     sequences[0].Parts, sheetSource, settings, null, cancellationToken,
                     sequences[0].Name, null, preferSoftGrouping);
                 // The hint run counts as one attempt on its own. The merged result below raises
@@ -36,13 +36,13 @@ public sealed partial class CoreNestingV2Engine
                 };
                 // Runs the same first ordering again, passing false where the hint run passed
                 // null, as the plain baseline to weigh the hint layout against.
-                var directBaseline = FixedOrderingPortfolio(
+                var directBaseline = Execute(
                     sequences[0].Parts, sheetSource, settings, null, cancellationToken,
                     sequences[0].Name, false, preferSoftGrouping);
                 directBaseline = directBaseline with { Workload = directBaseline.Workload.ClassifyPasses(false) };
                 // The hint layout wins only if it is acceptable against the baseline. Otherwise
                 // the baseline is kept.
-                var hintAccepted = HasAcceptableLayout(hintResult, directBaseline);
+                var hintAccepted = CoreNestingV2ConstraintPolicy.IsStrictlyBetter(hintResult, directBaseline);
                 // The workload and counters of both runs are charged whichever layout wins, so the
                 // reported cost covers the work actually done.
                 var comparedResult = (hintAccepted ? hintResult : directBaseline) with
@@ -67,7 +67,7 @@ public sealed partial class CoreNestingV2Engine
                     cancellationToken: cancellationToken, preferSoftGrouping: preferSoftGrouping);
                 // The regular orderings replace the compared result only when acceptable against
                 // it. The attempt count is 2 plus however many regular orderings ran.
-                return (HasAcceptableLayout(regularResult, comparedResult) ? regularResult : comparedResult) with
+                return (CoreNestingV2ConstraintPolicy.IsStrictlyBetter(regularResult, comparedResult) ? regularResult : comparedResult) with
                 {
                     FixedSequenceAttempts = 2 + regularResult.FixedSequenceAttempts,
                     Workload = comparedResult.Workload.Add(regularResult.Workload),
@@ -97,7 +97,7 @@ public sealed partial class CoreNestingV2Engine
         var researchResult = FixedOrderingPortfolio(
             researchSequences, sheetSource, settings,
             cancellationToken: cancellationToken, preferSoftGrouping: preferSoftGrouping);
-        return (HasAcceptableLayout(researchResult, results) ? researchResult : results) with
+        return (CoreNestingV2ConstraintPolicy.IsStrictlyBetter(researchResult, results) ? researchResult : results) with
         {
             FixedSequenceAttempts = results.FixedSequenceAttempts + researchResult.FixedSequenceAttempts,
             Workload = results.Workload.Add(researchResult.Workload),
@@ -146,7 +146,7 @@ public sealed partial class CoreNestingV2Engine
 
         // Orderings already searched are passed in so the research set can leave them out. The
         // seed ties the generated orderings to RandomSeed.
-        var researchSequences = ResearchOrderPortfolio.CreateSequences(
+        var researchSequences = ResearchOrderPortfolio.Generate(
             parts, configuredCount, _searchOptions.RandomSeed, alreadySearchedSequences,
             ResearchOrderPortfolio.Skip);
         if (researchSequences.Count == 0)
@@ -165,19 +165,19 @@ public sealed partial class CoreNestingV2Engine
             // This is a raw Stopwatch timestamp, not milliseconds. GetElapsedTime turns it into
             // the per-ordering duration.
             var beforeMilliseconds = Stopwatch.GetTimestamp();
-            var researchResult = FixedOrderingPortfolio(
+            var researchResult = Execute(
                 sequence.Parts, sheetSource, settings, null, cancellationToken, sequence.Name,
                 null, false);
             workload = workload.Add(researchResult.Workload.ClassifyPasses(false));
             exactIndexHits = checked(exactIndexHits + researchResult.ExactPlacementFailureIndexHits);
             exactReplayedPositions = checked(
                 exactReplayedPositions + researchResult.ExactPlacementFailureReplayedGridPositions);
-            var accepted = HasAcceptableLayout(researchResult, currentResult);
+            var accepted = CoreNestingV2ConstraintPolicy.IsStrictlyBetter(researchResult, currentResult);
             if (accepted)
                 currentResult = researchResult;
             // Every research ordering is recorded with its own time, the running total and whether
             // it was accepted, including the ones that lose.
-            ResearchOrderPortfolio.Record(
+            ResearchOrderPortfolio.Observe(
                 new ResearchOrderPortfolio.Observation(
                     sequence.Name, Stopwatch.GetElapsedTime(beforeMilliseconds).TotalSeconds,
                     portfolioStopwatch.Elapsed.TotalSeconds, accepted), researchResult);
@@ -204,10 +204,10 @@ public sealed partial class CoreNestingV2Engine
         if (_searchOptions.UseParallelFixedSequences && sequences.Count > 1)
         {
             var results = new CoreNestingV2Result[sequences.Count];
-            NestingWorkContext.RunIndexed(
+            NestingWorkContext.Run(
                 sequences.Count, NestingWorkContext.WorkerLimit(_searchOptions.FixedSequenceParallelism),
-                NestingWorkContext.Current, cancellationToken,
-                index => results[index] = FixedOrderingPortfolio(
+                "Fixed sequences", cancellationToken,
+                index => results[index] = Execute(
                     sequences[index].Parts, sheetSource, settings, null,
                     cancellationToken, sequences[index].Name, null, preferSoftGrouping));
             // The best layout is picked in index order after all tasks finish. A later ordering
@@ -215,7 +215,7 @@ public sealed partial class CoreNestingV2Engine
             // depend on thread timing.
             var best = results[0];
             for (var index = 1; index < results.Length; index++)
-                if (HasAcceptableLayout(results[index], best))
+                if (CoreNestingV2ConstraintPolicy.IsStrictlyBetter(results[index], best))
                     best = results[index];
             var workload = results.Select(result => result.Workload).Aggregate(
                 CoreNestingV2WorkloadSnapshot.Empty,
@@ -231,7 +231,7 @@ public sealed partial class CoreNestingV2Engine
         }
 
         // The sequential path also reads sequences[0] directly, so an empty list would throw here.
-        var firstResult = FixedOrderingPortfolio(
+        var firstResult = Execute(
             sequences[0].Parts, sheetSource, settings, null,
             cancellationToken, sequences[0].Name, null, preferSoftGrouping);
         var aggregateWorkload = firstResult.Workload.ClassifyPasses(false);
@@ -239,7 +239,7 @@ public sealed partial class CoreNestingV2Engine
         var exactReplayedPositions = firstResult.ExactPlacementFailureReplayedGridPositions;
         for (var index = 1; index < sequences.Count; index++)
         {
-            var result = FixedOrderingPortfolio(
+            var result = Execute(
                 sequences[index].Parts, sheetSource, settings, null,
                 cancellationToken, sequences[index].Name, null, preferSoftGrouping);
             aggregateWorkload = aggregateWorkload.Add(result.Workload.ClassifyPasses(false));
@@ -247,7 +247,7 @@ public sealed partial class CoreNestingV2Engine
             exactReplayedPositions = checked(exactReplayedPositions + result.ExactPlacementFailureReplayedGridPositions);
             // The candidate is compared against the best so far, which firstResult holds after any
             // replacement.
-            if (HasAcceptableLayout(result, firstResult))
+            if (CoreNestingV2ConstraintPolicy.IsStrictlyBetter(result, firstResult))
                 firstResult = result;
         }
         return firstResult with

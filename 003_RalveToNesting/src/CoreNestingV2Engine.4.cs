@@ -479,6 +479,38 @@ public sealed partial class CoreNestingV2Engine
         return selected;
     }
 
+    /// <summary>
+    /// Pair anchors of four-part blocks tiled from the sheet's usable corner: each block of the
+    /// four-part template holds the pair at its first and second origin. At most 64 blocks are
+    /// offered, row by row.
+    /// </summary>
+    private static IEnumerable<(double X, double Y)> EnumerateFourBlockOrigins(
+        SheetInstance sheet,
+        Candidate candidateA,
+        Candidate candidateB,
+        PartPairTemplate template,
+        PartFourTemplate fourTemplate)
+    {
+        if (fourTemplate.CombinedWidth <= 0.0 || fourTemplate.CombinedHeight <= 0.0)
+        {
+            yield break;
+        }
+
+        var columns = (int)Math.Floor(sheet.EffectiveWidth / fourTemplate.CombinedWidth);
+        var rows = (int)Math.Floor(sheet.EffectiveHeight / fourTemplate.CombinedHeight);
+        var blocks = 0;
+        for (var row = 0; row < rows && blocks < 64; row++)
+        {
+            for (var column = 0; column < columns && blocks < 64; column++, blocks++)
+            {
+                var blockX = sheet.MinX + column * fourTemplate.CombinedWidth;
+                var blockY = sheet.MinY + row * fourTemplate.CombinedHeight;
+                yield return (blockX + fourTemplate.FirstPairOriginX, blockY + fourTemplate.FirstPairOriginY);
+                yield return (blockX + fourTemplate.SecondPairOriginX, blockY + fourTemplate.SecondPairOriginY);
+            }
+        }
+    }
+
     internal static (
         SheetInstance Sheet,
         PlacedPart PartA,

@@ -15,4 +15,10 @@ public sealed class CoreNestingV2WatchdogException : TimeoutException
     /// The time limit that ran out.
     /// </summary>
     public TimeSpan Timeout { get; }
+
+    public CoreNestingV2WatchdogException(TimeSpan timeout)
+        : base($"Core nesting exceeded its watchdog time limit of {timeout}.")
+    {
+        Timeout = timeout;
+    }
 }

@@ -49,15 +49,15 @@ public sealed partial class CoreNestingV2Engine
     {
         // When an overproduction policy applies, only its base parts are nested and the policy
         // then enforces the sheet result.
-        var originalPolicy = OverproductionPolicy.Create(parts);
+        var originalPolicy = OverproductionPolicy.From(parts);
         if (originalPolicy is not null)
         {
             var result = Nest(originalPolicy.BaseParts, sheetDefinitions, settings, cancellationToken);
-            return originalPolicy.EnforceSheet(result, settings, cancellationToken);
+            return originalPolicy.Apply(result, settings, cancellationToken);
         }
         return Nest(
             parts,
-            CoreNestingV2SheetSource.CreateExisting(sheetDefinitions, settings),
+            CoreNestingV2SheetSource.Create(sheetDefinitions, settings),
             settings,
             cancellationToken,
             true,
@@ -73,11 +73,10 @@ public sealed partial class CoreNestingV2Engine
         CoreNestingV2GroupingBudget? groupingBudget = null,
         bool enforcesGroupingSheetCount = false)
     {
-        var successor = CoreNestingV2SheetSource.CreateExisting(
+        var successor = CoreNestingV2SheetSource.CreateContinuation(
             existingSheets,
             settings,
-            groupingBudget?.PreviousGroupingApplied ?? false,
-            rejectBuilderDefectiveSheets: enforcesGroupingSheetCount);
+            groupingBudget?.PreviousGroupingApplied ?? false);
         var result = Nest(parts, successor, settings, cancellationToken, fillOptionalQuantities, groupingBudget);
         // Every result from this path is validated independently and throws instead of returning a
         // layout with collisions, edge violations or an inadmissible constraint state.
@@ -105,7 +104,7 @@ public sealed partial class CoreNestingV2Engine
         CoreNestingV2GroupingBudget? groupingBudget)
     {
         using IDisposable? eligibilitySnapshot = ResearchOrderPortfolio.Count > 0
-            ? ResearchOrderPortfolio.Capture()
+            ? ResearchOrderPortfolio.EnterEngine()
             : null;
         // A quantity of zero or less still counts as one part for workload sizing.
         var totalParts = parts.Sum(part => Math.Max(1, part.Quantity));
@@ -134,7 +133,7 @@ public sealed partial class CoreNestingV2Engine
         var executionLane = NestingWorkContext.Current is null
             ? new NestingWorkContext(
                 decision,
-                ownsParallelism: _searchOptions.ResourceDecisionOverride is null,
+                _searchOptions.ResourceDecisionOverride is null,
                 null,
                 physicalParallelism)
             : null;
@@ -183,7 +182,7 @@ public sealed partial class CoreNestingV2Engine
             // down must go through this engine.
             var engine = new CoreNestingV2Engine(_useNfpCandidateSearch, policyOptions);
             var profile = settings.EnableProfiling ? new EngineProfile() : null;
-            using var activeProfile = EngineProfiler.Capture(profile);
+            using var activeProfile = EngineProfiler.Begin(profile);
             var result = engine.NestWithRepairVariants(
                 parts,
                 sheetSource,
@@ -195,12 +194,12 @@ public sealed partial class CoreNestingV2Engine
                 var rescued = CoreNestingV2TargetedRotationRescue.TryImprove(
                     result,
                     settings,
-                    engineToken);
+                    engineToken).Result;
                 // Rescue is accepted on ties as well. Sheet signatures are updated from the old
                 // sheets before the result reference is replaced.
                 if (!CoreNestingV2ConstraintPolicy.IsStrictlyBetter(result, rescued))
                 {
-                    CoreNestingV2SheetSource.UpdateChangedSheetSignatures(
+                    CoreNestingV2SheetSource.TransferExactPlacementFailureStateTo(
                         result.Sheets,
                         rescued.Sheets);
                     result = rescued;
@@ -227,7 +226,7 @@ public sealed partial class CoreNestingV2Engine
             }
             return profile is null
                 ? result
-                : result with { OperationTimings = profile.CreateSnapshot() };
+                : result with { OperationTimings = profile.Snapshot() };
         }
         catch (OperationCanceledException) when (
             !cancellationToken.IsCancellationRequested &&
@@ -523,7 +522,7 @@ public sealed partial class CoreNestingV2Engine
         var timer = Stopwatch.StartNew();
         var expanded = PolygonNestingEngine.ExpandQuantities(parts);
         var hasOptionalParts = parts.Any(part =>
-            !part.RequiredQuantitySpecified && Math.Max(1, part.Quantity) > 0);
+            part.IsOptional && Math.Max(1, part.Quantity) > 0);
         // Optional copies are left out of every sequence and are appended to Unplaced at the end.
         var optionalExpanded = hasOptionalParts
             ? expanded.Where(part => part.IsOptional).ToArray()
@@ -534,7 +533,7 @@ public sealed partial class CoreNestingV2Engine
         var fixedSequences = CoreNestingV2FixedOrderings.Create(requiredParts);
         var priorityGroupingApplied = sheetSource.HasInitialGrouping ||
             PriorityGroupingEngine.HasGrouping(requiredParts);
-        var hasPriorityOrdering = requiredParts.Any(part => part.HasAssemblyPriority);
+        var hasPriorityOrdering = requiredParts.Any(part => part.Priority != 500);
         var best = EvaluateFixedSequences(
             fixedSequences,
             sheetSource,
@@ -555,7 +554,7 @@ public sealed partial class CoreNestingV2Engine
                 settings,
                 cancellationToken,
                 preserveArrivalOrder: true);
-            best = CoreNestingV2ConstraintPolicy.SelectBetter(
+            best = CoreNestingV2ConstraintPolicy.Choose(
                     canonicalPriorityResult,
                     unrestrictedResult,
                     requiredParts,
@@ -608,9 +607,9 @@ public sealed partial class CoreNestingV2Engine
                 2,
                 8);
             var sequenceOrdering = fixedSequences
-                .FirstOrDefault(ordering => ordering.Kind == CoreNestingV2SequenceKind.MaximumArea)
+                .FirstOrDefault(ordering => ordering.Name == "AreaDescending")
                 ?? fixedSequences[0];
-            var population = EvolutionarySequenceSearch.CreateInitialPopulation(
+            var population = EvolutionarySequenceSearch.CreateSeededPopulation(
                 sequenceOrdering.Parts,
                 evolutionarySettings,
                 populationSize);
@@ -636,7 +635,7 @@ public sealed partial class CoreNestingV2Engine
                     // Breeding needs at least two parents, so the search stops when fewer survive.
                     if (parents.Length < 2) break;
                     survivors = parents.ToList();
-                    population = EvolutionarySequenceSearch.CreateNextPopulation(
+                    population = EvolutionarySequenceSearch.CreateNextGeneration(
                         parents.Select(result => result.Individual).ToArray(),
                         evolutionarySettings,
                         generation);
@@ -647,18 +646,18 @@ public sealed partial class CoreNestingV2Engine
                     // ends the whole search.
                     if (!evolutionaryBudget.TryStart(1)) break;
                     var individual = population[index];
-                    var evaluated = EvaluateFixedSequence(
+                    var evaluated = Execute(
                         individual.Sequence,
                         sheetSource,
                         settings,
                         individual.PreferredAngles,
                         cancellationToken,
                         "Evolutionary",
-                        preserveArrivalOrder: null,
-                        respectPriority: best.PriorityGroupingApplied);
+                        null,
+                        best.PriorityGroupingApplied);
                     // Each evaluated pass is reclassified as proven before it joins the total, and
                     // the individual keeps only that pass as its workload.
-                    var pass = evaluated.Workload.ClassifyPasses(proven: true);
+                    var pass = evaluated.Workload.ClassifyPasses(evolutionary: true);
                     workload = workload.Add(pass);
                     exactFailureHits = checked(
                         exactFailureHits + evaluated.ExactPlacementFailureIndexHits);
@@ -667,7 +666,7 @@ public sealed partial class CoreNestingV2Engine
                     evaluated = evaluated with { Workload = pass };
                     evolutionaryPasses++;
                     survivors.Add((individual, evaluated));
-                    if (IsBetterResult(evaluated, best))
+                    if (IsBetter(evaluated, best))
                         best = evaluated;
                 }
                 if (evolutionaryBudget.WasDenied) break;
@@ -694,7 +693,7 @@ public sealed partial class CoreNestingV2Engine
             };
         }
         // Signatures are updated against the pre-improvement sheets before best is overwritten.
-        CoreNestingV2SheetSource.UpdateChangedSheetSignatures(
+        CoreNestingV2SheetSource.TransferExactPlacementFailureStateTo(
             winnerBeforePostImprovement.Sheets,
             postImprovementOutcome.Result.Sheets);
         best = postImprovementOutcome.Result;
@@ -745,5 +744,97 @@ public sealed partial class CoreNestingV2Engine
             ExactPlacementFailureIndexHits = exactFailureHits,
             ExactPlacementFailureReplayedGridPositions = exactFailureReplayed
         };
+    }
+    /// <summary>
+    /// Searches the fixed orderings and then the research orderings. The canonical run keeps the
+    /// soft same-sheet preference of priority groups; the arrival-order run places each ordering as
+    /// given without it. Attempts, workload and exact-placement counters of both searches are summed
+    /// by the searches themselves.
+    /// </summary>
+    private CoreNestingV2Result EvaluateFixedSequences(
+        IReadOnlyList<CoreNestingV2FixedOrdering> sequences,
+        CoreNestingV2SheetSource sheetSource,
+        NestingSettings settings,
+        CancellationToken cancellationToken,
+        bool preserveArrivalOrder)
+    {
+        var preferSoftGrouping = !preserveArrivalOrder &&
+            (sheetSource.HasInitialGrouping || PriorityGroupingEngine.HasGrouping(sequences[0].Parts));
+        var result = SearchFixedOrderings(
+            sequences,
+            sheetSource,
+            settings,
+            cancellationToken,
+            preferSoftGrouping);
+        result = ResearchOrderCandidatesForPassProfiles(
+            result,
+            sequences[0].Parts,
+            sequences,
+            sheetSource,
+            settings,
+            cancellationToken,
+            preferSoftGrouping);
+        return preferSoftGrouping ? result with { PriorityGroupingApplied = true } : result;
+    }
+
+    /// <summary>
+    /// Runs the first ordering again with the unplaced required parts moved to its front. The repair
+    /// replaces the result only when strictly better; its attempt, workload and exact-placement
+    /// counters are added either way.
+    /// </summary>
+    private CoreNestingV2Result RepairMissingParts(
+        CoreNestingV2Result best,
+        IReadOnlyList<PartShape> requiredParts,
+        IReadOnlyList<CoreNestingV2FixedOrdering> fixedSequences,
+        CoreNestingV2SheetSource sheetSource,
+        NestingSettings settings,
+        CancellationToken cancellationToken,
+        bool priorityGroupingApplied)
+    {
+        var missing = new HashSet<PartShape>(
+            best.Unplaced.Where(part => !part.IsOptional),
+            ReferenceEqualityComparer.Instance);
+        if (missing.Count == 0 || missing.Count == requiredParts.Count)
+            return best;
+        var sequence = fixedSequences[0].Parts.Where(missing.Contains)
+            .Concat(fixedSequences[0].Parts.Where(part => !missing.Contains(part)))
+            .ToArray();
+        var repaired = Execute(
+            sequence,
+            sheetSource,
+            settings,
+            null,
+            cancellationToken,
+            fixedSequences[0].Name,
+            null,
+            priorityGroupingApplied);
+        var repairedWins = CoreNestingV2ConstraintPolicy.IsStrictlyBetter(repaired, best);
+        return (repairedWins ? repaired : best) with
+        {
+            PriorityGroupingApplied = best.PriorityGroupingApplied,
+            FixedSequenceAttempts = best.FixedSequenceAttempts + 1,
+            Workload = best.Workload.Add(repaired.Workload.ClassifyPasses(false)),
+            ExactPlacementFailureIndexHits = checked(
+                best.ExactPlacementFailureIndexHits + repaired.ExactPlacementFailureIndexHits),
+            ExactPlacementFailureReplayedGridPositions = checked(
+                best.ExactPlacementFailureReplayedGridPositions +
+                repaired.ExactPlacementFailureReplayedGridPositions)
+        };
+    }
+
+    /// <summary>
+    /// Evolutionary search builds a full layout per individual; it is refused once the process
+    /// working set is above the machine's high-memory-load threshold.
+    /// </summary>
+    private static void ThrowIfWorkingSetExceedsSoftLimit(IReadOnlyList<PartShape> parts)
+    {
+        var softLimit = GC.GetGCMemoryInfo().HighMemoryLoadThresholdBytes;
+        var workingSet = Environment.WorkingSet;
+        if (softLimit > 0 && workingSet > softLimit)
+        {
+            throw new InvalidOperationException(
+                $"Evolutionary search for {parts.Count} part definitions was refused: the working set of " +
+                $"{workingSet} bytes is above the soft limit of {softLimit} bytes.");
+        }
     }
 }

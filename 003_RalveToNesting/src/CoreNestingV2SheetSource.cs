@@ -36,7 +36,7 @@ internal sealed class CoreNestingV2SheetSource
         // expanded afterwards.
         var snapshot = sheets.ToArray();
         return new CoreNestingV2SheetSource(
-            () => DeferredSheetStock.Expand(snapshot, settings),
+            () => DeferredSheetStock.CreateCandidates(snapshot, settings),
             false,
             false,
             false);

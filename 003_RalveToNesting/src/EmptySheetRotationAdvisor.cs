@@ -268,5 +268,5 @@ public static class EmptySheetRotationAdvisor
             material: definition.Material,
             stock: definition.Stock,
             cuttingToolDiameter: definition.CuttingToolDiameter,
-            toolMargin: definition.CuttingToolDiameter is { } diameter ? Math.Max(0.01, diameter + settings.ToolMargin) : null);
+            cuttingGap: definition.CuttingToolDiameter is { } diameter ? Math.Max(0.01, diameter + settings.ToolMargin) : null);
 }

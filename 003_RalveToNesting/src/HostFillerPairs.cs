@@ -35,6 +35,35 @@ public static class HostFillerPairs
         return Cache.GetOrAdd(key, _ => TryMatchUncached(host, filler, settings));
     }
 
+    /// <summary>
+    /// Keeps the input order, except that each filler whose shape fits a hole of an earlier host
+    /// follows that host directly.
+    /// </summary>
+    internal static List<RalveTo.Core.PartShape> Order(
+        IReadOnlyList<RalveTo.Core.PartShape> parts,
+        RalveTo.Core.NestingSettings settings)
+    {
+        var ordered = new List<RalveTo.Core.PartShape>(parts.Count);
+        var taken = new bool[parts.Count];
+        for (int host = 0; host < parts.Count; host++)
+        {
+            if (taken[host]) continue;
+            taken[host] = true;
+            ordered.Add(parts[host]);
+            if (parts[host].Holes.Length == 0) continue;
+            for (int filler = host + 1; filler < parts.Count; filler++)
+            {
+                if (!taken[filler] && TryMatch(parts[host], parts[filler], settings) is not null)
+                {
+                    taken[filler] = true;
+                    ordered.Add(parts[filler]);
+                    break;
+                }
+            }
+        }
+        return ordered;
+    }
+
     private static Match? TryMatchUncached(RalveTo.Core.PartShape host,
         RalveTo.Core.PartShape filler, RalveTo.Core.NestingSettings settings)
     {
