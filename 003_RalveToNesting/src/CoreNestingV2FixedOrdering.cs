@@ -8,7 +8,7 @@ public static class CoreNestingV2FixedOrderings
     /// Throws when no orderings are returned, rather than handing back an empty list.
     /// </summary>
     public static IReadOnlyList<CoreNestingV2FixedOrdering> Create(IReadOnlyList<PartShape> expanded) =>
-        NativeDecisionExperiment.A(expanded)
+        NativeDecisionExperiment.CreateNfpOrderings(expanded)
             ?? throw new InvalidOperationException(
                 "C++ core did not return fixed NFP orderings.");
 }
