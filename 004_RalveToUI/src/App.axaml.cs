@@ -18,5 +18,13 @@ public partial class App : Application
     }
 
     /// <summary>The main window with a new view model, as the program starts it.</summary>
-    public static MainWindow CreateMainWindow() => new() { DataContext = new MainViewModel() };
+    public static MainWindow CreateMainWindow()
+    {
+        var window = new MainWindow { DataContext = new MainViewModel() };
+        AttachBeta(window);
+        return window;
+    }
+
+    /// <summary>Attaches the beta service stand-ins (App.Beta.cs, built together with MainViewModel.cs).</summary>
+    static partial void AttachBeta(MainWindow window);
 }

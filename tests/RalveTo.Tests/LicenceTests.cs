@@ -6,7 +6,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using RalveTo.Licensing.Beta;
-using RalveTo.UI.Licensing;
+using RalveTo.UI;
 using RalveTo.UI.Views;
 using Xunit;
 
@@ -39,24 +39,27 @@ public class LicenceTests
         window.GetLogicalDescendants().OfType<T>().Single(c => c.Name == name);
 
     [AvaloniaFact]
-    public void Written_licence_file_is_refused_and_the_window_stays_open_with_the_message()
+    public void Info_beta_activation_refuses_a_written_licence_file_and_stays_open_with_the_message()
     {
         string path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.cnclic");
         File.WriteAllText(path, "licence");
-        var gate = new WorkplaceLicenseGate();
         try
         {
-            var window = new LicenseActivationWindow(gate);
+            var main = App.CreateMainWindow();
+            main.Show();
+            main.FindControl<MenuItem>("BetaActivationItem")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            var window = main.OwnedWindows.OfType<LicenseActivationWindow>().Single();
             typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
                 .SetValue(window, PickedFile.Create<IStorageProvider>(path));
-            window.Show();
 
             window.GetLogicalDescendants().OfType<Button>().Single()
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Dispatcher.UIThread.RunJobs();
 
             Assert.True(window.IsVisible);
-            Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == gate.Install(path).Message);
+            Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(),
+                t => t.Text == main.LicenseGate.Install(path).Message);
         }
         finally { File.Delete(path); }
     }

@@ -83,6 +83,8 @@ public sealed class UiText : ObservableObject
         ["SaveJob"] = "Save job",
         ["OpenJob"] = "Open job",
         ["Info"] = "Info",
+        ["BetaActivation"] = "Beta activation",
+        ["BetaDocuments"] = "Beta documents",
         ["ShowAdvancedPartSettings"] = "Advanced part settings",
         ["OrderedTotal"] = "Ordered",
         ["NestedTotal"] = "Placed",
