@@ -103,7 +103,7 @@ internal static class CoreNestingV2MixedPairGrid
         };
         var pairCandidate = CoreNestingV2UniformGrid.Apply(
             pairOptions,
-            CoreNestingV2SheetSource.Select(sourceSheets, settings),
+            CoreNestingV2SheetSource.Create(sourceSheets, settings),
             settings,
             cancellationToken,
             true

@@ -61,7 +61,7 @@ internal static class CoreNestingV2RepeatedSetRefiner
         }
 
         cancellationToken.ThrowIfCancellationRequested();
-        using var _ = NestingWorkContext.Enter(2);
+        using var _ = NestingWorkContext.Phase("repeated-set");
         var sw = Stopwatch.StartNew();
         // Nests a single set with every quantity forced to 1; only a result that fits it on one
         // sheet with nothing left over is repeated.
