@@ -164,7 +164,7 @@ internal static partial class CoreNestingV2PostImprover
         CoreNestingV2Result swapped = result with { Sheets = sheets };
         // After a swap, a second evacuation pass is tried on the new layout; if it finds nothing,
         // the swap alone is the result.
-        return TryImproveFullArea(swapped, settings, searchOptions, workloadPolicy, cancellationToken) ?? swapped;
+        return RuinAndRepackSheets(swapped, settings, false, cancellationToken, workloadPolicy) ?? swapped;
     }
 
     private static void RemovePlacementAt(SheetInstance sheet, int slot)
