@@ -28,4 +28,8 @@ public sealed record CoreNestingV2PreprocessingMetrics(
     bool WorkBudgetReached,
     int UsefulFourPartHintCount = 0,
     long PairAnalysisCandidatePositions = 0,
-    long FourPartAnalysisCandidatePositions = 0);
+    long FourPartAnalysisCandidatePositions = 0)
+{
+    /// <summary>The reason the router records for timing when Core v2 does not take a job.</summary>
+    public const string DisabledReason = "core-v2-not-applicable";
+}

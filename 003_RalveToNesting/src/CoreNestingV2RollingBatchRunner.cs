@@ -35,8 +35,8 @@ internal static class CoreNestingV2RollingBatchRunner
 			ct.ThrowIfCancellationRequested();
 			var number=planner.AcceptedWindowCount+1; var requestedCount=planner.CurrentParts.Count;
 			// Keep timing work off the hot path unless observation is enabled.
-			var windowTimePlan=NestingTimeObservation.IsEnabled(vj.avp.gY())
-				? NestingTimePlan.EstimateSeconds(planner.CurrentParts,null)
+			var windowTimePlan=NestingTimeObservation.Enabled(vj.avp.gY())
+				? NestingTimePlan.EstimateGeometryWork(planner.CurrentParts,null)
 				: 0;
 			var retries=0; var wasRetry=false; var winnerRetries=planner.FullStockRetryWinnerCount; var activeStockCount=planner.CurrentActiveSheetIndices.Count;
 			var initialAttempt=-1;

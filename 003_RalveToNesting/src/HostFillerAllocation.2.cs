@@ -17,7 +17,7 @@ public static class HostFillerAllocation {
         limits ??= new HostFillerAllocationLimits(2000, 100000, 10000);
         ValidatePlan(parts, limits, cancellationToken);
         var prepared = new List<PreparedHostFillerPair>();
-        NestingWorkContext.Parallel(PartialIndices(), "host filler fit preparation",
+        NestingWorkContext.PipelineMap(PartialIndices(), "host filler fit preparation",
             cancellationToken,
             pair => HostFillerFitPreparation.Find(parts[pair.Host], parts[pair.Filler],
                 settings, cancellationToken),
@@ -28,9 +28,8 @@ public static class HostFillerAllocation {
                 if (fits.Count > 0) prepared.Add(new PreparedHostFillerPair(
                     pair.Host, pair.Filler, fits));
             });
-        // Serial mode is held for the whole search so that nested work in the solver runs on this
-        // thread and the result stays deterministic.
-        using var parallelism = NestingWorkContext.Serial("host filler allocation");
+        // The whole search runs under one phase on this thread, so the result stays deterministic.
+        using var parallelism = NestingWorkContext.Phase("host filler allocation");
         return Allocate(parts, settings, prepared, limits, cancellationToken);
 
         IEnumerable<(int Host, int Filler)> PartialIndices() {
@@ -102,7 +101,7 @@ public static class HostFillerAllocation {
         // The cache is shared across feasibility callbacks and keyed by part and angle, because
         // every copy of a part at one angle has the same shape.
         var candidates = new Dictionary<(int Part, double Angle), Candidate>();
-        var solution = PocketAssignmentSolver.Solve(copies.Count, pocketIds.Count, edges,
+        var solution = PocketAssignmentSolver.SolveWithConflicts(copies.Count, pocketIds.Count, edges,
             order => {
                 var orientations = new Dictionary<int, double>();
                 foreach (var selected in order) {

@@ -243,7 +243,7 @@ public static class HostFillerPairs
         foreach (Hole hole in host.Holes)
         {
             bool encroached = false;
-            foreach (PlacedPart part in sheet.Nearby(hole.Bounds.MinX, hole.Bounds.MinY, hole.Bounds.MaxX, hole.Bounds.MaxY))
+            foreach (PlacedPart part in sheet.Nearby(hole.Bounds.MinX, hole.Bounds.MinY, hole.Bounds.MaxX, hole.Bounds.MaxY, 0))
                 if (!ReferenceEquals(part, host) && GeometryMath.PointInPolygon(part.CentreX, part.CentreY, hole.Points)) { encroached = true; break; }
             if (!encroached) return true;
         }

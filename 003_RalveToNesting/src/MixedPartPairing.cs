@@ -266,7 +266,7 @@ internal static class MixedPartPairing
         (double X, double Y)? placement = TryPlace(
             candidateA, candidateB, fixedA[0], gap, holeNesting,
             (width, height) => Score(width, height, gap, sheetWidth, sheetHeight), budget, cancellationToken) ??
-            PartPairing.FindBestPlacement(
+            PartPairing.FindTightestPlacement(
                 candidateA, candidateB, fixedA, gap, holeNesting, budget, cancellationToken,
                 null,
                 (width, height) => Score(width, height, gap, sheetWidth, sheetHeight));

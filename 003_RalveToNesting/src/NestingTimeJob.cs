@@ -78,7 +78,7 @@ public sealed record NestingTimeJob(
             route,
             features,
             Math.Max(1, reference))
-        { Plan = NestingTimePlan.Create(parts, route, settings, mode) };
+        { Plan = NestingTimePlan.EstimatePatternWork(parts, route, settings, mode) };
     }
 
     /// <summary>

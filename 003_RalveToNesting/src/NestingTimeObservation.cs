@@ -46,6 +46,8 @@ public sealed class NestingTimeObservation
     }
 
     private readonly string? route;
+    private bool? usedCoreNestingV2;
+    private string? routeReason;
     private Func<long>? read;
     private long previous;
     private readonly Stopwatch clock = new();
@@ -77,6 +79,30 @@ public sealed class NestingTimeObservation
     public NestingTimeStageSnapshot? Stages
     {
         get { lock (gate) return stages; }
+    }
+
+    /// <summary>Whether the production router used Core v2, once it has decided.</summary>
+    public bool? UsedCoreNestingV2
+    {
+        get { lock (gate) return usedCoreNestingV2; }
+    }
+
+    /// <summary>Why the router did not use Core v2; empty after a Core v2 run.</summary>
+    public string? RouteReason
+    {
+        get { lock (gate) return routeReason; }
+    }
+
+    /// <summary>Records the router's engine choice on the ambient observation.</summary>
+    internal static void Set(bool usedCoreNestingV2, string reason)
+    {
+        var active = Ambient.Value;
+        if (active is null) return;
+        lock (active.gate)
+        {
+            active.usedCoreNestingV2 = usedCoreNestingV2;
+            active.routeReason = reason;
+        }
     }
 
     internal static bool Enabled(string route)

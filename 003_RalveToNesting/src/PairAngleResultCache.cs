@@ -111,7 +111,7 @@ internal static class PairAngleResultCache
                 || placed[0].MinX != 0
                 || placed[0].MinY != 0)
         {
-            return PartPairing.Best(
+            return PartPairing.FindTightestPlacement(
                 a, b, placed, gap, holeNesting, budget, cancellation, checkedPosition);
         }
 
@@ -123,7 +123,7 @@ internal static class PairAngleResultCache
         // A budget already denied cannot be charged for a replay, so the search runs directly and
         // nothing is cached.
         if (budget.WasDenied)
-            return PartPairing.Best(
+            return PartPairing.FindTightestPlacement(
                 a, b, placed, gap, holeNesting, budget, cancellation, checkedPosition);
 
         Key key = Key.For(a, b, gap, holeNesting);
@@ -155,7 +155,7 @@ internal static class PairAngleResultCache
         // intact for exactness tests and caller checkpoint rejection.
         long startedBefore = budget.Started;
         Interlocked.Increment(ref _builds);
-        (double X, double Y)? offset = PartPairing.Best(
+        (double X, double Y)? offset = PartPairing.FindTightestPlacement(
             a, b, placed, gap, holeNesting, budget, cancellation, checkedPosition);
         cancellation.ThrowIfCancellationRequested();
         // A denied budget means the search stopped early, so its offset and position count are

@@ -33,7 +33,7 @@ public static class PairPlacementSearch
         gap = sheet.SearchGap(gap);
         cancellationToken.ThrowIfCancellationRequested();
 
-        var cacheKey = PairPlacementCacheKey.From(
+        var cacheKey = PairPlacementCacheKey.Create(
             candA,
             candB,
             template,

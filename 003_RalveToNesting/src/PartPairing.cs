@@ -87,7 +87,7 @@ public static class PartPairing
         var bestLaneIndex = int.MaxValue;
         double? lastAngle = null;
         List<PlacedPart> fixedParts = [];
-        foreach (var pair in PairAngleResearch.OrderedPairs(shape, settings, angles, cache, candidates, cancellationToken, pairVisited is not null))
+        foreach (var pair in PairAngleResearch.Pairs(shape, settings, angles, cache, candidates, cancellationToken, pairVisited is not null))
         {
             if (Cancelled(cancellationToken, workBudget)) break;
             var angleA = pair.A;
@@ -104,22 +104,22 @@ public static class PartPairing
             if (Cancelled(cancellationToken, workBudget)) break;
             var candB = candidates.Get(angleB);
             var before = workBudget?.Started ?? 0L;
-            var optimized = PairAngleResultCache.Resolve(
+            var optimized = PairAngleResultCache.Best(
                 candA, candB, fixedParts, gap, holeNesting, workBudget, cancellationToken,
                 candidatePositionChecked, loanSaturationToCoordinator, loanAmortization);
             pairVisited?.Invoke(new PairAngleResearch.Visit(
                 angleA, angleB, pair.OriginalIndex, pair.BasePair, (workBudget?.Started ?? 0L) - before,
                 workBudget?.WasDenied != true, optimized is not null));
             if (optimized is null) continue;
-            var offBx = optimized.Value.x;
-            var offBy = optimized.Value.y;
+            var offBx = optimized.Value.X;
+            var offBy = optimized.Value.Y;
             var minX = Math.Min(0, offBx);
             var minY = Math.Min(0, offBy);
             var maxX = Math.Max(candA.Width, offBx + candB.Width);
             var maxY = Math.Max(candA.Height, offBy + candB.Height);
             var area = (maxX - minX) * (maxY - minY);
             if (portfolio is not null)
-                portfolio.Add(new PartPairTemplate(
+                portfolio.Offer(new PartPairTemplate(
                     angleA, angleB, -minX, -minY, offBx - minX, offBy - minY,
                     maxX - minX, maxY - minY, 1 - area / (2 * singleArea)), pair.OriginalIndex);
             // On equal area, the pair with the lower OriginalIndex wins. This keeps the result the

@@ -40,7 +40,7 @@ public static class PartPreNestingAnalyzer
             fourLimit,
             settings.UseImportAlignment,
             part.AuthorizedExtraRotationDegrees,
-            PairAngleResearch.Enabled(settings),
+            PairAngleResearch.Eligible(settings),
             PairPortfolioResearch.Enabled);
         // Outline and Holes are arrays, so the record-struct key compares them by reference; only
         // the same array instances hit, and GeometryVersion separates edits of one part.
@@ -75,7 +75,7 @@ public static class PartPreNestingAnalyzer
             fourLimit,
             settings.UseImportAlignment,
             part.AuthorizedExtraRotationDegrees,
-            PairAngleResearch.Enabled(settings),
+            PairAngleResearch.Eligible(settings),
             PairPortfolioResearch.Enabled);
         return Cache.TryGet(key, out profile);
     }
@@ -160,18 +160,18 @@ public static class PartPreNestingAnalyzer
         Action<long> reserveSearchPositions = positions => pairCandidatePositions = checked(pairCandidatePositions + positions);
         var portfolio = PairPortfolioResearch.Enabled
             ? new PairPortfolioResearch.Collector() : null;
-        var pair = PartPairing.FindBestPair(part, settings, pairBudget, angles,
+        var pair = PartPairing.FindBestPairing(part, settings, pairBudget, angles,
             cancellationToken, collectPairPosition, rotationsByBits, reserveSearchPositions,
             true, null, portfolio);
         var fourBudget = new CoreNestingV2WorkBudget(CoreNestingV2WorkUnit.FourPartAnalysisCandidatePosition, fourPartCandidateLimit);
 
         // The four-part search builds on the best pair, so it is skipped when no pair was found.
-        var fourPart = pair is null ? null : PartPairing.FindBestFourPart(part, settings, pair, fourBudget,
+        var fourPart = pair is null ? null : PartPairing.FindBestFourthAnglePairing(part, settings, pair, fourBudget,
             cancellationToken, () => fourPartCandidatePositions++, rotationsByBits);
         watch.Stop();
         return new PartPreNestingProfile(angles, rotation, pair, fourPart, watch.Elapsed, rotationAnalysis,
             pairCandidatePositions, fourPartCandidatePositions, pairBudget.WasDenied, fourBudget.WasDenied)
-        { PairAlternatives = portfolio?.Select(pair) ?? [] };
+        { PairAlternatives = portfolio?.ExpandedPool(pair) ?? [] };
     }
 
     private static (long PairCandidateLimit, long FourPartCandidateLimit) WorkLimits(CoreNestingV2ResolvedWorkloadPolicy? policy)

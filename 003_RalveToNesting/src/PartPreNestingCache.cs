@@ -101,17 +101,17 @@ public static class PatternBatchProduction
         bool treatAsLanding = false) =>
         Enabled &&
         hasCustomSheet &&
-        largeMode == CoreNestingV2LargeJobMode.Direct &&
+        largeMode == CoreNestingV2LargeJobMode.Monolithic &&
         !lowWork &&
         !treatAsLanding &&
         !PocketReservationResearch.Enabled &&
         !FuturePlacementResearch.Enabled &&
         !LocalRefinementResearch.Enabled &&
         !PairPortfolioResearch.Enabled &&
-        !PairAngleResearch.Enabled(settings) &&
+        !PairAngleResearch.Eligible(settings) &&
         parts.Any(static part => part.Quantity > 1) &&
         parts.Sum(static part => part.Quantity) > 600L &&
-        PatternBatchResearch.RejectionReason(parts, sheets, settings) is null;
+        PatternBatchResearch.UnsupportedReason(parts, sheets, settings) is null;
 
     internal static CoreNestingV2ProductionExecution Nest(
         IReadOnlyList<PartShape> parts,

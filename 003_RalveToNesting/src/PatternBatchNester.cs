@@ -15,7 +15,7 @@ public sealed record PatternBatchRound(
     /// <summary>
     /// A round counts as complete unless a caller sets another phase.
     /// </summary>
-    public string Phase { get; init; } = PatternBatchPhases.Complete;
+    public string Phase { get; init; } = "complete";
 
     public MixedSheetFinishMetrics MixedSheetFinish { get; init; }
 }

@@ -63,10 +63,8 @@ internal static class PocketAssignmentSolver
             }
         }
         // With no conflict-free candidate, an empty solution at zero cost is returned. The states
-        // count is attached after WithoutDiagnostics.
-        var result = (accepted ?? new PocketAssignmentSolution(Array.Empty<int>(), 0, 0)).WithoutDiagnostics();
-        result.States = states;
-        return result;
+        // count is attached to the returned copy.
+        return (accepted ?? new PocketAssignmentSolution(Array.Empty<int>(), 0, 0)) with { States = states };
     }
 
     // Successive shortest augmenting paths over reduced costs with node potentials.

@@ -27,8 +27,8 @@ public static class ProductionNestingRouter
                 .Nest(parts, sheets, settings, cancellationToken);
             // The final validation stage is opened and closed with no check so legacy runs report
             // the same timing stages as v2 runs.
-            using var legacyStage = NestingTimeObservation.Stage(NestingExecutionStages.FinalValidation);
-            legacyStage?.Add(NestingExecutionStages.FinalValidation);
+            using var legacyStage = NestingTimeObservation.BeginStageBranch(NestingTimeStageNames.FinalSummary);
+            legacyStage?.Step(NestingTimeStageNames.FinalSummary);
             legacyStage?.Complete();
             return new ProductionNestingExecution(
                 legacyBaseline, false, coreV2Reason, null, 0, SheetRemnantShapeKind.None, null, null);
@@ -42,10 +42,10 @@ public static class ProductionNestingRouter
         var coreV2Result = batchExecution.Result;
         // The stage is disposed in the finally block, so it closes even when validation throws or
         // the protected-run exception escapes.
-        var finalValidationStage = NestingTimeObservation.Stage(NestingExecutionStages.FinalValidation);
+        var finalValidationStage = NestingTimeObservation.BeginStageBranch(NestingTimeStageNames.FinalSummary);
         try
         {
-        finalValidationStage?.Add(NestingExecutionStages.FinalValidation);
+        finalValidationStage?.Step(NestingTimeStageNames.FinalSummary);
         var layoutSafety = FinalLayoutSafety.Validate(coreV2Result.Sheets, settings);
         // Every v2 layout goes through FinalLayoutSafety before it is accepted, whatever path
         // produced it.

@@ -29,7 +29,7 @@ internal static class ProductionPackingFinish
         bool? useTerminalPairRepack = null)
     {
         token.ThrowIfCancellationRequested();
-        using var pairWork = PairGeometryWork.Begin();
+        using var pairWork = PairGeometryWork.Create();
         bool longStrips = useLongStrips ?? PackingFinishPolicy.LongStrips;
         bool everySheet = polishEverySheet ?? PackingFinishPolicy.EverySheet;
         // Mixed-sheet moves default on only when long strips and every-sheet polish are both on.
@@ -68,7 +68,7 @@ internal static class ProductionPackingFinish
         if (mixed)
         {
             var mixedResult = MixedSheetPackingFinish.Apply(result, settings, token);
-            result = mixedResult.Layout;
+            result = mixedResult.Result;
             mixedMetrics = mixedResult.Metrics;
         }
         if (everySheet)
@@ -165,23 +165,24 @@ internal static class ProductionPackingFinish
         // Any accepted change makes the earlier extent area and placement diagnostics stale, so
         // they are cleared further down.
         bool anyAccepted = longStripAccepted || sheetRows.Any(s => s.Accepted) || mixedMetrics?.Accepted > 0 || settled > 0 || terminalMetrics?.Accepted == true;
-        var final = result with { };
+        var final = result with
+        {
         // Sheets removed equals the incoming used count minus the outgoing one, e.g. 12 - 11 = 1.
-        final.PackingFinish = new PackingFinishMetrics(stopwatch.Elapsed.TotalSeconds, longStripAccepted,
+        PackingFinish = new PackingFinishMetrics(stopwatch.Elapsed.TotalSeconds, longStripAccepted,
             current.UsedSheetCount - result.UsedSheetCount, sheetRows.ToArray())
         {
             MixedSheets = mixedMetrics,
-            PairGeometryCache = PairGeometryWork.Current.Statistics,
+            PairGeometryCache = PairGeometryWork.Current!.Statistics,
             TopLeftSettledSheets = settled,
             TerminalPair = terminalMetrics,
-        };
+        },
         // The three elapsed totals each add this stage's own time on top of the incoming values.
-        final.TotalElapsed = current.TotalElapsed + stopwatch.Elapsed;
-        final.EngineElapsed = current.EngineElapsed + stopwatch.Elapsed;
-        final.PostImprovementElapsed = current.PostImprovementElapsed + stopwatch.Elapsed;
-        final.BeforeTopLeftAlignmentExtentArea = anyAccepted ? null : current.BeforeTopLeftAlignmentExtentArea;
-        final.PlacementDiagnostics = anyAccepted ? null : current.PlacementDiagnostics;
-        final.PostImprovementPhaseBreakdown =
+        TotalElapsed = current.TotalElapsed + stopwatch.Elapsed,
+        EngineElapsed = current.EngineElapsed + stopwatch.Elapsed,
+        PostImprovementElapsed = current.PostImprovementElapsed + stopwatch.Elapsed,
+        BeforeTopLeftAlignmentExtentArea = anyAccepted ? null : current.BeforeTopLeftAlignmentExtentArea,
+        PlacementDiagnostics = anyAccepted ? null : current.PlacementDiagnostics,
+        PostImprovementPhaseBreakdown =
             current.PostImprovementPhaseBreakdown +
             FormattableString.Invariant($"; packing_finish={stopwatch.Elapsed.TotalSeconds:F6}/sheets={sheetRows.Count}/accepted={sheetRows.Count(s => s.Accepted)}/sheets_removed={current.UsedSheetCount - result.UsedSheetCount}/toplefts={settled}") +
             (mixedMetrics is null ? "" : FormattableString.Invariant(
@@ -189,7 +190,8 @@ internal static class ProductionPackingFinish
             (mixedMetrics?.TransferSearch is null ? "" : FormattableString.Invariant(
                 $"/transfer_searches={mixedMetrics.TransferSearch.Searches}/transfer_states={mixedMetrics.TransferSearch.States}/transfer_two={mixedMetrics.TransferSearch.TwoBlockerMoves}/transfer_saved={mixedMetrics.TransferSearch.SavedSheets}")) +
             (terminalMetrics is null ? "" : FormattableString.Invariant(
-                $"/terminal_pair_seconds={terminalMetrics.Elapsed.TotalSeconds:F6}/terminal_pairs={terminalMetrics.Attempts}/terminal_complete={terminalMetrics.CompletedProposals}/terminal_accepted={terminalMetrics.Accepted}/terminal_saved={terminalMetrics.SheetsSaved}"));
+                $"/terminal_pair_seconds={terminalMetrics.Elapsed.TotalSeconds:F6}/terminal_pairs={terminalMetrics.Attempts}/terminal_complete={terminalMetrics.CompletedProposals}/terminal_accepted={terminalMetrics.Accepted}/terminal_saved={terminalMetrics.SheetsSaved}"))
+        };
         return final;
         }
         finally { finishWorkContext?.Dispose(); }

@@ -86,11 +86,11 @@ internal static class SparsePatternRefinement
             // Accepted only if every part is placed and fewer sheets are used.
             if (candidate.Unplaced.Count != 0 || candidate.PlacedCount != counts.Sum() || candidate.UsedSheetCount >= factor)
                 continue;
-            PatternBatchResearch.A(candidate.Sheets, rows, counts, settings, false, execution.SearchOptions.UseTargetedRotationRescue);
+            PatternBatchResearch.ValidateSheets(candidate.Sheets, rows, counts, settings, false, execution.SearchOptions.UseTargetedRotationRescue);
             PatternBatchResearch.Pattern[] replacement = candidate.Sheets
                 .Where(s => s.IsUsed)
                 .OrderBy(s => s.Index)
-                .Select(s => PatternBatchResearch.A(s, rows, parts.Count))
+                .Select(s => PatternBatchResearch.CapturePattern(s, rows, parts.Count))
                 .ToArray();
             // Per-part totals must equal the merged counts exactly, or the replacement would lose
             // parts.
