@@ -47,11 +47,10 @@ internal sealed class CoreNestingV2RollingBatchPlanner
         _newPartsPerWindow = newPartsPerWindow;
         _activeUsedSheetCount = activeUsedSheetCount;
         _allowFullStockRetry = allowFullStockRetry;
-        _masterSheets = CoreNestingV2SheetSource.ExpandVisibleStock(masterSheets, settings).ToList();
-        // Sheets are unfrozen so later accepted candidates can replace them in place of the
-        // caller's frozen stock.
-        foreach (SheetInstance sheet in _masterSheets)
-            sheet.UnfreezeForRollingBatchState();
+        // The planner keeps its own copies, so later accepted candidates can replace them without
+        // touching the caller's stock; used sheets get their deferred remainder as a visible slot.
+        _masterSheets = CoreNestingV2SheetSource.CopySheetStock(masterSheets);
+        DeferredSheetStock.Reify(_masterSheets);
         ValidateDeferredStockOrder(_masterSheets);
         // The initial placement count anchors the conservation total checked for every candidate.
         _initialPlacedCount = _masterSheets.Sum(static sheet => sheet.Placed.Count);
@@ -102,7 +101,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
         // Only the active sheets are returned, in index order, and they are frozen for a clean
         // retry, so attempts never change the master state.
         HashSet<int> active = new(_activeSheetIndices);
-        return CoreNestingV2SheetSource.FreezeForCleanRetry(
+        return CoreNestingV2SheetSource.CopyConcreteSheets(
             _masterSheets
                 .Where(sheet => active.Contains(sheet.Index))
                 .OrderBy(static sheet => sheet.Index)
@@ -111,12 +110,12 @@ internal sealed class CoreNestingV2RollingBatchPlanner
 
     public IReadOnlyList<SheetInstance> CreateFreshSheets()
     {
-        return CoreNestingV2SheetSource.Freeze(_masterSheets);
+        return CoreNestingV2SheetSource.CopySheetStock(_masterSheets);
     }
 
     internal IReadOnlyList<SheetInstance> CreateCleanRetryFreshSheets()
     {
-        return CoreNestingV2SheetSource.FreezeForCleanRetry(_masterSheets);
+        return CoreNestingV2SheetSource.CopyConcreteSheets(_masterSheets);
     }
 
     public CoreNestingV2RollingBatchAcceptance AcceptInitialResult(CoreNestingV2Result result)
@@ -279,7 +278,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
                     resultSheet.DeferredSheetCount < 0 ||
                     (resultSheet.IsUsed && resultSheet.DeferredSheetCount != 0) ||
                     DeferredSheetStock.TerminalIndex(resultSheet) > DeferredSheetStock.TerminalIndex(visible) ||
-                    !ExactSpecificationMatches(DeferredSheetStock.VisibleRepresentative(visible, expectedIndex), resultSheet) ||
+                    !ExactSpecificationMatches(DeferredSheetStock.CreateFromStart(visible, expectedIndex), resultSheet) ||
                     (resultSheet.DeferredSheetCount > 0 &&
                         resultSheet.DeferredSheetStep != visible.DeferredSheetStep))
                 {
@@ -330,14 +329,14 @@ internal sealed class CoreNestingV2RollingBatchPlanner
             SheetInstance masterSheet = _masterSheets.First(sheet =>
                 sheet.Index <= resultSheet.Index &&
                 DeferredSheetStock.TerminalIndex(sheet) > resultSheet.Index);
-            SheetInstance candidateSheet = CoreNestingV2SheetSource.Freeze(resultSheet);
+            SheetInstance candidateSheet = CoreNestingV2SheetSource.CopySheetStock(resultSheet);
             // Where the specification still matches, earlier placements are replayed from the
             // master sheet so the exact-failure state carries forward. A used sheet whose
             // specification changed switches to exact failure indexing.
             if (SpecificationMatches(masterSheet, resultSheet))
             {
                 if (!candidateSheet.ExactPlacementFailureIndexEnabled)
-                    candidateSheet.ReplayPlacementsFrom(masterSheet);
+                    candidateSheet.ShareExactPlacementFailureIndex(masterSheet);
             }
             else if (candidateSheet.IsUsed && !candidateSheet.ExactPlacementFailureIndexEnabled)
             {
@@ -372,7 +371,7 @@ internal sealed class CoreNestingV2RollingBatchPlanner
     // memoization so the rolling coordinator does not distinguish otherwise
     // identical sheets by incidental candidate ordering.
     internal static bool SpecificationMatches(SheetInstance expected, SheetInstance actual) =>
-        CoreNestingV2SheetSource.SameLayoutSpecification(expected, actual);
+        CoreNestingV2SheetSource.HasSameSheetStockProfile(expected, actual);
 
     private bool ExcludedUsedSheetsReceivedPlacements(CoreNestingV2Result result)
     {

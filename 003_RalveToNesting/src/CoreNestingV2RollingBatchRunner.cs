@@ -20,7 +20,7 @@ internal static class CoreNestingV2RollingBatchRunner
 		// lists. Changes the caller makes to its own instances or lists after this point do not
 		// reach the run.
 		var allParts=parts.ToArray(); var allStock=stock.ToArray(); var s2=s with{}; var o2=o with{}; var effectivePolicy=policy??CoreNestingV2RollingBatchPolicy.Normal;
-		var all=CoreNestingV2SheetSource.Create(allStock,s2).Materialize();
+		var all=CoreNestingV2SheetSource.Create(allStock,s2).Create();
 		var planner=CoreNestingV2RollingBatchPlanner.Create(allParts,all,s2,windowSize,effectivePolicy.ActiveUsedSheetCount,effectivePolicy.AllowFullStockRetry);
 		var engine=new CoreNestingV2Engine(true,o2);
 		var accumulator=new RollingResultAccumulator(o2); var windows=new List<CoreNestingV2RollingWindowMetrics>(); var total=Stopwatch.StartNew();
@@ -54,13 +54,13 @@ internal static class CoreNestingV2RollingBatchRunner
 				ct.ThrowIfCancellationRequested();
 				retries++;
 				peakActive=Math.Max(peakActive,planner.CurrentActiveSheetIndices.Count);
-				var source=planner.CreateStockSource();
+				var source=planner.CreateInitialSheets();
 				var activeArea=source.Where(static sheet=>sheet.IsUsed).Sum(static sheet=>sheet.Area);
 				// The budget's first value is the used master area outside the active sheets,
 				// floored at zero. Grouping state carries over between windows through the area
 				// and applied values returned by each accepted result.
 				var budget=hasPriorityGroups?new CoreNestingV2GroupingBudget(Math.Max(0,planner.MasterUsedSheetArea-activeArea),groupingMaterialIncreaseArea,groupWasteAllowance,priorityGroupingApplied):null;
-				var result=engine.Run(planner.CurrentParts,source,s2,ct,false,budget,true);
+				var result=engine.Nest(planner.CurrentParts,source,s2,ct,false,budget,true);
 				// Optional fill must stay out of windows and the required pass. It is applied
 				// exactly once, to the combined result after all required work.
 				if(result.OptionalFillAttempted) throw new InvalidOperationException(vj.avp.gy());
@@ -71,7 +71,7 @@ internal static class CoreNestingV2RollingBatchRunner
 				// The planner decides whether a window's result stands or whether the same parts
 				// are rerun against all sheets. A RetryWithAllSheets answer leaves the loop
 				// condition true, so the next pass runs the retry.
-				acceptance=planner.TryApply(result);
+				acceptance=planner.AcceptInitialResult(result);
 				if(acceptance==CoreNestingV2RollingBatchAcceptance.RetryWithAllSheets)
 				{
 					wasRetry=true;
@@ -106,16 +106,16 @@ internal static class CoreNestingV2RollingBatchRunner
 			}
 
 			windowTimer.Stop();
-			// The checkpoint is dropped once each window is accepted, using the current master
+			// A checkpoint is offered once each window is accepted, using the current master
 			// sheets.
-			if(NestingRunProtection.Active) NestingRunProtection.DeleteCheckpoint(planner.CreateMasterSheets(),vj.avp.gz(),false);
+			if(NestingRunProtection.Active) NestingRunProtection.CaptureActive(planner.CreateFreshSheets(),vj.avp.gz(),false);
 			previousOrderedIndex+=requestedCount;
 			if(windowTimePlan>0)
 			{
 				// The remaining-time estimate scales the planned seconds per requested part by the
 				// parts still to go. For example, 60 s planned for 600 parts with 900 left
 				// estimates 90 s.
-				NestingTimeObservation.Record(
+				NestingTimeObservation.ReportProgress(
 					vj.avp.gY(),
 					vj.avp.HA(),
 					windowTimePlan,
@@ -126,8 +126,8 @@ internal static class CoreNestingV2RollingBatchRunner
 			windows.Add(new CoreNestingV2RollingWindowMetrics(number,requestedCount,retries,activeStockCount,wasRetry,planner.FullStockRetryWinnerCount>winnerRetries,planner.MasterUsedSheetCount,planner.Unplaced.Count,windowTimer.Elapsed));
 			progress?.Report(new CoreNestingV2RollingProgress(CoreNestingV2RollingProgressStage.WindowCompleted,number,plannedWindows,previousOrderedIndex,planner.TotalOrderedPartCount,activeStockCount));
 		}
-		NestingTimeObservation.Record(vj.avp.gY(),vj.avp.fU());
-		var sheets=planner.CreateMasterSheets();
+		NestingTimeObservation.Stage(vj.avp.gY(),vj.avp.fU());
+		var sheets=planner.CreateFreshSheets();
 		var allUnplaced=planner.Unplaced.ToArray();
 		var requiredUnplaced=allUnplaced.Where(static part=>!part.IsOptional).ToArray();
 		var optionalOnly=allUnplaced.Where(static part=>part.IsOptional).ToArray();
@@ -140,7 +140,7 @@ internal static class CoreNestingV2RollingBatchRunner
 			// This exact pass repairs the final pool without
 			// mixing it with optional work.  Windowing remains the first attempt.
 			var groupingBudget=hasPriorityGroups?new CoreNestingV2GroupingBudget(0,groupingMaterialIncreaseArea,groupWasteAllowance,priorityGroupingApplied):null;
-			var requiredResult=engine.Run(requiredUnplaced,sheets,s2,ct,false,groupingBudget,true);
+			var requiredResult=engine.Nest(requiredUnplaced,sheets,s2,ct,false,groupingBudget,true);
 			var requiredAttempt=accumulator.Add(requiredResult);
 			accumulator.Accept(requiredAttempt);
 			priorityGroupingApplied|=requiredResult.PriorityGroupingApplied;
@@ -269,41 +269,42 @@ internal static class CoreNestingV2RollingBatchRunner
 			var workload=_attempts.Select(static attempt=>attempt.Workload).Aggregate(CoreNestingV2WorkloadSnapshot.Empty,static (current,next)=>current.Add(next));
 			// The grouping percentage is increase over baseline, times 100, and is 0 when the
 			// baseline is effectively zero. For example, 5 over 50 gives 10.
-			var r = new CoreNestingV2Result(CoreNestingV2SheetSource.Arrange(sheets),unplaced.ToArray(),elapsed,Sum(a => a.EngineElapsed),Sum(a => a.CandidateChecks),Sum(a => a.NfpSearches),
+			var r = new CoreNestingV2Result(sheets.OrderBy(static sheet=>sheet.Index).ToArray(),unplaced.ToArray(),elapsed,Sum(a => a.EngineElapsed),Sum(a => a.CandidateChecks),Sum(a => a.NfpSearches),
 				Sum(a => a.NfpHits),CacheTotal(_attempts.Select(a=>a.CacheProfile)))
 			{ SequencesTried=Sum(a=>a.SequencesTried),PriorityGroupingApplied=priorityGroupingApplied,GroupingMaterialIncreasePercent=groupingBaselineUsedSheetArea>1e-7?100*groupingMaterialIncreaseArea/groupingBaselineUsedSheetArea:0,GroupingBaselineUsedSheetArea=groupingBaselineUsedSheetArea,GroupingMaterialIncreaseArea=groupingMaterialIncreaseArea,
 				FixedSequenceAttempts=Sum(a=>a.FixedSequenceAttempts),EvolutionaryAttemptsTried=Sum(a=>a.EvolutionaryAttemptsTried),EvolutionarySearchElapsed=Sum(a=>a.EvolutionarySearchElapsed),EvolutionarySearchBudgetReached=_attempts.Any(a=>a.EvolutionarySearchBudgetReached),
 				ExistingSheetSearches=Sum(a=>a.ExistingSheetSearches),NewSheetSearches=Sum(a=>a.NewSheetSearches),ExactPlacementFailureIndexHits=Sum(a=>a.ExactPlacementFailureIndexHits),ExactPlacementFailureReplayedGridPositions=Sum(a=>a.ExactPlacementFailureReplayedGridPositions),
 				NfpCandidatePositions=Sum(a=>a.NfpCandidatePositions),NfpRejectedCandidates=Sum(a=>a.NfpRejectedCandidates),GridFallbacks=Sum(a=>a.GridFallbacks),NfpElapsed=Sum(a=>a.NfpElapsed),HoleAndConcavitySearches=Sum(a=>a.HoleAndConcavitySearches),HoleAndConcavityCandidatePositions=Sum(a=>a.HoleAndConcavityCandidatePositions),HoleAndConcavityRejectedCandidates=Sum(a=>a.HoleAndConcavityRejectedCandidates),
 				HolePlacements=Sum(a=>a.HolePlacements),ConcavityPlacements=Sum(a=>a.ConcavityPlacements),PairHintAttempts=Sum(a=>a.PairHintAttempts),PairPlacements=Sum(a=>a.PairPlacements),PairHintFallbacks=Sum(a=>a.PairHintFallbacks),FourPartHintCandidatePositions=Sum(a=>a.FourPartHintCandidatePositions),FourPartPairPlacements=Sum(a=>a.FourPartPairPlacements),AdaptiveAnglePlacements=Sum(a=>a.AdaptiveAnglePlacements),AdaptivePairPlacements=Sum(a=>a.AdaptivePairPlacements),NewSheetRepairVariantsCompared=_attempts.Any(a=>a.NewSheetRepairVariantsCompared),NewSheetRepairUsedByWinner=_accepted.Any(a=>a.NewSheetRepairUsedByWinner),NewSheetRepairVariantsSkipped=_attempts.Any(a=>a.NewSheetRepairVariantsSkipped),OnePartRepairAttempts=Sum(a=>a.OnePartRepairAttempts),OnePartRepairSuccesses=Sum(a=>a.OnePartRepairSuccesses),OnePartRepairFailureCacheHits=Sum(a=>a.OnePartRepairFailureCacheHits),OnePartRepairFailureCacheReplayedCandidatePositions=Sum(a=>a.OnePartRepairFailureCacheReplayedCandidatePositions),OnePartRepairElapsed=Sum(a=>a.OnePartRepairElapsed),NewSheetSelections=_accepted.SelectMany(static a=>a.NewSheetSelections).ToArray() };
-			r.WinningSequenceName=vj.avp.tc()+_attempts.Count+vj.avp.tD();
-			r.PostImprovementAttempted=_attempts.Any(static a=>a.PostImprovementAttempted);r.PostImprovementAccepted=_accepted.Any(static a=>a.PostImprovementAccepted);
-			r.PostImprovementAttempts=Sum(static a=>a.PostImprovementAttempts);
-			r.PostImprovementCompletedProposals=Sum(static a=>a.PostImprovementCompletedProposals);
+			r=r with {WinningSequenceName=vj.avp.tc()+_attempts.Count+vj.avp.tD(),
+			PostImprovementAttempted=_attempts.Any(static a=>a.PostImprovementAttempted),PostImprovementAccepted=_accepted.Any(static a=>a.PostImprovementAccepted),
+			PostImprovementAttempts=Sum(static a=>a.PostImprovementAttempts),
+			PostImprovementCompletedProposals=Sum(static a=>a.PostImprovementCompletedProposals),
 			// Sheet indexes from accepted attempts are deduplicated and sorted.
-			r.PostImprovementSheetIndexes=_accepted.SelectMany(static a=>a.PostImprovementSheetIndexes).Distinct().OrderBy(static a=>a).ToArray();r.PostImprovementElapsed=Sum(static a=>a.PostImprovementElapsed);
-			r.PostImprovementPhaseBreakdown=string.Join(vj.avp.td(),_attempts.Select(static (a,index)=>(Attempt:a,Index:index)).Where(static item=>item.Attempt.PostImprovementPhaseBreakdown.Length>0).Select(static item=>vj.avp.vi()+(item.Index+1)+vj.avp.kM()+item.Attempt.PostImprovementPhaseBreakdown));
-			r.OperationTimings=CombineOperations(_attempts.SelectMany(static a=>a.OperationTimings));
-			r.PostImprovementPhaseOperations=_attempts.SelectMany(static (a,index)=>a.PostImprovementPhaseOperations.Select(phase=>(vj.avp.vi()+(index+1)+vj.avp.kM()+phase.Phase,phase.Operations))).ToArray();
-			r.PostImprovementBestObservedRemnantArea=_accepted.Max(static a=>a.PostImprovementBestObservedRemnantArea);
+			PostImprovementSheetIndexes=_accepted.SelectMany(static a=>a.PostImprovementSheetIndexes).Distinct().OrderBy(static a=>a).ToArray(),PostImprovementElapsed=Sum(static a=>a.PostImprovementElapsed),
+			PostImprovementPhaseBreakdown=string.Join(vj.avp.td(),_attempts.Select(static (a,index)=>(Attempt:a,Index:index)).Where(static item=>item.Attempt.PostImprovementPhaseBreakdown.Length>0).Select(static item=>vj.avp.vi()+(item.Index+1)+vj.avp.kM()+item.Attempt.PostImprovementPhaseBreakdown)),
+			OperationTimings=CombineOperations(_attempts.SelectMany(static a=>a.OperationTimings)),
+			PostImprovementPhaseOperations=_attempts.SelectMany(static (a,index)=>a.PostImprovementPhaseOperations.Select(phase=>(vj.avp.vi()+(index+1)+vj.avp.kM()+phase.PhaseName,phase.Operations))).ToArray(),
+			PostImprovementBestObservedRemnantArea=_accepted.Max(static a=>a.PostImprovementBestObservedRemnantArea),
 			// This is the smallest positive waste among accepted attempts, or 0 when none is
 			// positive.
-			r.PostImprovementBestObservedUnrecoverableWaste=_accepted.Select(static a=>a.PostImprovementBestObservedUnrecoverableWaste).Where(static waste=>waste>0).DefaultIfEmpty(0).Min();
-			r.BeforePostImprovementWasteArea=last.BeforePostImprovementWasteArea;r.BeforePostImprovementLargestRemnant=last.BeforePostImprovementLargestRemnant;r.BeforePostImprovementLastUsefulRemnant=last.BeforePostImprovementLastUsefulRemnant;
-			r.TargetedRotationRescueAttempted=_attempts.Any(static a=>a.TargetedRotationRescueAttempted);r.TargetedRotationRescueAccepted=_accepted.Any(static a=>a.TargetedRotationRescueAccepted);r.TargetedRotationRescueEmptiedSourceSheet=_accepted.Any(static a=>a.TargetedRotationRescueEmptiedSourceSheet);
-			r.TargetedRotationRescueElapsed=Sum(static a=>a.TargetedRotationRescueElapsed);
-			r.TargetedRotationRescueMoves=_accepted.SelectMany(static a=>a.TargetedRotationRescueMoves).ToArray();
-			r.TargetedRotationRescuePlacementRequests=Sum(static a=>a.TargetedRotationRescuePlacementRequests);
-			r.TargetedRotationRescuePlacementSearches=Sum(static a=>a.TargetedRotationRescuePlacementSearches);
-			r.TargetedRotationRescueCacheHits=Sum(static a=>a.TargetedRotationRescueCacheHits);
-			r.BeforeTargetedRotationRescueUsedSheetCount=last.BeforeTargetedRotationRescueUsedSheetCount;r.BeforeTargetedRotationRescueWasteArea=last.BeforeTargetedRotationRescueWasteArea;r.BeforeTargetedRotationRescueRemnantArea=last.BeforeTargetedRotationRescueRemnantArea;
+			PostImprovementBestObservedUnrecoverableWaste=_accepted.Select(static a=>a.PostImprovementBestObservedUnrecoverableWaste).Where(static waste=>waste>0).DefaultIfEmpty(0).Min(),
+			BeforePostImprovementWasteArea=last.BeforePostImprovementWasteArea,BeforePostImprovementLargestRemnant=last.BeforePostImprovementLargestRemnant,BeforePostImprovementLastUsefulRemnant=last.BeforePostImprovementLastUsefulRemnant,
+			TargetedRotationRescueAttempted=_attempts.Any(static a=>a.TargetedRotationRescueAttempted),TargetedRotationRescueAccepted=_accepted.Any(static a=>a.TargetedRotationRescueAccepted),TargetedRotationRescueEmptiedSourceSheet=_accepted.Any(static a=>a.TargetedRotationRescueEmptiedSourceSheet),
+			TargetedRotationRescueElapsed=Sum(static a=>a.TargetedRotationRescueElapsed),
+			TargetedRotationRescueMoves=_accepted.SelectMany(static a=>a.TargetedRotationRescueMoves).ToArray(),
+			TargetedRotationRescuePlacementRequests=Sum(static a=>a.TargetedRotationRescuePlacementRequests),
+			TargetedRotationRescuePlacementSearches=Sum(static a=>a.TargetedRotationRescuePlacementSearches),
+			TargetedRotationRescueCacheHits=Sum(static a=>a.TargetedRotationRescueCacheHits),
+			BeforeTargetedRotationRescueUsedSheetCount=last.BeforeTargetedRotationRescueUsedSheetCount,BeforeTargetedRotationRescueWasteArea=last.BeforeTargetedRotationRescueWasteArea,BeforeTargetedRotationRescueRemnantArea=last.BeforeTargetedRotationRescueRemnantArea,
 			// Per-placement diagnostics make sense for a single attempt only. With several
 			// attempts they remain available through PlacementDiagnostics on the accumulator.
-			r.PlacementDiagnostics=_attempts.Count==1&&_placementDiagnostics.Count==1?_placementDiagnostics[0]:null;
-			r.FourPartBaselineCompared=_attempts.Any(static a=>a.FourPartBaselineCompared);r.FourPartLayoutAccepted=_accepted.Any(static a=>a.FourPartLayoutAccepted);r.Workload=workload;r.WorkloadPolicy=_options.WorkloadPolicyOverride??last.WorkloadPolicy;r.WorkloadEnvironment=last.WorkloadEnvironment;
+			PlacementDiagnostics=_attempts.Count==1&&_placementDiagnostics.Count==1?_placementDiagnostics[0]:null,
+			FourPartBaselineCompared=_attempts.Any(static a=>a.FourPartBaselineCompared),FourPartLayoutAccepted=_accepted.Any(static a=>a.FourPartLayoutAccepted),Workload=workload,WorkloadPolicy=_options.WorkloadPolicyOverride??last.WorkloadPolicy,WorkloadEnvironment=last.WorkloadEnvironment,
 			// The first non-None cause in attempt order is reported, and None when no attempt was
 			// interrupted.
-			r.InterruptionCause=_attempts.Select(static a=>a.InterruptionCause).FirstOrDefault(static cause=>cause!=CoreNestingV2InterruptionCause.None);
+			InterruptionCause=_attempts.Select(static a=>a.InterruptionCause).FirstOrDefault(static cause=>cause!=CoreNestingV2InterruptionCause.None),
+			};
 			return r;
 		}
 		private int Sum(Func<CoreNestingV2Result,int> f) => _attempts.Sum(f);

@@ -183,9 +183,9 @@ public static class HostFillerAllocation {
                     // copies that share a root can collide here.
                     if (poses[a].Value.Root != poses[b].Value.Root) continue;
                     if (Collision.Clash(poses[a].Item3.Candidate, poses[a].Item3.MinX,
-                        poses[a].Item3.MinY, poses[b].Item3, gap, inclusive: true) ||
+                        poses[a].Item3.MinY, poses[b].Item3, gap, allowHoleNesting: true) ||
                         Collision.Clash(poses[b].Item3.Candidate, poses[b].Item3.MinX,
-                        poses[b].Item3.MinY, poses[a].Item3, gap, inclusive: true))
+                        poses[b].Item3.MinY, poses[a].Item3, gap, allowHoleNesting: true))
                         return [.. poses[a].Value.Chain.Except(poses[b].Value.Chain).Concat(poses[b].Value.Chain.Except(poses[a].Value.Chain))
                             .Order().ToArray().Select(static x => new[] { x })];
                 }

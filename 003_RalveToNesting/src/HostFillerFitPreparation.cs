@@ -47,7 +47,7 @@ public static class HostFillerFitPreparation
                     if (host != filler) yield return (host, filler);
                 }
         }
-        NestingWorkContext.Run(Pairs(), "host-filler fits",
+        NestingWorkContext.PipelineMap(Pairs(), "host-filler fits",
             cancellationToken, pair =>
                 Find(unique[pair.host].p, unique[pair.filler].p, settings, cancellationToken),
             (pair, compatible) =>
@@ -179,7 +179,7 @@ public static class HostFillerFitPreparation
                 if (pocket.Kind == FitPocketKind.Hole &&
                     GeometryMath.EdgesClash(filler.OutlineEdges, x, y,
                     pocket.Shape.Edges, gap, pb.MinX, pb.MinY, pb.MaxX, pb.MaxY)) continue;
-                if (Collision.Clash(filler, x, y, hostPart, gap, honorGrain: true)) continue;
+                if (Collision.Clash(filler, x, y, hostPart, gap, allowHoleNesting: true)) continue;
                 fits.Add(new PreparedHostFillerFit(pocket.Kind, pocket.Index,
                     host.AngleDegrees, filler.AngleDegrees, x, y, pocket.Area,
                     Math.Max(0, pocket.Area - filler.Part.Area)));
@@ -206,9 +206,9 @@ public static class HostFillerFitPreparation
         // convex hull are open space, so a placement there is legal despite
         // the host's obstacle.
         if (Collision.Clash(filler.Candidate, filler.MinX, filler.MinY,
-            host, gap, honorGrain: true) ||
+            host, gap, allowHoleNesting: true) ||
             Collision.Clash(host.Candidate, host.MinX, host.MinY,
-            filler, gap, honorGrain: true)) return false;
+            filler, gap, allowHoleNesting: true)) return false;
         // Holds only if the filler lies wholly inside one pocket, and inside a hole it must also
         // keep the spacing from the hole edges.
         foreach (var pocket in PocketsFor(host.Candidate))

@@ -124,7 +124,7 @@ public sealed class NestingTimeEstimate
         {
             var stageRuns = neighbors
                 .Where(x => x.Stages != null)
-                .Select(x => (Run: x, Seconds: NestingTimeStageEstimate.Project(stages, x.Stages, ScaleRatio(eud, x.Job))))
+                .Select(x => (Run: x, Seconds: NestingTimeStageEstimate.BranchEnd(stages, x.Stages, ScaleRatio(eud, x.Job))))
                 .Where(x => x.Seconds != null)
                 .ToArray();
             if (stageRuns.Length != 0)

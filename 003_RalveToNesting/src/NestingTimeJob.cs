@@ -28,7 +28,7 @@ public sealed record NestingTimeJob(
         // The pattern route is tried only when the v2 pipeline accepts the job; otherwise over 600
         // copies selects "extreme".
         var route = CoreNestingV2ProductionPipeline.CanHandle(parts, settings, out _)
-            ? PatternBatchProduction.CanHandle(parts, sheets, settings) ? "pattern" : quantity > 600 ? "extreme" : "v2"
+            ? PatternBatchProduction.ShouldTry(parts, sheets, settings, sheets.All(static e => e.Stock is null), CoreNestingV2LargeJobMode.Automatic) ? "pattern" : quantity > 600 ? "extreme" : "v2"
             : "v1";
         // Average throws on an empty part list, as does the sheet average on an empty sheet list.
         var averageCavities = parts.Average(static e => e.Outline.Length + e.Holes.Sum(static e => e.Points.Length));

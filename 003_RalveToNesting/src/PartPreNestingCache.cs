@@ -101,7 +101,7 @@ public static class PatternBatchProduction
         bool treatAsLanding = false) =>
         Enabled &&
         hasCustomSheet &&
-        largeMode == CoreNestingV2LargeJobMode.Monolithic &&
+        largeMode == CoreNestingV2LargeJobMode.Automatic &&
         !lowWork &&
         !treatAsLanding &&
         !PocketReservationResearch.Enabled &&

@@ -67,7 +67,7 @@ static class PocketReservationConstruction
             // placed recursively inside its own host. Higher priority and larger area go first,
             // with part and copy index as a stable tie-break.
             var roots = children.Keys.Where(root => !fillers.Contains(root)).OrderByDescending(identity =>copies[identity].Priority).ThenByDescending(identity =>copies[identity].Area).ThenBy(static identity => identity.PartIndex).ThenBy(static identity =>identity.CopyIndex).ToArray();
-            var deferred = DeferredSheetStock.Normalize(sheets, settings);
+            var deferred = DeferredSheetStock.CreateCandidates(sheets, settings);
             var pockets = new Dictionary<int, List<PlacedPart[]>>();
             var consumed = new HashSet<FitOrderCopy>();
             var budget = new Budget();
@@ -131,7 +131,7 @@ static class PocketReservationConstruction
                 if (transaction == null) throw new InvalidOperationException("Pocket-first construction could not fit a required host and filler group in the available sheet inventory.");
                 var sheetIndex = transaction.Sheet.Index;
                 // The sheet returned by the transaction replaces the one in the deferred list, so
-                // later groups see this placement; Absorb then runs on the whole list after every
+                // later groups see this placement; Reify then runs on the whole list after every
                 // group.
                 deferred[deferred.FindIndex(sheet =>sheet.Index == sheetIndex)] = transaction.Sheet;
                 if (!pockets.TryGetValue(sheetIndex, out var openedPockets))
@@ -150,7 +150,7 @@ static class PocketReservationConstruction
                 // root adds nothing.
                 stockClosedGroups += identities.Count - 1;
                 if (transaction.Alternative) changedAlternatives++;
-                DeferredSheetStock.Absorb(deferred);
+                DeferredSheetStock.Reify(deferred);
             }
 
             var remaining = copies.Where(pair => !consumed.Contains(pair.Key)).Select(static pair =>pair.Value).ToArray();
@@ -176,7 +176,7 @@ static class PocketReservationConstruction
             else
             {
                 var engine = new CoreNestingV2Engine(true, profile);
-                result = engine.NestWithoutGrouping(remaining, deferred,
+                result = engine.Nest(remaining, deferred,
                     settings, cancellationToken, false, null, false);
             }
 
@@ -202,11 +202,11 @@ static class PocketReservationConstruction
             total.Stop();
             // EngineElapsed is everything after reservation, including group placement, not just
             // the engine call.
-            var hybrid = result with { TotalElapsed = total.Elapsed, EngineElapsed = total.Elapsed - reservationTime };
-            hybrid.PocketReservations = new PocketReservationMetrics(allocation.Assignments.Count, stockClosedGroups,
+            var hybrid = result with { TotalElapsed = total.Elapsed, EngineElapsed = total.Elapsed - reservationTime,
+            PocketReservations = new PocketReservationMetrics(allocation.Assignments.Count, stockClosedGroups,
                 allocation.EligibleFillerCount, changedAlternatives,
                 recoveredNeighbours, budget.Checks,
-                reservationTime.TotalSeconds, total.Elapsed.TotalSeconds - reservationTime.TotalSeconds);
+                reservationTime.TotalSeconds, total.Elapsed.TotalSeconds - reservationTime.TotalSeconds) };
             result = hybrid;
             var metrics = new CoreNestingV2PreprocessingMetrics(
                 reservationTime, parts.Count, 0, 0, 0, 0, 0, false, 0, 0, 0);

@@ -57,7 +57,7 @@ internal static class ProductionPackingFinish
         var sheetRows = new List<SheetFinishRow>();
         if (longStrips)
         {
-            var strips = LongStripPackingResearch.Apply(result.Sheets, settings, token, decisionStudyMode: false);
+            var strips = LongStripPackingResearch.Apply(result.Sheets, settings, token, includeBeamSearch: false);
             if (strips.Accepted)
             {
                 result = result with { Sheets = strips.Sheets };
@@ -95,12 +95,12 @@ internal static class ProductionPackingFinish
                     // or more than 64 parts use the boundary compactor.
                     if (placedCount is >= 2 and <= 64)
                     {
-                        compacted = CoreNestingV2SingleSheetCompactor.Apply(onlySheet, settings, options, token, true);
+                        compacted = CoreNestingV2SingleSheetCompactor.Compact(onlySheet, settings, options, token, true);
                         method = "single_sheet_compaction";
                     }
                     else
                     {
-                        compacted = CoreNestingV2BoundaryCompactor.Apply(onlySheet, settings, options, token);
+                        compacted = CoreNestingV2BoundaryCompactor.Run(onlySheet, settings, options, token);
                         method = "boundary_compactor";
                     }
                     proposals[i] = (source, compacted, method, sheetStopwatch.Elapsed.TotalSeconds);

@@ -71,7 +71,7 @@ internal static class SparsePatternRefinement
             PartShape[] sample = parts.Select((p, i) => (Part: p, i)).Where(x => counts[x.i] > 0).Select(x => x.Part.With(counts[x.i])).ToArray();
             attempts++;
             sampleParts += counts.Sum();
-            CoreNestingV2ProductionExecution execution = CoreNestingV2ProductionPipeline.Solve(
+            CoreNestingV2ProductionExecution execution = CoreNestingV2ProductionPipeline.Run(
                 sample,
                 new[] { stock with { Quantity = factor - 1 } },
                 settings,
@@ -79,8 +79,7 @@ internal static class SparsePatternRefinement
                 false,
                 true,
                 performanceMode,
-                null,
-                excludeAlreadyCorrectRotationsFromRescue);
+                null);
             preprocessing.Add(execution.Preprocessing);
             CoreNestingV2Result candidate = execution.Result;
             // Accepted only if every part is placed and fewer sheets are used.
