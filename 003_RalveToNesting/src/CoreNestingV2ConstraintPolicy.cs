@@ -35,6 +35,16 @@ internal static class CoreNestingV2ConstraintPolicy
     public static bool IsNfpEligibleCoordinate(double value) =>
         double.IsFinite(value) && Math.Abs(value) <= 5000.0;
 
+    /// <summary>
+    /// Parts whose specification the policy can honour: non-negative quantities and tolerances, a
+    /// real outline with positive finite area, and a finite non-negative group waste allowance.
+    /// </summary>
+    public static bool SupportsParts(IReadOnlyList<PartShape> parts) =>
+        parts.All(static part =>
+            part.Quantity >= 0 && part.PlusTolerance >= 0 && part.MinusTolerance >= 0 &&
+            part.Outline.Length >= 3 && double.IsFinite(part.Area) && part.Area > 0 &&
+            double.IsFinite(part.GroupWasteAllowancePercent) && part.GroupWasteAllowancePercent >= 0);
+
     public static bool ConstraintsRequireProducer(IReadOnlyList<PartShape> parts) =>
         parts.Any(part =>
             part.IsOptional ||

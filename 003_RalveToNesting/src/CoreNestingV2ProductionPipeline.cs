@@ -15,7 +15,7 @@ internal static class CoreNestingV2ProductionPipeline
     private const int RollingWindowSize = CoreNestingV2RollingBatchPlanner.DefaultNewPartsPerWindow;
 
     /// <summary>
-    /// Core v2 takes specification-eligible parts whose outline and hole coordinates lie in the
+    /// Core v2 takes specification-eligible parts whose extent in either axis lies in the
     /// NFP-eligible range; everything else goes to the polygon engine with the returned reason.
     /// </summary>
     internal static bool CanHandle(
@@ -36,12 +36,11 @@ internal static class CoreNestingV2ProductionPipeline
             return false;
         }
         var outside = parts.FirstOrDefault(static part =>
-            part.Outline.Concat(part.Holes.SelectMany(static hole => hole.Points)).Any(static point =>
-                !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.X) ||
-                !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.Y)));
+            !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(part.Width) ||
+            !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(part.Height));
         if (outside is not null)
         {
-            reason = $"Part '{outside.Id}' has coordinates outside the Core v2 range of {CoreNestingV2ConstraintPolicy.MaximumNfpCoordinate:0} mm.";
+            reason = $"Part '{outside.Id}' exceeds the Core v2 limit of 5,000 mm in either axis.";
             return false;
         }
         reason = null;
