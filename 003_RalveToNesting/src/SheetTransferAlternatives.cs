@@ -91,9 +91,9 @@ internal static partial class SheetTransferAlternatives
                 var map = finalLayout.ToDictionary(sheet => sheet.Index);
                 var best = search.Best;
                 var candidate = best with { Sheets = best.Sheets.Select(sheet => map.GetValueOrDefault(sheet.Index, sheet)).ToArray() };
-                // A candidate is kept only if it uses strictly fewer sheets, counts as a balance
-                // improvement and does not raise the material balance penalty.
-                if (candidate.UsedSheetCount >= best.UsedSheetCount || !CoreNestingV2ConstraintPolicy.IsBalanceImprovement(best, candidate) || CoreNestingV2ConstraintPolicy.MaterialBalancePenalty(candidate) > CoreNestingV2ConstraintPolicy.MaterialBalancePenalty(best)) continue;
+                // A candidate is kept only if it uses strictly fewer sheets, is an admissible
+                // balancing of the best result and does not split priority groups further.
+                if (candidate.UsedSheetCount >= best.UsedSheetCount || !CoreNestingV2ConstraintPolicy.CanApplyBalancing(best, candidate) || CoreNestingV2ConstraintPolicy.CountRecognizedGroups(candidate) > CoreNestingV2ConstraintPolicy.CountRecognizedGroups(best)) continue;
                 if (!FinalLayoutSafety.Validate(finalLayout, settings).IsSafe) continue;
                 search.Best = candidate;
                 // The first state in area order that passes every check wins for this donor.
@@ -215,6 +215,50 @@ internal static partial class SheetTransferAlternatives
             }
 
             return next.OrderBy(state => SheetArea(state)).Take(limit).ToList();
+        }
+
+        /// <summary>
+        /// Depth-two states for one target layout: an interchangeable part (smallest first) leaves
+        /// its sheet for another target, and the incoming part takes a sheet corner or a corner of
+        /// a small part there, the room the displaced part left included. Every displaced part
+        /// tried uses one unit of the pair budget.
+        /// </summary>
+        internal IEnumerable<SheetInstance[]> DisplacementStates(SheetInstance[] layout, PlacedPart incoming)
+        {
+            for (var from = 0; from < layout.Length; from++)
+            {
+                var sheet = layout[from];
+                if (!sheet.Accepts(incoming.Candidate.Part)) continue;
+                foreach (var blocker in sheet.Placed.Where(CanInterchange).OrderBy(static part => part.Area).Take(6).ToArray())
+                {
+                    search.Token.ThrowIfCancellationRequested();
+                    if (RemainingPairs <= 0) yield break;
+                    RemainingPairs--;
+                    search.Pairs++;
+                    var freed = SheetRuinRepack.Replace(sheet, part => !ReferenceEquals(part, blocker));
+                    var placed = search.CandidatesFor(incoming.Candidate.Part)
+                        .SelectMany(candidate => SourceCoordinates(sheet, candidate)
+                            .Where(point => search.Fits(freed, candidate, point.X, point.Y))
+                            .Select(point => PlacedPart.Create(candidate, point.X, point.Y)))
+                        .FirstOrDefault();
+                    if (placed is null) continue;
+                    for (var to = 0; to < layout.Length; to++)
+                    {
+                        if (to == from) continue;
+                        var moved = Placements(blocker, layout[to], 1).FirstOrDefault();
+                        if (moved is null) continue;
+                        var state = (SheetInstance[])layout.Clone();
+                        freed.Add(placed);
+                        state[from] = freed;
+                        state[to] = SheetRuinRepack.Replace(layout[to], _ => true);
+                        state[to].Add(moved);
+                        search.States++;
+                        search.Joint++;
+                        yield return state;
+                        break;
+                    }
+                }
+            }
         }
 
         internal List<PlacedPart> Placements(PlacedPart incoming, SheetInstance sheet, int limit)
