@@ -37,7 +37,7 @@ public static class PatternBatchResearch
             return execution;
         }
 
-        return execution with { Result = execution.Result with { ResourceUsage = context.CaptureUsage() } };
+        return execution with { Result = execution.Result with { ResourceUsage = context.Report() } };
     }
 
     private static PatternBatchExecution NestCore(
@@ -66,7 +66,7 @@ public static class PatternBatchResearch
 
         PatternBatchExecution Fallback(string reason)
         {
-            NestingTimeObservation.Mark(NestingText.TimeChannel(), NestingText.FallbackStage());
+            NestingTimeObservation.Stage(NestingText.TimeChannel(), NestingText.FallbackStage());
             CoreNestingV2ProductionExecution fallback = CoreNestingV2ProductionPipeline.Run(
                 parts, stock, settings, token, enableDiagnostics, true, performanceMode, null, false);
             preprocessing.Add(fallback.Preprocessing);
@@ -127,7 +127,7 @@ public static class PatternBatchResearch
                 ? part.WithCalculationGeometry(part, original)
                 : part)
             .ToArray();
-        NestingRunProtection.Verify(templates, parts);
+        NestingRunProtection.DeclareActiveRows(templates, parts);
         // The outline array instance identifies a row. Dictionary uses reference equality on
         // arrays, so this works only because templates get fresh outline copies and every derived
         // part keeps its template's array. Two parts with the same coordinates still map to
@@ -247,14 +247,14 @@ public static class PatternBatchResearch
             };
             rounds.Add(batchRound);
             progress?.Invoke(batchRound);
-            if (NestingTimeObservation.IsEnabled(NestingText.TimeChannel()))
+            if (NestingTimeObservation.Enabled(NestingText.TimeChannel()))
             {
-                NestingTimeObservation.Record(
+                NestingTimeObservation.ReportProgress(
                     NestingText.TimeChannel(),
                     NestingText.SeedRoundStage(),
-                    NestingTimePlan.Describe(seedParts, null),
+                    NestingTimePlan.EstimateGeometryWork(seedParts, null),
                     roundTimer.Elapsed.TotalSeconds,
-                    NestingTimePlan.Estimate(templates, remaining, options.SeedSize, options.MaximumSeedRounds - round).Item1,
+                    NestingTimePlan.EstimateIterativeWork(templates, remaining, options.SeedSize, options.MaximumSeedRounds - round).Work,
                     parts.Sum(part => (long)part.Quantity));
             }
         }
@@ -266,15 +266,15 @@ public static class PatternBatchResearch
             return Fallback(NestingText.RoundsIncomplete());
         }
 
-        Stopwatch? replayTimer = NestingTimeObservation.IsEnabled(NestingText.TimeChannel()) ? Stopwatch.StartNew() : null;
+        Stopwatch? replayTimer = NestingTimeObservation.Enabled(NestingText.TimeChannel()) ? Stopwatch.StartNew() : null;
         List<SheetInstance> sheets = ReplayRuns(runs, templates, stock[0], runSettings, sheetLimit, token);
         if (replayTimer != null)
         {
-            NestingTimeObservation.Record(
+            NestingTimeObservation.CopyProgress(
                 NestingText.TimeChannel(),
                 parts.Sum(part => (long)part.Quantity) - remaining.Sum(),
                 replayTimer.Elapsed.TotalSeconds,
-                NestingTimePlan.Describe(templates, remaining),
+                NestingTimePlan.EstimateGeometryWork(templates, remaining),
                 0L);
         }
 
@@ -293,7 +293,7 @@ public static class PatternBatchResearch
             SheetInstance[] open = sheets.Where(sheet => !sheet.IsUsed || ReferenceEquals(sheet, used.LastOrDefault())).ToArray();
             if (open.Length != 0)
             {
-                Stopwatch? tailTimer = NestingTimeObservation.IsEnabled(NestingText.TimeChannel()) ? Stopwatch.StartNew() : null;
+                Stopwatch? tailTimer = NestingTimeObservation.Enabled(NestingText.TimeChannel()) ? Stopwatch.StartNew() : null;
                 CoreNestingV2Result tailResult = new CoreNestingV2Engine(true, searchOptions)
                     .Nest(tail, open, runSettings, token, false, null, false);
                 tailResult = CoreNestingV2ProductionPipeline.Checkpoint(
@@ -308,10 +308,10 @@ public static class PatternBatchResearch
                 sheets = used.Take(Math.Max(0, used.Length - 1)).Concat(tailResult.Sheets).ToList();
                 if (tailTimer != null)
                 {
-                    NestingTimeObservation.Record(
+                    NestingTimeObservation.ReportProgress(
                         NestingText.TimeChannel(),
                         NestingText.TailStage(),
-                        NestingTimePlan.Describe(tail, null),
+                        NestingTimePlan.EstimateGeometryWork(tail, null),
                         tailTimer.Elapsed.TotalSeconds,
                         0d,
                         0L);
@@ -319,7 +319,7 @@ public static class PatternBatchResearch
             }
         }
 
-        NestingTimeObservation.Mark(NestingText.TimeChannel(), NestingText.RenumberStage());
+        NestingTimeObservation.Stage(NestingText.TimeChannel(), NestingText.RenumberStage());
         int[] issued = new int[parts.Count];
         // Instance ids are reissued in sheet order. A part's number therefore follows its position
         // in the final layout, not the order in which it was replayed.

@@ -34,7 +34,7 @@ internal static class PatternPortfolioResearch
                 return original is null ? proxy : proxy.WithCalculationGeometry(proxy, original);
             })
             .ToArray();
-        NestingRunProtection.Attach(proxies, parts);
+        NestingRunProtection.DeclareActiveRows(proxies, parts);
         // Maps each proxy outline to its part index so placements on finished sheets can be traced
         // back to demand rows. The key is the outline array instance, so outlines must come from
         // these proxies.
@@ -108,12 +108,12 @@ internal static class PatternPortfolioResearch
             progress?.Invoke(round);
             // Timing samples are recorded only when the gate allows it. The estimate for the
             // remaining work is the later samples plus twice the largest sample.
-            if (NestingTimeObservation.SampleGate("Whole"))
+            if (NestingTimeObservation.Enabled("Whole"))
             {
-                NestingTimeObservation.Save("Whole", "PairSample",
-                    NestingTimePlan.Estimate(sample, null), seedBudget.Elapsed.TotalSeconds,
-                    samples.Skip(Array.IndexOf(samples, quantities) + 1).Sum(next => NestingTimePlan.Estimate(proxies, next)) +
-                    2.0 * samples.Max(next => NestingTimePlan.Estimate(proxies, next)), demand.Sum(static value => (long)value));
+                NestingTimeObservation.ReportProgress("Whole", "PairSample",
+                    NestingTimePlan.EstimateGeometryWork(sample, null), seedBudget.Elapsed.TotalSeconds,
+                    samples.Skip(Array.IndexOf(samples, quantities) + 1).Sum(next => NestingTimePlan.EstimateGeometryWork(proxies, next)) +
+                    2.0 * samples.Max(next => NestingTimePlan.EstimateGeometryWork(proxies, next)), demand.Sum(static value => (long)value));
             }
         }
         // Every sample either left parts unplaced or failed to produce a seed, so there are no
@@ -186,9 +186,9 @@ internal static class PatternPortfolioResearch
         {
             token.ThrowIfCancellationRequested();
             var round = Stopwatch.StartNew();
-            var remainingEstimate = NestingTimeObservation.SampleGate("Whole")
-                ? plans.Skip(plans.IndexOf(plan) + 1).Sum(next => NestingTimePlan.Estimate(proxies, next.Remaining)) : 0.0;
-            var remainingWork = NestingTimeObservation.SampleGate("Whole")
+            var remainingEstimate = NestingTimeObservation.Enabled("Whole")
+                ? plans.Skip(plans.IndexOf(plan) + 1).Sum(next => NestingTimePlan.EstimateGeometryWork(proxies, next.Remaining)) : 0.0;
+            var remainingWork = NestingTimeObservation.Enabled("Whole")
                 ? plans.Skip(plans.IndexOf(plan) + 1).Sum(next =>
                     demand.Sum(static value => (long)value) - next.Remaining.Sum())
                 : 0L;
@@ -238,7 +238,7 @@ internal static class PatternPortfolioResearch
         // always accepted when best is null.
         if (canonicalComparison && PackingFinishPolicy.SparsePatterns)
         {
-            NestingTimeObservation.Mark("Whole", "SparseRepair");
+            NestingTimeObservation.Stage("Whole", "SparseRepair");
             var refinement = Stopwatch.StartNew();
             var refined = SparsePatternRefinement.Refine(winningPlan!.Runs, proxies, stock[0],
                 runSettings, token, performanceMode, options.FinishMixedSheets);
@@ -286,7 +286,7 @@ internal static class PatternPortfolioResearch
                 progress?.Invoke(refinedRound);
             }
         }
-        NestingTimeObservation.Mark("Whole", "Complete");
+        NestingTimeObservation.Stage("Whole", "Complete");
         watch.Stop();
         var compositeResult = best! with
         {
@@ -350,16 +350,16 @@ internal static class PatternPortfolioResearch
         (CoreNestingV2Result Result, double CanonicalArea) Complete(Plan plan,
             double remainingSheetFlowEstimate = 0, long remainingFlow = 0)
         {
-            var budget = NestingTimeObservation.SampleGate("Whole")
+            var budget = NestingTimeObservation.Enabled("Whole")
                 ? Stopwatch.StartNew() : null;
             var sheets = PatternBatchResearch.ReplayRuns(plan.Runs, proxies, stock[0], runSettings,
                 limit, token);
             if (budget is not null)
             {
-                NestingTimeObservation.Save("Whole",
+                NestingTimeObservation.CopyProgress("Whole",
                     demand.Sum(static value => (long)value) - plan.Remaining.Sum(),
                     budget.Elapsed.TotalSeconds,
-                    NestingTimePlan.Estimate(proxies, plan.Remaining) + remainingSheetFlowEstimate,
+                    NestingTimePlan.EstimateGeometryWork(proxies, plan.Remaining) + remainingSheetFlowEstimate,
                     remainingFlow);
             }
             NestingRunProtection.CaptureActive(sheets, "VSA pair-assembly refill", true);
@@ -381,7 +381,7 @@ internal static class PatternPortfolioResearch
                     .ToArray();
                 if (activeSheets.Length != 0)
                 {
-                    var complementBudget = NestingTimeObservation.SampleGate("Whole")
+                    var complementBudget = NestingTimeObservation.Enabled("Whole")
                         ? Stopwatch.StartNew() : null;
                     var completed = new CoreNestingV2Engine(true, search).Nest(complements, activeSheets,
                         runSettings, token, false, null, false);
@@ -399,8 +399,8 @@ internal static class PatternPortfolioResearch
                     sheets = usedSheets.Take(Math.Max(0, usedSheets.Length - 1)).Concat(completed.Sheets).ToList();
                     if (complementBudget is not null)
                     {
-                        NestingTimeObservation.Save("Whole", "ResidualAssemblyComplement",
-                            NestingTimePlan.Estimate(complements, null), complementBudget.Elapsed.TotalSeconds,
+                        NestingTimeObservation.ReportProgress("Whole", "ResidualAssemblyComplement",
+                            NestingTimePlan.EstimateGeometryWork(complements, null), complementBudget.Elapsed.TotalSeconds,
                             remainingSheetFlowEstimate, remainingFlow);
                     }
                 }
