@@ -73,6 +73,19 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void Emptied_part_gap_goes_back_to_the_default()
+    {
+        var (window, model) = Open();
+        var part = model.AddImportedPart(PartShape.Rectangle("Plate", 80, 40), "/parts/plate.dxf");
+        part.PartSpacing = 5;
+        var gap = Row(window, "PartList", 0).GetVisualDescendants().OfType<LengthInput>().Single();
+
+        gap.Value = null;
+
+        Assert.Null(part.PartSpacing);
+    }
+
+    [AvaloniaFact]
     public void Advanced_part_columns_take_width_only_when_shown()
     {
         var grid = new PartTableGrid();

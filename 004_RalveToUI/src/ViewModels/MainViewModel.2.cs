@@ -24,7 +24,7 @@ public partial class MainViewModel : ViewModelBase
                     : " (no refinement)");
             // The label becomes "Common tool" when any sheet has its own cutting tool set; the
             // shown gap is MinGap from the settings, not a sum calculated here.
-            return $"{(SheetSetup.Any(s => s.CuttingTool is not null) ? "Common tool" : "Tool")} {Measurements.Current.Number(settings.KerfWidth)} + clearance {Measurements.Current.Number(settings.ToolMargin)} = gap {Measurements.Current.Number(settings.MinGap)} {Measurements.Current.Symbol}  ·  " +
+            return $"{(SheetSetup.Any(s => s.SelectedCuttingTool is not null) ? "Common tool" : "Tool")} {Measurements.Current.Number(settings.KerfWidth)} + clearance {Measurements.Current.Number(settings.ToolMargin)} = gap {Measurements.Current.Number(settings.MinGap)} {Measurements.Current.Symbol}  ·  " +
                    $"edges L/R/B/T {Measurements.Current.Number(settings.ResolvedLeftEdgeMargin)}/{Measurements.Current.Number(settings.ResolvedRightEdgeMargin)}/{Measurements.Current.Number(settings.ResolvedBottomEdgeMargin)}/{Measurements.Current.Number(settings.ResolvedTopEdgeMargin)} {Measurements.Current.Symbol}  ·  coarse grid {Measurements.Current.Number(settings.GridStep)} {Measurements.Current.Symbol}  ·  " +
                    $"rotation {angles}  ·  best quality" +
                    (settings.UseImportAlignment ? "  ·  minimum-box alignment (unlocked parts)" : string.Empty);
@@ -35,7 +35,7 @@ public partial class MainViewModel : ViewModelBase
             : $"{settings.AngleStepDegrees:0.#}°" + (settings.AdaptiveAngleRefinement
                 ? $" → tarkennus {settings.MinAngleStepDegrees:0.##}° asti"
                 : " (ei tarkennusta)");
-        return $"{(SheetSetup.Any(s => s.CuttingTool is not null) ? "Yhteinen terä" : "Terä")} {Measurements.Current.Number(settings.KerfWidth)} + vara {Measurements.Current.Number(settings.ToolMargin)} = väli {Measurements.Current.Number(settings.MinGap)} {Measurements.Current.Symbol}  ·  " +
+        return $"{(SheetSetup.Any(s => s.SelectedCuttingTool is not null) ? "Yhteinen terä" : "Terä")} {Measurements.Current.Number(settings.KerfWidth)} + vara {Measurements.Current.Number(settings.ToolMargin)} = väli {Measurements.Current.Number(settings.MinGap)} {Measurements.Current.Symbol}  ·  " +
                $"reunat V/O/A/Y {Measurements.Current.Number(settings.ResolvedLeftEdgeMargin)}/{Measurements.Current.Number(settings.ResolvedRightEdgeMargin)}/{Measurements.Current.Number(settings.ResolvedBottomEdgeMargin)}/{Measurements.Current.Number(settings.ResolvedTopEdgeMargin)} {Measurements.Current.Symbol}  ·  karkea haku {Measurements.Current.Number(settings.GridStep)} {Measurements.Current.Symbol}  ·  " +
                $"kääntö {anglesFi}  ·  paras laatu" +
                (settings.UseImportAlignment ? "  ·  laatikkosuoristus (syynsuunta vapaa)" : string.Empty);
