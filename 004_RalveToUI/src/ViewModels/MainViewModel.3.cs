@@ -17,6 +17,9 @@ public partial class MainViewModel : ViewModelBase
     private PartSetupItem? _previewPart;
     private int _orderedTotal, _nestedTotal, _notFittedTotal;
     private string _sheetCountDisplay = "0", _utilizationDisplay = "—", _nestedPartAreaDisplay = "—", _consumedSheetAreaDisplay = "—";
+    private string _calculationTimeDisplay = "—", _remnantDisplay = "—", _combinedRemnantsDisplay = "—";
+    private string _nestedPartVolumeDisplay = "—", _nestedPartVolumeWarningDisplay = string.Empty, _recoverableRemnantText = string.Empty;
+    private bool _hasNestedPartVolume, _isNestedPartVolumePartial;
 
     public MainViewModel()
     {
@@ -69,6 +72,16 @@ public partial class MainViewModel : ViewModelBase
     public string UtilizationDisplay { get => _utilizationDisplay; private set => SetProperty(ref _utilizationDisplay, value); }
     public string NestedPartAreaDisplay { get => _nestedPartAreaDisplay; private set => SetProperty(ref _nestedPartAreaDisplay, value); }
     public string ConsumedSheetAreaDisplay { get => _consumedSheetAreaDisplay; private set => SetProperty(ref _consumedSheetAreaDisplay, value); }
+    // Figures of the nesting result; they stay "—" until a nesting has run.
+    public string CalculationTimeDisplay { get => _calculationTimeDisplay; private set => SetProperty(ref _calculationTimeDisplay, value); }
+    public string RemnantDisplay { get => _remnantDisplay; private set => SetProperty(ref _remnantDisplay, value); }
+    public string CombinedRemnantsDisplay { get => _combinedRemnantsDisplay; private set => SetProperty(ref _combinedRemnantsDisplay, value); }
+    public string NestedPartVolumeDisplay { get => _nestedPartVolumeDisplay; private set => SetProperty(ref _nestedPartVolumeDisplay, value); }
+    public string NestedPartVolumeWarningDisplay { get => _nestedPartVolumeWarningDisplay; private set => SetProperty(ref _nestedPartVolumeWarningDisplay, value); }
+    public bool HasNestedPartVolume { get => _hasNestedPartVolume; private set => SetProperty(ref _hasNestedPartVolume, value); }
+    public bool IsNestedPartVolumePartial { get => _isNestedPartVolumePartial; private set => SetProperty(ref _isNestedPartVolumePartial, value); }
+    public string RecoverableRemnantText { get => _recoverableRemnantText; private set => SetProperty(ref _recoverableRemnantText, value); }
+    public bool HasRecoverableRemnant => RecoverableRemnantText.Length > 0;
 
     // Window-wide labels of the sheet rows.
     public string RemoveSheetLabel => Texts["RemoveSheetLabel"];
