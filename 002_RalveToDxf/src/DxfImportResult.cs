@@ -14,7 +14,7 @@ public sealed record DxfImportResult(string SourceName, PartShape? Part, DxfImpo
     /// import succeeded.
     /// </summary>
     public bool RequiresReview => RepairCandidate is not null || Diagnostics.Any(static diagnostic => diagnostic.Severity is DxfIssueSeverity.Warning);
-    public bool MayBenefitFromRepairTolerance => Diagnostics.Any(static diagnostic => diagnostic.Code is "UNCLOSED_CHAIN" or "AMBIGUOUS_ENDPOINT" or "DEGENERATE_CHAIN" or "SELF_INTERSECTION");
+    public bool MayBenefitFromRepairTolerance => Diagnostics.Any(static diagnostic => diagnostic.Code is "OpenContour" or "Branching or four-edge junction at LINE endpoint." or "DegenerateContour" or "SelfIntersecting");
 
     public DxfImportResult AcceptRepairs()
     {

@@ -9,25 +9,25 @@ public static class DxfDiagnosticText
 {
     /// <summary>
     /// Unknown codes fall back to the raw code. Any detail is appended in parentheses, for example
-    /// "The DXF has no importable entities. (layer 0)".
+    /// "A contour is open, or the DXF has no closed contour. (0.05 mm)".
     /// </summary>
     public static string Format(DxfDiagnostic diagnostic, bool english)
     {
         string text = diagnostic.Code switch
         {
-            "DuplicateDominantOpening" => english ? "Two maximum-area closed openings enclose the same cavity; repair the DXF before import." : "n8",
-            "EmptyEntityFile" => english ? "The DXF has no importable entities." : "n9",
-            "DecimalSeriesMismatch" => english ? "The part-plus-integer and quantity files use different decimal thickness series." : "n7",
-            "MalformedHatchSelection" => english ? "The HATCH selection has malformed loop or point data." : "n10",
-            "EmptyAndCommentOnlyScript" => english ? "The supplied nesting script contains no executable directives." : "n11",
-            "DegenerateNestingBasis" => english ? "The part and sheet dimensions do not define a valid nesting basis." : "n15",
-            "DegenerateNestingLine" => english ? "A nesting layout line is degenerate after normalizing its fixed units." : "n12",
-            "VacuousLayoutLine" => english ? "A nesting line fixes no part, sheet, or repair parameter." : "n16",
-            "RequestedLayoutMismatch" => english ? "The script's requested layout was not recovered exactly." : "n18",
-            "ImportedLayoutMismatch" => english ? "An imported nested layout did not replay exactly." : "n19",
-            "InvalidSheetProgram" => english ? "The estimator produced an invalid sheet program." : "n17",
-            "NonConvergentEstimate" => english ? "The sheet estimate did not converge exactly." : "n13",
-            "InvalidHatchPolyline" => english ? "A HATCH polyline boundary is structurally invalid." : "n14",
+            "IntersectingContours" => english ? "Two closed contours cross or touch each other; repair the DXF before import." : "n8",
+            "UnsupportedEntity" => english ? "The DXF has an entity type that cannot be imported." : "n9",
+            "InvalidScale" => english ? "The drawing units were read as millimetres or converted to them." : "n7",
+            "IgnoredEntity" => english ? "An unsupported entity was ignored." : "n10",
+            "InvalidFile" => english ? "The DXF structure is broken (group codes, sections or end of file)." : "n11",
+            "DegenerateContour" => english ? "A contour has too few points or no area." : "n15",
+            "OpenContour" => english ? "A contour is open, or the DXF has no closed contour." : "n12",
+            "HoleOutsideOutline" => english ? "A hole lies outside the part outline." : "n16",
+            "NestedHoles" => english ? "A hole lies inside another hole." : "n18",
+            "SelfIntersecting" => english ? "A contour crosses or folds back on itself." : "n19",
+            "InvalidNumber" => english ? "The DXF has a missing, invalid or out-of-range number." : "n17",
+            "TooManyPoints" => english ? "The DXF is too large or has too many points." : "n13",
+            "NonPlanar" => english ? "An entity does not lie in the drawing plane." : "n14",
             _ => diagnostic.Code
         };
         return string.IsNullOrEmpty(diagnostic.Detail) ? text : text + " (" + diagnostic.Detail + ")";
