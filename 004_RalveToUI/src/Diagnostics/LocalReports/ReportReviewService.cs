@@ -4,6 +4,7 @@ namespace RalveTo.UI.Diagnostics.LocalReports;
 
 public sealed partial class ReportReviewService
 {
+    [JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonSerializable(typeof(State))]
     [JsonSerializable(typeof(Envelope))]
     private partial class ReviewJsonContext : JsonSerializerContext;

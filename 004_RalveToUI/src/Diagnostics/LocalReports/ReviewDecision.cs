@@ -24,4 +24,6 @@ public enum ReviewDecision
     Deleted = 7,
     /// <summary>At least one noncritical file failed while the complete manifest and core files were accepted.</summary>
     PartialDelivery = 8,
+    /// <summary>The operator chose to send the report without their own description.</summary>
+    SendSanitized = 9,
 }
