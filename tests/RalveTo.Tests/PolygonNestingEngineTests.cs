@@ -22,4 +22,45 @@ public class PolygonNestingEngineTests
         Assert.Equal(new Placement("c", 5, 37, 40, 30), result.Placements[2]);
         Assert.Equal(["wide", "tall"], result.Unplaced.Select(p => p.Id));
     }
+
+    private static readonly NestingSettings Fast = new(KerfWidth: 2, EdgeMargin: 10, GridStep: 5,
+        TryAllStrategies: false, UseAllSortOrders: false, RandomRestarts: 0);
+
+    private static PartShape Rectangle(string id, double width, double height, int quantity) =>
+        PartShape.Create(id, [new(0, 0), new(width, 0), new(width, height), new(0, height)], quantity: quantity);
+
+    [Fact]
+    public void Nest_places_every_copy_of_a_rectangle_and_an_L_with_a_hole_inside_the_margins()
+    {
+        var bracket = PartShape.Create("L",
+            [new(0, 0), new(200, 0), new(200, 60), new(60, 60), new(60, 200), new(0, 200)],
+            [Hole.Create([new(15, 15), new(45, 15), new(45, 45), new(15, 45)])], quantity: 3);
+
+        var result = new PolygonNestingEngine().Nest(
+            [Rectangle("plate", 150, 80, 4), bracket], [new SheetDefinition(1000, 600, Quantity: 3)], Fast);
+
+        Assert.Empty(result.Unplaced);
+        Assert.Equal(4, result.Sheets.SelectMany(s => s.Placed).Count(p => p.Candidate.Part.Id.StartsWith("plate")));
+        Assert.Equal(3, result.Sheets.SelectMany(s => s.Placed).Count(p => p.Candidate.Part.Id.StartsWith("L")));
+        Assert.True(FinalLayoutSafety.Validate(result.Sheets, Fast).IsSafe);
+        foreach (var sheet in result.Sheets)
+            foreach (var placed in sheet.Placed)
+            {
+                Assert.InRange(placed.MinX - sheet.OriginX, 10 - 1e-6, 990 + 1e-6);
+                Assert.InRange(placed.MaxX - sheet.OriginX, 10 - 1e-6, 990 + 1e-6);
+                Assert.InRange(placed.MinY - sheet.OriginY, 10 - 1e-6, 590 + 1e-6);
+                Assert.InRange(placed.MaxY - sheet.OriginY, 10 - 1e-6, 590 + 1e-6);
+            }
+    }
+
+    [Fact]
+    public void Nest_returns_a_part_larger_than_every_sheet_unplaced()
+    {
+        var result = new PolygonNestingEngine().Nest(
+            [Rectangle("huge", 1200, 100, 1), Rectangle("small", 100, 100, 1)],
+            [new SheetDefinition(1000, 600), new SheetDefinition(800, 800)], Fast);
+
+        Assert.Equal(["huge"], result.Unplaced.Select(p => p.Id));
+        Assert.Equal("small", Assert.Single(result.Sheets.SelectMany(s => s.Placed)).Candidate.Part.Id);
+    }
 }
