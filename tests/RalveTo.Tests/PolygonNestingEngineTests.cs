@@ -63,4 +63,26 @@ public class PolygonNestingEngineTests
         Assert.Equal(["huge"], result.Unplaced.Select(p => p.Id));
         Assert.Equal("small", Assert.Single(result.Sheets.SelectMany(s => s.Placed)).Candidate.Part.Id);
     }
+
+    [Fact]
+    public void AnglesFor_turns_a_grain_locked_part_only_end_to_end()
+    {
+        Point2D[] outline = [new(0, 0), new(200, 0), new(200, 60), new(60, 60), new(60, 200), new(0, 200)];
+        var settings = Fast with { AngleStepDegrees = 90 };
+
+        Assert.Equal([0d, 90d, 180d, 270d], PolygonNestingEngine.AnglesFor(PartShape.Create("free", outline), settings));
+        Assert.Equal([0d, 180d], PolygonNestingEngine.AnglesFor(PartShape.Create("grain", outline, grainLocked: true), settings));
+    }
+
+    [Fact]
+    public void Nest_never_opens_a_sheet_for_an_optional_part()
+    {
+        var optional = PartShape.Create("optional", [new(0, 0), new(250, 0), new(250, 250), new(0, 250)], isOptional: true);
+
+        var result = new PolygonNestingEngine().Nest(
+            [Rectangle("required", 250, 250, 1), optional], [new SheetDefinition(300, 300, Quantity: 2)], Fast);
+
+        Assert.Equal(1, result.UsedSheetCount);
+        Assert.Equal(["optional"], result.Unplaced.Select(p => p.Id));
+    }
 }
