@@ -65,7 +65,7 @@ public partial class MainViewModel : ViewModelBase
                 if (BetaReports?.NeedsRenewal == true
                     && ((_usageTracker?.HasWork ?? false) || (review.TrySnapshot(out var snapshot)
                         && (snapshot.Automatic || System.Array.Exists(snapshot.Reports,
-                            report => report.Decision is ReviewDecision.None or ReviewDecision.SendSanitized)))))
+                            report => report.Decision is ReviewDecision.Review or ReviewDecision.SendSanitized)))))
                     await BetaReports.RenewDetailedAsync(token).ConfigureAwait(false);
                 // Without an active token nothing can be sent, so the tick is skipped and retried
                 // fifteen seconds later.

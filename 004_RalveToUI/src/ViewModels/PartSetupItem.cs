@@ -55,6 +55,7 @@ public sealed class PartSetupItem : ViewModelBase
     /// <summary>The row's position in the list, from 1.</summary>
     public int Number { get => _number; set { if (SetProperty(ref _number, value)) OnPropertyChanged(nameof(PartNumberText)); } }
     public string PartNumberText => Number.ToString(CultureInfo.CurrentCulture);
+    public string PartCode => ViewModels.PartCode.Format(Number);
 
     public decimal? Quantity
     {
@@ -111,6 +112,17 @@ public sealed class PartSetupItem : ViewModelBase
     public IBrush PreviewBackground => IsPreviewed ? PreviewBrush : Brushes.White;
     public IBrush PreviewBorderBrush => IsPreviewed ? PreviewBorder : FrameBrush;
     public string PreviewToolTip => UiText.Current["PreviewToolTip"];
+
+    /// <summary>
+    /// The part as the nesting takes it, with this row's quantity and settings; a row with no
+    /// quantity builds nothing.
+    /// </summary>
+    public PartShape? Build() => Ordered <= 0 ? null : Shape.With(
+        quantity: Ordered, priority: (int)Priority, grainLocked: GrainLocked, plusTolerance: (int)Plus,
+        minusTolerance: (int)Minus, isOptional: IsOptional, thickness: (double)Thickness, priorityGroup: PriorityGroup,
+        groupingMode: RequireSameSheet ? PartGroupingMode.RequireSameSheet
+            : Shape.GroupingMode == PartGroupingMode.RequireSameSheet ? PartGroupingMode.PreferSameSheet : Shape.GroupingMode,
+        groupWasteAllowancePercent: (double)GroupWasteAllowance, material: Material);
 
     private void RefreshCounts()
     {

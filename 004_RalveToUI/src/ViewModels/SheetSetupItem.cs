@@ -30,4 +30,12 @@ public sealed class SheetSetupItem : ViewModelBase
     public string BottomSummary { get => _bottomSummary; set => SetProperty(ref _bottomSummary, value ?? string.Empty); }
     public IReadOnlyList<CuttingToolItem> AvailableCuttingTools { get => _availableCuttingTools; set => SetProperty(ref _availableCuttingTools, value); }
     public CuttingToolItem? SelectedCuttingTool { get => _selectedCuttingTool; set => SetProperty(ref _selectedCuttingTool, value); }
+
+    /// <summary>
+    /// The sheet as the nesting takes it; a sheet that is not used, or whose size is missing,
+    /// builds nothing. An empty quantity means one sheet.
+    /// </summary>
+    public SheetDefinition? Build() => !IsSelected || Width is not > 0 || Height is not > 0 ? null
+        : new SheetDefinition((double)Width.Value, (double)Height.Value, (int)(Quantity ?? 1),
+            CuttingToolDiameter: SelectedCuttingTool is null ? null : (double)SelectedCuttingTool.Diameter);
 }

@@ -1,0 +1,106 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using RalveTo.Core;
+using RalveTo.UI;
+using RalveTo.UI.Controls;
+using RalveTo.UI.Editing;
+using RalveTo.UI.ViewModels;
+using RalveTo.UI.Views;
+using Xunit;
+
+namespace RalveTo.Tests;
+
+/// <summary>
+/// Nesting from the main window. The runs call what the authorised path calls after the beta
+/// licence check (TryBeginNestingStart, RenestCoreAsync); the licence stand-in refuses Nest itself.
+/// </summary>
+public class NestingFromWindowTests
+{
+    private static (MainWindow Window, MainViewModel Model) Open(params PartShape[] parts)
+    {
+        var window = App.CreateMainWindow();
+        window.Show();
+        var model = (MainViewModel)window.DataContext!;
+        foreach (var part in parts) model.AddImportedPart(part, $"/parts/{part.Id}.dxf");
+        model.SheetSetup[0].Width = 1000;
+        model.SheetSetup[0].Height = 500;
+        Dispatcher.UIThread.RunJobs();
+        return (window, model);
+    }
+
+    private static async Task NestAsync(MainViewModel model)
+    {
+        using var start = model.TryBeginNestingStart()!;
+        await model.RenestCoreAsync(start.CancellationToken, null, null);
+    }
+
+    [AvaloniaFact]
+    public async Task Two_part_types_fill_the_sheets_which_the_window_draws()
+    {
+        var (window, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 4), PartShape.Rectangle("Strip", 300, 50, quantity: 2));
+
+        await NestAsync(model);
+
+        Assert.Equal(6, model.Sheets.Sum(s => s.Parts.Count * s.Multiplicity));
+        Assert.Equal((6, 6, 0), (model.OrderedTotal, model.NestedTotal, model.NotFittedTotal));
+        Assert.All(model.PartSetup, row => Assert.Equal(row.Ordered, row.Nested));
+        Assert.Contains("Placed: 6 pcs · Missing from order: 0 pcs", model.UserCalculationReport);
+        Assert.Contains("Plate: 4 pcs", model.FullReport);
+        Assert.False(model.IsNesting);
+        window.UpdateLayout();
+        var drawn = window.FindControl<ItemsControl>("ResultSheetList")!.ContainerFromIndex(0)!
+            .GetVisualDescendants().OfType<SheetPreview>().Single();
+        Assert.Same(model.Sheets[0], drawn.Sheet);
+    }
+
+    [AvaloniaFact]
+    public async Task A_part_too_big_for_every_sheet_is_asked_about_and_shows_as_missing()
+    {
+        var (_, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 2), PartShape.Rectangle("Huge", 3000, 3000, quantity: 1));
+
+        var requests = await model.FindPartFitRequestsAsync();
+        await NestAsync(model);
+
+        Assert.Equal("Huge", Assert.Single(requests.UnplaceableRequests).PartId);
+        Assert.Empty(requests.RotationRequests);
+        Assert.Equal(1, model.PartSetup.Single(p => p.Name == "Huge").Missing);
+        Assert.Contains("Placed: 2 pcs · Missing from order: 1 pcs", model.UserCalculationReport);
+        Assert.Contains("Huge: 1 pcs missing", model.UserCalculationReport);
+    }
+
+    [AvaloniaFact]
+    public void Nest_with_the_refusing_licence_shows_the_notice_and_keeps_the_sheets()
+    {
+        var (window, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 2));
+        var earlier = new EditableSheet { Name = "earlier", Width = 1000, Height = 500 };
+        model.Sheets.Add(earlier);
+
+        window.FindControl<Button>("NestButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 200 && !model.HasOperationNotice; i++) { Thread.Sleep(10); Dispatcher.UIThread.RunJobs(); }
+
+        Assert.Contains("A valid beta license is required", model.OperationNotice);
+        Assert.Same(earlier, Assert.Single(model.Sheets));
+        Assert.False(model.IsNesting);
+    }
+
+    [AvaloniaFact]
+    public async Task Stop_during_a_run_ends_it_without_a_result()
+    {
+        var (_, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 40));
+        var start = model.TryBeginNestingStart()!;
+
+        var run = model.RenestCoreAsync(start.CancellationToken, null, null);
+        model.StopNesting();
+        await run;
+        start.Dispose();
+
+        Assert.Empty(model.Sheets);
+        Assert.Equal(0, model.NestedTotal);
+        Assert.Contains("Nesting stopped", model.OperationNotice);
+        Assert.Contains("Calculation was interrupted", model.UserCalculationReport);
+        Assert.False(model.IsNesting);
+    }
+}
