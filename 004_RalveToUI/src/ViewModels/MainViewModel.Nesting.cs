@@ -127,8 +127,13 @@ public partial class MainViewModel
         _restoredElapsedTicks = null;
         Sheets.Clear();
         foreach (var sheet in result.Sheets.Where(s => s.IsUsed)) Sheets.Add(ToEditableSheet(sheet, settings, Sheets.Count + 1));
-        var placed = PartAccounting.Tally(result.Sheets.SelectMany(s => s.Placed).Select(p => (p.Candidate.Part.Id, 1)));
-        foreach (var row in PartSetup) row.Nested = placed.GetValueOrDefault(PartAccounting.BaseName(row.PartId));
+        // Placements are counted to their rows by the outline every copy of a row shares, as the
+        // run protection keys its rows: the engine's copy ids carry its own copy tag.
+        var rows = new Dictionary<Point2D[], PartSetupItem>(ReferenceEqualityComparer.Instance);
+        foreach (var row in PartSetup) rows.TryAdd(row.Shape.Outline, row);
+        var placed = result.Sheets.SelectMany(s => s.Placed).Select(p => rows.GetValueOrDefault(p.Candidate.Part.Outline))
+            .OfType<PartSetupItem>().CountBy(row => row).ToDictionary();
+        foreach (var row in PartSetup) row.Nested = placed.GetValueOrDefault(row);
 
         SetRecoverableRemnantText(execution.LargestRecoverableRemnantArea, execution.LargestRecoverableRemnantKind);
         CalculationTimeDisplay = DurationFormat.Format(result.Elapsed);
@@ -202,6 +207,10 @@ public partial class MainViewModel
     {
         bool en = Texts.IsEnglish;
         string T(string englishText, string finnishText) => en ? englishText : finnishText;
+        // Copies are named by their rows, found by the outline they share.
+        var names = new Dictionary<Point2D[], string>(ReferenceEqualityComparer.Instance);
+        foreach (var row in PartSetup) names.TryAdd(row.Shape.Outline, row.Name);
+        string Name(PartShape part) => names.GetValueOrDefault(part.Outline) ?? part.Id;
         var b = new StringBuilder();
         b.AppendLine(T("Full report", "Täysi raportti"));
         b.AppendLine(T($"Sheets: {result.UsedSheetCount} · Placed: {result.PlacedCount} pcs · Utilization: {result.Utilization:P1} · Time: {DurationFormat.Format(result.Elapsed)}",
@@ -213,7 +222,7 @@ public partial class MainViewModel
             b.AppendLine($"{T("Sheet", "Aihio")} {FirstSheetNumber(i)}: {Measurements.Current.Size(sheet.Width, sheet.Height)}"
                 + (sheet.Material.Length > 0 ? " · " + sheet.Material : string.Empty) + " · " + ThicknessDisplay(sheet.Thickness)
                 + (sheet.Multiplicity > 1 ? $" × {sheet.Multiplicity}" : string.Empty));
-            foreach (var group in sheet.Parts.GroupBy(p => p.Part.Id).OrderBy(g => g.Key, StringComparer.Ordinal))
+            foreach (var group in sheet.Parts.GroupBy(p => Name(p.Part)).OrderBy(g => g.Key, StringComparer.Ordinal))
                 b.AppendLine($"  {ReportName(group.Key)}: {group.Count()} {T("pcs", "kpl")}");
             foreach (string detail in sheet.ProblemDetails) b.AppendLine("  ⚠ " + ReportName(detail, 220));
         }
@@ -221,7 +230,7 @@ public partial class MainViewModel
         {
             b.AppendLine();
             b.AppendLine(T("Not placed:", "Ei sijoitettu:"));
-            foreach (var group in result.Unplaced.GroupBy(p => p.Id).OrderBy(g => g.Key, StringComparer.Ordinal))
+            foreach (var group in result.Unplaced.GroupBy(Name).OrderBy(g => g.Key, StringComparer.Ordinal))
                 b.AppendLine($"  {ReportName(group.Key)}: {group.Sum(p => Math.Max(1, p.Quantity))} {T("pcs", "kpl")}");
         }
         return b.ToString();
