@@ -535,14 +535,12 @@ internal static partial class CoreNestingV2PostImprover
     internal static IEnumerable<double> AscendingSteps(double min, double max, double step)
     {
         // Step must be positive. Math.Min only pulls values back when rounding pushes them past
-        // max.
+        // max. Values only rise, as the collision row sweep of ExactBottomRightPosition requires.
         var count = (int)Math.Floor((max - min) / step);
         for (var i = 0; i <= count; i++)
         {
             var value = min + i * step;
             yield return Math.Min(value, max);
-            if (i > 0 && value - step > min + Eps)
-                yield return value - step;
         }
     }
 
