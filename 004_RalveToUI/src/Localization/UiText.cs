@@ -85,6 +85,7 @@ public sealed class UiText : ObservableObject
         ["Info"] = "Info",
         ["BetaActivation"] = "Beta activation",
         ["BetaDocuments"] = "Beta documents",
+        ["LocalReports"] = "Local reports",
         ["ShowAdvancedPartSettings"] = "Advanced part settings",
         ["OrderedTotal"] = "Ordered",
         ["NestedTotal"] = "Placed",

@@ -1,5 +1,6 @@
 using Avalonia.Interactivity;
 using RalveTo.Licensing.Beta;
+using RalveTo.UI.Diagnostics.LocalReports;
 using RalveTo.UI.Licensing;
 using RalveTo.UI.Localization;
 
@@ -15,4 +16,7 @@ public partial class MainWindow
 
     private async void OnBetaDocumentsClick(object? sender, RoutedEventArgs e) =>
         await new BetaLegalWindow(UiText.Current.IsEnglish, BetaLegalDocument.TrialTerms).ShowDialog(this);
+
+    private async void OnLocalReportsClick(object? sender, RoutedEventArgs e) =>
+        await new LocalReportsWindow(new ReportReviewService(LocalDiagnostics.DefaultDirectory), UiText.Current.IsEnglish).ShowDialog(this);
 }

@@ -64,7 +64,7 @@ public sealed partial class ReportReviewService
 
     /// <summary>
     /// Sends every report whose decision is Automatic or SendSanitized and whose retry time has
-    /// come; the sanitized form leaves the user's description out.
+    /// come; the sanitized form leaves the job's counts out.
     /// </summary>
     public async Task SendDueAsync(IReportTransport transport, CancellationToken cancellation)
     {
@@ -77,6 +77,8 @@ public sealed partial class ReportReviewService
             && (a.NextUtc is null || a.NextUtc <= now)).ToArray())
         {
             if (reports.FirstOrDefault(r => r.ReportId == approval.ReportId) is not { } report) continue;
+            if (approval.Decision == ReviewDecision.SendSanitized)
+                report = report with { Counts = new(), Steps = [.. report.Steps.Select(s => s with { Counts = new() })] };
             byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(new Envelope(Schema, report, string.Empty), ReviewJsonContext.Default.Envelope);
             var result = await transport.SendAsync(report.ReportId, bytes, cancellation).ConfigureAwait(false);
             var next = result.Delivery switch
