@@ -800,7 +800,7 @@ namespace RalveTo.Nesting
         /// </summary>
         private static void ValidatePartQuantityNesting(IReadOnlyList<PartShape> parts)
         {
-            if (CoreNestingV2ConstraintPolicy.ConstraintsRequireProducer(parts) ||
+            if (!CoreNestingV2ConstraintPolicy.SupportsParts(parts) ||
                 parts.Any(static part => part.GrainLocked ||
                     part.Outline.Any(static point => !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.X) ||
                                                      !CoreNestingV2ConstraintPolicy.IsNfpEligibleCoordinate(point.Y)) ||
