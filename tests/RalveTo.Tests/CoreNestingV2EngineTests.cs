@@ -61,4 +61,28 @@ public class CoreNestingV2EngineTests
         Assert.Single(groupSheets);
         Assert.Equal(3, groupSheets[0].Placed.Count(placed => placed.Candidate.Part.PriorityGroup == "G"));
     }
+
+    [Fact]
+    public void Part_larger_than_every_sheet_comes_back_unplaced()
+    {
+        var fits = PartShape.Create("fits", Rectangle(0, 0, 50, 50));
+        var huge = PartShape.Create("huge", Rectangle(0, 0, 150, 150));
+
+        var result = Nest([fits, huge], [new SheetDefinition(100, 100, Quantity: 2)], Settings);
+
+        Assert.Equal("huge", Assert.Single(result.Unplaced).Id);
+        Assert.Equal(1, result.UsedSheetCount);
+    }
+
+    [Fact]
+    public void Watchdog_timeout_that_is_not_positive_is_rejected()
+    {
+        var engine = new CoreNestingV2Engine(searchOptions: new CoreNestingV2SearchOptions(WatchdogTimeout: TimeSpan.Zero));
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => engine.Nest(
+            [PartShape.Create("part", Rectangle(0, 0, 10, 10))],
+            [new SheetDefinition(100, 100)],
+            Settings,
+            TestContext.Current.CancellationToken));
+    }
 }
