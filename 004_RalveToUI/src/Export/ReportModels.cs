@@ -1,5 +1,6 @@
 using RalveTo.Core;
 using RalveTo.Dxf;
+using RalveTo.UI.ViewModels;
 
 namespace RalveTo.UI.Export;
 
