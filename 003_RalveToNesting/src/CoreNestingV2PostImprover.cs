@@ -694,7 +694,7 @@ internal static partial class CoreNestingV2PostImprover
         return moved ? result with { Sheets = sheets } : null;
     }
 
-    private sealed record ProposalEvaluation(
+    internal sealed record ProposalEvaluation(
         CoreNestingV2Result Result,
         CoreNestingV2Result Candidate,
         int UsedSheetCount,
@@ -705,7 +705,7 @@ internal static partial class CoreNestingV2PostImprover
     /// passes the final safety check. No proposal, a lost or extra part, or a collision leaves the
     /// current best in place, unscored.
     /// </summary>
-    private static ProposalEvaluation EvaluateProposal(
+    internal static ProposalEvaluation EvaluateProposal(
         CoreNestingV2Result best,
         CoreNestingV2Result? candidate,
         NestingSettings settings,
