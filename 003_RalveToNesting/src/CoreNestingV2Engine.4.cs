@@ -404,7 +404,7 @@ public sealed partial class CoreNestingV2Engine
             }
 
             // Positions are checked in ascending scaled X then Y so tie handling in
-            // IsBetterPairPlacement sees a stable order.
+            // IsBetter sees a stable order.
             foreach (var position in positions
                          .OrderBy(position => position.Key.X)
                          .ThenBy(position => position.Key.Y))

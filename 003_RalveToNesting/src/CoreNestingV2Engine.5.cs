@@ -591,8 +591,8 @@ namespace RalveTo.Nesting
                         continue;
                     }
                     // Every search result is checked again against the sheet edges and a trial
-                    // place before it is accepted, whichever search produced it. TryPlacePart
-                    // returning non-null means the place failed.
+                    // place before it is accepted, whichever search produced it. FirstBlocker
+                    // returning a part means the place failed.
                     if (!IsWithinSheet(candidate, position.Value.X, position.Value.Y, sheet) ||
                         sheet.FirstBlocker(candidate, position.Value.X, position.Value.Y, partArea, settings.AllowHoleNesting) is not null)
                     {
