@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using RalveTo.UI;
 using RalveTo.UI.Diagnostics.LocalReports;
 using RalveTo.UI.Diagnostics.Usage;
+using RalveTo.UI.ViewModels;
 using RalveTo.UI.Views;
 using Xunit;
 
@@ -133,5 +134,27 @@ public class LocalReportsTests
         Assert.Equal(2, service.Requests.Count);
         Assert.All(service.Requests, r => Assert.Equal(("POST", "/v1/usage", "Bearer token"), (r.Method, r.Path, r.Authorization)));
         Assert.Contains("\"outcome\":\"Completed\"", service.Requests[1].Body);
+    }
+
+    [AvaloniaFact]
+    public async Task A_support_list_whose_last_message_is_from_admin_marks_the_info_button()
+    {
+        var main = App.CreateMainWindow();
+        main.Show();
+        var model = (MainViewModel)main.DataContext!;
+        using var service = new Loopback(index => (200, index == 0
+            ? """[{"id":"1","subject":"Import","lastRole":"user"}]"""
+            : """[{"id":"1","subject":"Import","lastRole":"user"},{"id":"2","subject":"Export","lastRole":"admin"}]"""));
+        using var support = new SupportTransport(new Uri(service.Origin, "/v1/support"), "token", true);
+
+        await model.RefreshSupportRepliesAsync(support, CancellationToken.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(model.HasSupportReplies);
+        await model.RefreshSupportRepliesAsync(support, CancellationToken.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(model.HasSupportReplies);
+        Assert.Equal("Info •", main.FindControl<Button>("InfoButton")!.Content);
+        Assert.Equal(("GET", "Bearer token"), (service.Requests[1].Method, service.Requests[1].Authorization));
     }
 }

@@ -94,18 +94,7 @@ public partial class MainViewModel : ViewModelBase
                         using var support = new SupportTransport(new Uri(
                             BetaReports!.ServiceOrigin, "/v1/support"), credential,
                             BetaClient.Configuration.IsLocalDevelopment);
-                        var list = await support.ListAsync(token).ConfigureAwait(false);
-                        // A thread counts as answered when its last message came from the admin
-                        // role.
-                        bool reply = System.Array.Exists(list, t => t.LastRole == "admin");
-                        // Bound properties must change on the UI thread. The flag is set there
-                        // too, so its getters never see a half-finished update.
-                        Dispatcher.UIThread.Post(() =>
-                        {
-                            _hasSupportReplies = reply;
-                            OnPropertyChanged(nameof(HasSupportReplies));
-                            OnPropertyChanged(nameof(SupportInfoLabel));
-                        });
+                        await RefreshSupportRepliesAsync(support, token).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
                     catch { nextSupportCheck = DateTimeOffset.UtcNow.AddDays(1); }
@@ -114,6 +103,22 @@ public partial class MainViewModel : ViewModelBase
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch { /* local reports and nesting remain usable */ }
+    }
+    /// <summary>Reads the support list and marks Info when a thread has an answer.</summary>
+    internal async Task RefreshSupportRepliesAsync(SupportTransport support, CancellationToken token)
+    {
+        var list = await support.ListAsync(token).ConfigureAwait(false);
+        // A thread counts as answered when its last message came from the admin
+        // role.
+        bool reply = System.Array.Exists(list, t => t.LastRole == "admin");
+        // Bound properties must change on the UI thread. The flag is set there
+        // too, so its getters never see a half-finished update.
+        Dispatcher.UIThread.Post(() =>
+        {
+            _hasSupportReplies = reply;
+            OnPropertyChanged(nameof(HasSupportReplies));
+            OnPropertyChanged(nameof(SupportInfoLabel));
+        });
     }
     internal void ReportBetaError(string message) => ShowOperationNotice(message);
     internal bool HasValidBetaFileLicense
