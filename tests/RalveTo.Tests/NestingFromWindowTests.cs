@@ -57,6 +57,20 @@ public class NestingFromWindowTests
     }
 
     [AvaloniaFact]
+    public async Task Identical_sheets_show_once_with_their_count()
+    {
+        var (_, model) = Open(PartShape.Rectangle("Quarter", 480, 230, quantity: 12));
+        model.SheetSetup[0].Quantity = 5;
+
+        await NestAsync(model);
+
+        var sheet = Assert.Single(model.Sheets);
+        Assert.Equal((3, 4), (sheet.Multiplicity, sheet.Parts.Count));
+        Assert.Equal("3", model.SheetCountDisplay);
+        Assert.Equal(12, model.NestedTotal);
+    }
+
+    [AvaloniaFact]
     public async Task A_part_too_big_for_every_sheet_is_asked_about_and_shows_as_missing()
     {
         var (_, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 2), PartShape.Rectangle("Huge", 3000, 3000, quantity: 1));

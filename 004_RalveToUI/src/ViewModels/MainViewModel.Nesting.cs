@@ -126,7 +126,13 @@ public partial class MainViewModel
         _lastResult = result;
         _restoredElapsedTicks = null;
         Sheets.Clear();
-        foreach (var sheet in result.Sheets.Where(s => s.IsUsed)) Sheets.Add(ToEditableSheet(sheet, settings, Sheets.Count + 1));
+        // Identical consecutive sheets are shown once, with the number of copies.
+        var used = result.Sheets.Where(s => s.IsUsed).ToArray();
+        for (int i = 0, copies; i < used.Length; i += copies)
+        {
+            for (copies = 1; i + copies < used.Length && SameLayout(used[i], used[i + copies]); copies++) { }
+            Sheets.Add(ToEditableSheet(used[i], settings, FirstSheetNumber(Sheets.Count), copies));
+        }
         // Placements are counted to their rows by the outline every copy of a row shares, as the
         // run protection keys its rows: the engine's copy ids carry its own copy tag.
         var rows = new Dictionary<Point2D[], PartSetupItem>(ReferenceEqualityComparer.Instance);
@@ -164,7 +170,7 @@ public partial class MainViewModel
     /// One result sheet in sheet coordinates. A part is marked when the sheet's material or
     /// thickness does not take it, or when it reaches into the edge margins.
     /// </summary>
-    private EditableSheet ToEditableSheet(SheetInstance sheet, NestingSettings settings, int number)
+    private EditableSheet ToEditableSheet(SheetInstance sheet, NestingSettings settings, long number, int copies)
     {
         bool en = Texts.IsEnglish;
         double maxX = sheet.OriginX + sheet.Width - sheet.MarginRight, maxY = sheet.OriginY + sheet.Height - sheet.MarginTop;
@@ -176,14 +182,21 @@ public partial class MainViewModel
                 ? (en ? "reaches into the edge margin" : "ulottuu reunavaraan") : null;
         return new EditableSheet
         {
-            Name = $"{(en ? "Sheet" : "Aihio")} {number} · {Measurements.Current.Size(sheet.Width, sheet.Height)} · {sheet.Placed.Count} {(en ? "pcs" : "kpl")}",
-            Width = sheet.Width, Height = sheet.Height, Gap = sheet.ResolveGap(settings.MinGap),
+            Name = $"{(en ? "Sheet" : "Aihio")} {number}{(copies > 1 ? $" × {copies}" : string.Empty)} · {Measurements.Current.Size(sheet.Width, sheet.Height)} · {sheet.Placed.Count} {(en ? "pcs" : "kpl")}",
+            Multiplicity = copies, Width = sheet.Width, Height = sheet.Height, Gap = sheet.ResolveGap(settings.MinGap),
             MarginLeft = sheet.MarginLeft, MarginRight = sheet.MarginRight, MarginBottom = sheet.MarginBottom, MarginTop = sheet.MarginTop,
             Material = sheet.Material, Thickness = sheet.Thickness,
             Parts = [.. sheet.Placed.Select(p => new EditablePart(p.Candidate.Part, p.Candidate.AngleDegrees, p.MinX - sheet.OriginX,
                 p.MinY - sheet.OriginY, Local(p.Outline), [.. p.Holes.Select(h => Local(h.Points))], Problem(p)))],
         };
     }
+
+    /// <summary>Same size and stock, and the same parts (by outline) at the same angles and places.</summary>
+    private static bool SameLayout(SheetInstance a, SheetInstance b)
+        => a.Width == b.Width && a.Height == b.Height && a.Material == b.Material && a.Thickness == b.Thickness
+            && a.Placed.Count == b.Placed.Count && a.Placed.Zip(b.Placed).All(pair => ReferenceEquals(pair.First.Candidate.Part.Outline, pair.Second.Candidate.Part.Outline)
+                && pair.First.Candidate.AngleDegrees == pair.Second.Candidate.AngleDegrees
+                && pair.First.MinX - a.OriginX == pair.Second.MinX - b.OriginX && pair.First.MinY - a.OriginY == pair.Second.MinY - b.OriginY);
 
     /// <summary>Number of the first physical sheet a result sheet stands for, counting earlier sheets' copies.</summary>
     private long FirstSheetNumber(int sheetIndex) => 1 + Sheets.Take(sheetIndex).Sum(s => (long)s.Multiplicity);
