@@ -551,8 +551,6 @@ internal static partial class CoreNestingV2PostImprover
         {
             var value = max - i * step;
             yield return Math.Max(value, min);
-            if (i > 0 && value + step < max - Eps)
-                yield return value + step;
         }
     }
 

@@ -133,7 +133,9 @@ internal static class CoreNestingV2ProductionPipeline
         IProgress<CoreNestingV2RollingProgress>? progress)
     {
         var options = CreateOptions(settings, performanceMode, false);
-        var prepared = CalculationTwins.Create(parts, ConservativeContourSimplifier.ConfiguredToleranceMm);
+        // Windows take the job copy by copy, so quantities are expanded into single copies first.
+        var prepared = CalculationTwins.Create(PolygonNestingEngine.ExpandQuantities(parts),
+            ConservativeContourSimplifier.ConfiguredToleranceMm);
         var preprocessing = Preprocess(prepared, settings, options, cancellationToken);
         var rolling = CoreNestingV2RollingBatchRunner.Run(prepared, sheets, settings, options, cancellationToken,
             progress, RollingWindowSize,

@@ -127,9 +127,10 @@ public sealed class NestingRunProtection
     {
         if (!rows.TryGetValue(part.Outline, out var known)) return -1;
         // A filtered or split part matches either by identical Id or by an Id that begins with the
-        // source Id followed by "::". When several rows share one outline, a match counts only if
-        // it is unique; otherwise -1 is returned and the checkpoint is rejected.
-        var matches = known.Where(row => part.Id == parts[row].Id || part.Id.StartsWith(parts[row].Id + "::", StringComparison.Ordinal)).ToArray();
+        // source Id followed by the copy separator the quantity expansion writes. When several rows
+        // share one outline, a match counts only if it is unique; otherwise -1 is returned and the
+        // checkpoint is rejected.
+        var matches = known.Where(row => part.Id == parts[row].Id || part.Id.StartsWith(parts[row].Id + vj.avp.nh(), StringComparison.Ordinal)).ToArray();
         return matches.Length == 1 ? matches[0] : -1;
     }
 

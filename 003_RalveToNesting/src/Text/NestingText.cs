@@ -12,7 +12,7 @@ internal static class NestingText
     internal static string TailStage() => "Tail";
     internal static string RenumberStage() => "Renumber";
     internal static string DefaultPriorityGroup() => "";
-    internal static string InstanceSeparator() => "#";
+    internal static string InstanceSeparator() => vj.avp.nh();
     internal static string SentenceEnd() => ".";
 
     internal static string InvalidOptions() => "options";
