@@ -12,8 +12,10 @@ using Xunit;
 namespace RalveTo.Tests;
 
 /// <summary>Export of the result sheets: DXF per nesting or combined, the PDF report, common lines.</summary>
-public class ExportTests
+public sealed class ExportTests : IDisposable
 {
+    private readonly string _folder = Directory.CreateTempSubdirectory("ralveto-export").FullName;
+
     // A 100 x 40 slot with a round right end (a half circle out to x = 120), as a DXF gives it.
     private const string SlotDxf = "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n90\n4\n70\n1\n10\n0\n20\n0\n10\n100\n20\n0\n42\n1\n10\n100\n20\n40\n10\n0\n20\n40\n0\nENDSEC\n0\nEOF\n";
 
@@ -34,10 +36,10 @@ public class ExportTests
         })],
     };
 
-    private static string Folder() => Directory.CreateTempSubdirectory("ralveto-export").FullName;
-
     private static (double MinX, double MinY, double MaxX, double MaxY) Bounds(Point2D[] points)
         => (points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
+
+    public void Dispose() => Directory.Delete(_folder, true);
 
     [AvaloniaFact]
     public void Separate_files_give_a_dxf_per_nesting_with_the_parts_at_their_placed_positions()
@@ -47,11 +49,10 @@ public class ExportTests
         var model = Model(slot, plate);
         model.Sheets.Add(Sheet((slot, 0, 10, 20)));
         model.Sheets.Add(Sheet((slot, 90, 50, 30), (plate, 0, 300, 30)));
-        string folder = Folder();
+        
+        var written = model.ExportNesting(new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.SeparateFiles), false, Path.Combine(_folder, "job.dxf"));
 
-        var written = model.ExportNesting(new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.SeparateFiles), false, Path.Combine(folder, "job.dxf"));
-
-        Assert.Equal([Path.Combine(folder, "job_1.dxf"), Path.Combine(folder, "job_2.dxf")], written);
+        Assert.Equal([Path.Combine(_folder, "job_1.dxf"), Path.Combine(_folder, "job_2.dxf")], written);
         var first = new DxfReader().Import(written[0]).Part!;
         var second = new DxfReader().Import(written[1]).Part!;
         // The sheet is the largest contour, so the reader takes it as the outline and the parts as its holes.
@@ -74,7 +75,7 @@ public class ExportTests
         model.Sheets.Add(Sheet((plate, 0, 10, 10)));
         model.Sheets.Add(Sheet((plate, 90, 10, 10)));
 
-        string file = Assert.Single(model.ExportNesting(new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.CombinedFile), false, Path.Combine(Folder(), "all.dxf")));
+        string file = Assert.Single(model.ExportNesting(new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.CombinedFile), false, Path.Combine(_folder, "all.dxf")));
 
         var layers = Regex.Matches(File.ReadAllText(file), "\n8\n(.*)\n").Select(m => m.Groups[1].Value).Distinct();
         Assert.Equal(["1", "2", "3"], layers);
@@ -89,7 +90,7 @@ public class ExportTests
         model.Sheets.Add(Sheet((plate, 0, 10, 10), (plate, 0, 220, 10)));
         model.Sheets.Add(Sheet((plate, 90, 10, 10)));
 
-        string file = Assert.Single(model.ExportNesting(new NestingExportOptions(NestingExportFiles.Pdf, NestingDxfLayout.SeparateFiles), false, Path.Combine(Folder(), "report.pdf")));
+        string file = Assert.Single(model.ExportNesting(new NestingExportOptions(NestingExportFiles.Pdf, NestingDxfLayout.SeparateFiles), false, Path.Combine(_folder, "report.pdf")));
 
         string text = File.ReadAllText(file, System.Text.Encoding.Latin1);
         Assert.StartsWith("%PDF", text);
@@ -119,7 +120,7 @@ public class ExportTests
 
         Assert.False(model.CommonLineIsCurrent);
         Assert.Throws<InvalidOperationException>(() => model.ExportNesting(
-            new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.CombinedFile), true, Path.Combine(Folder(), "common.dxf")));
+            new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.CombinedFile), true, Path.Combine(_folder, "common.dxf")));
         Assert.Equal(string.Empty, model.CommonLineStatus);
         Assert.Equal(model.Texts["CommonLineApprovalRequired"], model.OperationNotice);
     }

@@ -16,8 +16,9 @@ public sealed record NestingExportOptions(NestingExportFiles Files, NestingDxfLa
 /// </summary>
 public static class NestingExportPreferences
 {
+    /// <summary>Created when missing: an absent settings folder would give an empty, relative path.</summary>
     public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalveTo", "export.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RalveTo", "export.json");
 
     public static NestingExportOptions Load(string? path)
     {

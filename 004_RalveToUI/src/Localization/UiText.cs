@@ -183,7 +183,7 @@ public sealed class UiText : ObservableObject
         ["ExportPdfProductionReport"] = "PDF production report",
         ["ExportPerSheetLayout"] = "One file per nesting",
         ["ExportNothing"] = "Nothing to export yet: nest the parts first.",
-        ["ExportWritten"] = "Exported {0} files: {1}",
+        ["ExportWritten"] = "Files written ({0}): {1}",
         ["ApproveCommonLines"] = "Approve common lines",
         ["TipCancel"] = "Close without exporting",
         ["TipCombinedFile"] = "Every nesting on its own layer in one DXF file",

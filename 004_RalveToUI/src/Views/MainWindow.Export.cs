@@ -40,5 +40,10 @@ public partial class MainWindow
         }
     }
 
-    private void OnApproveCommonLinesClick(object? sender, RoutedEventArgs e) => ViewModel?.ApproveCommonLines();
+    private void OnApproveCommonLinesClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is not { } vm) return;
+        vm.ApproveCommonLines();
+        vm.ShowOperationNotice(vm.CommonLineStatus);
+    }
 }
