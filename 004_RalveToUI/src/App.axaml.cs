@@ -13,7 +13,11 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            desktop.MainWindow = CreateMainWindow();
+        {
+            var window = CreateMainWindow();
+            desktop.MainWindow = window;
+            StartSession(desktop, window);
+        }
         base.OnFrameworkInitializationCompleted();
     }
 

@@ -55,7 +55,7 @@ public sealed class CurrentNestingRecovery : IDisposable
         // sheet with OriginX 1200 is saved as 50.
         var sheets = snapshot is null ? [] : snapshot.Sheets.Select(s => new JobSheet(s.Width, s.Height, s.MarginLeft, s.MarginRight, s.MarginBottom, s.MarginTop, s.ResolveGap(settings.MinGap), settings.AllowHoleNesting, s.Thickness, 1, Constants.RecoverySheetLabel(), false, s.CuttingToolDiameter ?? settings.ResolvedRemnantCutToolDiameter, [.. s.Placed.Select(p => new JobPlacement(CopyRow(p.Candidate.Part), p.Candidate.AngleDegrees, p.MinX - s.OriginX, p.MinY - s.OriginY))], [], s.Material, s.Stock, s.CuttingToolDiameter)).ToArray();
         // Elapsed ticks are null when no snapshot exists, as on the initial save.
-        return input with { SavedUtc = DateTimeOffset.UtcNow, Geometries = [.. geometries], Shapes = [.. shapes], Sheets = sheets, Calculation = new(input.Calculation.Header, Constants.RecoveryCalculationStatus(), Constants.RecoveryCalculationDetail(), report, 0, SheetRemnantShapeKind.Irregular, snapshot?.Elapsed.Ticks) };
+        return input with { SavedUtc = DateTimeOffset.UtcNow, Geometries = [.. geometries], Shapes = [.. shapes], Sheets = sheets, Calculation = new(input.Calculation.Header, Constants.RecoveryCalculationStatus(), Constants.RecoveryCalculationDetail(), report, 0, SheetRemnantShapeKind.None, snapshot?.Elapsed.Ticks) };
     }
 
     /// <summary>Builds a plain-text report of a nesting run for the recovery copy.</summary>

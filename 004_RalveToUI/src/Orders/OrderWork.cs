@@ -46,7 +46,7 @@ public static class OrderWork
             PartShape shape = line.Part.Shape();
             string partNumber = (line.Caption + Scanner.Separator + line.Part.Reference.PartNumber
                 + Scanner.Revision + line.Part.Reference.Revision).Replace('#', '_');
-            PartShape setupShape = shape.With(quantity: RemainingQuantity(line), partNumber: partNumber);
+            PartShape setupShape = shape.With(quantity: RemainingQuantity(line), id: partNumber);
             return (line, setupShape);
         }).ToArray();
         var added = new List<PartSetupItem>();

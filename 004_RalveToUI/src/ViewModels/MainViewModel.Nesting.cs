@@ -6,6 +6,7 @@ using RalveTo.Nesting;
 using RalveTo.UI.Diagnostics.LocalReports;
 using RalveTo.UI.Diagnostics.Usage;
 using RalveTo.UI.Editing;
+using RalveTo.UI.Jobs;
 
 namespace RalveTo.UI.ViewModels;
 
@@ -80,7 +81,9 @@ public partial class MainViewModel
             settings.KerfWidth, settings.ToolMargin, settings.AngleStepDegrees);
         LocalDiagnostics.Record(ReportStage.Nesting, counts);
         var clock = Stopwatch.StartNew();
-        var protection = new NestingRunProtection(parts, sheets, settings);
+        using var recovery = OpenRecovery(settings);
+        var protection = new NestingRunProtection(parts, sheets, settings, recovery is null ? null
+            : snapshot => recovery.Save(snapshot, CurrentNestingRecovery.Report(snapshot, null, null, parts)));
         UsageOutcome outcome = UsageOutcome.Failed;
         try
         {
@@ -113,6 +116,7 @@ public partial class MainViewModel
         finally
         {
             _reportStorageFailed = protection.StorageError is not null;
+            if (outcome == UsageOutcome.Completed) SaveRecoveryResult(recovery);
             _usageTracker?.Record(outcome, parts.Count, parts.Sum(p => (long)p.Quantity), Sheets.Sum(s => s.Multiplicity), clock.Elapsed);
             RefreshUsageTracking();
             OnPropertyChanged(nameof(UserCalculationReport));

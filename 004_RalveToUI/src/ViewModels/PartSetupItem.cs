@@ -85,6 +85,10 @@ public sealed class PartSetupItem : ViewModelBase
     public string PriorityGroup { get => _priorityGroup; set => SetProperty(ref _priorityGroup, value ?? string.Empty); }
     public bool RequireSameSheet { get => _requireSameSheet; set => SetProperty(ref _requireSameSheet, value); }
     public decimal GroupWasteAllowance { get => _groupWasteAllowance; set => SetProperty(ref _groupWasteAllowance, value); }
+    /// <summary>The library part this row's shape is, when it came from the shape library.</summary>
+    public Library.PartReference? LibraryReference { get; set; }
+    /// <summary>The order line this row was loaded from; null for a row not loaded from an order.</summary>
+    public Orders.OrderReference? OrderReference { get; set; }
 
     /// <summary>Copies requested: the quantity as a whole number.</summary>
     public int Ordered => (int)(Quantity ?? 0);
