@@ -119,9 +119,22 @@ public sealed class ExportTests : IDisposable
         model.Sheets[0] = Sheet((plate, 0, 10, 10), (plate, 0, 300, 10));
 
         Assert.False(model.CommonLineIsCurrent);
+        Assert.Empty(MainViewModel.FindCommonLines(model.Sheets[0].Parts, kerf));
         Assert.Throws<InvalidOperationException>(() => model.ExportNesting(
             new NestingExportOptions(NestingExportFiles.Dxf, NestingDxfLayout.CombinedFile), true, Path.Combine(_folder, "common.dxf")));
         Assert.Equal(string.Empty, model.CommonLineStatus);
         Assert.Equal(model.Texts["CommonLineApprovalRequired"], model.OperationNotice);
+    }
+
+    [Fact]
+    public void Export_preferences_come_back_as_saved_and_an_unreadable_file_gives_the_default()
+    {
+        string path = Path.Combine(_folder, "settings", "export.json");
+
+        NestingExportPreferences.Save(new NestingExportOptions(NestingExportFiles.Pdf, NestingDxfLayout.CombinedFile), path);
+
+        Assert.Equal(new NestingExportOptions(NestingExportFiles.Pdf, NestingDxfLayout.CombinedFile), NestingExportPreferences.Load(path));
+        File.WriteAllText(path, "{");
+        Assert.Equal(new NestingExportOptions(NestingExportFiles.DxfAndPdf, NestingDxfLayout.SeparateFiles), NestingExportPreferences.Load(path));
     }
 }

@@ -114,19 +114,25 @@ public partial class MainViewModel
     internal static List<(Point2D Start, Point2D End)> FindCommonLines(IReadOnlyList<EditablePart> parts, double kerf)
     {
         var lines = new List<(Point2D, Point2D)>();
+        var bounds = parts.Select(p => GeometryMath.Bounds(p.Outline)).ToArray();
+        double reach = kerf + CommonLineTolerance;
         for (int i = 0; i < parts.Count; i++)
             for (int j = i + 1; j < parts.Count; j++)
+            {
+                // Parts whose boxes stand farther apart than a cut have no edge to share.
+                if (bounds[j].MinX > bounds[i].MaxX + reach || bounds[i].MinX > bounds[j].MaxX + reach
+                    || bounds[j].MinY > bounds[i].MaxY + reach || bounds[i].MinY > bounds[j].MaxY + reach) continue;
                 foreach (var (a0, a1) in Edges(parts[i].Outline))
                     foreach (var (b0, b1) in Edges(parts[j].Outline))
                     {
                         double length = Distance(a0, a1);
                         if (length <= CommonLineTolerance) continue;
                         // Unit direction and left normal of edge a; b must run the other way, both its
-                        // ends the kerf width from a's line (which makes it parallel).
+                        // ends the kerf width from a's line on one side (which makes it parallel).
                         double ux = (a1.X - a0.X) / length, uy = (a1.Y - a0.Y) / length;
                         if (ux * (b1.X - b0.X) + uy * (b1.Y - b0.Y) >= 0) continue;
                         double d0 = (b0.X - a0.X) * -uy + (b0.Y - a0.Y) * ux, d1 = (b1.X - a0.X) * -uy + (b1.Y - a0.Y) * ux;
-                        if (Math.Abs(Math.Abs(d0) - kerf) > CommonLineTolerance || Math.Abs(Math.Abs(d1) - kerf) > CommonLineTolerance) continue;
+                        if (d0 * d1 <= 0 || Math.Abs(Math.Abs(d0) - kerf) > CommonLineTolerance || Math.Abs(Math.Abs(d1) - kerf) > CommonLineTolerance) continue;
                         double t0 = Math.Max(0, Math.Min((b0.X - a0.X) * ux + (b0.Y - a0.Y) * uy, (b1.X - a0.X) * ux + (b1.Y - a0.Y) * uy));
                         double t1 = Math.Min(length, Math.Max((b0.X - a0.X) * ux + (b0.Y - a0.Y) * uy, (b1.X - a0.X) * ux + (b1.Y - a0.Y) * uy));
                         if (t1 - t0 <= CommonLineTolerance) continue;
@@ -134,6 +140,7 @@ public partial class MainViewModel
                         lines.Add((new Point2D(a0.X + ux * t0 - uy * half, a0.Y + uy * t0 + ux * half),
                             new Point2D(a0.X + ux * t1 - uy * half, a0.Y + uy * t1 + ux * half)));
                     }
+            }
         return lines;
 
         static IEnumerable<(Point2D, Point2D)> Edges(Point2D[] ring) => ring.Select((p, k) => (p, ring[(k + 1) % ring.Length]));
