@@ -394,7 +394,7 @@ public static class PatternBatchResearch
             || part.IsOptional
             || part.ToleranceCopyKind != ToleranceCopyKind.None
             || part.PriorityGroup.Length != 0
-            || part.GroupingMode == PartGroupingMode.PreferSameSheet))
+            || part.GroupingMode == PartGroupingMode.RequireSameSheet))
         {
             return NestingText.PartOptionsUnsupported();
         }
