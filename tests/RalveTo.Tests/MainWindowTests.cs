@@ -60,16 +60,16 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void Emptied_sheet_quantity_keeps_its_value()
+    public void Emptied_sheet_priority_keeps_its_value()
     {
         var (window, model) = Open();
-        model.SheetSetup[0].Quantity = 4;
+        model.SheetSetup[0].Priority = 4;
         var quantity = Row(window, "SheetList", 0).GetVisualDescendants().OfType<AdaptiveNumericUpDown>()
             .Single(n => n.Value == 4);
 
         quantity.Value = null;
 
-        Assert.Equal(4, model.SheetSetup[0].Quantity);
+        Assert.Equal(4, model.SheetSetup[0].Priority);
     }
 
     [AvaloniaFact]

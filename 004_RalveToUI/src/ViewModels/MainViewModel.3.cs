@@ -4,6 +4,7 @@ using System.Globalization;
 using RalveTo.Core;
 using RalveTo.UI.Editing;
 using RalveTo.UI.Localization;
+using RalveTo.UI.Settings;
 
 namespace RalveTo.UI.ViewModels;
 
@@ -23,8 +24,9 @@ public partial class MainViewModel : ViewModelBase
 
     public MainViewModel()
     {
-        // One sheet row to fill in; its size starts empty.
-        SheetSetup.Add(new SheetSetupItem());
+        // The user's saved defaults, or one sheet row to fill in, its size empty.
+        ApplyUserDefaults(UserDefaultsStore.Load());
+        UiText.Current.PropertyChanged += (_, _) => OnTextsChanged();
         UpdateStats();
     }
 

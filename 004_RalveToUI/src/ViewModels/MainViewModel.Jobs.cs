@@ -81,8 +81,8 @@ public partial class MainViewModel
         var parts = PartSetup.Select(p => new JobPartRow(ShapeRow(p.Shape), p.SourcePath, p.Quantity, p.Priority, p.Plus, p.Minus, p.Thickness,
             p.GrainLocked, p.PriorityGroup, p.RequireSameSheet, p.GroupWasteAllowance, p.Material, p.LibraryReference, p.OrderReference,
             p.ImportWasRepaired, p.ImportHasWarnings)).ToArray();
-        var stock = SheetSetup.Select(s => new JobStockRow(s.Width ?? 0, s.Height ?? 0, s.Quantity, 500, s.IsSelected,
-            (decimal)PartShape.DefaultThickness, CuttingToolId: s.SelectedCuttingTool?.Id)).ToArray();
+        var stock = SheetSetup.Select(s => new JobStockRow(s.Width ?? 0, s.Height ?? 0, s.Quantity, s.Priority ?? 500, s.IsSelected,
+            s.Thickness ?? (decimal)PartShape.DefaultThickness, s.Material, CuttingToolId: s.SelectedCuttingTool?.Id)).ToArray();
         var tools = SheetSetup.Select(s => s.SelectedCuttingTool).OfType<CuttingToolItem>().DistinctBy(t => t.Id)
             .Select(t => new UserCuttingTool(t.Id, t.Name, t.Diameter)).ToArray();
         var settings = BuildSettings();
@@ -141,6 +141,7 @@ public partial class MainViewModel
             SheetSetup.Add(new SheetSetupItem
             {
                 Width = s.Width > 0 ? s.Width : null, Height = s.Height > 0 ? s.Height : null, Quantity = s.Quantity, IsSelected = s.Enabled,
+                Priority = s.Priority, Thickness = s.Thickness > 0 ? s.Thickness : null, Material = s.Material,
                 AvailableCuttingTools = tools, SelectedCuttingTool = tools.FirstOrDefault(t => t.Id == s.CuttingToolId),
             });
         Sheets.Clear();

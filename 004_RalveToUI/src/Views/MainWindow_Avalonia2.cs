@@ -93,8 +93,8 @@ namespace RalveTo.UI.Views
 					ColumnDefinitions = new ColumnDefinitions("24,24,*,*,68,66,54,102"),
 					Margin = new Thickness(0.0, 1.0, 0.0, 1.0)
 				};
-				// Column order in the row grid: remove, select, width, margin, gap, height,
-				// quantity, note, with widths 24, 24, *, *, 68, 66, 54, 102.
+				// Column order in the row grid: remove, select, width, height, thickness, quantity,
+				// priority, material, with widths 24, 24, *, *, 68, 66, 54, 102.
 				panel.Children.Add(rowGrid);
 
 				var removeButton = new Button
@@ -119,7 +119,7 @@ namespace RalveTo.UI.Views
 
 				var widthInput = new LengthInput { Margin = new Thickness(0.0, 0.0, 3.0, 0.0) };
 				Grid.SetColumn(widthInput, 2);
-				// Width, margin, gap and note follow IsSelected; height and quantity stay editable
+				// Width, height, thickness and material follow IsSelected; quantity and priority stay editable
 				// either way.
 				widthInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
 				widthInput.Classes.Add("compact");
@@ -130,19 +130,19 @@ namespace RalveTo.UI.Views
 				Grid.SetColumn(marginInput, 3);
 				marginInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
 				marginInput.Classes.Add("compact");
-				marginInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("MarginX", "KeepNumericValueWhenEmpty"));
+				marginInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Height", "KeepNumericValueWhenEmpty"));
 				rowGrid.Children.Add(marginInput);
 
 				var gapInput = new LengthInput();
 				Grid.SetColumn(gapInput, 4);
 				gapInput.Classes.Add("compact");
 				gapInput.Classes.Add("decimalvalue");
-				// Unlike the other numeric fields, the gap may stay empty: PreserveNullWhenEmpty
+				// Unlike the other numeric fields, the thickness may stay empty: PreserveNullWhenEmpty
 				// passes null through, and the placeholder shows the OverallLabel text in its
 				// place.
-				gapInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("HalfSheetGap", "OptionalThickness"));
+				gapInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Thickness", "OptionalThickness"));
 				gapInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
-				// The gap accepts 0 to 500 mm in steps of 0.5, so 2.5 steps up to 3.0.
+				// The thickness accepts 0 to 500 mm in steps of 0.5, so 2.5 steps up to 3.0.
 				gapInput.MinimumMillimetres = 0m;
 				gapInput.MaximumMillimetres = 500m;
 				gapInput.IncrementMillimetres = 0.5m;
@@ -154,8 +154,8 @@ namespace RalveTo.UI.Views
 				var heightInput = new AdaptiveNumericUpDown();
 				Grid.SetColumn(heightInput, 5);
 				heightInput.Classes.Add("compact");
-				heightInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Height", "KeepNumericValueWhenEmpty"));
-				// An emptied height field becomes 0 rather than null.
+				heightInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Quantity", "KeepNumericValueWhenEmpty"));
+				// An emptied quantity field becomes 0 rather than null.
 				heightInput.DefaultValueWhenEmpty = 0m;
 				heightInput.Maximum = 999999m;
 				heightInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
@@ -164,8 +164,8 @@ namespace RalveTo.UI.Views
 				var quantityInput = new AdaptiveNumericUpDown();
 				Grid.SetColumn(quantityInput, 6);
 				quantityInput.Classes.Add("compact");
-				quantityInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Quantity", "KeepNumericValueWhenEmpty"));
-				// The quantity is held between 1 and 999, so a row can never ask for zero sheets.
+				quantityInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Priority", "KeepNumericValueWhenEmpty"));
+				// The priority is held between 1 and 999.
 				quantityInput.Minimum = 1m;
 				quantityInput.Maximum = 999m;
 				rowGrid.Children.Add(quantityInput);
@@ -173,15 +173,15 @@ namespace RalveTo.UI.Views
 				var noteBox = new TextBox();
 				Grid.SetColumn(noteBox, 7);
 				noteBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
-				// The note is at most 128 characters, and any trimming happens in the text box
-				// before it reaches Note.
-				noteBox.Bind(TextBox.TextProperty, new Binding("Note") { Mode = BindingMode.TwoWay });
+				// The material is at most 128 characters, and any trimming happens in the text box
+				// before it reaches Material.
+				noteBox.Bind(TextBox.TextProperty, new Binding("Material") { Mode = BindingMode.TwoWay });
 				noteBox.MaxLength = 128;
 				noteBox.Margin = new Thickness(3.0, 0.0, 0.0, 0.0);
 				noteBox.Padding = new Thickness(3.0, 1.0, 3.0, 1.0);
 				noteBox.VerticalContentAlignment = VerticalAlignment.Center;
 				noteBox.Bind(TextBox.PlaceholderTextProperty, WindowBinding("OverallLabel"));
-				noteBox.Bind(ToolTip.TipProperty, new Binding("NoteHint"));
+				noteBox.Bind(ToolTip.TipProperty, new Binding("MaterialHint"));
 				rowGrid.Children.Add(noteBox);
 
 				// Cutting tool selection

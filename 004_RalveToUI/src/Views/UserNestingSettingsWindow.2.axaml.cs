@@ -7,14 +7,11 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using RalveTo.UI.Controls;
-using RalveTo.UI.Infrastructure;
 using RalveTo.UI.Localization;
 using RalveTo.UI.ViewModels;
 
 public partial class UserNestingSettingsWindow : Window
 {
-    public UserNestingSettingsWindow() => InitializeComponent();
-
     /// <summary>Row template for one cutting tool: name, diameter and a remove button.</summary>
     public IDataTemplate CuttingToolTemplate =>
         new FuncDataTemplate<CuttingToolItem>((_, _) => BuildCuttingToolRow());
@@ -47,7 +44,7 @@ public partial class UserNestingSettingsWindow : Window
         diameter.MinimumMillimetres = 0m;
         diameter.MaximumMillimetres = 100m;
         diameter.IncrementMillimetres = 0.5m;
-        diameter.Bind(ToolTip.TipProperty, new Binding("Texts.CuttingToolDiameterTip"));
+        diameter.Bind(ToolTip.TipProperty, new Binding("Texts[CuttingToolDiameterTip]"));
         row.Children.Add(diameter);
 
         var remove = new Button
@@ -58,7 +55,7 @@ public partial class UserNestingSettingsWindow : Window
         };
         Grid.SetColumn(remove, 2);
         remove.Click += OnRemoveCuttingTool;
-        remove.Bind(ToolTip.TipProperty, new Binding("Texts.RemoveCuttingToolTip"));
+        remove.Bind(ToolTip.TipProperty, new Binding("Texts[RemoveCuttingToolTip]"));
         row.Children.Add(remove);
 
         return row;

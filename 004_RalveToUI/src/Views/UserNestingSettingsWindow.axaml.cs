@@ -1,13 +1,17 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using System.Globalization;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using RalveTo.Licensing.Beta;
 using RalveTo.UI.Controls;
+using RalveTo.UI.Localization;
 using RalveTo.UI.ViewModels;
 
 namespace RalveTo.UI.Views;
@@ -150,6 +154,7 @@ public partial class UserNestingSettingsWindow : Window
         BtnCloseUserSettings.Bind(ContentProperty, Text("Close"));
         BtnCloseUserSettings.MinWidth = 100;
         BtnCloseUserSettings.Padding = new Thickness(12, 5);
+        BtnCloseUserSettings.Click += (_, _) => Close();
         buttonRow.Children.Add(BtnCloseUserSettings);
 
         bottomBar.Children.Add(buttonRow);
@@ -209,9 +214,9 @@ public partial class UserNestingSettingsWindow : Window
         var tools = new ItemsControl();
         tools.Bind(ItemsControl.ItemsSourceProperty, new Binding("CuttingTools"));
         // Every CuttingToolItem in the list gets its own control tree from
-        // BuildCuttingToolTemplate; the item and the index arguments passed to the template are
+        // BuildCuttingToolRow; the item and the index arguments passed to the template are
         // ignored.
-        tools.ItemTemplate = new FuncDataTemplate<CuttingToolItem>((_, _) => BuildCuttingToolTemplate());
+        tools.ItemTemplate = new FuncDataTemplate<CuttingToolItem>((_, _) => BuildCuttingToolRow());
         editor.Children.Add(tools);
 
         var addTool = new Button();
@@ -283,9 +288,9 @@ public partial class UserNestingSettingsWindow : Window
         editor.Children.Add(SectionHeader("AdvancedOptions", 12));
 
         var autoClose = new CheckBox();
-        autoClose.Bind(ContentProperty, Text("AutoCloseContours"));
-        autoClose.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAutoCloseContoursEnabled"));
-        autoClose.Bind(ToolTip.TipProperty, Text("AutoCloseContoursTooltip"));
+        autoClose.Bind(ContentProperty, Text("HoleNesting"));
+        autoClose.Bind(ToggleButton.IsCheckedProperty, new Binding("IsHoleNestingEnabled"));
+        autoClose.Bind(ToolTip.TipProperty, Text("HoleNestingTooltip"));
         editor.Children.Add(autoClose);
     }
 
@@ -337,7 +342,7 @@ public partial class UserNestingSettingsWindow : Window
     /// Every caption binds through the data context's Strings object, so the text follows whatever
     /// that object exposes. With no data context set, these bindings yield no text.
     /// </summary>
-    private static Binding Text(string key) => new("Strings." + key);
+    private static Binding Text(string key) => new("Strings[" + key + "]");
 
     private static TextBlock SectionHeader(string key, double topMargin)
     {
@@ -391,4 +396,37 @@ public partial class UserNestingSettingsWindow : Window
         input.IncrementMillimetres = increment;
         return input;
     }
+
+    private UserNestingSettingsViewModel? ViewModel => DataContext as UserNestingSettingsViewModel;
+
+    private async void OnSaveNestingDefaultsClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is not { } vm) return;
+        await vm.SaveAsync();
+        ShowNotification("NestingDefaultsSaved");
+    }
+
+    private void OnRemoveNestingDefaultsClick(object? sender, RoutedEventArgs e)
+    {
+        ViewModel?.RemoveDefaults();
+        ShowNotification("NestingDefaultsRemoved");
+    }
+
+    private void ShowNotification(string key)
+    {
+        SettingsSaveNotification.Text = UiText.Current[key];
+        SettingsSaveNotification.Opacity = 1;
+    }
+
+    private void OnAddCuttingTool(object? sender, RoutedEventArgs e) => ViewModel?.AddCuttingTool();
+
+    /// <summary>A preset button's Tag holds its angle without the degree sign.</summary>
+    private void OnRotationPresetClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } vm && sender is Button { Tag: string angle })
+            vm.RotationStepDegrees = decimal.Parse(angle, CultureInfo.InvariantCulture);
+    }
+
+    private async void OnUsagePrivacyClick(object? sender, RoutedEventArgs e) =>
+        await new BetaLegalWindow(UiText.Current.IsEnglish, BetaLegalDocument.Privacy).ShowDialog(this);
 }
