@@ -8,9 +8,12 @@ namespace RalveTo.UI.Settings;
 /// </summary>
 internal static class UserDefaultsStore
 {
-    /// <summary>The folder the file lives in; tests point it at a folder of their own.</summary>
+    /// <summary>
+    /// The folder the file lives in (the settings folder is made when missing, so a new user's
+    /// file does not land in the working folder); tests point it at a folder of their own.
+    /// </summary>
     public static string Folder { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalveTo");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RalveTo");
 
     private static string FilePath => Path.Combine(Folder, "user-defaults.json");
 
