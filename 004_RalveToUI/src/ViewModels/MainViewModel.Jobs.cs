@@ -125,8 +125,8 @@ public partial class MainViewModel
     {
         var document = job.Document;
         foreach (var row in PartSetup.ToArray()) RemovePart(row);
-        if (document.Options.TryGetValue(NestingDefaultsOption, out var defaults))
-            _nestingDefaults = defaults.Deserialize<UserNestingDefaults>() ?? _nestingDefaults;
+        if (document.Options.TryGetValue(NestingDefaultsOption, out var defaults) && defaults.Deserialize<UserNestingDefaults>() is { } settings)
+            ApplySettings(settings, Measurements.Current.Unit);
         foreach (var p in document.Parts)
         {
             var row = AddImportedPart(job.Shapes[p.Shape], p.SourcePath);
@@ -135,14 +135,16 @@ public partial class MainViewModel
             row.GroupWasteAllowance = p.GroupWaste; row.Material = p.Material; row.LibraryReference = p.LibraryReference;
             row.OrderReference = p.OrderReference; row.ImportWasRepaired = p.ImportWasRepaired; row.ImportHasWarnings = p.ImportHasWarnings;
         }
-        var tools = (document.CuttingTools ?? []).Select(t => new CuttingToolItem(t.Id, t.Name, t.Diameter)).ToArray();
+        // The job's tools join the cutting tools the user does not have yet.
+        foreach (var tool in document.CuttingTools ?? [])
+            if (CuttingTools.All(t => t.Id != tool.Id)) CuttingTools.Add(new CuttingToolItem(tool.Id, tool.Name, tool.Diameter));
         SheetSetup.Clear();
         foreach (var s in document.Stock)
-            SheetSetup.Add(new SheetSetupItem
+            AddSheet(new SheetSetupItem
             {
                 Width = s.Width > 0 ? s.Width : null, Height = s.Height > 0 ? s.Height : null, Quantity = s.Quantity, IsSelected = s.Enabled,
                 Priority = s.Priority, Thickness = s.Thickness > 0 ? s.Thickness : null, Material = s.Material,
-                AvailableCuttingTools = tools, SelectedCuttingTool = tools.FirstOrDefault(t => t.Id == s.CuttingToolId),
+                AvailableCuttingTools = CuttingTools, SelectedCuttingTool = CuttingTools.FirstOrDefault(t => t.Id == s.CuttingToolId),
             });
         Sheets.Clear();
         foreach (var sheet in job.Sheets) Sheets.Add(sheet);
@@ -157,7 +159,6 @@ public partial class MainViewModel
         ResetCalculationReportState();
         _lastResult = null;
         _restoredElapsedTicks = calculation.ElapsedTicks;
-        HeaderText = calculation.Header;
         FullReport = calculation.Report;
         CalculationTimeDisplay = calculation.ElapsedTicks is { } ticks ? DurationFormat.Format(TimeSpan.FromTicks(ticks)) : "—";
         RemnantDisplay = CombinedRemnantsDisplay = NestedPartVolumeDisplay = "—";
