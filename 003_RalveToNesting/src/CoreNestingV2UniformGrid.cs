@@ -36,9 +36,11 @@ internal static class CoreNestingV2UniformGrid
         CancellationToken cancellationToken,
         bool promoteReservedSources)
     {
-        var parts = result.Sheets.SelectMany(sheet => sheet.Placed.Select(placed => placed.Candidate.Part))
-            .Concat(result.Unplaced)
-            .ToArray();
+        // The grid fills cells in queue order, so the parts go in the engine's priority order with
+        // each priority group together; the layout order would split groups across sheets.
+        var parts = PriorityGroupingEngine.BuildGroupedSequence(result.Sheets
+            .SelectMany(sheet => sheet.Placed.Select(placed => placed.Candidate.Part))
+            .Concat(result.Unplaced).ToArray(), static _ => 0.0).ToArray();
         if (sheetSource.IsContinuation ||
             parts.Length < 2 ||
             parts.Any(part => part.IsOptional || part.GeometryVersion != parts[0].GeometryVersion))
@@ -130,7 +132,9 @@ internal static class CoreNestingV2UniformGrid
                     }
                 }
 
-                if (promoteReservedSources && sheet.IsUsed)
+                // The next sheets of a used stock row are made real whether or not reserved sources
+                // are promoted; otherwise the grid never reaches a job's second sheet.
+                if (sheet.IsUsed)
                 {
                     DeferredSheetStock.Reify(sheets);
                 }

@@ -100,7 +100,7 @@ public class ProductionNestingRouterTests
     public void Priority_groups_keep_their_order_and_each_stays_on_one_sheet()
     {
         PartShape Group(string id, string group, int priority) =>
-            PartShape.Rectangle(id, 300, 300, quantity: 3).With(priority: priority, priorityGroup: group,
+            PartShape.Rectangle(id, 300, 500, quantity: 3).With(priority: priority, priorityGroup: group,
                 groupingMode: PartGroupingMode.RequireSameSheet);
         PartShape[] parts = [Group("late", "G1", 200), Group("early", "G2", 800)];
 
