@@ -130,15 +130,21 @@ public sealed class SettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Language_change_refreshes_the_window_labels()
+    public void Language_change_refreshes_the_window_labels_and_part_rows()
     {
-        var model = new MainViewModel();
-        var changed = new List<string?>();
-        model.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        var window = App.CreateMainWindow();
+        window.Show();
+        var model = (MainViewModel)window.DataContext!;
+        model.AddImportedPart(PartShape.Rectangle("Bracket", 100, 50), "/parts/bracket.dxf");
+        window.UpdateLayout();
+        var remove = window.FindControl<ItemsControl>("PartList")!.ContainerFromIndex(0)!
+            .GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "×"));
 
         UiText.Current.Language = UiLanguage.Finnish;
+        Dispatcher.UIThread.RunJobs();
 
-        Assert.Contains(string.Empty, changed);
-        Assert.Equal("[RemoveSheetLabel]", model.RemoveSheetLabel);
+        Assert.Equal("[RemoveToolTip]", ToolTip.GetTip(remove));
+        Assert.Equal("[EmptyCuttingToolLabel]", window.GetVisualDescendants().OfType<ComboBox>()
+            .Single(c => c.DataContext is SheetSetupItem).PlaceholderText);
     }
 }

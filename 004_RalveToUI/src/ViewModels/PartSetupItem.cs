@@ -140,10 +140,11 @@ public sealed class PartSetupItem : ViewModelBase
     }
 }
 
-/// <summary>The texts every part row shows, read from the current language.</summary>
-public sealed class PartRowLabels
+/// <summary>The texts every part row shows, read again when the language changes.</summary>
+public sealed class PartRowLabels : ViewModelBase
 {
     public static PartRowLabels Shared { get; } = new();
+    private PartRowLabels() => UiText.Current.PropertyChanged += (_, _) => RefreshTexts();
     public string RemoveToolTip => UiText.Current["RemoveToolTip"];
     public string DefaultPlaceholder => UiText.Current["DefaultPlaceholder"];
     public string FlipToolTip => UiText.Current["FlipToolTip"];
