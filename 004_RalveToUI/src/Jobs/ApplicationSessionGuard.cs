@@ -13,8 +13,11 @@ public sealed class ApplicationSessionGuard : IDisposable
     private FileStream? lease;
     private bool completed;
 
-    /// <summary>LocalApplicationData marker directory shared by all RalveTo sessions.</summary>
-    public static string DefaultDirectory => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.ApplicationFolderName(), Constants.SessionMarkerFolderName());
+    /// <summary>
+    /// LocalApplicationData marker directory shared by all RalveTo sessions (the app-data folder is
+    /// made when missing, so a new user's markers do not land in the working folder).
+    /// </summary>
+    public static string DefaultDirectory => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Constants.ApplicationFolderName(), Constants.SessionMarkerFolderName());
     /// <summary>Path of the marker owned by this process while work is active.</summary>
     public string MarkerPath { get; }
     /// <summary>True when a marker left by an earlier process could be claimed.</summary>

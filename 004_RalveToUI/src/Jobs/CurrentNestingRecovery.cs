@@ -12,7 +12,8 @@ public sealed class CurrentNestingRecovery : IDisposable
     private readonly FileStream lease;
     private readonly JobDocument input;
     private readonly NestingSettings settings;
-    public static string DefaultDirectory => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.ApplicationFolderName(), Constants.RecoveryFolderName());
+    /// <summary>The recovery folder under the app-data folder, which is made when missing.</summary>
+    public static string DefaultDirectory => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Constants.ApplicationFolderName(), Constants.RecoveryFolderName());
     public string PathName { get; }
 
     public CurrentNestingRecovery(string directory, JobDocument input, NestingSettings settings)
