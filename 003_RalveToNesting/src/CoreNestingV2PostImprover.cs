@@ -765,18 +765,11 @@ internal static partial class CoreNestingV2PostImprover
 
     private static class UnrecoverableDeferralPolicy
     {
-        internal const string EnvironmentVariable = "RALVETO_POST_DEFERRAL_DEADLINE_SECONDS";
-
         /// <summary>
-        /// Optional wall-clock deadline, in seconds from the variable, for the orderings of a
-        /// budgeted (not shadow-only) run; unset, unreadable or non-positive gives none.
+        /// Wall-clock deadline for the orderings of a budgeted (not shadow-only) run: the quality
+        /// post-improvement budget for its part count; shadow-only runs have none.
         /// </summary>
         internal static TimeSpan? Deadline(CoreNestingV2ResolvedWorkloadPolicy policy) =>
-            !policy.ShadowOnly
-            && double.TryParse(Environment.GetEnvironmentVariable(EnvironmentVariable),
-                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds)
-            && seconds > 0
-                ? TimeSpan.FromSeconds(seconds)
-                : null;
+            policy.ShadowOnly ? null : CoreNestingV2WorkloadPolicy.ResolveQualityPostBudget(policy.TotalPartCount);
     }
 }
