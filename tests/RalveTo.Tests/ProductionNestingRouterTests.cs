@@ -97,6 +97,28 @@ public class ProductionNestingRouterTests
     }
 
     [Fact]
+    public void Pocket_research_switch_reserves_a_filler_inside_each_hole()
+    {
+        var frame = PartShape.Create("frame", [new(0, 0), new(400, 0), new(400, 400), new(0, 400)],
+            [Hole.Create([new(50, 50), new(350, 50), new(350, 350), new(50, 350)])], quantity: 2);
+        PartShape[] parts = [frame, PartShape.Rectangle("filler", 200, 200, quantity: 2)];
+
+        ProductionNestingExecution execution;
+        using (PocketReservationResearch.Begin())
+            execution = ProductionNestingRouter.Nest(parts, Sheets, Settings, TestContext.Current.CancellationToken);
+
+        Assert.Equal(2, execution.PocketReservations?.Committed);
+        Assert.Equal(4, Placed(execution.Result));
+        Assert.Empty(execution.Result.Unplaced);
+        var placed = execution.Result.Sheets.SelectMany(sheet => sheet.Placed).ToArray();
+        var hosts = placed.Where(part => part.Candidate.Part.Id == "frame").ToArray();
+        Assert.All(placed.Except(hosts), filler => Assert.Contains(hosts, host =>
+            filler.MinX >= host.MinX + 50 && filler.MaxX <= host.MinX + 350 &&
+            filler.MinY >= host.MinY + 50 && filler.MaxY <= host.MinY + 350));
+        Assert.True(FinalLayoutSafety.Validate(execution.Result.Sheets, Settings).IsSafe);
+    }
+
+    [Fact]
     public void Priority_groups_keep_their_order_and_each_stays_on_one_sheet()
     {
         PartShape Group(string id, string group, int priority) =>
