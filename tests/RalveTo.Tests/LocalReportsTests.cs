@@ -123,6 +123,9 @@ public class LocalReportsTests
     {
         var tracker = new UsageTracker();
         tracker.Record(UsageOutcome.Completed, 4, 20, 2, TimeSpan.FromSeconds(12));
+        Assert.False(tracker.HasWork); // no run is recorded without the user's consent
+        tracker.Enabled = true;
+        tracker.Record(UsageOutcome.Completed, 4, 20, 2, TimeSpan.FromSeconds(12));
         using var service = new Loopback(index => (index == 0 ? 503 : 200, ""));
         using var transport = new UsageHttpTransport(new Uri(service.Origin, "/v1/usage"), "token", true);
 

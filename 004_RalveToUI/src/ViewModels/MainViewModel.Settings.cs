@@ -27,6 +27,7 @@ public partial class MainViewModel
     private int _developerSeriesIndex;
     private string _developerOverridesSummary = string.Empty;
     private UsageTracker? _usageTracker;
+    internal UsageTracker? UsageTracker => _usageTracker;
 
     /// <summary>The common cutting tool's kerf width in millimetres.</summary>
     public decimal KerfWidth => _nestingDefaults.KerfWidth;

@@ -12,7 +12,7 @@ public sealed class UserNestingSettingsViewModel : ViewModelBase
 {
     private readonly MainViewModel _owner;
     private bool _isBusy, _hasUserNestingDefaults, _isInchUnits, _isQualityNestingMode, _isCommonLineCombineEnabled,
-        _isImportAlignmentEnabled, _isHoleNestingEnabled, _isUsageTrackingEnabled;
+        _isImportAlignmentEnabled, _isHoleNestingEnabled;
     private decimal _partSpacingMm, _edgeMarginMm, _sheetTrimLeftMm, _sheetTrimRightMm, _sheetTrimTopMm, _sheetTrimBottomMm,
         _rotationStepDegrees;
 
@@ -55,9 +55,13 @@ public sealed class UserNestingSettingsViewModel : ViewModelBase
     public bool IsImportAlignmentEnabled { get => _isImportAlignmentEnabled; set => Set(ref _isImportAlignmentEnabled, value); }
     public bool IsHoleNestingEnabled { get => _isHoleNestingEnabled; set => Set(ref _isHoleNestingEnabled, value); }
 
-    /// <summary>Usage data goes out only through the beta enrollment, which gives no token here.</summary>
-    public bool IsUsageTrackingAvailable => false;
-    public bool IsUsageTrackingEnabled { get => _isUsageTrackingEnabled; set => SetProperty(ref _isUsageTrackingEnabled, value); }
+    /// <summary>Usage data is offered once the beta reports are attached; it goes out only with the enrollment's token.</summary>
+    public bool IsUsageTrackingAvailable => _owner.UsageTracker is not null;
+    public bool IsUsageTrackingEnabled
+    {
+        get => _owner.UsageTracker?.Enabled ?? false;
+        set { if (_owner.UsageTracker is { } tracker && tracker.Enabled != value) { tracker.Enabled = value; OnPropertyChanged(); } }
+    }
     public string UsageTrackingId => string.Empty;
 
     public void AddCuttingTool() => _owner.AddCuttingTool();

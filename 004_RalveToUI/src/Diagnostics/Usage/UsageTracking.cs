@@ -26,9 +26,12 @@ public sealed class UsageTracker
 
     public bool HasWork { get { lock (_gate) return _pending.Count > 0; } }
     public int Pending { get { lock (_gate) return _pending.Count; } }
+    /// <summary>The user's consent; without it no run is recorded.</summary>
+    public bool Enabled { get; set; }
 
     public void Record(UsageOutcome outcome, int partTypes, long parts, int sheets, TimeSpan elapsed)
     {
+        if (!Enabled) return;
         lock (_gate) _pending.Add(new UsageMessage(Guid.NewGuid(), DateTimeOffset.UtcNow, outcome, partTypes, parts, sheets, elapsed.TotalSeconds));
     }
 
