@@ -35,6 +35,12 @@ public class PartPreview : Control
         double left = (Bounds.Width - shape.Width * scale) / 2, top = (Bounds.Height - shape.Height * scale) / 2;
         Point Map(Point2D p) => new(left + (p.X - shape.BMin.X) * scale, top + (p.Y - shape.BMin.Y) * scale);
 
+        context.DrawGeometry(Fill, Outline, Geometry(shape.Outline, shape.Holes.Select(static hole => hole.Points), Map));
+    }
+
+    /// <summary>An outline and its holes as one even-odd figure, each point mapped to the control.</summary>
+    internal static StreamGeometry Geometry(Point2D[] outline, IEnumerable<Point2D[]> holes, Func<Point2D, Point> map)
+    {
         var geometry = new StreamGeometry();
         using (var g = geometry.Open())
         {
@@ -43,13 +49,13 @@ public class PartPreview : Control
             void Figure(Point2D[] points)
             {
                 if (points.Length < 2) return;
-                g.BeginFigure(Map(points[0]), true);
-                for (int i = 1; i < points.Length; i++) g.LineTo(Map(points[i]));
+                g.BeginFigure(map(points[0]), true);
+                for (int i = 1; i < points.Length; i++) g.LineTo(map(points[i]));
                 g.EndFigure(true);
             }
-            Figure(shape.Outline);
-            foreach (var hole in shape.Holes) Figure(hole.Points);
+            Figure(outline);
+            foreach (var hole in holes) Figure(hole);
         }
-        context.DrawGeometry(Fill, Outline, geometry);
+        return geometry;
     }
 }
