@@ -6,6 +6,7 @@ using Avalonia.VisualTree;
 using RalveTo.Core;
 using RalveTo.UI;
 using RalveTo.UI.Controls;
+using RalveTo.UI.Diagnostics.LocalReports;
 using RalveTo.UI.Editing;
 using RalveTo.UI.ViewModels;
 using RalveTo.UI.Views;
@@ -83,6 +84,27 @@ public class NestingFromWindowTests
         Assert.Equal(1, model.PartSetup.Single(p => p.Name == "Huge").Missing);
         Assert.Contains("Placed: 2 pcs · Missing from order: 1 pcs", model.UserCalculationReport);
         Assert.Contains("Huge: 1 pcs missing", model.UserCalculationReport);
+    }
+
+    [AvaloniaFact]
+    public async Task Quality_mode_from_the_settings_nests_in_power_mode_and_reports_it()
+    {
+        var (_, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 3));
+        LocalDiagnostics.Start(typeof(App).Assembly);
+        string LastReport()
+        {
+            Assert.True(LocalDiagnostics.CreateManual());
+            return File.ReadAllText(new DirectoryInfo(LocalDiagnostics.DefaultDirectory).GetFiles("report-v1-*")
+                .MaxBy(file => file.LastWriteTimeUtc)!.FullName);
+        }
+
+        await NestAsync(model);
+        Assert.DoesNotContain("\"power\": true", LastReport());
+        model.ApplySettings(MainViewModel.BuiltInDefaults with { UsePowerMode = true }, Measurements.Current.Unit);
+        await NestAsync(model);
+
+        Assert.Contains("\"power\": true", LastReport());
+        Assert.Equal(3, model.NestedTotal);
     }
 
     [AvaloniaFact]

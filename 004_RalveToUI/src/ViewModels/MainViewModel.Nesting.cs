@@ -77,7 +77,8 @@ public partial class MainViewModel
 
         ResetCalculationReportState();
         ShowOperationNotice(en ? "Nesting…" : "Nestataan…");
-        var counts = new ReportCounts(parts.Count, parts.Sum(p => (long)p.Quantity), sheets.Length, false,
+        bool power = NestingDefaults.UsePowerMode;
+        var counts = new ReportCounts(parts.Count, parts.Sum(p => (long)p.Quantity), sheets.Length, power,
             settings.KerfWidth, settings.ToolMargin, settings.AngleStepDegrees);
         LocalDiagnostics.Record(ReportStage.Nesting, counts);
         var clock = Stopwatch.StartNew();
@@ -90,7 +91,8 @@ public partial class MainViewModel
             var execution = await Task.Run(() =>
             {
                 using (protection.Activate())
-                    return ProductionNestingRouter.Nest(parts, sheets, settings, cancellationToken);
+                    return ProductionNestingRouter.Nest(parts, sheets, settings, cancellationToken,
+                        power ? NestingPerformanceMode.Power : NestingPerformanceMode.Normal);
             }, cancellationToken);
             // A result that comes back after Stop is not shown.
             cancellationToken.ThrowIfCancellationRequested();
