@@ -143,8 +143,11 @@ public sealed class SettingsTests : IDisposable
         UiText.Current.Language = UiLanguage.Finnish;
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal("[RemoveToolTip]", ToolTip.GetTip(remove));
-        Assert.Equal("[EmptyCuttingToolLabel]", window.GetVisualDescendants().OfType<ComboBox>()
+        Assert.Equal("Poista tämä osa luettelosta", ToolTip.GetTip(remove));
+        Assert.Equal("Yhteinen terä", window.GetVisualDescendants().OfType<ComboBox>()
             .Single(c => c.DataContext is SheetSetupItem).PlaceholderText);
+        Assert.Equal("Tuo DXF", window.FindControl<Button>("ImportButton")!.Content);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<Control>().SelectMany(c => new[] { (c as TextBlock)?.Inlines?.Text ?? (c as TextBlock)?.Text,
+            ToolTip.GetTip(c) as string, (c as TextBox)?.PlaceholderText }), text => text?.StartsWith('[') == true);
     }
 }
