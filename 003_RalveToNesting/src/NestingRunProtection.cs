@@ -130,9 +130,12 @@ public sealed class NestingRunProtection
         // source Id followed by the copy separator the quantity expansion writes. When several rows
         // share one outline, a match counts only if it is unique; otherwise -1 is returned and the
         // checkpoint is rejected.
-        var matches = known.Where(row => part.Id == parts[row].Id || part.Id.StartsWith(parts[row].Id + vj.avp.nh(), StringComparison.Ordinal)).ToArray();
+        var matches = known.Where(row => IsCopyOf(part, parts[row].Id)).ToArray();
         return matches.Length == 1 ? matches[0] : -1;
     }
+
+    /// <summary>Whether a part handed back by any route is the part with the given id or one of its copies.</summary>
+    public static bool IsCopyOf(PartShape part, string id) => part.Id == id || part.Id.StartsWith(id + vj.avp.nh(), StringComparison.Ordinal);
 
     /// <summary>Safe persistence occurs at most once per interval; critical boundaries force one.</summary>
     public void Capture(IReadOnlyList<SheetInstance> sheets, string stage, bool force = false)

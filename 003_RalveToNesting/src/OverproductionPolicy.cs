@@ -21,13 +21,14 @@ internal sealed record OverproductionPolicy(PartShape[] BaseParts, PartShape[] E
             if (part.MaximumQuantity < part.Quantity) throw new ArgumentOutOfRangeException("parts", "Toleranslı toplam, parça için tanımlanan adetten küçük kalamaz.");
             // A tolerance part already supplies copies 1 to Quantity, so its extras start at
             // Quantity+1. A supplement part is wholly optional, so its copies start at 1. For
-            // example, Quantity 5 with MaximumQuantity 7 adds copies #t6 and #t7.
+            // example, Quantity 5 with MaximumQuantity 7 adds copies 6 and 7, tagged as the quantity
+            // expansion tags its copies.
             var firstCopy = isSupplement ? 1L : part.Quantity + 1L;
             for (var copy = firstCopy; copy <= part.MaximumQuantity; copy++)
             {
                 // A supplement with a maximum of one keeps its original Id, because no copy number
                 // is needed to keep it unique.
-                var id = isSupplement && part.MaximumQuantity == 1 ? part.Id : $"{part.Id}#t{copy}";
+                var id = isSupplement && part.MaximumQuantity == 1 ? part.Id : $"{part.Id}{vj.avp.nh()}{copy}";
                 extras.Add(part.With(1, null, null, 0, 0, true, id, null, null, null, null, ToleranceCopyKind.Overproduction, null));
             }
         }

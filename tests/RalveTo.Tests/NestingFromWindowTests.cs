@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -69,6 +70,21 @@ public class NestingFromWindowTests
         Assert.Equal((3, 4), (sheet.Multiplicity, sheet.Parts.Count));
         Assert.Equal("3", model.SheetCountDisplay);
         Assert.Equal(12, model.NestedTotal);
+    }
+
+    [AvaloniaFact]
+    public async Task A_job_above_the_direct_route_counts_every_placed_copy_to_its_row()
+    {
+        // Over 600 copies on one sheet row take the router's pattern batch route, whose copies carry outlines of their own.
+        var (window, model) = Open(PartShape.Rectangle("Tab", 5, 5, quantity: 601));
+
+        await NestAsync(model);
+
+        Assert.Equal((601, 601, 601), (model.Sheets.Sum(s => s.Parts.Count * s.Multiplicity), model.PartSetup[0].Nested, model.NestedTotal));
+        Assert.NotEqual(0.0.ToString("P1", CultureInfo.CurrentCulture), model.UtilizationDisplay);
+        Assert.Contains("Tab: 601 pcs", model.FullReport);
+        window.UpdateLayout();
+        Assert.All(window.FindControl<StackPanel>("TotalsBar")!.Children, cell => Assert.Equal(cell.DesiredSize.Width, cell.Bounds.Width));
     }
 
     [AvaloniaFact]

@@ -83,9 +83,8 @@ public static class OrderWork
         if (vm.IsNesting) throw new InvalidOperationException("Wait for nesting to finish.");
         PartSetupItem[] loaded = vm.PartSetup.Where(item => item.OrderReference is not null).ToArray();
         // Loaded allocation identities must be unique and match their order line. Placed copies
-        // are found by the outline every copy of a row shares: the engine's copy ids carry its own
-        // copy tag.
-        var rows = loaded.ToDictionary(row => row.Shape.Outline, ReferenceEqualityComparer.Instance);
+        // are found by their rows (RowOf); only loaded rows count.
+        PartSetupItem? LoadedRow(EditablePart part) => vm.RowOf(part.Part) is { OrderReference: not null } row ? row : null;
         var rowIds = new HashSet<string>();
         var orderById = book.Lines.ToDictionary(line => line.Id);
         var consumed = book.Batches.SelectMany(batch => batch.Items)
@@ -104,7 +103,7 @@ public static class OrderWork
         var counts = new Dictionary<string, int>();
         // Only sheets holding at least one unconsumed loaded order part are validated, so
         // unrelated sheets with problems do not block accounting.
-        foreach (EditableSheet sheet in vm.Sheets.Where(sheet => sheet.Parts.Any(part => rows.TryGetValue(part.Part.Outline, out PartSetupItem? row)
+        foreach (EditableSheet sheet in vm.Sheets.Where(sheet => sheet.Parts.Any(part => LoadedRow(part) is { } row
             && !consumed.Contains(row.OrderReference!.AllocationId))))
         {
             // Problems are checked on a single copy of the sheet; its parts are then counted once
@@ -114,7 +113,7 @@ public static class OrderWork
                 throw new InvalidOperationException("Resolve sheet validation problems and enter a positive sheet quantity before accounting this result.");
             foreach (EditablePart part in single.Parts)
             {
-                if (!rows.TryGetValue(part.Part.Outline, out PartSetupItem? row)
+                if (LoadedRow(part) is not { } row
                     || consumed.Contains(row.OrderReference!.AllocationId)) continue;
                 OrderLine order = orderById[row.OrderReference.LineId];
                 // The identity alone is not enough: after an order-file replacement a stale result

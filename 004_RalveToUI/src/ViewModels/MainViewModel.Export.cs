@@ -1,6 +1,7 @@
 using Clipper2Lib;
 using RalveTo.Core;
 using RalveTo.Dxf;
+using RalveTo.Nesting;
 using RalveTo.UI.Editing;
 using RalveTo.UI.Export;
 
@@ -59,8 +60,8 @@ public partial class MainViewModel
             placed.AngleDegrees, placed.Part.SourceGeometry);
     }
 
-    /// <summary>The parts-list row a placed copy comes from, found by the outline every copy of a row shares.</summary>
-    private PartSetupItem? RowOf(PartShape part) => PartSetup.FirstOrDefault(row => ReferenceEquals(row.Shape.Outline, part.Outline));
+    /// <summary>The parts-list row a placed copy comes from, found by the id the engine ties every copy of a row to.</summary>
+    internal PartSetupItem? RowOf(PartShape part) => PartSetup.FirstOrDefault(row => NestingRunProtection.IsCopyOf(part, row.PartId));
 
     internal IReadOnlyList<ReportSheet> BuildReportSheets() => [.. Sheets.Select((sheet, index) => new ReportSheet(
         index + 1, FirstSheetNumber(index), sheet.Multiplicity, sheet.Width, sheet.Height, sheet.Material, sheet.Thickness,

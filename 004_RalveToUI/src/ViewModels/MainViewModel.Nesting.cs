@@ -139,11 +139,7 @@ public partial class MainViewModel
             for (copies = 1; i + copies < used.Length && SameLayout(used[i], used[i + copies]); copies++) { }
             Sheets.Add(ToEditableSheet(used[i], settings, FirstSheetNumber(Sheets.Count), copies));
         }
-        // Placements are counted to their rows by the outline every copy of a row shares, as the
-        // run protection keys its rows: the engine's copy ids carry its own copy tag.
-        var rows = new Dictionary<Point2D[], PartSetupItem>(ReferenceEqualityComparer.Instance);
-        foreach (var row in PartSetup) rows.TryAdd(row.Shape.Outline, row);
-        var placed = result.Sheets.SelectMany(s => s.Placed).Select(p => rows.GetValueOrDefault(p.Candidate.Part.Outline))
+        var placed = result.Sheets.SelectMany(s => s.Placed).Select(p => RowOf(p.Candidate.Part))
             .OfType<PartSetupItem>().CountBy(row => row).ToDictionary();
         foreach (var row in PartSetup) row.Nested = placed.GetValueOrDefault(row);
 
@@ -226,10 +222,7 @@ public partial class MainViewModel
     {
         bool en = Texts.IsEnglish;
         string T(string englishText, string finnishText) => en ? englishText : finnishText;
-        // Copies are named by their rows, found by the outline they share.
-        var names = new Dictionary<Point2D[], string>(ReferenceEqualityComparer.Instance);
-        foreach (var row in PartSetup) names.TryAdd(row.Shape.Outline, row.Name);
-        string Name(PartShape part) => names.GetValueOrDefault(part.Outline) ?? part.Id;
+        string Name(PartShape part) => RowOf(part)?.Name ?? part.Id;
         var b = new StringBuilder();
         b.AppendLine(T("Full report", "Täysi raportti"));
         b.AppendLine(T($"Sheets: {result.UsedSheetCount} · Placed: {result.PlacedCount} pcs · Utilization: {result.Utilization:P1} · Time: {DurationFormat.Format(result.Elapsed)}",
