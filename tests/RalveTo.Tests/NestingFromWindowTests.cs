@@ -51,6 +51,7 @@ public class NestingFromWindowTests
         Assert.All(model.PartSetup, row => Assert.Equal(row.Ordered, row.Nested));
         Assert.Contains("Placed: 6 pcs · Missing from order: 0 pcs", model.UserCalculationReport);
         Assert.Contains("Plate: 4 pcs", model.FullReport);
+        Assert.Contains("Outcome finished route v2", model.FullReport);
         Assert.False(model.IsNesting);
         window.UpdateLayout();
         var drawn = window.FindControl<ItemsControl>("ResultSheetList")!.ContainerFromIndex(0)!

@@ -78,6 +78,11 @@ public partial class MainViewModel
         ResetCalculationReportState();
         ShowOperationNotice(en ? "Nesting…" : "Nestataan…");
         bool power = NestingDefaults.UsePowerMode;
+        var mode = power ? NestingPerformanceMode.Power : NestingPerformanceMode.Normal;
+        // The run is observed for the time estimate the full report ends with.
+        var observation = new NestingTimeObservation();
+        var estimate = new NestingTimeEstimate(NestingTimeJob.Create(parts, sheets, settings, mode), []);
+        estimate.Update(0, 0);
         var counts = new ReportCounts(parts.Count, parts.Sum(p => (long)p.Quantity), sheets.Length, power,
             settings.KerfWidth, settings.ToolMargin, settings.AngleStepDegrees);
         LocalDiagnostics.Record(ReportStage.Nesting, counts);
@@ -91,11 +96,13 @@ public partial class MainViewModel
             var execution = await Task.Run(() =>
             {
                 using (protection.Activate())
-                    return ProductionNestingRouter.Nest(parts, sheets, settings, cancellationToken,
-                        power ? NestingPerformanceMode.Power : NestingPerformanceMode.Normal);
+                using (observation.Activate())
+                    return ProductionNestingRouter.Nest(parts, sheets, settings, cancellationToken, mode);
             }, cancellationToken);
             // A result that comes back after Stop is not shown.
             cancellationToken.ThrowIfCancellationRequested();
+            _timeEstimateReport = "\n" + estimate.Report(estimate.Finish(clock.Elapsed.TotalSeconds,
+                observation.CompletedWorkItems, "finished", observation.Stages));
             ShowResult(execution, settings);
             outcome = UsageOutcome.Completed;
             LocalDiagnostics.Record(ReportStage.NestingCompleted, counts);
