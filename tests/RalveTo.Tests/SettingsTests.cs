@@ -103,14 +103,18 @@ public sealed class SettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Switching_to_inches_changes_what_lengths_show()
+    public async Task Switching_to_inches_changes_what_lengths_show()
     {
         var model = new MainViewModel();
         var settings = new UserNestingSettingsViewModel(model);
+        model.AddImportedPart(PartShape.Rectangle("Plate", 254, 127, quantity: 3), "/parts/Plate.dxf");
+        (model.SheetSetup[0].Width, model.SheetSetup[0].Height) = (1000, 500);
+        using (var start = model.TryBeginNestingStart()!) await model.RenestCoreAsync(start.CancellationToken, null, null);
 
         settings.IsInchUnits = true;
 
         Assert.Equal("1 in", Measurements.Current.Length(25.4));
+        Assert.DoesNotContain("mm", model.UserCalculationReport + model.RecoverableRemnantText);
         Assert.False(settings.IsMetricUnits);
         Assert.Equal(MeasurementUnit.Inches, model.BuildUserDefaults().DisplayUnit);
     }

@@ -151,6 +151,12 @@ public partial class MainViewModel
         foreach (var row in PartSetup) row.Nested = placed.GetValueOrDefault(row);
 
         SetRecoverableRemnantText(execution.LargestRecoverableRemnantArea, execution.LargestRecoverableRemnantKind);
+        ShowResultTexts(result);
+    }
+
+    /// <summary>The result's times, remnants, volume and full report in the current language and unit.</summary>
+    private void ShowResultTexts(PolygonNestingResult result)
+    {
         CalculationTimeDisplay = DurationFormat.Format(result.Elapsed);
         var largest = result.LargestRemnant;
         RemnantDisplay = largest.Length * largest.Width > 0 ? Measurements.Current.Size(largest.Length, largest.Width) : "—";

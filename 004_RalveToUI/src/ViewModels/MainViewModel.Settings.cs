@@ -116,6 +116,8 @@ public partial class MainViewModel
     /// <summary>Labels, row texts and figures read again after a language or unit change.</summary>
     private void OnTextsChanged()
     {
+        SetRecoverableRemnantText(_recoverableRemnantAreaMm2, _recoverableRemnantKind);
+        if (_lastResult is not null) ShowResultTexts(_lastResult);
         OnPropertyChanged(string.Empty);
         foreach (var row in PartSetup) row.RefreshTexts();
         foreach (var row in SheetSetup) row.RefreshTexts();
