@@ -84,6 +84,11 @@ public class NestingFromWindowTests
         Assert.Equal((601, 601, 601), (model.Sheets.Sum(s => s.Parts.Count * s.Multiplicity), model.PartSetup[0].Nested, model.NestedTotal));
         Assert.NotEqual(0.0.ToString("P1", CultureInfo.CurrentCulture), model.UtilizationDisplay);
         Assert.Contains("Tab: 601 pcs", model.FullReport);
+        string path = Path.Combine(Path.GetTempPath(), $"ralveto-{Guid.NewGuid():N}.json");
+        Assert.True(model.SaveJob(path));
+        var opened = new MainViewModel();
+        Assert.True(opened.OpenJob(path));
+        Assert.Equal(601, opened.NestedTotal);
         window.UpdateLayout();
         Assert.All(window.FindControl<StackPanel>("TotalsBar")!.Children, cell => Assert.Equal(cell.DesiredSize.Width, cell.Bounds.Width));
     }

@@ -148,10 +148,8 @@ public partial class MainViewModel
             });
         Sheets.Clear();
         foreach (var sheet in job.Sheets) Sheets.Add(sheet);
-        // Placed copies are counted to their rows by the outline they share, once per sheet copy.
-        var rows = new Dictionary<Point2D[], PartSetupItem>(ReferenceEqualityComparer.Instance);
-        foreach (var row in PartSetup) rows.TryAdd(row.Shape.Outline, row);
-        var placed = Sheets.SelectMany(s => s.Parts.Select(p => (Row: rows.GetValueOrDefault(p.Part.Outline), s.Multiplicity)))
+        // Placed copies are counted to their rows, once per sheet copy.
+        var placed = Sheets.SelectMany(s => s.Parts.Select(p => (Row: RowOf(p.Part), s.Multiplicity)))
             .Where(p => p.Row is not null).GroupBy(p => p.Row!).ToDictionary(g => g.Key, g => g.Sum(p => p.Multiplicity));
         foreach (var row in PartSetup) row.Nested = placed.GetValueOrDefault(row);
 
