@@ -49,7 +49,7 @@ public class JobTests
         Assert.Equal("Plate 4 4, Strip 3 3", Rows(opened));
         Assert.NotEmpty(opened.Sheets);
         Assert.Equal(Layout(model), Layout(opened));
-        Assert.Equal((1000m, 500m), (opened.SheetSetup[0].Width, opened.SheetSetup[0].Height));
+        Assert.Equal((1000m, 500m, null), (opened.SheetSetup[0].Width, opened.SheetSetup[0].Height, opened.SheetSetup[0].Thickness));
         Assert.Equal(model.UtilizationDisplay, opened.UtilizationDisplay);
     }
 

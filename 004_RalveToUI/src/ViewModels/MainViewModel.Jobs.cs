@@ -82,7 +82,7 @@ public partial class MainViewModel
             p.GrainLocked, p.PriorityGroup, p.RequireSameSheet, p.GroupWasteAllowance, p.Material, p.LibraryReference, p.OrderReference,
             p.ImportWasRepaired, p.ImportHasWarnings)).ToArray();
         var stock = SheetSetup.Select(s => new JobStockRow(s.Width ?? 0, s.Height ?? 0, s.Quantity, s.Priority ?? 500, s.IsSelected,
-            s.Thickness ?? (decimal)PartShape.DefaultThickness, s.Material, CuttingToolId: s.SelectedCuttingTool?.Id)).ToArray();
+            s.Thickness ?? 0, s.Material, CuttingToolId: s.SelectedCuttingTool?.Id)).ToArray();
         var tools = SheetSetup.Select(s => s.SelectedCuttingTool).OfType<CuttingToolItem>().DistinctBy(t => t.Id)
             .Select(t => new UserCuttingTool(t.Id, t.Name, t.Diameter)).ToArray();
         var settings = BuildSettings();
