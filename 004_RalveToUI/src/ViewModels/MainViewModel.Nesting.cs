@@ -152,6 +152,7 @@ public partial class MainViewModel
 
         SetRecoverableRemnantText(execution.LargestRecoverableRemnantArea, execution.LargestRecoverableRemnantKind);
         ShowResultTexts(result);
+        UpdateStats();
     }
 
     /// <summary>The result's times, remnants, volume and full report in the current language and unit.</summary>
@@ -173,7 +174,6 @@ public partial class MainViewModel
             ? (Texts.IsEnglish ? $"{unknown} parts without thickness not included" : $"{unknown} osaa ilman paksuutta ei mukana")
             : string.Empty;
         FullReport = BuildFullReport(result);
-        UpdateStats();
     }
 
     /// <summary>Cubic centimetres, or cubic inches when lengths are shown in inches.</summary>
