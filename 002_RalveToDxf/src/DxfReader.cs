@@ -599,8 +599,8 @@ public sealed class DxfReader
                         $"{a.Index + 1}/{b.Index + 1}");
             }
         }
-        // A polygon that passes the crossing checks but has near-zero signed area is rejected as
-        // degenerate; a clockwise order gives a negative area and is rejected here too.
+        // A polygon that passes the crossing checks but has near-zero area is rejected as
+        // degenerate; PolygonArea is unsigned, so either winding order is accepted.
         if (GeometryMath.PolygonArea(polygon) <= 1e-12)
             throw new DxfValidationException("DegenerateContour", string.Empty);
     }
