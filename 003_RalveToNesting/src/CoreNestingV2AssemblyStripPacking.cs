@@ -84,7 +84,7 @@ internal static class CoreNestingV2AssemblyStripPacking
             {
                 // A strip only takes items no wider than its own span, within a tolerance. Among
                 // the strips with room, the longest is chosen, which packs strips tightly first.
-                Strip? strip = strips.Where(candidate => candidate.Span - item.Span <= 1e-6 && candidate.Length + gap + item.Length <= lengthCapacity).OrderByDescending(candidate => candidate.Length).FirstOrDefault();
+                Strip? strip = strips.Where(candidate => item.Span - candidate.Span <= 1e-6 && candidate.Length + gap + item.Length <= lengthCapacity).OrderByDescending(candidate => candidate.Length).FirstOrDefault();
                 if (strip is null) { strip = new Strip(item.Span); strips.Add(strip); }
                 // The first item in a strip adds no gap; each later item adds one gap before its
                 // length.
