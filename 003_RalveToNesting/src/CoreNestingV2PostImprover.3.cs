@@ -251,6 +251,7 @@ internal static partial class CoreNestingV2PostImprover
         var sourceCenterX = groupMinimumX + source.EffectiveWidth / 2.0;
         var sourceCenterY = groupMinimumY + source.EffectiveHeight / 2.0;
         var transformed = new List<(Candidate Candidate, double X, double Y)>(source.Placed.Count);
+        var transformedTop = double.NegativeInfinity;
         foreach (var placed in source.Placed)
         {
             Candidate candidate;
@@ -280,6 +281,7 @@ internal static partial class CoreNestingV2PostImprover
                 y = placed.MinY;
             }
             transformed.Add((candidate, x, y));
+            transformedTop = Math.Max(transformedTop, y + (placed.MaxY - placed.MinY));
         }
 
         var deltaX = 0.0;
@@ -287,10 +289,10 @@ internal static partial class CoreNestingV2PostImprover
         if (centerSheetGroup)
         {
             deltaX = source.MinX - transformed.Min(transform => transform.X);
-            // Moves the group back so its left edge matches the source's MinX, and its largest Y
+            // Moves the group back so its left edge matches the source's MinX, and its top edge
             // matches the top of the source's effective extent. A mirrored group can otherwise
             // drift away from the original footprint.
-            deltaY = source.MinY + source.EffectiveHeight - transformed.Max(transform => transform.Y);
+            deltaY = source.MinY + source.EffectiveHeight - transformedTop;
         }
 
         var rebuiltSheets = new List<SheetInstance>(solution.Sheets);
