@@ -80,7 +80,11 @@ internal static partial class CoreNestingV2PostImprover
             if (preferBottomRightRemnant && exactRemnantReserve)
             {
                 anglePositionsGenerated = true;
-                if (ExactBottomRightPosition(candidate, sheet, gridStep, settings, cancellationToken) is { } maximalPosition)
+                if (ExactBottomRightPosition(candidate, sheet, gridStep, settings, cancellationToken) is { } maximalPosition
+                    && IsCandidatePositionInsideSheet(candidate, maximalPosition.X, maximalPosition.Y, sheet)
+                    && (packingTarget?.Fits(candidate, maximalPosition.X, maximalPosition.Y)
+                        ?? IsBottomRightEdgePreference(candidate, maximalPosition.X, maximalPosition.Y, sheet))
+                    && sheet.FirstBlocker(candidate, maximalPosition.X, maximalPosition.Y, gridStep, settings.AllowHoleNesting) is null)
                 {
                     // Add the exact bottom-right spot only if no anchor already lies within Eps of
                     // it, so the same spot is not scored twice.
@@ -238,7 +242,8 @@ internal static partial class CoreNestingV2PostImprover
                 .ToArray();
             exactCandidates = compact
                 .Take(bottomRightReserve)
-                .Concat(bottomRightReserveCandidates);
+                .Concat(bottomRightReserveCandidates)
+                .Concat(compact);
         }
 
         regenerated = new List<Placement>(Math.Min(maximumPlacements, compact.Count));
@@ -454,10 +459,8 @@ internal static partial class CoreNestingV2PostImprover
 
         void Add(double x, double y)
         {
-            int clampedMaxX = (int)Math.Round(maxX);
-            int clampedMaxY = (int)Math.Round(maxY);
-            x = Math.Min(x, clampedMaxX);
-            y = Math.Min(y, clampedMaxY);
+            x = Math.Min(x, maxX);
+            y = Math.Min(y, maxY);
             (long keyX, long keyY) = ((long)Math.Round(x * 1000.0), (long)Math.Round(y * 1000.0));
             // The first value added for a key wins. The four sheet corners are added first, so
             // they take precedence over anchors that quantize to the same key.
