@@ -67,13 +67,11 @@ internal static partial class CoreNestingV2PostImprover
             var best = baseline;
             var candidateCount = 0;
             var acceptedCandidateCount = 0;
-            // ChoosePair reports sheet numbers (index plus one); the repack works on sheet indexes.
-            var sheetIndexes = sourceIndexes.Select(number => number - 1).ToArray();
-            foreach (var ordering in EnumerateCompactionOrders(baseline, sheetIndexes).Take(4))
+            foreach (var ordering in EnumerateCompactionOrders(baseline, sourceIndexes).Take(4))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 ++candidateCount;
-                var candidate = TryRebuildSelectedSheets(baseline, sheetIndexes, ordering, settings,
+                var candidate = TryRebuildSelectedSheets(baseline, sourceIndexes, ordering, settings,
                     cancellationToken, workloadPolicy);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (candidate != null) ++acceptedCandidateCount;
@@ -174,8 +172,8 @@ internal static partial class CoreNestingV2PostImprover
         if (sheets.Length < 2) return null;
         var last = sheets[^1];
         var donor = sheets.Take(sheets.Length - 1).LastOrDefault(sheet => sheet.Index == last.Index - 1);
-        // Returned numbers are the indexes plus one, so sheets 3 and 4 come back as 4 and 5.
-        return donor == null ? null : new[] { donor.Index + 1, last.Index + 1 };
+        // Returned numbers are the sheet indexes themselves, so sheets 3 and 4 come back as 3 and 4.
+        return donor == null ? null : new[] { donor.Index, last.Index };
     }
 
     public static PostImprovementOutcome Improve(
