@@ -144,6 +144,8 @@ public static class HoleAndConcavityPlacementSearch
         double maxY = minY + sheet.EffectiveHeight - candidate.Height;
         if (maxX < minX - Eps || maxY < minY - Eps)
             return HoleAndConcavitySearchResult.Empty;
+        maxX = Math.Max(maxX, minX);
+        maxY = Math.Max(maxY, minY);
 
         Dictionary<(long X, long Y), HoleAndConcavityCandidate> positions = new();
         int holeCandidates = 0;
