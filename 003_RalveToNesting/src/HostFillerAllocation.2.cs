@@ -22,9 +22,9 @@ public static class HostFillerAllocation {
             pair => HostFillerFitPreparation.Find(parts[pair.Host], parts[pair.Filler],
                 settings, cancellationToken),
             (pair, fits) => {
-                // The callback can run on several threads, so the Add happens through the callback
-                // and not from inside the Find delegate. Pairs with no fit are dropped so they
-                // never become options.
+                // Find can run on several threads, so the Add happens in this callback, which
+                // PipelineMap runs in order on the calling thread. Pairs with no fit are dropped
+                // so they never become options.
                 if (fits.Count > 0) prepared.Add(new PreparedHostFillerPair(
                     pair.Host, pair.Filler, fits));
             });
@@ -37,7 +37,7 @@ public static class HostFillerAllocation {
                 cancellationToken.ThrowIfCancellationRequested();
                 // This matches the copy expansion in the overload below, which gives optional
                 // parts no copies.
-                if (h == f || parts[h].IsOptional || parts[f].IsOptional ||
+                if ((h == f && parts[h].Quantity < 2) || parts[h].IsOptional || parts[f].IsOptional ||
                     parts[h].Quantity <= 0 || parts[f].Quantity <= 0) continue;
                 yield return (h, f);
             }
