@@ -218,14 +218,16 @@ public static class HostFillerPairs
             // comparer keeps equal-valued but distinct parts apart.
             if (emitted.Contains(part)) continue;
             ordered.Add(part);
+            if (part.Holes.Length == 0) emitted.Add(part);
             if (part.Holes.Length != 0 && fillerToHost.TryGetValue(part.GeometryVersion, out long hostVersion))
             {
                 Queue<RalveTo.Core.PartShape> queue = hosts[hostVersion];
-                if (queue.Count != 0)
+                while (queue.Count != 0)
                 {
                     RalveTo.Core.PartShape hostPart = queue.Dequeue();
+                    if (!emitted.Add(hostPart)) continue;
                     ordered.Add(hostPart);
-                    emitted.Add(hostPart);
+                    break;
                 }
             }
         }
