@@ -57,7 +57,7 @@ public sealed class NestingTimeObservation
     /// Until CopyProgress reports a measured rate, copy time is estimated at one millisecond per
     /// thousand bytes, e.g. 2,000,000 remaining bytes give 2 seconds.
     /// </summary>
-    private double measuredSeconds, completedUnits, copyRate = 1 / 1_000.0;
+    private double measuredSeconds, completedUnits, copyRate = 1 / 1_000_000.0;
     private int batches;
 
     private static readonly AsyncLocal<NestingTimeObservation?> Ambient = new();
