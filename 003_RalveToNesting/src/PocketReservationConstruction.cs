@@ -121,9 +121,16 @@ static class PocketReservationConstruction
                 {
                     foreach (var candidateSheet in deferred.Where(sheet => sheet.IsUsed == usedPreference).OrderByDescending(static sheet => sheet.Priority).ThenBy(static sheet => sheet.Index))
                     {
-                        transaction = TryOpenPocket(candidateSheet, variants,
-                            pockets.GetValueOrDefault(candidateSheet.Index) ?? new(), settings, budget,
-                            cancellationToken, usedPreference);
+                        try
+                        {
+                            transaction = TryOpenPocket(candidateSheet, variants,
+                                pockets.GetValueOrDefault(candidateSheet.Index) ?? new(), settings, usedPreference ? budget : new Budget(),
+                                cancellationToken, usedPreference);
+                        }
+                        catch (BudgetExhaustedException) when (usedPreference)
+                        {
+                            break;
+                        }
                         if (transaction != null) break;
                     }
                     if (transaction != null) break;
@@ -227,8 +234,8 @@ static class PocketReservationConstruction
 
     /// <summary>
     /// Caps the placement attempts made across all groups in one run at 200,000 by default;
-    /// reaching it throws instead of returning null, so an over-long search fails the whole
-    /// construction.
+    /// reaching it throws instead of returning null, so an over-long search on used sheets moves
+    /// the group on to fresh sheets, each tried under its own budget.
     /// </summary>
     internal sealed class Budget(long maximum = 200_000)
     {
@@ -238,10 +245,12 @@ static class PocketReservationConstruction
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (Checks >= maximum)
-                throw new InvalidOperationException("Pocket neighbour repair exceeded its bounded geometry budget.");
+                throw new BudgetExhaustedException("Pocket neighbour repair exceeded its bounded geometry budget.");
             Checks++;
         }
     }
+
+    private sealed class BudgetExhaustedException(string message) : InvalidOperationException(message);
 
     internal static Transaction? TryOpenPocket(SheetInstance original, IReadOnlyList<Variant> variants, IReadOnlyList<PlacedPart[]> previousPockets, NestingSettings settings, Budget budget, CancellationToken cancellationToken = default, bool repairNeighbours = true)
     {
