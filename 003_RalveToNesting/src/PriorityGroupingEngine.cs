@@ -33,10 +33,20 @@ public static class PriorityGroupingEngine
                 || NestingQualityComparer.Instance.IsBetter(results[i], results[requiredBest]))
                 requiredBest = i;
         }
-        // If every result was a grouping attempt, the first result becomes the baseline, so an
+        // If every eligible result was a grouping attempt, the best result satisfying the required
+        // groups (or the first result when none are required) becomes the baseline, so an
         // empty list is not allowed.
         if (requiredBest < 0)
+        {
             requiredBest = 0;
+            for (var i = 0; hasRequiredGroups && i < results.Count; i++)
+            {
+                if (results[i].RequiredPriorityGroupsSatisfied
+                    && (!results[requiredBest].RequiredPriorityGroupsSatisfied
+                        || NestingQualityComparer.Instance.IsBetter(results[i], results[requiredBest])))
+                    requiredBest = i;
+            }
+        }
 
         // Any result within the smallest preferred-group waste allowance
         // may beat the ungrouped best by having fewer group splits.
