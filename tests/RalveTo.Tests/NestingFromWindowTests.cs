@@ -43,6 +43,7 @@ public class NestingFromWindowTests
     public async Task Two_part_types_fill_the_sheets_which_the_window_draws()
     {
         var (window, model) = Open(PartShape.Rectangle("Plate", 200, 100, quantity: 4), PartShape.Rectangle("Strip", 300, 50, quantity: 2));
+        (model.PartSetup[0].PriorityGroup, model.PartSetup[0].RequireSameSheet) = ("Frame", true);
 
         await NestAsync(model);
 
@@ -50,6 +51,7 @@ public class NestingFromWindowTests
         Assert.Equal((6, 6, 0), (model.OrderedTotal, model.NestedTotal, model.NotFittedTotal));
         Assert.All(model.PartSetup, row => Assert.Equal(row.Ordered, row.Nested));
         Assert.Contains("Placed: 6 pcs · Missing from order: 0 pcs", model.UserCalculationReport);
+        Assert.DoesNotContain("part groups are split", model.UserCalculationReport);
         Assert.Contains("Plate: 4 pcs", model.FullReport);
         Assert.Contains("Outcome finished route v2", model.FullReport);
         Assert.False(model.IsNesting);

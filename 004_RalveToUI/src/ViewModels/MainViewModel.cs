@@ -295,8 +295,8 @@ public partial class MainViewModel : ViewModelBase
                     groupSheets[group] = groupSheets.GetValueOrDefault(group) + sheet.Multiplicity;
         bool GroupSplit(IGrouping<string, PartSetupItem> group)
         {
-            bool few = groupSheets.TryGetValue(group.Key, out long sheets) && sheets < 2;
-            return (group.Any(p => p.RequireSameSheet) && few)
+            bool spread = groupSheets.TryGetValue(group.Key, out long sheets) && sheets >= 2;
+            return (group.Any(p => p.RequireSameSheet) && spread)
                 || group.Any(p => p.Missing > 0 || p.Ordered != group.First().Ordered)
                 || (group.First().Ordered > 0 && group.First().Nested <= 0);
         }
