@@ -161,7 +161,7 @@ internal static partial class CoreNestingV2PostImprover
             // clamped onto it. If the candidate is wider than the target, nothing is added.
             if (maximum < target.MinX - Eps || x < target.MinX - Eps || x > maximum + Eps)
                 return;
-            xs.Add(Math.Clamp(x, target.MinX, maximum));
+            xs.Add(Math.Clamp(x, target.MinX, Math.Max(target.MinX, maximum)));
         }
 
         void AddY(double y)
@@ -169,7 +169,7 @@ internal static partial class CoreNestingV2PostImprover
             var maximum = target.MaxY - candidate.Height;
             if (maximum < target.MinY - Eps || y < target.MinY - Eps || y > maximum + Eps)
                 return;
-            ys.Add(Math.Clamp(y, target.MinY, maximum));
+            ys.Add(Math.Clamp(y, target.MinY, Math.Max(target.MinY, maximum)));
         }
     }
 
