@@ -32,7 +32,7 @@ static class PocketReservationConstruction
         {
             for (var filler = 0; filler < parts.Count; filler++)
             {
-                if (host == filler || parts[host].Priority != parts[filler].Priority) continue;
+                if ((host == filler && parts[host].Quantity < 2) || parts[host].Priority != parts[filler].Priority) continue;
                 var fitList = HostFillerFitPreparation.Find(parts[host], parts[filler], settings, cancellationToken);
                 if (fitList.Count > 0) preparedPairs.Add(new PreparedHostFillerPair(host, filler, fitList));
             }
