@@ -187,31 +187,31 @@ public static class HostFillerPairs
         List<RalveTo.Core.PartShape> ordered = new(parts.Count);
         // Parts without holes are queued per geometry version. Each queue is consumed one part per
         // matching holed part.
-        Dictionary<long, Queue<RalveTo.Core.PartShape>> hosts = new();
+        Dictionary<long, Queue<RalveTo.Core.PartShape>> fillers = new();
         foreach (RalveTo.Core.PartShape part in parts)
             if (part.Holes.Length == 0)
             {
-                if (!hosts.TryGetValue(part.GeometryVersion, out Queue<RalveTo.Core.PartShape>? queue))
-                    hosts[part.GeometryVersion] = queue = new Queue<RalveTo.Core.PartShape>();
+                if (!fillers.TryGetValue(part.GeometryVersion, out Queue<RalveTo.Core.PartShape>? queue))
+                    fillers[part.GeometryVersion] = queue = new Queue<RalveTo.Core.PartShape>();
                 queue.Enqueue(part);
             }
-        if (hosts.Count == 0) return parts.ToList();
-        Dictionary<long, long> fillerToHost = new();
+        if (fillers.Count == 0) return parts.ToList();
+        Dictionary<long, long> hostToFiller = new();
         HashSet<RalveTo.Core.PartShape> emitted = new(ReferenceEqualityComparer.Instance);
         foreach (RalveTo.Core.PartShape part in parts)
         {
             // Each holed geometry version is matched once, to the first hole-less group that
             // TryMatch accepts, in dictionary order.
-            if (part.Holes.Length == 0 || fillerToHost.ContainsKey(part.GeometryVersion)) continue;
-            foreach (long hostVersion in hosts.Keys)
+            if (part.Holes.Length == 0 || hostToFiller.ContainsKey(part.GeometryVersion)) continue;
+            foreach (long fillerVersion in fillers.Keys)
             {
                 // One representative per group is enough because the cache key is geometry-based.
-                RalveTo.Core.PartShape hostPart = hosts[hostVersion].Peek();
-                if (TryMatch(part, hostPart, settings) is not null)
-                { fillerToHost[part.GeometryVersion] = hostVersion; break; }
+                RalveTo.Core.PartShape fillerPart = fillers[fillerVersion].Peek();
+                if (TryMatch(part, fillerPart, settings) is not null)
+                { hostToFiller[part.GeometryVersion] = fillerVersion; break; }
             }
         }
-        if (fillerToHost.Count == 0) return parts.ToList();
+        if (hostToFiller.Count == 0) return parts.ToList();
         foreach (RalveTo.Core.PartShape part in parts)
         {
             // Parts already emitted right after a holed part are skipped here. The reference
@@ -219,14 +219,14 @@ public static class HostFillerPairs
             if (emitted.Contains(part)) continue;
             ordered.Add(part);
             if (part.Holes.Length == 0) emitted.Add(part);
-            if (part.Holes.Length != 0 && fillerToHost.TryGetValue(part.GeometryVersion, out long hostVersion))
+            if (part.Holes.Length != 0 && hostToFiller.TryGetValue(part.GeometryVersion, out long fillerVersion))
             {
-                Queue<RalveTo.Core.PartShape> queue = hosts[hostVersion];
+                Queue<RalveTo.Core.PartShape> queue = fillers[fillerVersion];
                 while (queue.Count != 0)
                 {
-                    RalveTo.Core.PartShape hostPart = queue.Dequeue();
-                    if (!emitted.Add(hostPart)) continue;
-                    ordered.Add(hostPart);
+                    RalveTo.Core.PartShape fillerPart = queue.Dequeue();
+                    if (!emitted.Add(fillerPart)) continue;
+                    ordered.Add(fillerPart);
                     break;
                 }
             }
