@@ -975,7 +975,7 @@ public sealed class DxfReader
             throw new DxfValidationException("InvalidNumber", "radius");
         double maxStep = 4.0 * Math.Asin(Math.Sqrt(Math.Min(1.0, 0.00099 / (2.0 * radius))));
         maxStep = Math.Min(maxStep, 0.17453292519943295);
-        double segments = Math.Max((double)minimumSegments, Math.Ceiling(arcSpanRadians / maxStep));
+        double segments = Math.Max(minimumSegments, Math.Ceiling(arcSpanRadians / maxStep));
         if (!double.IsFinite(segments) || segments > MaximumContourPoints)
             throw new DxfValidationException("TooManyPoints", string.Empty);
         return (int)segments;

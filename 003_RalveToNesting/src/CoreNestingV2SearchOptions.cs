@@ -193,9 +193,9 @@ public sealed record CoreNestingV2SearchOptions(
         builder.Append(", WorkloadPolicyOverride = ");
         // The cast to object makes the builder format the value through its own ToString. A null
         // override appends nothing, leaving an empty value after the equals sign.
-        builder.Append((object)WorkloadPolicyOverride);
+        builder.Append(WorkloadPolicyOverride);
         builder.Append(", ResourceDecisionOverride = ");
-        builder.Append((object)ResourceDecisionOverride);
+        builder.Append(ResourceDecisionOverride);
         builder.Append(", UseFinalRemnantRefinement = ");
         builder.Append(UseFinalRemnantRefinement.ToString());
         builder.Append(", UseFinalCandidateRanking = ");
@@ -215,7 +215,7 @@ public sealed record CoreNestingV2SearchOptions(
         builder.Append(", UseGuardedAssemblyStrips = ");
         builder.Append(UseGuardedAssemblyStrips.ToString());
         builder.Append(", ResolvedResourceDecision = ");
-        builder.Append((object)ResolvedResourceDecision);
+        builder.Append(ResolvedResourceDecision);
         builder.Append(", FixedSequenceParallelism = ");
         builder.Append(FixedSequenceParallelism.ToString());
         builder.Append(", ResolvedConsolidatedRemnantShare = ");

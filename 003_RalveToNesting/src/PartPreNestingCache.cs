@@ -126,7 +126,7 @@ public static class PatternBatchProduction
         var customSheets = sheets.ToArray();
         // checked turns a total quantity above int.MaxValue into an OverflowException instead of a
         // wrapped negative count in progress reports.
-        var total = checked((int)ordinaryParts.Sum(static part => part.Quantity));
+        var total = checked(ordinaryParts.Sum(static part => part.Quantity));
         progress?.Report(new CoreNestingV2RollingProgress(
             CoreNestingV2RollingProgressStage.WindowStarted,
             1,

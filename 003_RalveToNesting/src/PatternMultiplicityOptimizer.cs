@@ -397,7 +397,7 @@ internal static class PatternMultiplicityOptimizer
         // For example, 100 rows and 200 patterns give 102 * 302 = 30,804 cells, and 64e6 / 30,804
         // = 2,077, so the cap of 2,048 applies.
         int maximumMatrixCells = checked((int)Math.Min(
-            (long)maximumPivots,
+            maximumPivots,
             64_000_000L / Math.Max(
                 1,
                 (long)(constraints + 1) * (variables + 1))));

@@ -194,7 +194,7 @@ static class PocketReservationConstruction
             {
                 foreach (var placed in sheet.Placed)
                 {
-                    if (!result.Sheets.Any(candidate => candidate.Index == sheet.Index && candidate.Placed.Any(item => (object)item.Candidate == placed.Candidate && item.MinX == placed.MinX && item.MinY == placed.MinY)))
+                    if (!result.Sheets.Any(candidate => candidate.Index == sheet.Index && candidate.Placed.Any(item => item.Candidate == placed.Candidate && item.MinX == placed.MinX && item.MinY == placed.MinY)))
                         throw new InvalidOperationException("Pocket-first construction changed a mutable reservation after its construction geometry was checked.");
                 }
             }

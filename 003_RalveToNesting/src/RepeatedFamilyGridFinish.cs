@@ -114,7 +114,7 @@ internal static class RepeatedFamilyGridFinish
                         current.CacheProfile.CandidateGeometry.Builds + usage.Builds),
                 },
                 Workload = workload.Add(CoreNestingV2WorkloadSnapshot.Create((
-                    CoreNestingV2WorkUnit.PlacementCandidateCheck, (long)materializedChecks))),
+                    CoreNestingV2WorkUnit.PlacementCandidateCheck, materializedChecks))),
                 PostImprovementPhaseBreakdown = string.Concat(current.PostImprovementPhaseBreakdown,
                     FormattableString.Invariant(FormattableStringFactory.Create(vj.avp.vB(),
                         outcome, current.UsedSheetCount, result.UsedSheetCount, watch.Elapsed.TotalSeconds, tailOutcome))),
