@@ -236,7 +236,7 @@ internal static partial class CoreNestingV2PostImprover
             foreach (var x in AscendingSteps(minX, maxX, gridStep))
             {
                 candidateOrdinal++;
-                // The sweep is created at most once, when CollisionRowSweep.A decides the blocker
+                // The sweep is created at most once, when CollisionRowSweep.IsBeneficial decides the blocker
                 // count and the number of positions tried justify it. It is positioned on the
                 // current row before use.
                 if (sweep is null && CollisionRowSweep.IsBeneficial(blockers.Count, candidateOrdinal))
