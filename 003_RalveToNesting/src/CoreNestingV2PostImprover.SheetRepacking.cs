@@ -386,7 +386,7 @@ internal static partial class CoreNestingV2PostImprover
         return current;
     }
 
-    private static CoreNestingV2Result? TryEvaluateM63RemnantPair(
+    private static CoreNestingV2Result? TryEvaluateRemnantPair(
         RalveTo.Core.PartShape[] slotParts,
         RalveTo.Core.SheetDefinition sheet,
         RalveTo.Core.NestingSettings settings,
@@ -394,14 +394,14 @@ internal static partial class CoreNestingV2PostImprover
         CancellationToken cancellationToken)
     {
         CoreNestingV2Result? best = null;
-        var bestArea = double.NegativeInfinity;
-        var bestBestRemnant = double.NegativeInfinity;
-        foreach (var pack90Left in new[] { true, false })
+        var bestBottomRightRemnant = double.NegativeInfinity;
+        var bestOverallRemnant = double.NegativeInfinity;
+        foreach (var useBoundingBoxScoring in new[] { true, false })
         {
             cancellationToken.ThrowIfCancellationRequested();
             // The first trial enables bounding-box scoring and the second disables it. With an Eps
             // margin, ties keep the first.
-            var trialOptions = options with { UseDeepnestBoundingBoxScoring = pack90Left };
+            var trialOptions = options with { UseDeepnestBoundingBoxScoring = useBoundingBoxScoring };
             var solution = new CoreNestingV2Engine(true, trialOptions)
                 .Nest(slotParts, new SingleItemList<RalveTo.Core.SheetDefinition>(sheet), settings, cancellationToken);
             var placedSheets = solution.Sheets.Where(s => s.Placed.Count > 0).ToArray();
@@ -410,22 +410,20 @@ internal static partial class CoreNestingV2PostImprover
                 continue;
 
             var sheetInstance = placedSheets[0];
-            // Despite the variable names, bestRemnant holds the bottom-right remnant area and
-            // secondBest holds the overall best remnant area.
-            var bestRemnant = sheetInstance.BestBottomRightRemnantShape.Area;
-            var secondBest = sheetInstance.BestRemnantShape.Area;
+            var bottomRightRemnant = sheetInstance.BestBottomRightRemnantShape.Area;
+            var overallRemnant = sheetInstance.BestRemnantShape.Area;
             if (best is null)
             {
                 best = solution;
-                bestArea = bestRemnant;
-                bestBestRemnant = secondBest;
+                bestBottomRightRemnant = bottomRightRemnant;
+                bestOverallRemnant = overallRemnant;
             }
-            else if (bestRemnant > bestArea + Eps ||
-                     (secondBest > bestBestRemnant + Eps && bestRemnant >= 40000.0))
+            else if (bottomRightRemnant > bestBottomRightRemnant + Eps ||
+                     (overallRemnant > bestOverallRemnant + Eps && bottomRightRemnant >= 40000.0))
             {
                 best = solution;
-                bestArea = bestRemnant;
-                bestBestRemnant = secondBest;
+                bestBottomRightRemnant = bottomRightRemnant;
+                bestOverallRemnant = overallRemnant;
             }
         }
 
