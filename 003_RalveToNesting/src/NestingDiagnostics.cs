@@ -467,16 +467,16 @@ public sealed class NestingDiagnostics
                 report.AppendLine($"  {DurationFormat.Format(timing.Elapsed),-12} {Lang.Thread} {timing.ThreadId,2} {timing.Name}");
             if (SequenceTimings.Count > 1)
             {
-                double first = SequenceTimings[0].Elapsed.TotalMilliseconds;
-                double last = SequenceTimings[^1].Elapsed.TotalMilliseconds;
+                double slowest = SequenceTimings[0].Elapsed.TotalMilliseconds;
+                double fastest = SequenceTimings[^1].Elapsed.TotalMilliseconds;
                 // This is the slowest sequence divided by the fastest, despite the label; for
                 // example 90 ms over 30 ms gives 3, which already counts as costly. A zero fastest
                 // time yields 0 and not infinity.
-                double lastToFirst = last > 0 ? first / last : 0;
+                double slowestToFastest = fastest > 0 ? slowest / fastest : 0;
                 // Below 3 the spread is reported as flat, and at 3 or more as a cost note.
-                report.AppendLine(lastToFirst < 3
-                    ? $"{Lang.LastOverFirst}{FormatNumber(lastToFirst)} {Lang.TimeFlatNote}"
-                    : $"{Lang.LastOverFirst}{FormatNumber(lastToFirst)}{Lang.TimeCostNote}");
+                report.AppendLine(slowestToFastest < 3
+                    ? $"{Lang.LastOverFirst}{FormatNumber(slowestToFastest)} {Lang.TimeFlatNote}"
+                    : $"{Lang.LastOverFirst}{FormatNumber(slowestToFastest)}{Lang.TimeCostNote}");
             }
         }
 
