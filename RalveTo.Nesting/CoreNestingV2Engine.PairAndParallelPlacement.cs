@@ -186,7 +186,7 @@ public sealed partial class CoreNestingV2Engine
 
         if (evidence.CandidatePositions > 0 && !workBudget.TryStart(evidence.CandidatePositions))
         {
-            throw new InvalidOperationException(W.Txt(
+            throw new InvalidOperationException(EngineMessage.Txt(
                 "Work budget for candidate positions was exhausted while replaying a cached placement failure.",
                 "Гүйцэтгэлийн төсөв кэшэлсэн төлөвлөлтийн алдааг дахин үзэж байх явцад эцсэлсэн байна."));
         }
@@ -194,7 +194,7 @@ public sealed partial class CoreNestingV2Engine
         if (evidence.GridCandidatePositions > 0 &&
             !gridWorkBudget.TryStart(evidence.GridCandidatePositions))
         {
-            throw new InvalidOperationException(W.Txt(
+            throw new InvalidOperationException(EngineMessage.Txt(
                 "Work budget for fine grid candidate positions was exhausted while replaying a cached placement failure.",
                 "Гүйцэтгэлийн төсөв барааны нарийн торын байршлыг кэшэлсэн төлөвлөлтийн алдааг дахин үзэж байх явцад эцсэлсэн байна."));
         }
@@ -645,7 +645,7 @@ public sealed partial class CoreNestingV2Engine
                 trace?.TracePartAngle(new DecisionAngle(
                     sheet.Index,
                     null,
-                    W.Txt(
+                    EngineMessage.Txt(
                         "area filter: the remaining sheet area is below the part area",
                         "талбайн шүүлтүүр: үлдсэн хүрээний талбай сэрвэний талбайгаас бага"),
                     0,
@@ -674,10 +674,10 @@ public sealed partial class CoreNestingV2Engine
                         sheet.Index,
                         candidateDocument.AngleDegrees,
                         angleChoice.ExceedsSheetBounds
-                            ? W.Txt(
+                            ? EngineMessage.Txt(
                                 "boundary guard: this rotation exceeds the sheet interior",
                                 "захын хамгаалалт: энэ эргүүлэлт хүрээний дотоод хэмжээсээс хэтэрсэн")
-                            : W.Txt(
+                            : EngineMessage.Txt(
                                 "failure cache: an identical exact placement failure was retained",
                                 "алдааны кэш: адил нарийн байрлалын алдааг хадгалсан байна"),
                         0,
@@ -784,7 +784,7 @@ public sealed partial class CoreNestingV2Engine
             NestingWorkContext.Run(
                 pending.Count,
                 NestingWorkContext.WorkerLimit(_placementCandidateParallelism),
-                W.Txt(
+                EngineMessage.Txt(
                     "Nesting was cancelled while evaluating placement candidates.",
                     "Төлөвлөлтийн нэр дэвшигчдийг шалгах үед нестингийг цуцаллаа."),
                 cancellationToken,
@@ -842,7 +842,7 @@ public sealed partial class CoreNestingV2Engine
             if (evaluation.GridCandidatePositions > 0 &&
                 !workBudget.TryStart(evaluation.GridCandidatePositions))
             {
-                throw new InvalidOperationException(W.Txt(
+                throw new InvalidOperationException(EngineMessage.Txt(
                     "Work budget for fine grid placement positions was exhausted.",
                     "Сайжруулалтын сүлжээний байршлын гүйцэтгэлийн төсөв эцсэлсэн."));
             }
@@ -907,14 +907,14 @@ public sealed partial class CoreNestingV2Engine
                 currentSheet.Index,
                 workItems[index].AngleChoice.Candidate.AngleDegrees,
                 evaluation.FromExactFailureIndex
-                    ? W.Txt(
+                    ? EngineMessage.Txt(
                         "failure cache: an identical proof established no candidate",
                         "алдааны кэш: адил батламж нэр дэвшигч олдуулаагүйг баталсан")
                     : evaluation.Proposal == null
-                        ? W.Txt(
+                        ? EngineMessage.Txt(
                             "evaluated: collision proof found no valid candidate on this sheet",
                             "үнэлсэн: энэ хүрээн дээр зөвшөөрөгдөх нэр дэвшигч олдсонгүй")
-                        : W.Txt(
+                        : EngineMessage.Txt(
                             "evaluated: collision proof found a candidate",
                             "үнэлсэн: мөргөлдөөний батламж дээр нэр дэвшигч олдсон"),
                 evaluation.NfpCandidatePositions,
