@@ -39,7 +39,7 @@ public static class NativeDecisionExperiment
         }
     }
 
-    internal static unsafe IReadOnlyList<CoreNestingV2FixedOrdering>? A(IReadOnlyList<PartShape> parts)
+    internal static unsafe IReadOnlyList<CoreNestingV2FixedOrdering>? NativeOrderings(IReadOnlyList<PartShape> parts)
     {
         var library = LibraryInstance.Value; if (library is null) return null;
         // IdRank is the position of the part id in ordinal sorted order, so duplicate ids share
@@ -75,7 +75,7 @@ public static class NativeDecisionExperiment
     /// </summary>
     internal static IReadOnlyList<CoreNestingV2FixedOrdering>? CreateNfpOrderings(IReadOnlyList<PartShape> parts)
     {
-        if (A(parts) is { } native) return native;
+        if (NativeOrderings(parts) is { } native) return native;
         (string Label, Func<PartShape, double> Key)[] keys =
         [
             ("WidthDescending", static part => part.Width), ("HeightDescending", static part => part.Height),

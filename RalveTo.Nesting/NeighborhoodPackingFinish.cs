@@ -8,11 +8,11 @@ internal static class NeighborhoodPackingFinish
 {
     internal const string EnvironmentVariable="DRARERIX_NEIGHBORHOOD_FINISH";
     internal static bool Enabled
-        =>A(Environment.GetEnvironmentVariable(EnvironmentVariable));
-    internal static bool A(string? value)
+        =>IsEnabled(Environment.GetEnvironmentVariable(EnvironmentVariable));
+    internal static bool IsEnabled(string? value)
         =>!string.Equals(value?.Trim(),"none",StringComparison.OrdinalIgnoreCase);
 
-    internal static CoreNestingV2Result A(CoreNestingV2Result result,NestingSettings settings,CancellationToken cancellationToken,out Metrics metrics,bool? enabled=null)
+    internal static CoreNestingV2Result Apply(CoreNestingV2Result result,NestingSettings settings,CancellationToken cancellationToken,out Metrics metrics,bool? enabled=null)
     {
         var stopwatch=Stopwatch.StartNew();
         metrics=new Metrics(0,0,0,0);

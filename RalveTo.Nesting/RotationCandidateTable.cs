@@ -36,6 +36,6 @@ internal sealed class RotationCandidateTable : IDisposable
     {
         // Reports total requests and distinct angles prepared; hits equal requests minus that
         // count.
-        RotationPreparationDiagnostics.A(_requests, _candidates.Count);
+        RotationPreparationDiagnostics.AddCandidates(_requests, _candidates.Count);
     }
 }

@@ -23,16 +23,16 @@ public static class RotationPreparationDiagnostics
 	/// The two adds are separate atomic steps, so a concurrent read of Counters can see the request
 	/// count added without the build count.
 	/// </summary>
-	internal static void A(long candidateRequests, long candidateBuilds)
+	internal static void AddCandidates(long candidateRequests, long candidateBuilds)
 	{
 		Interlocked.Add(ref _candidateRequests, candidateRequests);
 		Interlocked.Add(ref _candidateBuilds, candidateBuilds);
 	}
 
-	internal static void A()
+	internal static void AddSourceRequest()
 		=> Interlocked.Increment(ref _sourceRequests);
 
-	internal static void a()
+	internal static void AddSourceBuild()
 		=> Interlocked.Increment(ref _sourceBuilds);
 }
 

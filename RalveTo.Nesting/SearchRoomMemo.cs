@@ -38,7 +38,7 @@ internal struct SearchRoomMemo
 		_queries = _repeats = 0;
 	}
 
-	internal bool A(PlacedPart placed)
+	internal bool HasRoomInside(PlacedPart placed)
 	{
 		_queries++;
 		// Reference identity: a different object with equal geometry is recomputed.
@@ -62,8 +62,8 @@ internal struct SearchRoomMemo
 	/// other builds.
 	/// </summary>
 	[Conditional("BASIC_SEARCH_AUDIT")]
-	internal void A()
-		=> BasicSearchAudit.A(_queries, _repeats);
+	internal void Flush()
+		=> BasicSearchAudit.Add(_queries, _repeats);
 }
 
 // A guarded basic search can reuse its source room when successive candidates
@@ -74,7 +74,7 @@ public static class BasicSearchAudit
 	private static long _queries;
 	private static long _repeats;
 
-	internal static void A(long queries, long repeats)
+	internal static void Add(long queries, long repeats)
 	{
 		// Each flushed memo counts as one search.
 		Interlocked.Increment(ref _searches);
