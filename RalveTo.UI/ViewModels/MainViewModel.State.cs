@@ -26,7 +26,9 @@ public partial class MainViewModel : ViewModelBase
     {
         // The user's saved defaults, or one sheet row to fill in, its size empty.
         ApplyUserDefaults(UserDefaultsStore.Load());
-        UiText.Current.PropertyChanged += (_, _) => OnTextsChanged();
+        // A language or unit switch raises IsEnglish once, beside its other notifications, so the
+        // texts are rebuilt once per switch.
+        UiText.Current.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UiText.IsEnglish)) OnTextsChanged(); };
         UpdateStats();
     }
 

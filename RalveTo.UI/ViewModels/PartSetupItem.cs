@@ -144,7 +144,7 @@ public sealed class PartSetupItem : ViewModelBase
 public sealed class PartRowLabels : ViewModelBase
 {
     public static PartRowLabels Shared { get; } = new();
-    private PartRowLabels() => UiText.Current.PropertyChanged += (_, _) => RefreshTexts();
+    private PartRowLabels() => UiText.Current.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UiText.IsEnglish)) RefreshTexts(); };
     public string RemoveToolTip => UiText.Current["RemoveToolTip"];
     public string DefaultPlaceholder => UiText.Current["DefaultPlaceholder"];
     public string FlipToolTip => UiText.Current["FlipToolTip"];
