@@ -118,7 +118,7 @@ public partial class MainViewModel
     {
         SetRecoverableRemnantText(_recoverableRemnantAreaMm2, _recoverableRemnantKind);
         if (_lastResult is not null) ShowResultTexts(_lastResult);
-        OnPropertyChanged(string.Empty);
+        RefreshTexts();
         foreach (var row in PartSetup) row.RefreshTexts();
         foreach (var row in SheetSetup) row.RefreshTexts();
         foreach (var tool in CuttingTools) tool.RefreshUnits();
