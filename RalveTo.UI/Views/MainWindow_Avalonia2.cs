@@ -126,63 +126,63 @@ namespace RalveTo.UI.Views
 				widthInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Width", "KeepNumericValueWhenEmpty"));
 				rowGrid.Children.Add(widthInput);
 
-				var marginInput = new LengthInput { Margin = new Thickness(0.0, 0.0, 3.0, 0.0) };
-				Grid.SetColumn(marginInput, 3);
-				marginInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
-				marginInput.Classes.Add("compact");
-				marginInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Height", "KeepNumericValueWhenEmpty"));
-				rowGrid.Children.Add(marginInput);
+				var heightInput = new LengthInput { Margin = new Thickness(0.0, 0.0, 3.0, 0.0) };
+				Grid.SetColumn(heightInput, 3);
+				heightInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				heightInput.Classes.Add("compact");
+				heightInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Height", "KeepNumericValueWhenEmpty"));
+				rowGrid.Children.Add(heightInput);
 
-				var gapInput = new LengthInput();
-				Grid.SetColumn(gapInput, 4);
-				gapInput.Classes.Add("compact");
-				gapInput.Classes.Add("decimalvalue");
+				var thicknessInput = new LengthInput();
+				Grid.SetColumn(thicknessInput, 4);
+				thicknessInput.Classes.Add("compact");
+				thicknessInput.Classes.Add("decimalvalue");
 				// Unlike the other numeric fields, the thickness may stay empty: PreserveNullWhenEmpty
 				// passes null through, and the placeholder shows the OverallLabel text in its
 				// place.
-				gapInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Thickness", "OptionalThickness"));
-				gapInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				thicknessInput.Bind(LengthInput.MillimetresProperty, ConvertedBinding("Thickness", "OptionalThickness"));
+				thicknessInput.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
 				// The thickness accepts 0 to 500 mm in steps of 0.5, so 2.5 steps up to 3.0.
-				gapInput.MinimumMillimetres = 0m;
-				gapInput.MaximumMillimetres = 500m;
-				gapInput.IncrementMillimetres = 0.5m;
-				gapInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
-				gapInput.PreserveNullWhenEmpty = true;
-				gapInput.Bind(NumericUpDown.PlaceholderTextProperty, WindowBinding("OverallLabel"));
-				rowGrid.Children.Add(gapInput);
-
-				var heightInput = new AdaptiveNumericUpDown();
-				Grid.SetColumn(heightInput, 5);
-				heightInput.Classes.Add("compact");
-				heightInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Quantity", "KeepNumericValueWhenEmpty"));
-				// An emptied quantity field becomes 0 rather than null.
-				heightInput.DefaultValueWhenEmpty = 0m;
-				heightInput.Maximum = 999999m;
-				heightInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
-				rowGrid.Children.Add(heightInput);
+				thicknessInput.MinimumMillimetres = 0m;
+				thicknessInput.MaximumMillimetres = 500m;
+				thicknessInput.IncrementMillimetres = 0.5m;
+				thicknessInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
+				thicknessInput.PreserveNullWhenEmpty = true;
+				thicknessInput.Bind(NumericUpDown.PlaceholderTextProperty, WindowBinding("OverallLabel"));
+				rowGrid.Children.Add(thicknessInput);
 
 				var quantityInput = new AdaptiveNumericUpDown();
-				Grid.SetColumn(quantityInput, 6);
+				Grid.SetColumn(quantityInput, 5);
 				quantityInput.Classes.Add("compact");
-				quantityInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Priority", "KeepNumericValueWhenEmpty"));
-				// The priority is held between 1 and 999.
-				quantityInput.Minimum = 1m;
-				quantityInput.Maximum = 999m;
+				quantityInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Quantity", "KeepNumericValueWhenEmpty"));
+				// An emptied quantity field becomes 0 rather than null.
+				quantityInput.DefaultValueWhenEmpty = 0m;
+				quantityInput.Maximum = 999999m;
+				quantityInput.Margin = new Thickness(0.0, 0.0, 3.0, 0.0);
 				rowGrid.Children.Add(quantityInput);
 
-				var noteBox = new TextBox();
-				Grid.SetColumn(noteBox, 7);
-				noteBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+				var priorityInput = new AdaptiveNumericUpDown();
+				Grid.SetColumn(priorityInput, 6);
+				priorityInput.Classes.Add("compact");
+				priorityInput.Bind(NumericUpDown.ValueProperty, ConvertedBinding("Priority", "KeepNumericValueWhenEmpty"));
+				// The priority is held between 1 and 999.
+				priorityInput.Minimum = 1m;
+				priorityInput.Maximum = 999m;
+				rowGrid.Children.Add(priorityInput);
+
+				var materialBox = new TextBox();
+				Grid.SetColumn(materialBox, 7);
+				materialBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
 				// The material is at most 128 characters, and any trimming happens in the text box
 				// before it reaches Material.
-				noteBox.Bind(TextBox.TextProperty, new Binding("Material") { Mode = BindingMode.TwoWay });
-				noteBox.MaxLength = 128;
-				noteBox.Margin = new Thickness(3.0, 0.0, 0.0, 0.0);
-				noteBox.Padding = new Thickness(3.0, 1.0, 3.0, 1.0);
-				noteBox.VerticalContentAlignment = VerticalAlignment.Center;
-				noteBox.Bind(TextBox.PlaceholderTextProperty, WindowBinding("OverallLabel"));
-				noteBox.Bind(ToolTip.TipProperty, new Binding("MaterialHint"));
-				rowGrid.Children.Add(noteBox);
+				materialBox.Bind(TextBox.TextProperty, new Binding("Material") { Mode = BindingMode.TwoWay });
+				materialBox.MaxLength = 128;
+				materialBox.Margin = new Thickness(3.0, 0.0, 0.0, 0.0);
+				materialBox.Padding = new Thickness(3.0, 1.0, 3.0, 1.0);
+				materialBox.VerticalContentAlignment = VerticalAlignment.Center;
+				materialBox.Bind(TextBox.PlaceholderTextProperty, WindowBinding("OverallLabel"));
+				materialBox.Bind(ToolTip.TipProperty, new Binding("MaterialHint"));
+				rowGrid.Children.Add(materialBox);
 
 				// Cutting tool selection
 				var toolGrid = new Grid
